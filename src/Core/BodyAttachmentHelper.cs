@@ -355,9 +355,9 @@ namespace PeakCompanion.Core
                 return false;
             }
 
-            // The reach is 22 m under the Concierge profile and 14 m otherwise. The local target
+            // The reach is 22 m under the Solo Partner profile and 14 m otherwise. The local target
             // is never range checked.
-            float maxRange = rules.Profile == AiProfile.Concierge ? 22f : 14f;
+            float maxRange = rules.Profile == CompanionBalanceProfile.SoloPartner ? 22f : 14f;
             float distance = Vector3.Distance(local.Center, target.Center);
             if (!target.IsLocal && distance > maxRange)
             {
@@ -596,7 +596,7 @@ namespace PeakCompanion.Core
                 actionMoveSpot = target.Head + (Vector3.up * 0.45f);
             }
 
-            companion?.SetExpressionTimed("happy", 3.5f, brief: true, fromIdle: true);
+            companion?.SetExpressionTimed("happy", 3.5f);
             companion?.TriggerEmote("hop", 0.7f, 0.75f);
             companion?.SfxSynth?.PlayBubblePop();
 

@@ -56,7 +56,7 @@ namespace PeakCompanion.Core
             state.PrankWatch = _prankController != null ? _prankController.BuildPrankWatchDto() : null;
             // The helping-hand fields are null rather than zero when idle or not applicable. Wait
             // and cooldown values of 0.1 s or less also count as not applicable.
-            state.HelpingHandPhase = _helpingHand != null && _helpingHand.Phase != CompanionHelpingHandController.HelpingPhase.Idle
+            state.HelpingHandPhase = _helpingHand != null && _helpingHand.Phase != HelpingHandPhase.Idle
                 ? _helpingHand.PhaseName
                 : null;
             state.HelpingHandWaitSec = _helpingHand != null && _helpingHand.WaitRemainingSec > 0.1f
@@ -180,7 +180,7 @@ namespace PeakCompanion.Core
             _visualManager.SyncSpoutConfig(_config);
             if (_visualManager.IsSpoutWanted)
             {
-                _visualManager.TickSpout(live2DChrome: _visualManager.IsLive2DModeRequested, allowUpdate: true, background: false);
+                _visualManager.TickSpout(needFullBody: _visualManager.IsLive2DModeRequested, needPortrait: true, forceConnect: false);
             }
 
             Texture portrait = _visualManager.LivePortraitTexture;
@@ -253,7 +253,7 @@ namespace PeakCompanion.Core
                 float exprSec = durationSec.HasValue ? Mathf.Clamp(durationSec.Value, 3f, 10f) : 5.5f;
                 // SetExpressionTimed runs before the bubble and OnSpoken, so both read the new
                 // CurrentExpression.
-                SetExpressionTimed(expression, exprSec, forceFade: true, preserveOffScreenMode: false);
+                SetExpressionTimed(expression, exprSec, forceVfx: true);
             }
 
             if (!string.IsNullOrWhiteSpace(emote))
@@ -377,7 +377,7 @@ namespace PeakCompanion.Core
             }
 
             var aff = local.refs.afflictions;
-            if (!FallLethalityEstimator.HasMeaningfulTempStatuses(local, ignoreShouldCollapse: true)
+            if (!FallLethalityEstimator.HasMeaningfulTempStatuses(local)
                 || aff.willZombify
                 || local.data.shouldPetrify)
             {
@@ -492,7 +492,7 @@ namespace PeakCompanion.Core
             // relievable; the companion then only stays beside the player.
             if (local.data.passedOut || local.data.fullyPassedOut)
             {
-                bool lethalTempFeel = FallLethalityEstimator.HasMeaningfulTempStatuses(local, ignoreShouldCollapse: true);
+                bool lethalTempFeel = FallLethalityEstimator.HasMeaningfulTempStatuses(local);
                 bool hardZombie = local.refs != null && local.refs.afflictions != null && local.refs.afflictions.willZombify;
                 // This is the same irreversibility test as CanHugRelieveCollapsedPlayer: no
                 // meaningful temperature status, zombification or petrification all refuse the
@@ -505,10 +505,10 @@ namespace PeakCompanion.Core
 
                 bool hugRelieves = CanHugRelieveCollapsedPlayer(local, out string relievableSummary);
                 Camera camFar = ScoutCamera.ResolveMainCamera();
-                AttachToScreenCorner(local, camFar, showStatusBubble: false);
+                AttachToScreenCorner(local, camFar, emitProactive: false);
                 _attachedByAi = byAi;
                 _attachedForCollapseRescue = true;
-                SetExpressionTimed("worried", 6f, forceFade: true, preserveOffScreenMode: false);
+                SetExpressionTimed("worried", 6f, forceVfx: true);
                 message = hugRelieves
                     ? $"已主动飞到晕倒的玩家身旁贴贴，正在协助消退{relievableSummary}（不会叠加额外负重，玩家苏醒后自动松开）。"
                     : "已飞到晕倒的玩家身旁守候贴贴（当前档位或道具对现有异常无直接消退加成）。";
@@ -516,7 +516,7 @@ namespace PeakCompanion.Core
             }
 
             Camera cam = ScoutCamera.ResolveMainCamera();
-            AttachToScreenCorner(local, cam, showStatusBubble: false);
+            AttachToScreenCorner(local, cam, emitProactive: false);
             _attachedByAi = byAi;
             _attachedForCollapseRescue = forCollapseRescue;
             message = "已主动贴近玩家开始贴贴（随时可按互动键或调 peak_move(mode=\"follow\") 松开）。";
@@ -606,9 +606,9 @@ namespace PeakCompanion.Core
                     // of separation.
                     hover = TerrainClearanceHelper.PushOutOfTerrain(
                         hover,
-                        pivotHint: rawSurface + (Vector3.up * 1.15f),
-                        preferredDirection: (normal + Vector3.up * 0.5f).normalized,
-                        minSeparation: 0.28f,
+                        safeAirOrigin: rawSurface + (Vector3.up * 1.15f),
+                        preferredOutNormal: (normal + Vector3.up * 0.5f).normalized,
+                        clearanceRadius: 0.28f,
                         terrainMask: terrainMask);
                 }
 
@@ -649,7 +649,7 @@ namespace PeakCompanion.Core
 
             GuideWaypointEntry first = _guideQueue[0];
             _guideBeaconVfx?.ShowAt(first.SurfacePos, first.SurfaceNormal);
-            SetExpressionTimed("excited", 6f, forceFade: true, preserveOffScreenMode: false);
+            SetExpressionTimed("excited", 6f, forceVfx: true);
             TriggerEmote("hop", 0.65f, 0.55f);
             _sfxSynth?.PlayBubblePop();
 

@@ -717,7 +717,7 @@ namespace PeakCompanion.Core
             _helpingHand?.AbortForHigherPriority("玩家按交互键贴贴召回");
             StopGuidingBeacon();
             HideNativeThrowBar();
-            UpdatePreferredSideFromPosition(local, mainCam, snapCooldown: true);
+            UpdatePreferredSideFromPosition(local, mainCam, force: true);
 
             _interactionState = CompanionInteractionState.Attached;
             _attachedByAi = false;
@@ -841,7 +841,7 @@ namespace PeakCompanion.Core
                     // _lastPosition is set too, so next frame does not read this jump as body
                     // velocity.
                     Vector3 cornerVp = cam.transform.TransformPoint(new Vector3(side * 0.62f, -0.04f, 1.15f));
-                    cornerVp = ClampAgainstTerrain(local.Head, cornerVp, keepTerrainClearance: true);
+                    cornerVp = ClampAgainstTerrain(local.Head, cornerVp, isFlatVisual: true);
                     transform.position = cornerVp;
                     _lastPosition = cornerVp;
                 }

@@ -1,7 +1,6 @@
 using System;
 using UnityEngine;
 using PeakCompanion.Config;
-using PeakCompanion.Plugin;
 using PeakCompanion.Visual;
 using PeakCompanion.UI;
 

@@ -1,9 +1,7 @@
 using System;
 using BepInEx.Logging;
 using UnityEngine;
-using PeakCompanion.AI;
 using PeakCompanion.Audio;
-using PeakCompanion.Hostile;
 using PeakCompanion.UI;
 using PeakCompanion.Visual;
 
@@ -267,7 +265,7 @@ namespace PeakCompanion.Core
             _thrownTumbleAxis = hCross.sqrMagnitude > 0.01f ? hCross.normalized : Vector3.right;
 
             _interactionState = CompanionInteractionState.Thrown;
-            SetExpressionTimed(charge >= 0.45f ? "surprised" : "excited", 4.5f, activity: true);
+            SetExpressionTimed(charge >= 0.45f ? "surprised" : "excited", 4.5f, playVfx: true);
             _log?.LogInfo($"[CompanionController] 伴侣已蓄力丢出（蓄力={charge:P0}，速度={launchSpeed:F1} m/s）。");
             if (charge >= 0.45f && local != null && !local.inAirport)
             {
@@ -338,7 +336,7 @@ namespace PeakCompanion.Core
                 // 从当前位置低速飞回（上限 3 m/s），不瞬移
                 _currentMoveSpeed = Mathf.Min(3f, _throwVelocity.magnitude * 0.25f);
                 UpdatePreferredSideFromPosition(local, ScoutCamera.ResolveMainCamera(), force: true);
-                SetExpressionTimed("happy", 3.5f, activity: true);
+                SetExpressionTimed("happy", 3.5f, playVfx: true);
             }
         }
 
@@ -477,7 +475,7 @@ namespace PeakCompanion.Core
 			_returnStartTime = Time.unscaledTime;
 			_currentMoveSpeed = 3.2f;
 			UpdatePreferredSideFromPosition(local, ScoutCamera.ResolveMainCamera(), force: true);
-			SetExpressionTimed("happy", 3.5f, activity: true);
+			SetExpressionTimed("happy", 3.5f, playVfx: true);
 			TriggerEmote("hop", 0.55f, 0.55f);
 			_sfxSynth?.PlayBubblePop();
 			_log?.LogInfo($"[CompanionController] 玩家按互动键主动召回了眩晕倒地中的{Loc.Name}，正在飞回身边！");
@@ -590,7 +588,7 @@ namespace PeakCompanion.Core
 				_returnStartTime = Time.unscaledTime;
 				_currentMoveSpeed = 2f;
 				UpdatePreferredSideFromPosition(local, ScoutCamera.ResolveMainCamera(), force: true);
-				SetExpressionTimed("worried", 2.8f, activity: false);
+				SetExpressionTimed("worried", 2.8f, playVfx: false);
 			}
 		}
 
@@ -612,14 +610,14 @@ namespace PeakCompanion.Core
 
         private void UpdateReturningState(Character local, Camera mainCam, float dt)
         {
-            Vector3 headPosition = UpdateFilteredHeadPosition(local, forceSnap: true, dt);
+            Vector3 headPosition = UpdateFilteredHeadPosition(local, isPlayerMoving: true, dt);
 
             float targetYaw = GetPlayerFlatYaw(local, mainCam);
             _anchorYaw = Mathf.SmoothDampAngle(_anchorYaw, targetYaw, ref _anchorYawVel, 1.6f, 65f, dt);
-            UpdatePreferredSideFromPosition(local, mainCam);
+            UpdatePreferredSideFromPosition(local, mainCam, false);
 
             // 目标先按距离抬高，再做障碍躲避，避免飞回途中穿过屋顶或墙壁。
-            Vector3 target = ComputeHoverTargetPosition(local, headPosition, dt, out _, returning: false);
+            Vector3 target = ComputeHoverTargetPosition(local, headPosition, dt, out _, facePlayer: false);
             Vector3 diff = target - transform.position;
             float distDiff = diff.magnitude;
             // Lift grows with distance from the target. At 7.2 m, progress is 0.5 and lift is
@@ -628,13 +626,13 @@ namespace PeakCompanion.Core
             float airborneTerrainLift = liftProgress * 1.45f;
             Vector3 airborneTarget = target + Vector3.up * airborneTerrainLift;
             Vector3 safeTarget = local != null
-                ? TerrainClearanceHelper.ComputeObstacleAvoidanceTarget(transform.position, airborneTarget, local.Head, standoff: 0.24f,
-                    obstacleMask: -1)
+                ? TerrainClearanceHelper.ComputeObstacleAvoidanceTarget(transform.position, airborneTarget, local.Head, bodyRadius: 0.24f,
+                    terrainMask: -1)
                 : airborneTarget;
 
             MoveDistanceProportional(safeTarget, dt,
-                minSpeed: Mathf.Clamp(_config.ReturnBaseSpeed.Value, 0.25f, 3f),
-                factor: Mathf.Clamp(_config.ReturnDistanceFactor.Value, 0.15f, 1.5f),
+                baseSpeed: Mathf.Clamp(_config.ReturnBaseSpeed.Value, 0.25f, 3f),
+                distanceFactor: Mathf.Clamp(_config.ReturnDistanceFactor.Value, 0.15f, 1.5f),
                 maxSpeed: Mathf.Clamp(_config.ReturnMaxSpeed.Value, 3.5f, 25f));
 
             // 根据飞行方向朝向
@@ -658,8 +656,8 @@ namespace PeakCompanion.Core
             {
                 _interactionState = CompanionInteractionState.Hovering;
                 _currentMoveSpeed = 0f;
-                SetExpressionTimed("happy", 3.2f, activity: true);
-                TriggerEmote("hop", 0.65f, cooldownSec: 0.80f);
+                SetExpressionTimed("happy", 3.2f, playVfx: true);
+                TriggerEmote("hop", 0.65f, durationSec: 0.80f);
             }
         }
 

@@ -113,7 +113,7 @@ namespace PeakCompanion.Core
                     _interactionState = CompanionInteractionState.Returning;
                     _returnStartTime = Time.unscaledTime;
                     UpdatePreferredSideFromPosition(local, ScoutCamera.ResolveMainCamera(), force: true);
-                    SetExpressionTimed("neutral", nextIdleDelay: 0f, recordMemory: false, announce: false);
+                    SetExpressionTimed("neutral", durationSec: 0f);
                 }
             }
 
@@ -235,7 +235,7 @@ namespace PeakCompanion.Core
                     _guideNextPulseAt = now + 3.2f;
                     _guideBeaconVfx?.EmitArrivalBurst(step.SurfacePos);
                     TriggerEmote("hop", 0.85f, 0.85f);
-                    SetExpressionTimed("happy", nextIdleDelay: 6f, recordMemory: true, announce: false);
+                    SetExpressionTimed("happy", durationSec: 6f);
                 }
             }
             else
@@ -273,7 +273,7 @@ namespace PeakCompanion.Core
                     _interactionState = CompanionInteractionState.Returning;
                     _returnStartTime = now;
                     UpdatePreferredSideFromPosition(local, ScoutCamera.ResolveMainCamera(), force: true);
-                    SetExpressionTimed("neutral", nextIdleDelay: 0f, recordMemory: false, announce: false);
+                    SetExpressionTimed("neutral", durationSec: 0f);
                     return;
                 }
             }
@@ -296,7 +296,7 @@ namespace PeakCompanion.Core
                     _guideNextTrailAt = now;
                     _guideBeaconVfx?.ShowAt(next.SurfacePos, next.SurfaceNormal);
                     _sfxSynth?.PlayBubblePop();
-                    SetExpressionTimed("excited", nextIdleDelay: 5.5f, recordMemory: true, announce: false);
+                    SetExpressionTimed("excited", durationSec: 5.5f);
                     TriggerEmote("hop", 0.75f, 0.65f);
                     _log?.LogInfo($"[Guide] 玩家已抵达上一站，接力领往下一路点 {next.Id}({next.Label}·{next.Direction})。");
                     return;
@@ -306,7 +306,7 @@ namespace PeakCompanion.Core
                 _interactionState = CompanionInteractionState.Returning;
                 _returnStartTime = now;
                 UpdatePreferredSideFromPosition(local, ScoutCamera.ResolveMainCamera(), force: true);
-                SetExpressionTimed("happy", nextIdleDelay: 4f, recordMemory: true, announce: false);
+                SetExpressionTimed("happy", durationSec: 4f);
                 TriggerEmote("cheer", 0.75f, 0.9f);
                 _log?.LogInfo($"[Guide] 玩家已抵达终点路点 {step.Id}，带路完成并回归跟随。");
                 return;

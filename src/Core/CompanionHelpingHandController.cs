@@ -339,7 +339,7 @@ namespace PeakCompanion.Core
                     local,
                     preferredLedgePos,
                     reach,
-                    isAutoEscort: false,
+                    strictAntiWaste: false,
                     out TerrainScanner.HelpingLedgeCandidate ledge,
                     out string reason))
             {
@@ -422,9 +422,9 @@ namespace PeakCompanion.Core
                     ClimbReachAssessment reach = EvaluateReachWithCalibLog(local, rules);
                     if (TerrainScanner.TryFindNearbyHelpingLedge(
                             local,
-                            preferredLedgePos: null,
+                            preferredPos: null,
                             reach,
-                            isAutoEscort: true,
+                            strictAntiWaste: true,
                             out TerrainScanner.HelpingLedgeCandidate ledge,
                             out _)
                         && ShouldOfferAssistForLedge(local, reach, ledge, isAutoEscort: true))
@@ -674,9 +674,9 @@ namespace PeakCompanion.Core
             ClimbReachAssessment reach = EvaluateReachWithCalibLog(local, rules);
             if (!TerrainScanner.TryFindNearbyHelpingLedge(
                     local,
-                    preferredLedgePos: null,
+                    preferredPos: null,
                     reach,
-                    isAutoEscort: true,
+                    strictAntiWaste: true,
                     out TerrainScanner.HelpingLedgeCandidate ledge,
                     out _))
                 return;
@@ -793,7 +793,7 @@ namespace PeakCompanion.Core
 
             EnsureGrabPointAndVisual(local);
             _controller?.EnterHelpingHandState();
-            _controller?.SetExpressionTimed("happy", Mathf.Min(6f, waitDurationSec), autoHide: false);
+            _controller?.SetExpressionTimed("happy", Mathf.Min(6f, waitDurationSec));
 
             if (!byAi && _controller != null && !_controller.IsBridgeOnline && _config.EnableOfflineBubbles.Value)
                 _controller.ShowRescueBubble(Loc.T("我上台拉你一把！", "I've got you from up here!"), "happy");
@@ -842,7 +842,7 @@ namespace PeakCompanion.Core
             _phase = HelpingHandPhase.UnstickRescue;
             EnsureGrabPointAndVisual(local);
             _controller?.EnterHelpingHandState();
-            _controller?.SetExpressionTimed("worried", 3.5f, autoHide: true);
+            _controller?.SetExpressionTimed("worried", 3.5f);
 
             if (!byAi && _controller != null && !_controller.IsBridgeOnline && _config.EnableOfflineBubbles.Value)
                 _controller.ShowRescueBubble(Loc.F("别慌，我把你从{0}里拽出来！", "Hold on, pulling you out of the {0}!", LocalizeTrapKind(trapKind)),
@@ -1043,7 +1043,7 @@ namespace PeakCompanion.Core
             _phase = HelpingHandPhase.Idle;
             CleanupVisualsAndAnchor();
             _controller?.OnHelpingHandFinished();
-            _controller?.SetExpressionTimed("happy", 3.2f, autoHide: true);
+            _controller?.SetExpressionTimed("happy", 3.2f);
 
             // Unstick success sets only its own cooldown. It never touches the ledge quota or
             // escort uses.

@@ -2,8 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using HarmonyLib;
 using Newtonsoft.Json;
-using PeakCompanion.Feature;
-using PeakCompanion.Feature.Consumable;
 using PeakCompanion.UI;
 using PeakCompanion.Visual;
 using Photon.Pun;

@@ -4,10 +4,8 @@ using BepInEx.Logging;
 using HarmonyLib;
 using Photon.Pun;
 using Peak;
-using PeakCompanion.Native;
 using PeakCompanion.Network;
 using PeakCompanion.UI;
-using PeakCompanion.Voice;
 using UnityEngine;
 
 namespace PeakCompanion.Core;

@@ -317,7 +317,7 @@ namespace PeakCompanion.Core
                             clearedStatuses.Add(CharacterAfflictions.STATUSTYPE.Spores);
                             if (!clearAllAffliction.excludeCurse)
                             {
-                                clearedStatuses.Add(CharacterAfflictions.STATUSTYPE.Curse);
+                                clearedStatuses.Add(CharacterAfflictions.STATUSTYPE.Cursed);
                             }
 
                             continue;

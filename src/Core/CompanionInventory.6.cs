@@ -493,9 +493,9 @@ public sealed partial class CompanionInventory : MonoBehaviour
             ItemInstanceData freshData = data != null ? data.Copy() : new ItemInstanceData(Guid.NewGuid());
 
             // Marks the spawned bean as planted, creating the entry if the data lacks it.
-            if (!freshData.TryGetDataEntry(DataEntryKey.Planted, out OptionableBoolItemData entry) || entry == null)
+            if (!freshData.TryGetDataEntry(DataEntryKey.Used, out OptionableBoolItemData entry) || entry == null)
             {
-                entry = freshData.RegisterNewEntry<OptionableBoolItemData>(DataEntryKey.Planted);
+                entry = freshData.RegisterNewEntry<OptionableBoolItemData>(DataEntryKey.Used);
             }
             if (entry != null)
             {

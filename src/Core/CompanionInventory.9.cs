@@ -81,16 +81,16 @@ public sealed partial class CompanionInventory : MonoBehaviour
             // prefab name.
             var itemName = prefab.name.Replace("(Clone)", "").Trim();
             int localViewId = local.photonView != null ? local.photonView.ViewID : -1;
-            // For Dynamite the relay is told to create the item on the master. Lighting only
-            // happens on the local-spawn path below.
+            // For Dynamite the master also lights it (boolParam1 of the hazard mode); the
+            // local-spawn path below lights it itself.
             if (ShouldUseMasterItemRelay() && PeakCompanion.Network.PhotonSync.Instance.RequestMasterSpawnItem(
                     3, prefab.itemID, itemName, data, spawnPos, Quaternion.identity,
                     neededVelocity, Vector3.zero, localViewId,
                     0, 0f, 0f,
-                    forceMasterCreate: isDynamiteHazard, actAsPick: false))
+                    boolParam1: isDynamiteHazard, boolParam2: false))
             {
                 throwSpot = spawnPos;
-                GetComponent<CompanionController>()?.SetExpressionTimed("surprised", 4f, forceOverride: true, preserveFacial: true);
+                GetComponent<CompanionController>()?.SetExpressionTimed("surprised", 4f, forceVfx: true);
                 message = isDynamiteHazard
                     ? Loc.F("{0}已飞去远处点燃炸药并远远丢出，快躲好！", "{0} flew out, lit the Dynamite, and tossed it safely away!", Loc.Name)
                     : Loc.F("{0}已把「{1}」飞往远处目标点丢了出去！", "{0} flew out and threw '{1}' at the distant target!", Loc.Name, _cachedInfo?.Name ?? Loc.T("投掷物", "item"));
@@ -112,14 +112,14 @@ public sealed partial class CompanionInventory : MonoBehaviour
                     spawned.rig.linearVelocity = neededVelocity;
                 }
                 PeakCompanion.Network.MasterItemRelay.ForceSyncItemPhysics(spawned, 14);
-                CompanionPrankController.ApplyThrownDataForCompanion(spawned, local, isPickingUp: false);
+                CompanionPrankController.ApplyThrownDataForCompanion(spawned, local, aimedAtLocalPlayer: false);
                 // Lighting waits a frame, after the rigidbody velocity and physics sync above have
                 // been applied.
                 if (isDynamiteHazard)
                     StartCoroutine(LightDynamiteNextFrameRoutine(spawned));
             }
             throwSpot = spawnPos;
-            GetComponent<CompanionController>()?.SetExpressionTimed("surprised", 4f, forceOverride: true, preserveFacial: true);
+            GetComponent<CompanionController>()?.SetExpressionTimed("surprised", 4f, forceVfx: true);
             message = isDynamiteHazard
                 ? Loc.F("{0}已飞去远处点燃炸药并远远丢出，快躲好！", "{0} flew out, lit the Dynamite, and tossed it safely away!", Loc.Name)
                 : Loc.F("{0}已把「{1}」飞往远处目标点丢了出去！", "{0} flew out and threw '{1}' at the distant target!", Loc.Name, _cachedInfo?.Name ?? Loc.T("投掷物", "item"));
@@ -208,7 +208,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
             // is used on both paths.
             if (!(ShouldUseMasterItemRelay() && PeakCompanion.Network.PhotonSync.Instance.RequestMasterSpawnItem(0, prefab.itemID, placeName, data, plantPos, Quaternion.identity, toss,
                     Vector3.zero, local.photonView != null ? local.photonView.ViewID : -1,
-                    0, 0f, 0f, forceMasterCreate: true, actAsPick: false)))
+                    0, 0f, 0f, boolParam1: true, boolParam2: false)))
             {
                 if (!TrySpawnWorldItemLocalDirect(prefab, data, plantPos, out var placedDirect, out var placedErr, autoRescueTeam: true, groundOffset: 0.25f))
                 {
@@ -230,7 +230,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
 
             // The reported spot is lifted 0.35 m above the placement point.
             throwSpot = plantPos + Vector3.up * 0.35f;
-            GetComponent<CompanionController>()?.TriggerEmote("wiggle", holdSeconds: 0.7f, settleSeconds: 0.75f);
+            GetComponent<CompanionController>()?.TriggerEmote("wiggle", 0.7f, 0.75f);
             message = Loc.F("{0}已把「{1}」悄悄丢在{2}。", "{0} tossed '{1}' onto {2}.", Loc.Name, itemLabel, surfaceLabel);
             return true;
         }
@@ -387,7 +387,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
         // The relay is tried first. When it is not used or refuses, the item is spawned locally
         // and given the same velocity and spin directly.
         if (!(ShouldUseMasterItemRelay() && PeakCompanion.Network.PhotonSync.Instance.RequestMasterSpawnItem(0, prefab.itemID, brandThrowName, data, throwFrom, Quaternion.identity, worldVel, spinVel, throwViewId,
-                0, 0f, 0f, forceMasterCreate: true, actAsPick: actAsPick)))
+                0, 0f, 0f, boolParam1: true, boolParam2: actAsPick)))
         {
             if (!TrySpawnWorldItemLocalDirect(prefab, data, throwFrom, out var spawned, out var spawnErr, autoRescueTeam: true, groundOffset: 0.75f))
             {
@@ -406,14 +406,14 @@ public sealed partial class CompanionInventory : MonoBehaviour
                         spawned.rig.angularVelocity = spinVel;
                     }
                     PeakCompanion.Network.MasterItemRelay.ForceSyncItemPhysics(spawned, 14);
-                    CompanionPrankController.ApplyThrownDataForCompanion(spawned, local, isPickingUp: actAsPick);
+                    CompanionPrankController.ApplyThrownDataForCompanion(spawned, local, aimedAtLocalPlayer: actAsPick);
                 }
             }
             catch (System.Exception trajEx) { _log?.LogWarning("[Bag:Throw] 施加抛物线初速度异常: " + trajEx.Message); }
         }
 
         throwSpot = throwFrom;
-        GetComponent<CompanionController>()?.TriggerEmote("cheer", holdSeconds: 0.7f, settleSeconds: 0.75f);
+        GetComponent<CompanionController>()?.TriggerEmote("cheer", 0.7f, 0.75f);
         message = Loc.F("{0}已将背包里的「{1}」抛向{2}。", "{0} threw '{1}' from bag toward {2}.", Loc.Name, itemLabel, destination);
         if (_log != null) _log.LogInfo("[Bag:Throw] " + message);
         return true;
@@ -476,7 +476,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
                 if (ShouldUseMasterItemRelay() && PeakCompanion.Network.PhotonSync.Instance.RequestMasterSpawnItem(0, prefab.itemID, selfName, data, spawnPos, Quaternion.identity, youWorldVel,
                         Vector3.zero, localViewId,
                         0, 0f, 0f,
-                        forceMasterCreate: true, actAsPick: false))
+                        boolParam1: true, boolParam2: false))
                 {
                     // Both success paths of the warp throw call ClearSlot(true) before returning.
                     // On failure it is not called.
@@ -499,7 +499,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
                         leftover.rig.linearVelocity = youWorldVel;
                     }
                     PeakCompanion.Network.MasterItemRelay.ForceSyncItemPhysics(leftover, 14);
-                    CompanionPrankController.ApplyThrownDataForCompanion(leftover, local, isPickingUp: false);
+                    CompanionPrankController.ApplyThrownDataForCompanion(leftover, local, aimedAtLocalPlayer: false);
                 }
                 ClearSlot(true);
                 actionMoveSpot = spawnPos;
@@ -552,7 +552,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
         if (data != null)
         {
             // The uses entry counts the remaining uses; it is created from the prefab's total uses when missing.
-            if (data.TryGetDataEntry<OptionableIntItemData>(DataEntryKey.Uses, out var uses) && uses != null)
+            if (data.TryGetDataEntry<OptionableIntItemData>(DataEntryKey.ItemUses, out var uses) && uses != null)
             {
                 // An existing entry without data is seeded from the prefab total only for
                 // multi-use prefabs. A single-use prefab keeps it empty and is used up on the
@@ -565,7 +565,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
             }
             else if (maxUses > 1)
             {
-                uses = data.RegisterNewEntry<OptionableIntItemData>(DataEntryKey.Uses);
+                uses = data.RegisterNewEntry<OptionableIntItemData>(DataEntryKey.ItemUses);
                 uses.HasData = true;
                 uses.Value = maxUses;
             }

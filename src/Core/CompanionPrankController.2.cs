@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using BepInEx.Logging;
 using PeakCompanion.Config;
-using PeakCompanion.Networking;
 using PeakCompanion.UI;
 using Photon.Pun;
 using Photon.Realtime;

@@ -569,7 +569,7 @@ namespace PeakCompanion.Core
 
             if (normalizedAction == "scan")
             {
-                List<NearbyPrankItemDto> scannedItems = GetNearbyPrankItemsSnapshot(includeSourcePilesDetail: true);
+                List<NearbyPrankItemDto> scannedItems = GetNearbyPrankItemsSnapshot();
                 int totalCount = 0;
                 for (int i = 0; i < scannedItems.Count; i++)
                 {

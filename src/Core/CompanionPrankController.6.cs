@@ -240,14 +240,14 @@ namespace PeakCompanion.Core
                     if (clientTwoPhaseConsume && pickupViewId > 0)
                     {
                         PhotonSync.Instance.SendMasterPrankControl(
-                            mode: 0,
-                            viewId: pickupViewId,
+                            phase: 0,
+                            itemViewId: pickupViewId,
                             pos: throwInsideSpawn,
                             rot: throwInsideRot,
-                            throwLinV: Vector3.zero,
-                            throwLinW: Vector3.zero,
-                            thrownByViewId: -1,
-                            isLocalTarget: false,
+                            launchVel: Vector3.zero,
+                            angVel: Vector3.zero,
+                            throwerViewId: -1,
+                            aimedAtOwnerNullThrower: false,
                             lightDynamite: false);
                         clientRelayOwned = true;
                         nextCarryRelaySeq = Time.unscaledTime + 0.08f;
@@ -347,14 +347,14 @@ namespace PeakCompanion.Core
                             {
                                 PhotonSync syncMove = PhotonSync.Instance;
                                 syncMove?.SendMasterPrankControl(
-                                    mode: 1,
-                                    viewId: pickupViewId,
+                                    phase: 1,
+                                    itemViewId: pickupViewId,
                                     pos: moveCarryPos,
                                     rot: moveCarryRot,
-                                    throwLinV: Vector3.zero,
-                                    throwLinW: Vector3.zero,
-                                    thrownByViewId: -1,
-                                    isLocalTarget: false,
+                                    launchVel: Vector3.zero,
+                                    angVel: Vector3.zero,
+                                    throwerViewId: -1,
+                                    aimedAtOwnerNullThrower: false,
                                     lightDynamite: false);
                             }
                             else
@@ -434,14 +434,14 @@ namespace PeakCompanion.Core
                         {
                             PhotonSync syncWindup = PhotonSync.Instance;
                             syncWindup?.SendMasterPrankControl(
-                                mode: 1,
-                                viewId: pickupViewId,
+                                phase: 1,
+                                itemViewId: pickupViewId,
                                 pos: windupPos,
                                 rot: windupRot,
-                                throwLinV: Vector3.zero,
-                                throwLinW: Vector3.zero,
-                                thrownByViewId: -1,
-                                isLocalTarget: false,
+                                launchVel: Vector3.zero,
+                                angVel: Vector3.zero,
+                                throwerViewId: -1,
+                                aimedAtOwnerNullThrower: false,
                                 lightDynamite: false);
                         }
                         else
@@ -561,14 +561,14 @@ namespace PeakCompanion.Core
                     int tBy = local != null && local.photonView != null ? local.photonView.ViewID : -1;
                     PhotonSync syncThrow = PhotonSync.Instance;
                     syncThrow?.SendMasterPrankControl(
-                        mode: 2,
-                        viewId: pickupViewId,
+                        phase: 2,
+                        itemViewId: pickupViewId,
                         pos: launchSpawnPos,
                         rot: throwRot,
-                        throwLinV: vLaunch,
-                        throwLinW: throwAng,
-                        thrownByViewId: tBy,
-                        isLocalTarget: target.IsLocal,
+                        launchVel: vLaunch,
+                        angVel: throwAng,
+                        throwerViewId: tBy,
+                        aimedAtOwnerNullThrower: target.IsLocal,
                         lightDynamite: throwDynamiteIgnite);
                     // Counted as lit because the ignite flag travels with the throw message.
                     dynamiteLitApplied = throwDynamiteIgnite;
@@ -668,14 +668,14 @@ namespace PeakCompanion.Core
                     Vector3 releasePos = _carriedPrankItem != null ? _carriedPrankItem.transform.position : transform.position;
                     Quaternion releaseRot = _carriedPrankItem != null ? _carriedPrankItem.transform.rotation : Quaternion.identity;
                     PhotonSync.Instance?.SendMasterPrankControl(
-                        mode: 3,
-                        viewId: pickupViewId,
+                        phase: 3,
+                        itemViewId: pickupViewId,
                         pos: releasePos,
                         rot: releaseRot,
-                        throwLinV: Vector3.zero,
-                        throwLinW: Vector3.zero,
-                        thrownByViewId: -1,
-                        isLocalTarget: false,
+                        launchVel: Vector3.zero,
+                        angVel: Vector3.zero,
+                        throwerViewId: -1,
+                        aimedAtOwnerNullThrower: false,
                         lightDynamite: false);
                     clientRelayOwned = false;
                     _carriedPrankItem = null;

@@ -4,7 +4,6 @@ using BepInEx.Logging;
 using HarmonyLib;
 using Photon.Pun;
 using PeakCompanion.Config;
-using PeakCompanion.Models;
 using UnityEngine;
 using Zorro.Core;
 using Object = UnityEngine.Object;

@@ -1555,7 +1555,7 @@ namespace PeakCompanion.Core
 
                 // Ratio priority: the stored percentage, then fuel/max, then uses/total. The
                 // percentage is clamped to 0–1.
-                if (data != null && data.TryGetDataEntry<FloatItemData>(DataEntryKey.UseRemainingPercentage, out FloatItemData pctData) && pctData != null)
+                if (data != null && data.TryGetDataEntry<FloatItemData>(DataEntryKey.UsePercentage, out FloatItemData pctData) && pctData != null)
                 {
                     baseRatio = Mathf.Clamp01(pctData.Value);
                 }

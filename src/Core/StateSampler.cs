@@ -506,7 +506,7 @@ namespace PeakCompanion.Core
             a.Poison  = Round3(SafeGetStatus(aff, CharacterAfflictions.STATUSTYPE.Poison));
             a.Hot     = Round3(SafeGetStatus(aff, CharacterAfflictions.STATUSTYPE.Hot));
             a.Drowsy  = Round3(SafeGetStatus(aff, CharacterAfflictions.STATUSTYPE.Drowsy));
-            a.Curse   = Round3(SafeGetStatus(aff, CharacterAfflictions.STATUSTYPE.Curse));
+            a.Curse   = Round3(SafeGetStatus(aff, CharacterAfflictions.STATUSTYPE.Cursed));
             a.Weight  = Round3(SafeGetStatus(aff, CharacterAfflictions.STATUSTYPE.Weight));
             a.Thorns  = Round3(SafeGetStatus(aff, CharacterAfflictions.STATUSTYPE.Thorns));
             a.Spores  = Round3(SafeGetStatus(aff, CharacterAfflictions.STATUSTYPE.Spores));

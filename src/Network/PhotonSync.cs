@@ -582,7 +582,7 @@ namespace PeakCompanion.Network
 
             try
             {
-                if (!CompanionVoiceOutput.TryDecodePcm16Wav(wavBytes, out float[] floats, out int srcRate, out int channels, out string decodeDetail))
+                if (!CompanionVoiceOutput.TryDecodePcm16Wav(wavBytes, out float[] floats, out int channels, out int srcRate, out string decodeDetail))
                 {
                     if (_config.VerboseLogging.Value)
                     {
@@ -1518,15 +1518,15 @@ namespace PeakCompanion.Network
                     {
                         if (op == QuicksaveOpSave)
                         {
-                            inv.OnQuicksaveSaved(runId, suppressBroadcast: false);
+                            inv.OnQuicksaveSaved(runId, broadcastToRoom: true);
                         }
                         else if (op == QuicksaveOpLoad)
                         {
-                            inv.OnQuicksaveLoaded(runId, suppressBroadcast: false);
+                            inv.OnQuicksaveLoaded(runId, broadcastToRoom: true);
                         }
                         else if (op == QuicksaveOpDestroy)
                         {
-                            inv.OnQuicksaveDestroyed(suppressBroadcast: false);
+                            inv.OnQuicksaveDestroyed(broadcastToRoom: true);
                         }
                     }
                     return;
@@ -1693,7 +1693,7 @@ namespace PeakCompanion.Network
                 {
                     bool lit = Convert.ToBoolean(content[3]);
                     ushort itemId = (ushort)Mathf.Clamp(Convert.ToInt32(content[4]), 0, 65535);
-                    proxy.ApplyRemoteLightState(lit, itemId, markChunk: true);
+                    proxy.ApplyRemoteLightState(lit, itemId, playSfx: true);
                 }
                 else if (subType == SubTypeHitStun && content.Length >= 14)
                 {
@@ -1749,7 +1749,7 @@ namespace PeakCompanion.Network
                     {
                         bool lit = Convert.ToBoolean(content[19]);
                         ushort itemId = (ushort)Mathf.Clamp(Convert.ToInt32(content[20]), 0, 65535);
-                        proxy.ApplyRemoteLightState(lit, itemId, markChunk: false);
+                        proxy.ApplyRemoteLightState(lit, itemId, playSfx: false);
                     }
                 }
                 else if (subType == SubTypeBubble && content.Length >= 6)
@@ -1890,7 +1890,7 @@ namespace PeakCompanion.Network
             {
                 entry = new RemoteSacrificeMarkEntry
                 {
-                    Visual = new SacrificeMarkVisual(playLocalSound: false)
+                    Visual = new SacrificeMarkVisual(isLocalPlayer: false)
                 };
                 _remoteMarks[actorNumber] = entry;
             }

@@ -881,7 +881,7 @@ namespace PeakCompanion.Network
                 _ghostOverlay.Tick(cdt, _bodyColor);
             }
 
-            _lightRig?.Tick(cdt, mainCam, inCutscene: false);
+            _lightRig?.Tick(cdt, mainCam, suppressVisualGlow: false);
             TickRemoteLightTeamAura(cdt);
 
             TickRemoteBubble(mainCam, isCutscene: false, cdt);

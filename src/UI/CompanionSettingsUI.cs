@@ -1150,7 +1150,7 @@ namespace PeakCompanion.UI
             void ApplyCustomColor(float nr, float ng, float nb)
             {
                 _config.CustomColorHex.Value = CompanionConfig.ToColorHex(new Color(nr, ng, nb, 1f));
-                _companion?.RefreshBaseColor(immediate: true);
+                _companion?.RefreshBaseColor(force: true);
             }
 
             // ── Card 1: Display Mode ──
@@ -1187,7 +1187,7 @@ namespace PeakCompanion.UI
             AddToggleRow(cardColor, Loc.T("跟随玩家肤色", "Follow Player Skin"), _config.FollowPlayerColor.Value, null, (v) =>
             {
                 _config.FollowPlayerColor.Value = v;
-                _companion?.RefreshBaseColor(immediate: true);
+                _companion?.RefreshBaseColor(force: true);
                 RebuildBodyPreserveScroll();
             });
 
@@ -1213,7 +1213,7 @@ namespace PeakCompanion.UI
                     // be used.
                     _config.FollowPlayerColor.Value = false;
                     _config.CustomColorHex.Value = CompanionConfig.ToColorHex(swColor);
-                    _companion?.RefreshBaseColor(immediate: true);
+                    _companion?.RefreshBaseColor(force: true);
                     RebuildBodyPreserveScroll();
                 });
             }

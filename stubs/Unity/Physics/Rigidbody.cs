@@ -1,0 +1,277 @@
+// Stand-in for UnityEngine's Rigidbody (the engine is not available here): velocity integrates with gravity in the
+// fixed steps, forces follow ForceMode, kinematic bodies move only when told (MovePosition/MoveRotation).
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
+
+    [Flags]
+    public enum RigidbodyConstraints
+    {
+        None = 0,
+        FreezePositionX = 2,
+        FreezePositionY = 4,
+        FreezePositionZ = 8,
+        FreezeRotationX = 16,
+        FreezeRotationY = 32,
+        FreezeRotationZ = 64,
+        FreezePosition = 14,
+        FreezeRotation = 112,
+        FreezeAll = 126
+    }
+
+    public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
+
+    public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
+
+    public class Rigidbody : Component
+    {
+        static readonly List<Rigidbody> s_Bodies = new List<Rigidbody>();
+
+        Vector3 m_Force;
+        Vector3 m_Torque;
+        Vector3? m_MovePosition;
+        Quaternion? m_MoveRotation;
+        bool m_Sleeping;
+
+        public Rigidbody() { s_Bodies.Add(this); }
+
+        internal override Component CloneComponent()
+        {
+            var c = (Rigidbody)base.CloneComponent();
+            s_Bodies.Add(c);
+            return c;
+        }
+
+        internal override void OnDestroyedByEngine() => s_Bodies.Remove(this);
+
+        internal static List<Rigidbody> ActiveBodies()
+        {
+            var list = new List<Rigidbody>();
+            foreach (var rb in s_Bodies)
+                if (!rb.m_Destroyed && rb.m_GameObject != null && rb.m_GameObject.activeInHierarchy) list.Add(rb);
+            return list;
+        }
+
+        public Vector3 linearVelocity { get; set; }
+        public Vector3 angularVelocity { get; set; }
+        public float mass { get; set; } = 1f;
+        public float linearDamping { get; set; }
+        public float angularDamping { get; set; } = 0.05f;
+        public bool useGravity { get; set; } = true;
+        public bool isKinematic { get; set; }
+        public bool detectCollisions { get; set; } = true;
+        public bool freezeRotation
+        {
+            get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation;
+            set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation;
+        }
+        public RigidbodyConstraints constraints { get; set; }
+        public RigidbodyInterpolation interpolation { get; set; }
+        public CollisionDetectionMode collisionDetectionMode { get; set; }
+        public float maxAngularVelocity { get; set; } = 7f;
+        public float maxDepenetrationVelocity { get; set; } = float.PositiveInfinity;
+        public float sleepThreshold { get; set; } = 0.005f;
+        public Vector3 centerOfMass { get; set; }
+        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
+
+        public Vector3 position
+        {
+            get => transform.position;
+            set => transform.position = value;
+        }
+
+        public Quaternion rotation
+        {
+            get => transform.rotation;
+            set => transform.rotation = value;
+        }
+
+        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
+
+        public void AddForce(Vector3 force, ForceMode mode)
+        {
+            if (isKinematic) return;
+            m_Sleeping = false;
+            switch (mode)
+            {
+                case ForceMode.Force: m_Force += force / Math.Max(mass, 1e-6f); break;
+                case ForceMode.Acceleration: m_Force += force; break;
+                case ForceMode.Impulse: linearVelocity += force / Math.Max(mass, 1e-6f); break;
+                case ForceMode.VelocityChange: linearVelocity += force; break;
+            }
+        }
+
+        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
+
+        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force)
+        {
+            AddForce(force, mode);
+            AddTorque(Vector3.Cross(position - worldCenterOfMass, force), mode);
+        }
+
+        public void AddTorque(Vector3 torque) => AddTorque(torque, ForceMode.Force);
+
+        public void AddTorque(Vector3 torque, ForceMode mode)
+        {
+            if (isKinematic) return;
+            m_Sleeping = false;
+            switch (mode)
+            {
+                case ForceMode.Force: m_Torque += torque / Math.Max(mass, 1e-6f); break;
+                case ForceMode.Acceleration: m_Torque += torque; break;
+                case ForceMode.Impulse: angularVelocity += torque / Math.Max(mass, 1e-6f); break;
+                case ForceMode.VelocityChange: angularVelocity += torque; break;
+            }
+        }
+
+        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force)
+        {
+            Vector3 d = position - explosionPosition + Vector3.up * upwardsModifier;
+            float dist = d.magnitude;
+            if (explosionRadius > 0f && dist > explosionRadius) return;
+            float falloff = explosionRadius > 0f ? 1f - dist / explosionRadius : 1f;
+            AddForce((dist > 1e-6f ? d / dist : Vector3.up) * explosionForce * falloff, mode);
+        }
+
+        public void MovePosition(Vector3 position) { m_MovePosition = position; }
+
+        public void MoveRotation(Quaternion rot) { m_MoveRotation = rot; }
+
+        public void Sleep() { m_Sleeping = true; linearVelocity = Vector3.zero; angularVelocity = Vector3.zero; }
+
+        public bool IsSleeping() => m_Sleeping;
+
+        public void WakeUp() { m_Sleeping = false; }
+
+        public void ResetInertiaTensor() { }
+
+        public void ResetCenterOfMass() { centerOfMass = Vector3.zero; }
+
+        public Vector3 GetPointVelocity(Vector3 worldPoint) => linearVelocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
+
+        // ---- simulation (driven by Physics.Step) ----
+
+        internal void Integrate(float dt)
+        {
+            Transform t = transform;
+            if (m_MovePosition.HasValue)
+            {
+                Vector3 target = m_MovePosition.Value;
+                if (isKinematic && dt > 0f) linearVelocity = (target - t.position) / dt;
+                t.position = target;
+                m_MovePosition = null;
+            }
+            if (m_MoveRotation.HasValue)
+            {
+                t.rotation = m_MoveRotation.Value;
+                m_MoveRotation = null;
+            }
+            if (isKinematic) { m_Force = Vector3.zero; m_Torque = Vector3.zero; return; }
+            if (m_Sleeping) return;
+            Vector3 v = linearVelocity + m_Force * dt;
+            if (useGravity) v += Physics.gravity * dt;
+            v *= 1f / (1f + dt * linearDamping);
+            Vector3 w = angularVelocity + m_Torque * dt;
+            w *= 1f / (1f + dt * angularDamping);
+            if (w.magnitude > maxAngularVelocity) w = w.normalized * maxAngularVelocity;
+            m_Force = Vector3.zero;
+            m_Torque = Vector3.zero;
+            v = ApplyPositionConstraints(v);
+            w = ApplyRotationConstraints(w);
+            linearVelocity = v;
+            angularVelocity = w;
+            t.position += v * dt;
+            float angle = w.magnitude * dt * Mathf.Rad2Deg;
+            if (angle > 1e-6f) t.rotation = Quaternion.AngleAxis(angle, w) * t.rotation;
+        }
+
+        Vector3 ApplyPositionConstraints(Vector3 v)
+        {
+            if ((constraints & RigidbodyConstraints.FreezePositionX) != 0) v.x = 0f;
+            if ((constraints & RigidbodyConstraints.FreezePositionY) != 0) v.y = 0f;
+            if ((constraints & RigidbodyConstraints.FreezePositionZ) != 0) v.z = 0f;
+            return v;
+        }
+
+        Vector3 ApplyRotationConstraints(Vector3 w)
+        {
+            if ((constraints & RigidbodyConstraints.FreezeRotationX) != 0) w.x = 0f;
+            if ((constraints & RigidbodyConstraints.FreezeRotationY) != 0) w.y = 0f;
+            if ((constraints & RigidbodyConstraints.FreezeRotationZ) != 0) w.z = 0f;
+            return w;
+        }
+
+        internal void PushOut(Vector3 delta)
+        {
+            if (isKinematic) return;
+            transform.position += ApplyPositionConstraints(delta);
+        }
+
+        internal void ResolveVelocity(Vector3 normal, float bounce, float friction)
+        {
+            if (isKinematic) return;
+            Vector3 v = linearVelocity;
+            float vn = Vector3.Dot(v, normal);
+            if (vn >= 0f) return;
+            Vector3 normalPart = normal * vn;
+            Vector3 tangent = v - normalPart;
+            float restitution = -vn > Physics.bounceThreshold ? bounce : 0f;
+            tangent *= Math.Max(0f, 1f - friction * 0.1f);
+            linearVelocity = tangent - normalPart * restitution;
+        }
+    }
+
+    public enum PhysicsMaterialCombine { Average = 0, Minimum = 2, Multiply = 1, Maximum = 3 }
+
+    public class PhysicsMaterial : Object
+    {
+        public PhysicsMaterial() { }
+
+        public PhysicsMaterial(string name) { this.name = name; }
+
+        public float dynamicFriction { get; set; } = 0.6f;
+        public float staticFriction { get; set; } = 0.6f;
+        public float bounciness { get; set; }
+        public PhysicsMaterialCombine frictionCombine { get; set; }
+        public PhysicsMaterialCombine bounceCombine { get; set; }
+    }
+
+    public struct ContactPoint
+    {
+        internal Vector3 m_Point;
+        internal Vector3 m_Normal;
+        internal Collider m_This;
+        internal Collider m_Other;
+
+        public Vector3 point => m_Point;
+        public Vector3 normal => m_Normal;
+        public Collider thisCollider => m_This;
+        public Collider otherCollider => m_Other;
+        public float separation => 0f;
+    }
+
+    public class Collision
+    {
+        readonly ContactPoint[] m_Contacts;
+
+        internal Collision(Collider other, Vector3 relativeVelocity, Vector3 point, Vector3 normal, Collider self)
+        {
+            collider = other;
+            this.relativeVelocity = relativeVelocity;
+            m_Contacts = new[] { new ContactPoint { m_Point = point, m_Normal = normal, m_This = self, m_Other = other } };
+        }
+
+        public Collider collider { get; }
+        public Vector3 relativeVelocity { get; }
+        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
+        public GameObject gameObject => collider != null ? collider.gameObject : null;
+        public Transform transform => collider != null ? collider.transform : null;
+        public Vector3 impulse => Vector3.zero;
+        public int contactCount => m_Contacts.Length;
+        public ContactPoint[] contacts => (ContactPoint[])m_Contacts.Clone();
+        public ContactPoint GetContact(int index) => m_Contacts[index];
+    }
+}
