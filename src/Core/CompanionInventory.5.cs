@@ -52,7 +52,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
                     return false;
                 }
 
-                var rot = ComputeVanillaRopeAnchorRotation(local, anchorPos, normal, isRopeShooter: true);
+                var rot = ComputeVanillaRopeAnchorRotation(local, anchorPos, normal, isShooter: true);
                 // Length falls back to 16 when 1 or less, then is clamped to [4,
                 // Rope.MaxSegments]. For example, length 0 gives 16 segments and length 2 gives 4.
                 float targetSegs = Mathf.Clamp(shooter.length > 1f ? shooter.length : 16f, 4f, Rope.MaxSegments);
@@ -176,7 +176,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
                     return false;
                 }
 
-                var rot = ComputeVanillaRopeAnchorRotation(local, anchorPos, normal, isRopeShooter: false);
+                var rot = ComputeVanillaRopeAnchorRotation(local, anchorPos, normal, isShooter: false);
                 // Deploys the whole remaining fuel, raised to at least max(4, minSegs) and capped
                 // at Rope.MaxSegments. With fuel 3 this deploys 4 segments, and the consume step
                 // floors the remainder at 0.

@@ -513,7 +513,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
             Vector3 spawnPos = targetPos + up * spawnOffset;
 
             if (!TrySpawnWorldItemLocalDirect(prefab, freshData, spawnPos, out Item? newItem, out string spawnErr,
-                 networkedSync: false, extraSpawnLift: 0.08f))
+                 scheduleHandoverToMaster: false, handoverDelaySec: 0.08f))
             {
                 message = Loc.F("联网生成魔豆失败：{0}", "Failed to spawn Magic Bean: {0}", spawnErr);
                 return false;
@@ -571,7 +571,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
                 return true;
             }
 
-            if (!TrySpawnWorldItemLocalDirect(prefab, data, pos, out Item? newItem, out string spawnErr, networkedSync: true, extraSpawnLift: 0.2f))
+            if (!TrySpawnWorldItemLocalDirect(prefab, data, pos, out Item? newItem, out string spawnErr, scheduleHandoverToMaster: true, handoverDelaySec: 0.2f))
             {
                 message = Loc.F("联网生成信号弹失败：{0}", "Failed to spawn Flare: {0}", spawnErr);
                 return false;

@@ -98,7 +98,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
             }
 
             if (!TrySpawnWorldItemLocalDirect(prefab, data, spawnPos, out var spawned, out var spawnErr,
-                    autoRescueTeam: !isDynamiteHazard, groundOffset: 0.45f))
+                    scheduleHandoverToMaster: !isDynamiteHazard, handoverDelaySec: 0.45f))
             {
                 message = Loc.F("联网投放投掷物失败：{0}", "Failed to instantiate throwable: {0}", spawnErr);
                 return false;
@@ -210,7 +210,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
                     Vector3.zero, local.photonView != null ? local.photonView.ViewID : -1,
                     0, 0f, 0f, boolParam1: true, boolParam2: false)))
             {
-                if (!TrySpawnWorldItemLocalDirect(prefab, data, plantPos, out var placedDirect, out var placedErr, autoRescueTeam: true, groundOffset: 0.25f))
+                if (!TrySpawnWorldItemLocalDirect(prefab, data, plantPos, out var placedDirect, out var placedErr, scheduleHandoverToMaster: true, handoverDelaySec: 0.25f))
                 {
                     message = Loc.F("投放「{0}」失败：{1}", "Failed to place '{0}': {1}", itemLabel, placedErr);
                     return false;
@@ -389,7 +389,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
         if (!(ShouldUseMasterItemRelay() && PeakCompanion.Network.PhotonSync.Instance.RequestMasterSpawnItem(0, prefab.itemID, brandThrowName, data, throwFrom, Quaternion.identity, worldVel, spinVel, throwViewId,
                 0, 0f, 0f, boolParam1: true, boolParam2: actAsPick)))
         {
-            if (!TrySpawnWorldItemLocalDirect(prefab, data, throwFrom, out var spawned, out var spawnErr, autoRescueTeam: true, groundOffset: 0.75f))
+            if (!TrySpawnWorldItemLocalDirect(prefab, data, throwFrom, out var spawned, out var spawnErr, scheduleHandoverToMaster: true, handoverDelaySec: 0.75f))
             {
                 message = Loc.F("投掷「{0}」失败：{1}", "Failed to throw '{0}': {1}", itemLabel, spawnErr);
                 return false;
@@ -486,7 +486,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
                     return true;
                 }
 
-                if (!TrySpawnWorldItemLocalDirect(prefab, data, spawnPos, out var leftover, out var leftoverErr, autoRescueTeam: true, groundOffset: 0.08f))
+                if (!TrySpawnWorldItemLocalDirect(prefab, data, spawnPos, out var leftover, out var leftoverErr, scheduleHandoverToMaster: true, handoverDelaySec: 0.08f))
                 {
                     message = Loc.F("抛出「{0}」失败：{1}", "Failed to throw '{0}': {1}", itemLabel, leftoverErr);
                     return false;

@@ -17,14 +17,14 @@ namespace UnityEngine
                 switch (s.ToLowerInvariant())
                 {
                     case "red": color = Color.red; return true;
-                    case "cyan": color = Color.cyan; return true;
-                    case "blue": color = Color.blue; return true;
+                    case "cyan": case "aqua": color = new Color(0f, 1f, 1f, 1f); return true;
+                    case "blue": color = new Color(0f, 0f, 1f, 1f); return true;
                     case "darkblue": color = new Color(0f, 0f, 160f / 255f, 1f); return true;
                     case "lightblue": color = new Color(173f / 255f, 216f / 255f, 230f / 255f, 1f); return true;
                     case "purple": color = new Color(128f / 255f, 0f, 128f / 255f, 1f); return true;
                     case "yellow": color = new Color(1f, 1f, 0f, 1f); return true;
-                    case "lime": color = Color.green; return true;
-                    case "fuchsia": case "magenta": color = Color.magenta; return true;
+                    case "lime": color = new Color(0f, 1f, 0f, 1f); return true;
+                    case "fuchsia": case "magenta": color = new Color(1f, 0f, 1f, 1f); return true;
                     case "white": color = Color.white; return true;
                     case "silver": color = new Color(192f / 255f, 192f / 255f, 192f / 255f, 1f); return true;
                     case "grey": case "gray": color = new Color(128f / 255f, 128f / 255f, 128f / 255f, 1f); return true;
@@ -36,7 +36,6 @@ namespace UnityEngine
                     case "olive": color = new Color(128f / 255f, 128f / 255f, 0f, 1f); return true;
                     case "navy": color = new Color(0f, 0f, 128f / 255f, 1f); return true;
                     case "teal": color = new Color(0f, 128f / 255f, 128f / 255f, 1f); return true;
-                    case "aqua": color = Color.cyan; return true;
                     default: return false;
                 }
             }
@@ -58,12 +57,6 @@ namespace UnityEngine
         {
             Color32 c = color;
             return string.Format(CultureInfo.InvariantCulture, "{0:X2}{1:X2}{2:X2}", c.r, c.g, c.b);
-        }
-
-        public static string ToHtmlStringRGBA(Color color)
-        {
-            Color32 c = color;
-            return string.Format(CultureInfo.InvariantCulture, "{0:X2}{1:X2}{2:X2}{3:X2}", c.r, c.g, c.b, c.a);
         }
     }
 }

@@ -30,8 +30,6 @@ namespace UnityEngine
 
     public sealed class WaitForFixedUpdate : YieldInstruction { }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-
     public abstract class CustomYieldInstruction : IEnumerator
     {
         public abstract bool keepWaiting { get; }
@@ -40,46 +38,26 @@ namespace UnityEngine
 
         public bool MoveNext() => keepWaiting;
 
-        public virtual void Reset() { }
+        public void Reset() { }
     }
 
     public class WaitForSecondsRealtime : CustomYieldInstruction
     {
         float m_WaitUntil = -1f;
 
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
+        readonly float m_Time;
 
-        public float waitTime { get; set; }
+        public WaitForSecondsRealtime(float time) { m_Time = time; }
 
         public override bool keepWaiting
         {
             get
             {
-                if (m_WaitUntil < 0f) m_WaitUntil = Time.realtimeSinceStartup + waitTime;
-                bool wait = Time.realtimeSinceStartup < m_WaitUntil;
+                if (m_WaitUntil < 0f) m_WaitUntil = Time.unscaledTime + m_Time;
+                bool wait = Time.unscaledTime < m_WaitUntil;
                 if (!wait) m_WaitUntil = -1f;
                 return wait;
             }
         }
-
-        public override void Reset() { m_WaitUntil = -1f; }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-
-        public override bool keepWaiting => !m_Predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-
-        public override bool keepWaiting => m_Predicate();
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for the engine's player loop (the engine is not available here): the host drives frames with
 // EngineLoop.RunFrame(deltaTime). Order per frame: input edges, Start, FixedUpdate steps at Time.fixedDeltaTime
-// (physics and WaitForFixedUpdate after each), Start, Update, Invoke timers, coroutines, LateUpdate, OnGUI,
-// WaitForEndOfFrame, then the pending destroys. [DefaultExecutionOrder] is honoured.
+// (physics and WaitForFixedUpdate after each), Start, Update, coroutines, LateUpdate, OnGUI, then the pending
+// destroys. [DefaultExecutionOrder] is honoured.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -17,22 +17,7 @@ namespace UnityEngine
         static int s_Seq;
         static readonly List<Coroutine> s_Coroutines = new List<Coroutine>();
         static readonly List<KeyValuePair<Object, float>> s_PendingDestroys = new List<KeyValuePair<Object, float>>();
-        static readonly List<InvokeEntry> s_Invokes = new List<InvokeEntry>();
         static float s_FixedAccumulator;
-
-        /// <summary>Whether RunFrame calls OnGUI on the behaviours that have it (once per frame).</summary>
-        public static bool CallOnGUI { get; set; } = true;
-
-        /// <summary>Set while OnGUI runs, so a GUI stand-in can tell.</summary>
-        public static bool InOnGUI { get; private set; }
-
-        sealed class InvokeEntry
-        {
-            public MonoBehaviour Target;
-            public string Method;
-            public float Due;
-            public float Repeat;
-        }
 
         // ---- registration ----
 
@@ -50,7 +35,6 @@ namespace UnityEngine
             {
                 if (s_Behaviours.Remove(mb)) s_SortDirty = true;
                 StopAllCoroutines(mb);
-                CancelInvoke(mb, null);
             }
         }
 
@@ -96,31 +80,15 @@ namespace UnityEngine
 
             RunStarts();
             foreach (var mb in Sorted()) if (Runnable(mb)) Lifecycle.Call(mb, "Update");
-            RunInvokes();
             ResumeCoroutines(Phase.Update);
             foreach (var mb in Sorted()) if (Runnable(mb)) Lifecycle.Call(mb, "LateUpdate");
-            if (CallOnGUI)
-            {
-                InOnGUI = true;
-                try { foreach (var mb in Sorted()) if (Runnable(mb)) Lifecycle.Call(mb, "OnGUI"); }
-                finally { InOnGUI = false; }
-            }
-            ResumeCoroutines(Phase.EndOfFrame);
+            foreach (var mb in Sorted()) if (Runnable(mb)) Lifecycle.Call(mb, "OnGUI");
             ProcessDestroys();
         }
 
-        /// <summary>Runs the frames needed to cover seconds at the given frame rate.</summary>
-        public static void RunFor(float seconds, float frameRate = 60f)
-        {
-            float dt = 1f / frameRate;
-            for (float t = 0f; t < seconds - 1e-5f; t += dt) RunFrame(dt);
-        }
-
-        /// <summary>The application quits: OnApplicationQuit, Application.quitting, then every object is destroyed.</summary>
+        /// <summary>The application quits: every object is destroyed (OnDisable, OnDestroy).</summary>
         public static void Shutdown()
         {
-            foreach (var mb in Sorted()) if (!mb.m_Destroyed) Lifecycle.Call(mb, "OnApplicationQuit");
-            Application.RaiseQuitting();
             foreach (var go in GameObject.s_All.ToArray())
                 if (!go.m_Destroyed && go.transform.m_Parent == null) go.DestroyNow();
             s_PendingDestroys.Clear();
@@ -163,34 +131,9 @@ namespace UnityEngine
                 if (!o.m_Destroyed) o.DestroyNow();
         }
 
-        // ---- invoke ----
-
-        internal static void AddInvoke(MonoBehaviour target, string method, float time, float repeat)
-        {
-            s_Invokes.Add(new InvokeEntry { Target = target, Method = method, Due = Time.time + time, Repeat = repeat });
-        }
-
-        internal static void CancelInvoke(MonoBehaviour target, string method)
-            => s_Invokes.RemoveAll(e => ReferenceEquals(e.Target, target) && (method == null || e.Method == method));
-
-        internal static bool IsInvoking(MonoBehaviour target, string method)
-            => s_Invokes.Exists(e => ReferenceEquals(e.Target, target) && (method == null || e.Method == method));
-
-        static void RunInvokes()
-        {
-            foreach (var e in s_Invokes.ToArray())
-            {
-                if (e.Due > Time.time || !s_Invokes.Contains(e)) continue;
-                if (e.Target.m_Destroyed) { s_Invokes.Remove(e); continue; }
-                if (e.Repeat > 0f) e.Due += e.Repeat;
-                else s_Invokes.Remove(e);
-                if (e.Target.isActiveAndEnabled) Lifecycle.Call(e.Target, e.Method);
-            }
-        }
-
         // ---- coroutines ----
 
-        enum Phase { Update, Fixed, EndOfFrame }
+        enum Phase { Update, Fixed }
 
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {
@@ -205,12 +148,6 @@ namespace UnityEngine
         {
             if (!ReferenceEquals(co.m_Owner, owner)) return;
             Finish(co);
-        }
-
-        internal static void StopCoroutine(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (var co in s_Coroutines.ToArray())
-                if (ReferenceEquals(co.m_Owner, owner) && ReferenceEquals(co.m_Routine, routine)) Finish(co);
         }
 
         internal static void StopAllCoroutines(MonoBehaviour owner)
@@ -243,7 +180,6 @@ namespace UnityEngine
             switch (w)
             {
                 case WaitForFixedUpdate _: return phase == Phase.Fixed;
-                case WaitForEndOfFrame _: return phase == Phase.EndOfFrame;
                 case WaitForSeconds _:
                     return phase == Phase.Update && Time.frameCount >= co.m_ResumeFrame && Time.time >= co.m_WaitUntilTime;
                 case Coroutine inner: return phase == Phase.Update && inner.m_Finished;
@@ -271,7 +207,7 @@ namespace UnityEngine
                     continue;
                 }
                 object current = top.Current;
-                if (current is IEnumerator nested && !(current is CustomYieldInstruction && ReferenceEquals(current, top)))
+                if (current is IEnumerator nested)
                 {
                     co.m_Stack.Push(nested);
                     continue;

@@ -9,8 +9,6 @@ namespace UnityEngine
 {
     public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
 
-    public enum SendMessageOptions { RequireReceiver = 0, DontRequireReceiver = 1 }
-
     public sealed class GameObject : Object
     {
         internal static readonly List<GameObject> s_All = new List<GameObject>();
@@ -54,8 +52,6 @@ namespace UnityEngine
             get => m_Tag;
             set => m_Tag = value ?? "Untagged";
         }
-
-        public bool isStatic { get; set; }
 
         public SceneManagement.Scene scene => SceneManagement.SceneManager.GetActiveScene();
 
@@ -169,22 +165,9 @@ namespace UnityEngine
             return null;
         }
 
-        public Component GetComponent(string type)
-        {
-            foreach (var c in m_Components)
-                if (!c.m_Destroyed && c.GetType().Name == type) return c;
-            return null;
-        }
-
         public bool TryGetComponent<T>(out T component)
         {
             component = GetComponent<T>();
-            return component != null && (!(component is Object o) || o);
-        }
-
-        public bool TryGetComponent(Type type, out Component component)
-        {
-            component = GetComponent(type);
             return component != null;
         }
 
@@ -196,33 +179,11 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        public void GetComponents<T>(List<T> results)
+        public T GetComponentInChildren<T>(bool includeInactive)
         {
-            results.Clear();
-            results.AddRange(GetComponents<T>());
+            foreach (var c in Walk(m_Transform, typeof(T), includeInactive)) return (T)(object)c;
+            return default;
         }
-
-        public Component[] GetComponents(Type type)
-        {
-            var list = new List<Component>();
-            foreach (var c in m_Components)
-                if (!c.m_Destroyed && type.IsInstanceOfType(c)) list.Add(c);
-            return list.ToArray();
-        }
-
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-
-        public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
-
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-
-        public Component GetComponentInChildren(Type type, bool includeInactive)
-        {
-            foreach (var c in Walk(m_Transform, type, includeInactive)) return c;
-            return null;
-        }
-
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
@@ -230,15 +191,6 @@ namespace UnityEngine
             foreach (var c in Walk(m_Transform, typeof(T), includeInactive)) list.Add((T)(object)c);
             return list.ToArray();
         }
-
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result)
-        {
-            result.Clear();
-            result.AddRange(GetComponentsInChildren<T>(includeInactive));
-        }
-
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
-            => new List<Component>(Walk(m_Transform, type, includeInactive)).ToArray();
 
         static IEnumerable<Component> Walk(Transform t, Type type, bool includeInactive)
         {
@@ -250,11 +202,9 @@ namespace UnityEngine
                 foreach (var c in Walk(child, type, includeInactive)) yield return c;
         }
 
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
+        public T GetComponentInParent<T>() => (T)(object)FindInParent(typeof(T), false);
 
-        public T GetComponentInParent<T>(bool includeInactive) => (T)(object)GetComponentInParent(typeof(T), includeInactive);
-
-        public Component GetComponentInParent(Type type, bool includeInactive = false)
+        internal Component FindInParent(Type type, bool includeInactive)
         {
             for (Transform t = m_Transform; t != null; t = t.m_Parent)
             {
@@ -266,62 +216,7 @@ namespace UnityEngine
             return null;
         }
 
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            for (Transform t = m_Transform; t != null; t = t.m_Parent)
-            {
-                if (!includeInactive && !t.m_GameObject.activeInHierarchy) continue;
-                list.AddRange(t.m_GameObject.GetComponents<T>());
-            }
-            return list.ToArray();
-        }
-
-        // ---- messages ----
-
-        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-
-        public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-
-        public void SendMessage(string methodName, SendMessageOptions options) => SendMessage(methodName, null, options);
-
-        public void SendMessage(string methodName, object value, SendMessageOptions options)
-        {
-            bool found = false;
-            foreach (var c in m_Components.ToArray())
-            {
-                if (c.m_Destroyed || !(c is MonoBehaviour)) continue;
-                var m = Lifecycle.FindMethod(c.GetType(), methodName);
-                if (m == null) continue;
-                found = true;
-                var ps = m.GetParameters();
-                m.Invoke(c, ps.Length == 0 ? null : new[] { value });
-            }
-            if (!found && options == SendMessageOptions.RequireReceiver)
-                Debug.LogError("SendMessage " + methodName + " has no receiver!");
-        }
-
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (var t in m_Transform.GetComponentsInChildren<Transform>(true))
-                t.gameObject.SendMessage(methodName, parameter, SendMessageOptions.DontRequireReceiver);
-        }
-
         // ---- static helpers ----
-
-        public static GameObject Find(string name)
-        {
-            foreach (var go in s_All)
-                if (!go.m_Destroyed && go.activeInHierarchy && go.name == name) return go;
-            return null;
-        }
-
-        public static GameObject FindWithTag(string tag)
-        {
-            foreach (var go in s_All)
-                if (!go.m_Destroyed && go.activeInHierarchy && go.m_Tag == tag) return go;
-            return null;
-        }
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -431,7 +326,6 @@ namespace UnityEngine
             go.m_ActiveSelf = source.m_ActiveSelf;
             go.m_Tag = source.m_Tag;
             go.m_Layer = source.m_Layer;
-            go.isStatic = source.isStatic;
             go.SetFreshIdentity();
             map[source] = go;
             foreach (var c in source.m_Components)

@@ -1,6 +1,5 @@
-// Stand-in for UnityEngine's Rect, Bounds, Ray, Plane and LayerMask (the engine is not available here): real geometry.
+// Stand-in for UnityEngine's Rect, Bounds and LayerMask (the engine is not available here): real geometry.
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 
 namespace UnityEngine
@@ -32,13 +31,7 @@ namespace UnityEngine
         public float xMax { get => Math.Max(m_XMin, m_XMin + m_Width); set => m_Width = value - m_XMin; }
         public float yMax { get => Math.Max(m_YMin, m_YMin + m_Height); set => m_Height = value - m_YMin; }
 
-        public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
-
-        public void Set(float x, float y, float width, float height) { m_XMin = x; m_YMin = y; m_Width = width; m_Height = height; }
-
         public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-        public bool Contains(Vector3 point) => Contains((Vector2)point);
-        public bool Overlaps(Rect other) => other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
 
         public static bool operator ==(Rect a, Rect b) => a.m_XMin == b.m_XMin && a.m_YMin == b.m_YMin && a.m_Width == b.m_Width && a.m_Height == b.m_Height;
         public static bool operator !=(Rect a, Rect b) => !(a == b);
@@ -75,8 +68,7 @@ namespace UnityEngine
             Encapsulate(bounds.center + bounds.extents);
         }
 
-        public void Expand(float amount) { m_Extents += new Vector3(amount, amount, amount) * 0.5f; }
-        public void Expand(Vector3 amount) { m_Extents += amount * 0.5f; }
+        internal void Expand(float amount) { m_Extents += new Vector3(amount, amount, amount) * 0.5f; }
 
         public bool Contains(Vector3 point)
         {
@@ -92,33 +84,6 @@ namespace UnityEngine
 
         public Vector3 ClosestPoint(Vector3 point) => Vector3.Max(min, Vector3.Min(max, point));
 
-        public float SqrDistance(Vector3 point) => (ClosestPoint(point) - point).sqrMagnitude;
-
-        public bool IntersectRay(Ray ray) => IntersectRay(ray, out _);
-
-        public bool IntersectRay(Ray ray, out float distance)
-        {
-            distance = 0f;
-            float tmin = float.NegativeInfinity, tmax = float.PositiveInfinity;
-            Vector3 o = ray.origin, d = ray.direction, mn = min, mx = max;
-            for (int i = 0; i < 3; i++)
-            {
-                if (Math.Abs(d[i]) < 1e-12f)
-                {
-                    if (o[i] < mn[i] || o[i] > mx[i]) return false;
-                    continue;
-                }
-                float t1 = (mn[i] - o[i]) / d[i], t2 = (mx[i] - o[i]) / d[i];
-                if (t1 > t2) { float tmp = t1; t1 = t2; t2 = tmp; }
-                tmin = Math.Max(tmin, t1);
-                tmax = Math.Min(tmax, t2);
-                if (tmin > tmax) return false;
-            }
-            if (tmax < 0f) return false;
-            distance = tmin < 0f ? 0f : tmin;
-            return true;
-        }
-
         public static bool operator ==(Bounds a, Bounds b) => a.m_Center == b.m_Center && a.m_Extents == b.m_Extents;
         public static bool operator !=(Bounds a, Bounds b) => !(a == b);
         public bool Equals(Bounds other) => m_Center.Equals(other.m_Center) && m_Extents.Equals(other.m_Extents);
@@ -127,61 +92,8 @@ namespace UnityEngine
         public override string ToString() => "Center: " + m_Center + ", Extents: " + m_Extents;
     }
 
-    public struct Ray
-    {
-        Vector3 m_Origin;
-        Vector3 m_Direction;
-
-        public Ray(Vector3 origin, Vector3 direction) { m_Origin = origin; m_Direction = direction.normalized; }
-
-        public Vector3 origin { get => m_Origin; set => m_Origin = value; }
-        public Vector3 direction { get => m_Direction; set => m_Direction = value.normalized; }
-
-        public Vector3 GetPoint(float distance) => m_Origin + m_Direction * distance;
-
-        public override string ToString() => "Origin: " + m_Origin + ", Dir: " + m_Direction;
-    }
-
-    public struct Plane
-    {
-        Vector3 m_Normal;
-        float m_Distance;
-
-        public Plane(Vector3 inNormal, Vector3 inPoint)
-        {
-            m_Normal = inNormal.normalized;
-            m_Distance = -Vector3.Dot(m_Normal, inPoint);
-        }
-
-        public Plane(Vector3 inNormal, float d) { m_Normal = inNormal.normalized; m_Distance = d; }
-
-        public Plane(Vector3 a, Vector3 b, Vector3 c)
-        {
-            m_Normal = Vector3.Cross(b - a, c - a).normalized;
-            m_Distance = -Vector3.Dot(m_Normal, a);
-        }
-
-        public Vector3 normal { get => m_Normal; set => m_Normal = value; }
-        public float distance { get => m_Distance; set => m_Distance = value; }
-
-        public float GetDistanceToPoint(Vector3 point) => Vector3.Dot(m_Normal, point) + m_Distance;
-        public bool GetSide(Vector3 point) => GetDistanceToPoint(point) > 0f;
-        public Vector3 ClosestPointOnPlane(Vector3 point) => point - m_Normal * GetDistanceToPoint(point);
-
-        public bool Raycast(Ray ray, out float enter)
-        {
-            float vdot = Vector3.Dot(ray.direction, m_Normal);
-            float ndot = -Vector3.Dot(ray.origin, m_Normal) - m_Distance;
-            if (Math.Abs(vdot) < 1e-12f) { enter = 0f; return false; }
-            enter = ndot / vdot;
-            return enter > 0f;
-        }
-    }
-
     public struct LayerMask
     {
-        static readonly string[] s_Names = BuildNames();
-
         int m_Mask;
 
         public int value { get => m_Mask; set => m_Mask = value; }
@@ -189,37 +101,17 @@ namespace UnityEngine
         public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
 
-        static string[] BuildNames()
-        {
-            var names = new string[32];
-            names[0] = "Default";
-            names[1] = "TransparentFX";
-            names[2] = "Ignore Raycast";
-            names[4] = "Water";
-            names[5] = "UI";
-            return names;
-        }
-
         public static int NameToLayer(string layerName)
         {
-            for (int i = 0; i < 32; i++) if (s_Names[i] == layerName) return i;
-            return -1;
-        }
-
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_Names[layer] ?? "" : "";
-
-        public static int GetMask(params string[] layerNames)
-        {
-            int mask = 0;
-            foreach (var n in layerNames)
+            switch (layerName)
             {
-                int l = NameToLayer(n);
-                if (l >= 0) mask |= 1 << l;
+                case "Default": return 0;
+                case "TransparentFX": return 1;
+                case "Ignore Raycast": return 2;
+                case "Water": return 4;
+                case "UI": return 5;
+                default: return -1;
             }
-            return mask;
         }
-
-        /// <summary>Host: names a layer (for NameToLayer/LayerToName).</summary>
-        public static void SetLayerName(int layer, string layerName) { s_Names[layer] = layerName; }
     }
 }

@@ -44,26 +44,13 @@ namespace UnityEngine
             q.Enqueue(held);
         }
 
-        /// <summary>Host: the mouse pointer position in screen pixels.</summary>
-        public static void SetMousePosition(Vector3 position) { mousePosition = position; }
-
-        public static Vector3 mousePosition { get; private set; }
-
         public static bool GetKey(KeyCode key) => s_Held.Contains(key);
 
         public static bool GetKeyDown(KeyCode key) => s_Down.Contains(key);
 
         public static bool GetKeyUp(KeyCode key) => s_Up.Contains(key);
 
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-
-        public static bool anyKey => s_Held.Count > 0;
-
-        public static bool anyKeyDown => s_Down.Count > 0;
 
         internal static void BeginFrame()
         {

@@ -11,17 +11,12 @@ namespace UnityEngine
     public enum HideFlags
     {
         None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
         DontUnloadUnusedAsset = 32,
         DontSave = 52,
         HideAndDontSave = 61
     }
 
-    public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
+    public enum FindObjectsSortMode { None = 0 }
 
     public enum FindObjectsInactive { Exclude = 0, Include = 1 }
 
@@ -91,9 +86,7 @@ namespace UnityEngine
             EngineLoop.ScheduleDestroy(obj, t);
         }
 
-        public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
-
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
+        public static void DestroyImmediate(Object obj)
         {
             if (IsNullOrDestroyed(obj)) return;
             obj.DestroyNow();
@@ -126,11 +119,6 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
             => (T)InstantiateCore(original, parent, true, position, rotation);
-
-        public static Object Instantiate(Object original) => InstantiateCore(original, null, false, null, null);
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
-            => InstantiateCore(original, null, true, position, rotation);
 
         static Object InstantiateCore(Object original, Transform parent, bool worldPositionStays, Vector3? position, Quaternion? rotation)
         {
@@ -173,33 +161,8 @@ namespace UnityEngine
         {
             var list = new List<T>();
             foreach (var o in Enumerate(typeof(T), findObjectsInactive == FindObjectsInactive.Include)) list.Add((T)o);
-            if (sortMode == FindObjectsSortMode.InstanceID) list.Sort((a, b) => a.GetInstanceID().CompareTo(b.GetInstanceID()));
             return list.ToArray();
         }
-
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode)
-            => new List<Object>(Enumerate(type, false)).ToArray();
-
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
-
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
-            => FindObjectsByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude, FindObjectsSortMode.None);
-
-        public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
-
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object
-        {
-            foreach (var o in Enumerate(typeof(T), includeInactive)) return (T)o;
-            return null;
-        }
-
-        public static T FindFirstObjectByType<T>() where T : Object
-        {
-            foreach (var o in Enumerate(typeof(T), false)) return (T)o;
-            return null;
-        }
-
-        public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
 
         /// <summary>Scene objects of a type: GameObjects and their components (active ones unless asked),
         /// then other live objects (assets) of that type.</summary>

@@ -3,9 +3,7 @@ namespace UnityEngine
 {
     public static class Random
     {
-        static System.Random s_Rng = new System.Random(12345);
-
-        public static void InitState(int seed) { s_Rng = new System.Random(seed); }
+        static readonly System.Random s_Rng = new System.Random(12345);
 
         public static float value => (float)s_Rng.NextDouble();
 
@@ -24,31 +22,5 @@ namespace UnityEngine
                 }
             }
         }
-
-        public static Vector3 onUnitSphere
-        {
-            get
-            {
-                while (true)
-                {
-                    var v = insideUnitSphere;
-                    if (v.sqrMagnitude > 1e-4f) return v.normalized;
-                }
-            }
-        }
-
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                while (true)
-                {
-                    var v = new Vector2(Range(-1f, 1f), Range(-1f, 1f));
-                    if (v.sqrMagnitude <= 1f) return v;
-                }
-            }
-        }
-
-        public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
     }
 }

@@ -18,43 +18,17 @@ namespace UnityEngine
 
         public PhysicsMaterial sharedMaterial { get; set; }
 
-        public PhysicsMaterial material
-        {
-            get => sharedMaterial ??= new PhysicsMaterial();
-            set => sharedMaterial = value;
-        }
-
-        public float contactOffset { get; set; } = 0.01f;
-
-        public bool providesContacts { get; set; }
-
-        public Rigidbody attachedRigidbody => m_GameObject != null ? m_GameObject.GetComponentInParent<Rigidbody>(true) : null;
+        public Rigidbody attachedRigidbody => m_GameObject != null ? (Rigidbody)m_GameObject.FindInParent(typeof(Rigidbody), true) : null;
 
         /// <summary>Whether the physics scene sees this collider now.</summary>
         internal bool Live => !m_Destroyed && m_Enabled && m_GameObject != null && m_GameObject.activeInHierarchy;
 
         public Bounds bounds => GetShape().WorldBounds();
 
-        public Vector3 ClosestPoint(Vector3 position) => GetShape().ClosestPoint(position);
-
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
-
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            hitInfo = default;
-            if (!Live) return false;
-            if (!GetShape().Sweep(ray.origin, ray.direction, maxDistance, 0f, out float t, out Vector3 point, out Vector3 normal, out bool startInside) || startInside)
-                return false;
-            hitInfo = new RaycastHit { m_Point = point, m_Normal = normal, m_Distance = t, m_Collider = this };
-            return true;
-        }
-
         internal Shape GetShape() => GetShape(transform.position, transform.rotation);
 
         internal virtual Shape GetShape(Vector3 position, Quaternion rotation)
             => Shape.Sphere(position, 0f);
-
-        internal override void OnDestroyedByEngine() => Physics.ForgetCollider(this);
 
         internal static float MaxAbs(float a, float b) => Math.Max(Math.Abs(a), Math.Abs(b));
     }
@@ -113,8 +87,6 @@ namespace UnityEngine
     {
         /// <summary>The local box the collider stands for when no mesh is assigned.</summary>
         internal Bounds m_LocalBounds = new Bounds(Vector3.zero, Vector3.one);
-
-        public bool convex { get; set; }
 
         internal override Shape GetShape(Vector3 position, Quaternion rotation)
         {

@@ -1,11 +1,6 @@
-// Stand-in for UnityEngine's joints that src uses (the engine is not available here): they hold their settings
-// and body link; the stand-in solver does not constrain bodies by them.
+// Stand-in for UnityEngine's ConfigurableJoint (the engine is not available here): src only finds and removes it;
+// the stand-in solver does not constrain bodies by it.
 namespace UnityEngine
 {
-    public class Joint : Component
-    {
-        public Rigidbody connectedBody { get; set; }
-    }
-
-    public class ConfigurableJoint : Joint { }
+    public class ConfigurableJoint : Component { }
 }

@@ -22,7 +22,6 @@ namespace UnityEngine
         public Collider collider => m_Collider;
         public Transform transform => m_Collider != null ? m_Collider.transform : null;
         public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
-        public int triangleIndex => -1;
     }
 
     public static class Physics
@@ -33,12 +32,10 @@ namespace UnityEngine
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool queriesHitBackfaces { get; set; }
-        public static float bounceThreshold { get; set; } = 2f;
+        internal const float BounceThreshold = 2f;
 
         static readonly bool[,] s_IgnoreLayers = new bool[32, 32];
-        static readonly HashSet<(Collider, Collider)> s_IgnorePairs = new HashSet<(Collider, Collider)>();
-        static HashSet<(Collider, Collider)> s_Contacts = new HashSet<(Collider, Collider)>();
+            static HashSet<(Collider, Collider)> s_Contacts = new HashSet<(Collider, Collider)>();
         static HashSet<(Collider, Collider)> s_Triggers = new HashSet<(Collider, Collider)>();
         static readonly Dictionary<(Collider, Collider), Collision> s_LastCollision = new Dictionary<(Collider, Collider), Collision>();
 
@@ -50,19 +47,6 @@ namespace UnityEngine
         {
             s_IgnoreLayers[layer1 & 31, layer2 & 31] = ignore;
             s_IgnoreLayers[layer2 & 31, layer1 & 31] = ignore;
-        }
-
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
-        {
-            if (ignore) { s_IgnorePairs.Add((collider1, collider2)); s_IgnorePairs.Add((collider2, collider1)); }
-            else { s_IgnorePairs.Remove((collider1, collider2)); s_IgnorePairs.Remove((collider2, collider1)); }
-        }
-
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => s_IgnorePairs.Contains((collider1, collider2));
-
-        internal static void ForgetCollider(Collider c)
-        {
-            s_IgnorePairs.RemoveWhere(p => ReferenceEquals(p.Item1, c) || ReferenceEquals(p.Item2, c));
         }
 
         static IEnumerable<Collider> AllColliders()
@@ -126,23 +110,11 @@ namespace UnityEngine
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => CastFirst(origin, direction, maxDistance, 0f, layerMask, queryTriggerInteraction, out hitInfo);
 
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => CastFirst(ray.origin, ray.direction, maxDistance, 0f, layerMask, queryTriggerInteraction, out _);
 
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => CastFirst(ray.origin, ray.direction, maxDistance, 0f, layerMask, queryTriggerInteraction, out hitInfo);
 
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => CastAll(origin, direction, maxDistance, 0f, layerMask, queryTriggerInteraction, false).ToArray();
 
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => Fill(CastAll(origin, direction, maxDistance, 0f, layerMask, queryTriggerInteraction, false), results);
-
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
 
         static int Fill<T>(List<T> found, T[] results)
         {
@@ -163,17 +135,11 @@ namespace UnityEngine
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => CastFirst(origin, direction, maxDistance, radius, layerMask, queryTriggerInteraction, out hitInfo);
 
-        public static bool SphereCast(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => CastFirst(ray.origin, ray.direction, maxDistance, radius, layerMask, queryTriggerInteraction, out _);
 
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => CastFirst(ray.origin, ray.direction, maxDistance, radius, layerMask, queryTriggerInteraction, out hitInfo);
 
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => CastAll(origin, direction, maxDistance, radius, layerMask, queryTriggerInteraction, true).ToArray();
 
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-            => SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
 
         // ---- overlaps ----
 
@@ -236,7 +202,6 @@ namespace UnityEngine
                         if (ReferenceEquals(own, other)) continue;
                         Rigidbody otherRb = owners[other];
                         if (ReferenceEquals(otherRb, rb)) continue;
-                        if (s_IgnorePairs.Contains((own, other))) continue;
                         if (GetIgnoreLayerCollision(own.gameObject.layer, other.gameObject.layer)) continue;
                         var key = Order(own, other);
                         if (contacts.Contains(key) || triggers.Contains(key)) continue;
@@ -250,10 +215,9 @@ namespace UnityEngine
                         if (rb.isKinematic && (otherRb == null || otherRb.isKinematic)) continue;
                         Vector3 relative = rb.linearVelocity - (otherRb != null ? otherRb.linearVelocity : Vector3.zero);
                         Resolve(rb, otherRb, own, other, dir, depth);
-                        Vector3 point = sb.ClosestPoint(sa.ClosestPoint(sb.Kind == ShapeKind.Box ? sb.Center : sb.A));
                         contacts.Add(key);
-                        collisions[(own, other)] = new Collision(other, -relative, point, dir, own);
-                        collisions[(other, own)] = new Collision(own, relative, point, -dir, other);
+                        collisions[(own, other)] = new Collision(other, -relative);
+                        collisions[(other, own)] = new Collision(own, relative);
                     }
                 }
             }

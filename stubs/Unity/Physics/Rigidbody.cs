@@ -28,6 +28,7 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
+        const float MaxAngularVelocity = 7f;
         static readonly List<Rigidbody> s_Bodies = new List<Rigidbody>();
 
         Vector3 m_Force;
@@ -63,19 +64,9 @@ namespace UnityEngine
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
         public bool detectCollisions { get; set; } = true;
-        public bool freezeRotation
-        {
-            get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation;
-            set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation;
-        }
         public RigidbodyConstraints constraints { get; set; }
         public RigidbodyInterpolation interpolation { get; set; }
         public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public float maxAngularVelocity { get; set; } = 7f;
-        public float maxDepenetrationVelocity { get; set; } = float.PositiveInfinity;
-        public float sleepThreshold { get; set; } = 0.005f;
-        public Vector3 centerOfMass { get; set; }
-        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
 
         public Vector3 position
         {
@@ -104,14 +95,6 @@ namespace UnityEngine
             }
         }
 
-        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
-
-        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force)
-        {
-            AddForce(force, mode);
-            AddTorque(Vector3.Cross(position - worldCenterOfMass, force), mode);
-        }
-
         public void AddTorque(Vector3 torque) => AddTorque(torque, ForceMode.Force);
 
         public void AddTorque(Vector3 torque, ForceMode mode)
@@ -127,15 +110,6 @@ namespace UnityEngine
             }
         }
 
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force)
-        {
-            Vector3 d = position - explosionPosition + Vector3.up * upwardsModifier;
-            float dist = d.magnitude;
-            if (explosionRadius > 0f && dist > explosionRadius) return;
-            float falloff = explosionRadius > 0f ? 1f - dist / explosionRadius : 1f;
-            AddForce((dist > 1e-6f ? d / dist : Vector3.up) * explosionForce * falloff, mode);
-        }
-
         public void MovePosition(Vector3 position) { m_MovePosition = position; }
 
         public void MoveRotation(Quaternion rot) { m_MoveRotation = rot; }
@@ -143,14 +117,6 @@ namespace UnityEngine
         public void Sleep() { m_Sleeping = true; linearVelocity = Vector3.zero; angularVelocity = Vector3.zero; }
 
         public bool IsSleeping() => m_Sleeping;
-
-        public void WakeUp() { m_Sleeping = false; }
-
-        public void ResetInertiaTensor() { }
-
-        public void ResetCenterOfMass() { centerOfMass = Vector3.zero; }
-
-        public Vector3 GetPointVelocity(Vector3 worldPoint) => linearVelocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
 
         // ---- simulation (driven by Physics.Step) ----
 
@@ -176,7 +142,7 @@ namespace UnityEngine
             v *= 1f / (1f + dt * linearDamping);
             Vector3 w = angularVelocity + m_Torque * dt;
             w *= 1f / (1f + dt * angularDamping);
-            if (w.magnitude > maxAngularVelocity) w = w.normalized * maxAngularVelocity;
+            if (w.magnitude > MaxAngularVelocity) w = w.normalized * MaxAngularVelocity;
             m_Force = Vector3.zero;
             m_Torque = Vector3.zero;
             v = ApplyPositionConstraints(v);
@@ -218,7 +184,7 @@ namespace UnityEngine
             if (vn >= 0f) return;
             Vector3 normalPart = normal * vn;
             Vector3 tangent = v - normalPart;
-            float restitution = -vn > Physics.bounceThreshold ? bounce : 0f;
+            float restitution = -vn > Physics.BounceThreshold ? bounce : 0f;
             tangent *= Math.Max(0f, 1f - friction * 0.1f);
             linearVelocity = tangent - normalPart * restitution;
         }
@@ -239,39 +205,16 @@ namespace UnityEngine
         public PhysicsMaterialCombine bounceCombine { get; set; }
     }
 
-    public struct ContactPoint
-    {
-        internal Vector3 m_Point;
-        internal Vector3 m_Normal;
-        internal Collider m_This;
-        internal Collider m_Other;
-
-        public Vector3 point => m_Point;
-        public Vector3 normal => m_Normal;
-        public Collider thisCollider => m_This;
-        public Collider otherCollider => m_Other;
-        public float separation => 0f;
-    }
-
     public class Collision
     {
-        readonly ContactPoint[] m_Contacts;
-
-        internal Collision(Collider other, Vector3 relativeVelocity, Vector3 point, Vector3 normal, Collider self)
+        internal Collision(Collider other, Vector3 relativeVelocity)
         {
             collider = other;
             this.relativeVelocity = relativeVelocity;
-            m_Contacts = new[] { new ContactPoint { m_Point = point, m_Normal = normal, m_This = self, m_Other = other } };
         }
 
         public Collider collider { get; }
         public Vector3 relativeVelocity { get; }
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
         public GameObject gameObject => collider != null ? collider.gameObject : null;
-        public Transform transform => collider != null ? collider.transform : null;
-        public Vector3 impulse => Vector3.zero;
-        public int contactCount => m_Contacts.Length;
-        public ContactPoint[] contacts => (ContactPoint[])m_Contacts.Clone();
-        public ContactPoint GetContact(int index) => m_Contacts[index];
     }
 }
