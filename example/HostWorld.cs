@@ -1,0 +1,206 @@
+// The host's small world, built with the engine stand-in: the loader's folders, a level scene, ground, a wall
+// with a ledge, the local player's character with its camera and pinger, a campfire, the game's singletons and a
+// few items lying near the player (made from prefabs that the item database and the prefab lookup know).
+using System.Collections.Generic;
+using System.IO;
+using BepInEx;
+using Photon.Pun;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using TMPro;
+
+namespace PeakCompanion.Example
+{
+    internal static class HostWorld
+    {
+        // The stand-in world's layers (see HelperFunctions.GetMask): 0 default ground, 6 terrain.
+        private const int TerrainLayer = 6;
+
+        public const string LevelScene = "Level_1";
+
+        public static string Root { get; private set; }
+
+        public static Character LocalCharacter { get; private set; }
+
+        // The loader's folders under the system temp folder: BepInEx/plugins/PeakCompanion/{assets,models},
+        // BepInEx/config, and the game's persistent data folder.
+        public static void LayOutFolders(string root)
+        {
+            Root = root;
+            string bepInEx = Path.Combine(root, "BepInEx");
+            Paths.GameRootPath = root;
+            Paths.BepInExRootPath = bepInEx;
+            Paths.PluginPath = Path.Combine(bepInEx, "plugins");
+            Paths.ConfigPath = Path.Combine(bepInEx, "config");
+            string pluginDir = Path.Combine(Paths.PluginPath, "PeakCompanion");
+            Directory.CreateDirectory(Path.Combine(pluginDir, "assets"));
+            Directory.CreateDirectory(Path.Combine(pluginDir, "models"));
+            Directory.CreateDirectory(Paths.ConfigPath);
+            string persistent = Path.Combine(root, "PersistentData");
+            Directory.CreateDirectory(persistent);
+            Application.SetPersistentDataPath(persistent);
+            Screen.HostSetSize(1920, 1080);
+        }
+
+        // The game in a run: the level scene is loaded and the local client is in a room.
+        public static void Build(string localName)
+        {
+            SceneManager.HostLoadScene(LevelScene);
+            PhotonNetwork.HostJoinRoom(localName);
+
+            BuildTerrain();
+
+            Campfire campfire = BuildCampfire(new Vector3(-3f, 0f, 2f));
+            BuildSingletons(campfire);
+
+            LocalCharacter = BuildCharacter(localName, new Vector3(0f, 0f, 0f), PhotonNetwork.LocalPlayer);
+            Character.localCharacter = LocalCharacter;
+            LocalCharacter.gameObject.AddComponent<PointPinger>();
+            BuildCamera();
+
+            BuildItems(LocalCharacter.transform.position);
+        }
+
+        private static void BuildTerrain()
+        {
+            // Ground: its top at y = 0.
+            Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(200f, 1f, 200f), 0);
+            // A wall 6 m high whose top is a 2 m deep ledge in front of a taller cliff.
+            Box("Wall", new Vector3(0f, 3f, 9f), new Vector3(10f, 6f, 2f), TerrainLayer);
+            Box("Cliff", new Vector3(0f, 6f, 13f), new Vector3(10f, 12f, 6f), TerrainLayer);
+        }
+
+        private static GameObject Box(string name, Vector3 center, Vector3 size, int layer)
+        {
+            var go = new GameObject(name);
+            go.layer = layer;
+            go.transform.position = center;
+            go.AddComponent<BoxCollider>().size = size;
+            return go;
+        }
+
+        private static Campfire BuildCampfire(Vector3 position)
+        {
+            var go = new GameObject("Campfire");
+            go.transform.position = position;
+            go.AddComponent<PhotonView>();
+            var collider = go.AddComponent<CapsuleCollider>();
+            collider.radius = 0.6f;
+            collider.height = 0.6f;
+            collider.center = new Vector3(0f, 0.3f, 0f);
+            return go.AddComponent<Campfire>();
+        }
+
+        private static void BuildSingletons(Campfire campfire)
+        {
+            var game = new GameObject("GameManagers");
+            game.AddComponent<RunManager>();
+            MapHandler map = game.AddComponent<MapHandler>();
+            map.segments = new[] { new MapSegment { biome = Biome.BiomeType.Shore, segmentCampfire = campfire } };
+            map.currentSegment = 0;
+
+            // The HUD pieces the plug-in reads or clones.
+            var hud = new GameObject("GUIManager", typeof(RectTransform));
+            GUIManager gui = hud.AddComponent<GUIManager>();
+            gui.hudCanvas = hud.AddComponent<Canvas>();
+            gui.hudCanvasGroup = hud.AddComponent<CanvasGroup>();
+            var letterbox = new GameObject("Letterbox", typeof(RectTransform));
+            letterbox.transform.SetParent(hud.transform, false);
+            gui.letterboxCanvas = letterbox.AddComponent<Canvas>();
+            var throwGo = new GameObject("Throw", typeof(RectTransform));
+            throwGo.transform.SetParent(hud.transform, false);
+            throwGo.SetActive(false);
+            gui.throwGO = throwGo;
+            var throwBar = new GameObject("ThrowBar", typeof(RectTransform));
+            throwBar.transform.SetParent(throwGo.transform, false);
+            gui.throwBar = throwBar.AddComponent<Image>();
+            gui.heroDayText = HudText(hud.transform, "HeroDay");
+            gui.interactNameText = HudText(hud.transform, "InteractName");
+            gui.interactPromptText = HudText(hud.transform, "InteractPrompt");
+            GUIManager.instance = gui;
+        }
+
+        private static TextMeshProUGUI HudText(Transform parent, string name)
+        {
+            var go = new GameObject(name, typeof(RectTransform));
+            go.transform.SetParent(parent, false);
+            return go.AddComponent<TextMeshProUGUI>();
+        }
+
+        // A character owned by the given player: its view first, so its parts find it when they wake.
+        public static Character BuildCharacter(string name, Vector3 position, Photon.Realtime.Player owner)
+        {
+            var go = new GameObject("Character [" + name + "]");
+            go.transform.position = position;
+            PhotonView view = go.AddComponent<PhotonView>();
+            view.TransferOwnership(owner);
+            go.AddComponent<global::Player>();
+            Character character = go.AddComponent<Character>();
+            character.characterName = name;
+            BodyPart(go.transform, BodypartType.Hip, new Vector3(0f, 0.9f, 0f));
+            BodyPart(go.transform, BodypartType.Torso, new Vector3(0f, 1.3f, 0f));
+            BodyPart(go.transform, BodypartType.Head, new Vector3(0f, 1.6f, 0f));
+            BodyPart(go.transform, BodypartType.Hand_L, new Vector3(-0.4f, 1.1f, 0.1f));
+            BodyPart(go.transform, BodypartType.Hand_R, new Vector3(0.4f, 1.1f, 0.1f));
+            return character;
+        }
+
+        private static void BodyPart(Transform body, BodypartType type, Vector3 localPosition)
+        {
+            var go = new GameObject(type.ToString());
+            go.transform.SetParent(body, false);
+            go.transform.localPosition = localPosition;
+            go.AddComponent<Bodypart>().partType = type;
+        }
+
+        // The game's first-person camera rig: it sits at the local character's head.
+        private static void BuildCamera()
+        {
+            var go = new GameObject("MainCamera");
+            go.tag = "MainCamera";
+            go.transform.position = LocalCharacter.Head;
+            go.AddComponent<Camera>();
+            go.AddComponent<MainCamera>();
+            go.AddComponent<MainCameraMovement>();
+        }
+
+        // Prefabs under an inactive root (they never wake); the world's items are their clones.
+        private static void BuildItems(Vector3 near)
+        {
+            var prefabs = new GameObject("ItemPrefabs");
+            prefabs.SetActive(false);
+            var made = new List<GameObject>
+            {
+                ItemPrefab(prefabs.transform, "RopeSpool", "Rope Spool", 1, Item.ItemTags.Climbing | Item.ItemTags.Rope, typeof(RopeSpool)),
+                ItemPrefab(prefabs.transform, "BananaPeel", "Banana Peel", 2, Item.ItemTags.None, typeof(BananaPeel)),
+                ItemPrefab(prefabs.transform, "Parasol", "Parasol", 3, Item.ItemTags.Tool, typeof(Parasol)),
+                ItemPrefab(prefabs.transform, "RescueHook", "Rescue Hook", 4, Item.ItemTags.Tool, typeof(RescueHook)),
+                ItemPrefab(prefabs.transform, "BlowDart", "Blowdart", 5, Item.ItemTags.Weapon, typeof(Action_RaycastDart))
+            };
+            for (int i = 0; i < made.Count; i++)
+            {
+                Vector3 at = near + new Vector3(1.5f + 0.8f * i, 0.15f, 1.5f);
+                Object.Instantiate(made[i], at, Quaternion.identity);
+            }
+        }
+
+        private static GameObject ItemPrefab(Transform root, string name, string displayName, ushort id, Item.ItemTags tags, System.Type part)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(root, false);
+            go.AddComponent<PhotonView>();
+            Rigidbody rig = go.AddComponent<Rigidbody>();
+            rig.mass = 1f;
+            go.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.3f, 0.3f);
+            Item item = go.AddComponent<Item>();
+            item.itemID = id;
+            item.UIData.itemName = displayName;
+            item.itemTags = tags;
+            go.AddComponent(part);
+            ItemDatabase.HostAddItem(item);
+            UnityEngine.Resources.HostRegister("0_Items/" + name, go);
+            return go;
+        }
+    }
+}

@@ -1,0 +1,412 @@
+// The host's part: lays out the loader's folders, builds a small world, creates the plug-in as the loader does
+// and runs frames at 60 Hz in real time, reading host actions from standard input, one a line (see README.md):
+//   wait SECONDS | key NAME | hold NAME | release NAME | move X Y Z | join NAME | call TYPE.METHOD ARGS... | dump | quit
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Photon.Pun;
+using Photon.Realtime;
+using UnityEngine;
+
+namespace PeakCompanion.Example
+{
+    internal static class Program
+    {
+        private const float FrameSeconds = 1f / 60f;
+        private const float WalkSpeed = 3f;
+        private const string LocalName = "Host";
+
+        private static readonly BlockingCollection<string> Actions = new BlockingCollection<string>();
+        private static readonly Stopwatch Clock = Stopwatch.StartNew();
+        private static readonly List<(Photon.Realtime.Player Player, Character Character)> Remotes = new List<(Photon.Realtime.Player, Character)>();
+        private static double _nextFrameAt;
+        private static int _waitFrames;
+        private static Vector3? _walkTarget;
+        private static int _sentEventsSeen;
+
+        private static int Main()
+        {
+            HostWorld.LayOutFolders(Path.Combine(Path.GetTempPath(), "PeakCompanionExample"));
+            HostWorld.Build(LocalName);
+
+            // The loader's part: a GameObject with the [BepInPlugin] class (Awake runs inside AddComponent).
+            var manager = new GameObject("BepInEx_Manager");
+            UnityEngine.Object.DontDestroyOnLoad(manager);
+            manager.AddComponent(typeof(PeakCompanion.Plugin));
+            _sentEventsSeen = PhotonNetwork.SentEvents.Count;
+
+            var reader = new Thread(ReadActions) { IsBackground = true, Name = "stdin" };
+            reader.Start();
+
+            _nextFrameAt = Clock.Elapsed.TotalSeconds;
+            bool quit = false;
+            while (!quit)
+            {
+                while (_waitFrames == 0 && Actions.TryTake(out string line))
+                {
+                    if (!Execute(line))
+                    {
+                        quit = true;
+                        break;
+                    }
+                }
+                if (quit || (_waitFrames == 0 && Actions.IsCompleted))
+                {
+                    break;
+                }
+                Frame();
+                if (_waitFrames > 0)
+                {
+                    _waitFrames--;
+                }
+            }
+
+            EngineLoop.Shutdown();
+            Console.Out.Flush();
+            // The bridge's listener threads end with the process.
+            Environment.Exit(0);
+            return 0;
+        }
+
+        private static void ReadActions()
+        {
+            string line;
+            while ((line = Console.In.ReadLine()) != null)
+            {
+                line = line.Trim();
+                if (line.Length > 0 && !line.StartsWith("#", StringComparison.Ordinal))
+                {
+                    Actions.Add(line);
+                }
+            }
+            Actions.CompleteAdding();
+        }
+
+        // One frame at 60 Hz, paced to real time: the walk step, the engine's frame, then the events that the
+        // local client sent to others come back from each joined player as its own.
+        private static void Frame()
+        {
+            double now = Clock.Elapsed.TotalSeconds;
+            if (_nextFrameAt > now)
+            {
+                Thread.Sleep(TimeSpan.FromSeconds(_nextFrameAt - now));
+            }
+            _nextFrameAt = Math.Max(_nextFrameAt + FrameSeconds, Clock.Elapsed.TotalSeconds - FrameSeconds);
+
+            StepWalk();
+            EngineLoop.RunFrame(FrameSeconds);
+            EchoSentEvents();
+        }
+
+        private static void StepWalk()
+        {
+            Character local = HostWorld.LocalCharacter;
+            if (_walkTarget == null || local == null)
+            {
+                return;
+            }
+            Vector3 position = local.transform.position;
+            Vector3 toTarget = _walkTarget.Value - position;
+            float step = WalkSpeed * FrameSeconds;
+            Vector3 flat = new Vector3(toTarget.x, 0f, toTarget.z);
+            if (flat.sqrMagnitude > 0.0001f && local.data != null)
+            {
+                local.data.lookDirection = flat.normalized;
+                local.data.lookDirection_Flat = flat.normalized;
+            }
+            if (toTarget.magnitude <= step)
+            {
+                local.transform.position = _walkTarget.Value;
+                _walkTarget = null;
+            }
+            else
+            {
+                local.transform.position = position + toTarget.normalized * step;
+            }
+            if (local.data != null)
+            {
+                local.data.isGrounded = true;
+                local.data.groundPos = local.transform.position;
+            }
+        }
+
+        private static void EchoSentEvents()
+        {
+            List<PhotonNetwork.SentEvent> sent = PhotonNetwork.SentEvents;
+            int end = sent.Count;
+            for (int i = _sentEventsSeen; i < end; i++)
+            {
+                PhotonNetwork.SentEvent e = sent[i];
+                foreach (var remote in Remotes.ToArray())
+                {
+                    if (ReachesPlayer(e.Options, remote.Player))
+                    {
+                        PhotonNetwork.HostDeliverEvent(remote.Player, e.Code, e.Content);
+                    }
+                }
+            }
+            _sentEventsSeen = end;
+        }
+
+        private static bool ReachesPlayer(RaiseEventOptions options, Photon.Realtime.Player player)
+        {
+            if (options == null)
+            {
+                return false;
+            }
+            if (options.TargetActors != null)
+            {
+                return Array.IndexOf(options.TargetActors, player.ActorNumber) >= 0;
+            }
+            return options.Receivers == ReceiverGroup.Others || options.Receivers == ReceiverGroup.All;
+        }
+
+        // ═══ Host actions ═══
+
+        // False on quit.
+        private static bool Execute(string line)
+        {
+            Console.WriteLine("> " + line);
+            string[] parts = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            string verb = parts[0].ToLowerInvariant();
+            try
+            {
+                switch (verb)
+                {
+                    case "wait":
+                        _waitFrames = Math.Max(0, (int)Math.Round(ParseFloat(parts[1]) / FrameSeconds));
+                        break;
+                    case "key":
+                        PressKeys(parts[1]);
+                        break;
+                    case "hold":
+                        foreach (KeyCode key in ParseKeys(parts[1])) Input.SetKeyState(key, true);
+                        break;
+                    case "release":
+                        foreach (KeyCode key in ParseKeys(parts[1]).Reverse()) Input.SetKeyState(key, false);
+                        break;
+                    case "move":
+                        _walkTarget = new Vector3(ParseFloat(parts[1]), ParseFloat(parts[2]), ParseFloat(parts[3]));
+                        break;
+                    case "join":
+                        Join(string.Join(" ", parts.Skip(1)));
+                        break;
+                    case "call":
+                        Call(parts[1], parts.Skip(2).ToArray());
+                        break;
+                    case "dump":
+                        Dump();
+                        break;
+                    case "quit":
+                        return false;
+                    default:
+                        Console.WriteLine("! unknown action: " + verb);
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                Exception inner = ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex;
+                Console.WriteLine("! " + verb + " failed: " + inner.GetType().Name + ": " + inner.Message);
+                string top = inner.StackTrace?.Split('\n').FirstOrDefault()?.Trim();
+                if (!string.IsNullOrEmpty(top))
+                {
+                    Console.WriteLine("!   " + top);
+                }
+            }
+            return true;
+        }
+
+        // Press in one frame, release in the next; a combo's modifiers are held around the key.
+        private static void PressKeys(string combo)
+        {
+            KeyCode[] keys = ParseKeys(combo);
+            foreach (KeyCode key in keys) Input.SetKeyState(key, true);
+            foreach (KeyCode key in keys.Reverse()) Input.SetKeyState(key, false);
+            Frame();
+            Frame();
+        }
+
+        private static KeyCode[] ParseKeys(string combo)
+        {
+            return combo.Split('+').Select(ParseKey).ToArray();
+        }
+
+        private static KeyCode ParseKey(string name)
+        {
+            switch (name.ToLowerInvariant())
+            {
+                case "alt": return KeyCode.LeftAlt;
+                case "ctrl":
+                case "control": return KeyCode.LeftControl;
+                case "shift": return KeyCode.LeftShift;
+                case "cmd": return KeyCode.LeftCommand;
+                case "esc": return KeyCode.Escape;
+                case "enter": return KeyCode.Return;
+            }
+            if (name.Length == 1 && char.IsDigit(name[0]))
+            {
+                return KeyCode.Alpha0 + (name[0] - '0');
+            }
+            if (Enum.TryParse(name, true, out KeyCode key))
+            {
+                return key;
+            }
+            throw new ArgumentException("no key named " + name);
+        }
+
+        // A remote player joins; its character stands near the local one.
+        private static void Join(string name)
+        {
+            Photon.Realtime.Player player = PhotonNetwork.HostAddRemotePlayer(name);
+            Vector3 at = HostWorld.LocalCharacter.transform.position + new Vector3(-2f, 0f, -1f);
+            Character character = HostWorld.BuildCharacter(name, at, player);
+            Remotes.Add((player, character));
+            Console.WriteLine("< " + player);
+        }
+
+        // The game calls a method on the first live object of a game type.
+        private static void Call(string target, string[] args)
+        {
+            int dot = target.LastIndexOf('.');
+            if (dot <= 0)
+            {
+                throw new ArgumentException("write TYPE.METHOD");
+            }
+            string typeName = target.Substring(0, dot);
+            string methodName = target.Substring(dot + 1);
+            Type type = FindGameType(typeName) ?? throw new ArgumentException("no game type " + typeName);
+
+            const BindingFlags flags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.FlattenHierarchy;
+            MethodInfo[] candidates = type.GetMethods(flags).Where(m => m.Name == methodName && !m.ContainsGenericParameters).ToArray();
+            MethodInfo method = candidates.FirstOrDefault(m => m.GetParameters().Length == args.Length)
+                ?? candidates.FirstOrDefault(m => m.GetParameters().Length > args.Length
+                    && m.GetParameters().Skip(args.Length).All(p => p.HasDefaultValue))
+                ?? throw new ArgumentException($"no method {methodName} on {type.Name} taking {args.Length} argument(s)");
+
+            object instance = null;
+            if (!method.IsStatic)
+            {
+                instance = FindFirst(type) ?? throw new InvalidOperationException("no live " + type.Name);
+            }
+            ParameterInfo[] ps = method.GetParameters();
+            object[] values = new object[ps.Length];
+            for (int i = 0; i < ps.Length; i++)
+            {
+                values[i] = i < args.Length ? Convert(args[i], ps[i].ParameterType) : ps[i].DefaultValue;
+            }
+            object result = method.Invoke(instance, values);
+            if (method.ReturnType != typeof(void))
+            {
+                Console.WriteLine("< " + (result ?? "null"));
+            }
+        }
+
+        private static Type FindGameType(string name)
+        {
+            return typeof(Character).Assembly.GetTypes()
+                .Where(t => typeof(UnityEngine.Object).IsAssignableFrom(t) || (t.IsAbstract && t.IsSealed))
+                .FirstOrDefault(t => t.FullName == name || t.Name == name);
+        }
+
+        private static UnityEngine.Object FindFirst(Type type)
+        {
+            MethodInfo find = typeof(UnityEngine.Object).GetMethods(BindingFlags.Public | BindingFlags.Static)
+                .First(m => m.Name == "FindObjectsByType" && m.IsGenericMethodDefinition && m.GetParameters().Length == 1);
+            var found = (Array)find.MakeGenericMethod(type).Invoke(null, new object[] { FindObjectsSortMode.None });
+            return found.Length > 0 ? (UnityEngine.Object)found.GetValue(0) : null;
+        }
+
+        // Numbers, bools, strings, enums, vectors written as x,y,z (or x,y), and game objects by name ("null": none).
+        private static object Convert(string text, Type type)
+        {
+            if (type == typeof(string)) return text;
+            if (type == typeof(bool)) return bool.Parse(text);
+            if (type.IsEnum) return Enum.Parse(type, text, true);
+            if (type == typeof(Vector3))
+            {
+                float[] v = ParseFloats(text, 3);
+                return new Vector3(v[0], v[1], v[2]);
+            }
+            if (type == typeof(Vector2))
+            {
+                float[] v = ParseFloats(text, 2);
+                return new Vector2(v[0], v[1]);
+            }
+            if (typeof(UnityEngine.Object).IsAssignableFrom(type))
+            {
+                if (text == "null") return null;
+                MethodInfo find = typeof(UnityEngine.Object).GetMethods(BindingFlags.Public | BindingFlags.Static)
+                    .First(m => m.Name == "FindObjectsByType" && m.IsGenericMethodDefinition && m.GetParameters().Length == 1);
+                var all = (Array)find.MakeGenericMethod(type).Invoke(null, new object[] { FindObjectsSortMode.None });
+                foreach (UnityEngine.Object o in all)
+                {
+                    if (o.name == text || o.name.StartsWith(text + " ", StringComparison.Ordinal) || o.name.StartsWith(text + "(", StringComparison.Ordinal))
+                    {
+                        return o;
+                    }
+                }
+                throw new ArgumentException($"no {type.Name} named {text}");
+            }
+            return System.Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+        }
+
+        private static float[] ParseFloats(string text, int count)
+        {
+            float[] values = text.Split(',').Select(ParseFloat).ToArray();
+            if (values.Length != count)
+            {
+                throw new ArgumentException($"write {count} numbers joined by commas: {text}");
+            }
+            return values;
+        }
+
+        private static float ParseFloat(string text) => float.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture);
+
+        // One JSON line: the time, the player's and the companion's positions, their distance and the companion's state.
+        private static void Dump()
+        {
+            Character local = HostWorld.LocalCharacter;
+            MonoBehaviour companion = FindCompanion();
+            var json = new JObject
+            {
+                ["time"] = Math.Round(Time.time, 2),
+                ["player"] = local != null ? Vec(local.transform.position) : null,
+            };
+            if (companion != null)
+            {
+                json["companion"] = Vec(companion.transform.position);
+                if (local != null)
+                {
+                    json["distance"] = Math.Round(Vector3.Distance(local.transform.position, companion.transform.position), 2);
+                }
+                object state = companion.GetType().GetMethod("BuildCompanionState")?.Invoke(companion, null);
+                json["state"] = state != null ? JToken.FromObject(state) : null;
+            }
+            else
+            {
+                json["companion"] = null;
+            }
+            Console.WriteLine(json.ToString(Formatting.None));
+        }
+
+        // CompanionController.ActiveInstance (internal to the plug-in's assembly, so read by reflection).
+        private static MonoBehaviour FindCompanion()
+        {
+            PropertyInfo active = typeof(PeakCompanion.Core.CompanionController)
+                .GetProperty("ActiveInstance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+            var companion = active?.GetValue(null) as MonoBehaviour;
+            return companion != null ? companion : UnityEngine.Object.FindObjectsByType<PeakCompanion.Core.CompanionController>(FindObjectsSortMode.None).FirstOrDefault();
+        }
+
+        private static JArray Vec(Vector3 v) => new JArray(Math.Round(v.x, 2), Math.Round(v.y, 2), Math.Round(v.z, 2));
+    }
+}
