@@ -24,7 +24,7 @@ namespace PeakCompanion.Bridge
     public static class LocalWorldDiscovery
     {
         public static string WorldsDirectory => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PeakCompanion", "worlds");
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "PeakCompanion", "worlds");
 
         /// <summary>
         /// Reads every descriptor whose process is still alive, ordered by port. Runs on the main

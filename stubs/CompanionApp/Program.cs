@@ -26,7 +26,7 @@ internal static class Program
         string token = args.Length > 2 ? args[2] : null;
         var url = new Uri($"ws://127.0.0.1:{port}/" + (string.IsNullOrEmpty(token) ? "" : "?token=" + Uri.EscapeDataString(token)));
 
-        string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PeakCompanion", "worlds");
+        string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "PeakCompanion", "worlds");
         Directory.CreateDirectory(dir);
         _descriptorPath = Path.Combine(dir, name + ".json");
         AppDomain.CurrentDomain.ProcessExit += (_, _) => DeleteDescriptor();
