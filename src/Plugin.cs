@@ -150,6 +150,7 @@ namespace PeakCompanion
 
         private void OnDestroy()
         {
+            _harmony?.UnpatchAll(GUID);
             _bridge?.Stop();
             _voiceHud?.Dispose();
             if (_instance == this) _instance = null;
@@ -210,7 +211,10 @@ namespace PeakCompanion
             return true;
         }
 
-        /// <summary>The panel only writes config; the effects are applied once per frame in Update.</summary>
+        /// <summary>
+        /// The panel only writes config; the effects are applied here at once, since the panel
+        /// redraws right after each write and reads the new language, name and visual state.
+        /// </summary>
         private void OnSettingChanged(object sender, SettingChangedEventArgs e)
         {
             ConfigEntryBase s = e.ChangedSetting;
@@ -218,6 +222,7 @@ namespace PeakCompanion
             else if (s == _config.CompanionName || s == _config.EnableVoiceOutput || s == _config.VoiceOutputVolume) _audioNameDirty = true;
             else if (s == _config.VisualMode || s == _config.GlbFileName || s == _config.CompanionScale
                 || s == _config.Live2DBubblePlacement) _visualDirty = true;
+            ApplyConfigChanges();
         }
 
         private void ApplyConfigChanges()

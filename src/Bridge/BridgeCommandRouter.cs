@@ -89,6 +89,10 @@ namespace PeakCompanion.Bridge
                     PublishEvent("prank_watch_changed", "normal", string.Empty,
                         new Dictionary<string, object> { ["prankWatch"] = _companion.PrankController.BuildPrankWatchDto() });
             }
+            if (_companion.RescueDirector != null)
+            {
+                _companion.RescueDirector.OnRescueEvent += (edgeType, severity, summary, data) => PublishEvent(edgeType, severity, summary, data);
+            }
             if (CutsceneCompanionDirector.Instance != null)
             {
                 CutsceneCompanionDirector.Instance.OnRealCutsceneStageEntered += (stageKey, directorText) =>
@@ -412,8 +416,25 @@ namespace PeakCompanion.Bridge
         private bool Rescue(JObject req, out string message, out object data)
         {
             data = null;
-            message = "救援模块尚未就绪。";
-            return false;
+            CompanionRescueDirector rescue = _companion.RescueDirector;
+            if (rescue == null)
+            {
+                throw new CommandException("救援模块尚未就绪。");
+            }
+            string action = Req<string>(req, "action").Trim().ToLowerInvariant();
+            switch (action)
+            {
+                case "arm":
+                    return rescue.TryArmGripRescue(out message);
+                case "disarm":
+                    return rescue.TryDisarmGripRescue(out message);
+                case "grab":
+                    return rescue.TryGrabNow(out message);
+                case "decide":
+                    return rescue.TryResolveSacrificeDecision(Req<bool>(req, "sacrifice"), out message);
+                default:
+                    throw new CommandException($"未知的 action：{action}（可用 arm / disarm / grab / decide）。");
+            }
         }
 
         private bool PttFeedback(JObject req, out string message, out object data)

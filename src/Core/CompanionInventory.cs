@@ -115,7 +115,10 @@ namespace PeakCompanion.Core
         public static bool TryConsumeEscape() {
             // Returns true only when a bag menu was actually open and has now been closed, so the
             // caller can treat Escape as handled.
-            if (_openMenuOwner == null || !_openMenuOwner.IsBagMenuOpen) return false;
+            if (_openMenuOwner == null) return false;
+            // The wheel closed itself on this same press.
+            if (_openMenuOwner._nativeWheel != null && _openMenuOwner._nativeWheel.ClosedByEscapeThisFrame) return true;
+            if (!_openMenuOwner.IsBagMenuOpen) return false;
             _openMenuOwner.CloseBagMenu();
             return true;
         }

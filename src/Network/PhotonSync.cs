@@ -592,7 +592,7 @@ namespace PeakCompanion.Network
                 }
 
                 short[] pcm = AdpcmCodec.DownmixAndResampleToPcm16(
-                    floats, srcRate, channels, VoiceBroadcastSampleRate, MaxVoiceChunks);
+                    floats, channels, srcRate, VoiceBroadcastSampleRate, MaxVoiceChunks);
                 if (pcm == null || pcm.Length == 0)
                 {
                     return;
@@ -1535,7 +1535,7 @@ namespace PeakCompanion.Network
                 if (subType == SubTypeReveal)
                 {
                     // 发送方重新现身：允许姿态快照重新进入（结束宽限窗）。
-                    _hiddenActorsUntil.Remove(sender);
+                    //MUT _hiddenActorsUntil.Remove(sender);
                     return;
                 }
 

@@ -17,6 +17,10 @@ namespace PeakCompanion.UI
 
         public bool IsOpen => _isOpen;
 
+        /// <summary>True in the frame in which Escape closed the wheel, so the pause-menu chain counts that press as used.</summary>
+        internal bool ClosedByEscapeThisFrame => _escapeFrame == Time.frameCount;
+        int _escapeFrame = -1;
+
         // Native PEAK backpack wheel clone
         GameObject _wheelRoot;
         TextMeshProUGUI _chosenText;
@@ -128,8 +132,11 @@ namespace PeakCompanion.UI
 
             UpdateWheelFuelBar();
 
-            if (InputKeyHelper.GetKeyDown(KeyCode.Escape) || Input.GetMouseButtonDown(1))
+            // Push-to-talk takes Escape first, as in the pause-menu chain.
+            bool escape = InputKeyHelper.GetKeyDown(KeyCode.Escape) && !Audio.GameVoiceCapture.TryConsumeEscape();
+            if (escape || Input.GetMouseButtonDown(1))
             {
+                if (escape) _escapeFrame = Time.frameCount;
                 Close();
                 return;
             }

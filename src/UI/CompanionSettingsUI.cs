@@ -43,11 +43,14 @@ namespace PeakCompanion.UI
         /// Lets callers that handle Escape themselves ask the panel first. Returns true when the
         /// panel used the press: the first Escape cancels key capture and leaves the panel open,
         /// and the next one closes it. Returns false when no panel is open, so the caller can act
-        /// on Escape.
+        /// on Escape. A press that Update already used in this frame counts as consumed.
         /// </summary>
         public static bool TryConsumeEscape()
         {
-            if (_activeInstance == null || !_activeInstance._isOpen) return false;
+            if (_activeInstance == null) return false;
+            if (_activeInstance._escapeFrame == Time.frameCount) return true;
+            if (!_activeInstance._isOpen) return false;
+            _activeInstance._escapeFrame = Time.frameCount;
 
             if (_activeInstance._keyCaptureMode != 0)
             {
@@ -76,6 +79,8 @@ namespace PeakCompanion.UI
         /// the push-to-wake key. Any non-zero value makes Update send all input to PollKeyCapture.
         /// </summary>
         private int _keyCaptureMode;
+        /// <summary>The frame whose Escape press the panel used, so Update and TryConsumeEscape act on it once.</summary>
+        private int _escapeFrame = -1;
 
         /// <summary>
         /// Text-field drafts. They hold typed text across body rebuilds, reach the config only
@@ -250,6 +255,7 @@ namespace PeakCompanion.UI
             RebuildBody(resetScroll: true);
             RefreshLiveWidgets();
             PlayClickSfx();
+            _log?.LogInfo("[UI] 设置面板已打开：" + string.Join(" | ", Array.ConvertAll(_navLabelTexts, t => t != null ? t.text : string.Empty)));
         }
 
         public void ClosePanel()
@@ -282,8 +288,10 @@ namespace PeakCompanion.UI
                     return;
                 }
 
-                if (InputKeyHelper.GetKeyDown(KeyCode.Escape))
+                // Push-to-talk takes Escape first, as in the pause-menu chain.
+                if (InputKeyHelper.GetKeyDown(KeyCode.Escape) && _escapeFrame != Time.frameCount)
                 {
+                    _escapeFrame = Time.frameCount;
                     ClosePanel();
                     return;
                 }
@@ -322,6 +330,7 @@ namespace PeakCompanion.UI
             // Escape always cancels capture, so it can never be bound through this path.
             if (InputKeyHelper.GetKeyDown(KeyCode.Escape))
             {
+                _escapeFrame = Time.frameCount;
                 _keyCaptureMode = 0;
                 RebuildBodyPreserveScroll();
                 return;

@@ -123,8 +123,8 @@ public class Character : MonoBehaviourPun
         UpdateVariablesFixed();
     }
 
-    // Per physics step: the velocity average follows the motion, ragdoll time runs down, stamina
-    // regenerates, the grounded timer moves.
+    // Per physics step: the velocity average follows the motion, ragdoll time runs down (then the
+    // character stands again), stamina regenerates, the grounded timer moves.
     private void UpdateVariablesFixed()
     {
         float dt = Time.fixedDeltaTime;
@@ -138,6 +138,8 @@ public class Character : MonoBehaviourPun
         if (data.fallSeconds > 0f)
         {
             data.fallSeconds = Mathf.Max(0f, data.fallSeconds - dt);
+            // The ragdoll time is over: the character gets up where it lies.
+            data.isGrounded |= data.fallSeconds <= 0f;
         }
         if (data.isGrounded)
         {
@@ -150,6 +152,17 @@ public class Character : MonoBehaviourPun
         if (CanRegenStamina())
         {
             AddStamina(0.2f * dt);
+        }
+        // Passed out, the death timer runs: over 10 s when nothing temporary is left to wake from and
+        // nobody is up, else over 60 s; at its end the character dies.
+        if (data.passedOut && !data.dead)
+        {
+            bool fatal = !HasMeaningfulTempStatuses() && NobodyIsAlive();
+            data.deathTimer = Mathf.Min(1f, data.deathTimer + dt / (fatal ? 10f : 60f));
+            if (data.deathTimer >= 1f)
+            {
+                DieInstantly();
+            }
         }
     }
 
@@ -164,14 +177,13 @@ public class Character : MonoBehaviourPun
         {
             return false;
         }
-        float sum = 0f;
-        foreach (CharacterAfflictions.STATUSTYPE type in System.Enum.GetValues(typeof(CharacterAfflictions.STATUSTYPE)))
-        {
-            if (type != CharacterAfflictions.STATUSTYPE.Weight)
-            {
-                sum += refs.afflictions.GetCurrentStatus(type);
-            }
-        }
+        // The statuses that wear off on their own (cold only out of the fog).
+        CharacterAfflictions a = refs.afflictions;
+        float sum = a.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Drowsy)
+            + a.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Hot)
+            + a.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Poison)
+            + a.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Thorns)
+            + (data != null && data.isInFog ? 0f : a.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Cold));
         return sum > 0.01f;
     }
 

@@ -9,8 +9,10 @@ using Zorro.Core;
 public class CharacterMovement : MonoBehaviour
 {
     public float maxGravity = -20f;
-    public float drag = 0.9f;
-    public AnimationCurve jumpGravityCurve = new AnimationCurve();
+    // A fall keeps this share of its speed each physics step (light air drag: near 40 m/s at most),
+    // and the gravity curve stays at full gravity (1) from the start of a fall.
+    public float drag = 0.99f;
+    public AnimationCurve jumpGravityCurve = new AnimationCurve(new Keyframe(0f, 1f), new Keyframe(1f, 1f));
     public float gravityCurveSpeed = 1f;
     public float balloonFloatMultiplier = 1f;
 

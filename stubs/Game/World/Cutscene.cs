@@ -36,7 +36,7 @@ public class PeakHandler : MonoBehaviour
         }
     }
 
-    // Each player's look goes onto a cutscene scout.
+    // Each player's look goes onto a cutscene scout (the seats and the final shot's scouts).
     private void PrepareEndCutscene()
     {
         List<Character> players = PlayerHandler.GetAllPlayerCharacters();
@@ -44,6 +44,11 @@ public class PeakHandler : MonoBehaviour
         for (int i = 0; i < players.Count && i < refs.Length; i++)
         {
             SetCosmetic(players[i], refs[i]);
+        }
+        CustomizationRefs[] finalRefs = finalCutsceneScoutRefs ?? new CustomizationRefs[0];
+        for (int i = 0; i < players.Count && i < finalRefs.Length; i++)
+        {
+            SetCosmetic(players[i], finalRefs[i]);
         }
         if (firstCutsceneScout != null && players.Count > 0)
         {

@@ -1,11 +1,13 @@
 // Stand-in for the game's HUD and menu classes (the game is not available here): GUIManager with the HUD
-// pieces the project clones or reads, the menu-window base, the end screen, the backpack wheel and the
+// pieces the project clones or reads (the pause menu prints when it opens or closes), the menu-window base, the end screen, the backpack wheel and the
 // localisation lookup. Plain fields the host fills; the host sets GUIManager.instance (Awake also does).
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
+// Runs after the characters have read this frame's buttons, so UpdatePaused sees the pause press of its own frame.
+[DefaultExecutionOrder(100)]
 public class GUIManager : MonoBehaviour
 {
     public static GUIManager instance;
@@ -63,6 +65,7 @@ public class GUIManager : MonoBehaviour
         }
         local.input.pauseWasPressed = false;
         pauseMenuOpen = !pauseMenuOpen;
+        Debug.Log(pauseMenuOpen ? "[Game] pause menu opened" : "[Game] pause menu closed");
     }
 }
 
