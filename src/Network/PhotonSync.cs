@@ -1535,7 +1535,7 @@ namespace PeakCompanion.Network
                 if (subType == SubTypeReveal)
                 {
                     // 发送方重新现身：允许姿态快照重新进入（结束宽限窗）。
-                    //MUT _hiddenActorsUntil.Remove(sender);
+                    _hiddenActorsUntil.Remove(sender);
                     return;
                 }
 

@@ -289,7 +289,7 @@ namespace PeakCompanion.UI
                 }
 
                 // Push-to-talk takes Escape first, as in the pause-menu chain.
-                if (InputKeyHelper.GetKeyDown(KeyCode.Escape) && _escapeFrame != Time.frameCount)
+                if (InputKeyHelper.GetKeyDown(KeyCode.Escape) && _escapeFrame != Time.frameCount && !GameVoiceCapture.TryConsumeEscape())
                 {
                     _escapeFrame = Time.frameCount;
                     ClosePanel();

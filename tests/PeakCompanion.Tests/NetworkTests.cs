@@ -142,6 +142,91 @@ namespace PeakCompanion.Tests
             }
         }
 
+        // A client whose room master runs the mod takes the bag's item back through the master (SubType 12);
+        // the master side gives it to that teammate's slot, tells its client (OnPickupAccepted) and answers
+        // with an ACK (SubType 13). One process plays both: first the requester, then the master.
+        [Fact]
+        public void NonMastersBagWithdrawIsGivenByTheMasterAndAcknowledged()
+        {
+            using (var host = new TestHost())
+            {
+                var echo = new Echo(host, "Alice");
+                echo.Run(0.5f);
+                Character local = host.Local;
+                Item held = System.Array.Find(Object.FindObjectsByType<Item>(FindObjectsSortMode.None), i => i.name.StartsWith("Parasol"));
+                local.player.AddItem(held.itemID, null, out ItemSlot slot);
+                local.refs.items.EquipSlot(Zorro.Core.Optionable<byte>.Some(slot.itemSlotID));
+                local.data.currentItem = held;
+                var bag = TestHost.Companion.Inventory;
+                Assert.True(bag.TryStoreFromPlayer(local, out string message), message);
+
+                PhotonNetwork.HostSetMasterClient(echo.Player);
+                int from = PhotonNetwork.SentEvents.Count;
+                Assert.True(bag.TryWithdrawToPlayer(local, local.transform.position, out message), message);
+                PhotonNetwork.SentEvent request = FindSent(from, 12);
+                Assert.Equal(ReceiverGroup.MasterClient, request.Options.Receivers);
+
+                PhotonNetwork.HostSetMasterClient(PhotonNetwork.LocalPlayer);
+                from = PhotonNetwork.SentEvents.Count;
+                int rpcsFrom = PhotonNetwork.SentRpcs.Count;
+                PhotonNetwork.HostDeliverEvent(echo.Player, EventCode, request.Content);
+
+                ItemSlot given = echo.Character.player.itemSlots[0];
+                Assert.Equal(held.itemID, given.prefab.itemID);
+                Assert.Contains(PhotonNetwork.SentRpcs.GetRange(rpcsFrom, PhotonNetwork.SentRpcs.Count - rpcsFrom),
+                    r => r.MethodName == "OnPickupAccepted" && r.TargetPlayer == echo.Player);
+                PhotonNetwork.SentEvent ack = FindSent(from, 13);
+                Assert.Equal(new[] { echo.Player.ActorNumber }, ack.Options.TargetActors);
+                var content = (object[])ack.Content;
+                Assert.Equal(((object[])request.Content)[3], content[3]);
+                Assert.True((bool)content[4]);
+                Assert.True((bool)content[5]);
+            }
+        }
+
+        // A lantern lit in the companion's bag lights the teammate's proxy (SubType 22, then every pose's light
+        // slots) with that item's light; put out, the proxy goes dark.
+        [Fact]
+        public void LanternLitInTheBagLightsTheTeammatesProxy()
+        {
+            using (var host = new TestHost())
+            {
+                var prefabs = new GameObject("TestPrefabs");
+                prefabs.SetActive(false);
+                var lanternGo = new GameObject("Lantern");
+                lanternGo.transform.SetParent(prefabs.transform, false);
+                lanternGo.AddComponent<PhotonView>();
+                lanternGo.AddComponent<Rigidbody>();
+                Item lantern = lanternGo.AddComponent<Item>();
+                lantern.itemID = 60;
+                lantern.UIData.itemName = "Lantern";
+                lanternGo.AddComponent<Lantern>();
+                ItemDatabase.HostAddItem(lantern);
+                Item held = Object.Instantiate(lanternGo, host.Local.transform.position, Quaternion.identity).GetComponent<Item>();
+
+                var echo = new Echo(host, "Alice");
+                echo.Run(0.5f);
+                Character local = host.Local;
+                local.player.AddItem(held.itemID, null, out ItemSlot slot);
+                local.refs.items.EquipSlot(Zorro.Core.Optionable<byte>.Some(slot.itemSlotID));
+                local.data.currentItem = held;
+                var bag = TestHost.Companion.Inventory;
+                Assert.True(bag.TryStoreFromPlayer(local, out string message), message);
+                int from = PhotonNetwork.SentEvents.Count;
+
+                Assert.True(bag.TryUseStoredItem(local, "player", null, null, out _, out message), message);
+                echo.Run(0.5f);
+                Component proxy = echo.Proxy();
+                Assert.NotNull(FindSent(from, 22));
+                Assert.True(Field<bool>(proxy, "_remoteLightLit"));
+                Assert.Same(lantern, Field<Item>(proxy, "_remoteLightPrefab"));
+
+                Assert.True(bag.TryUseStoredItem(local, "player", null, null, out _, out message), message);
+                echo.Run(0.5f);
+                Assert.False(Field<bool>(proxy, "_remoteLightLit"));
+            }
+        }
+
         private static PhotonNetwork.SentEvent FindSent(int from, byte subType)
         {
             for (int i = from; i < PhotonNetwork.SentEvents.Count; i++)

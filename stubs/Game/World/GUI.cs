@@ -1,6 +1,7 @@
 // Stand-in for the game's HUD and menu classes (the game is not available here): GUIManager with the HUD
-// pieces the project clones or reads (the pause menu prints when it opens or closes), the menu-window base, the end screen, the backpack wheel and the
-// localisation lookup. Plain fields the host fills; the host sets GUIManager.instance (Awake also does).
+// pieces the project clones or reads and the pause menu (it prints when it opens or closes), the menu-window
+// base, the end screen, the backpack wheel and the localisation lookup. Plain fields the host fills; the host
+// sets GUIManager.instance (Awake also does).
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
