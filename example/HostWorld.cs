@@ -36,11 +36,43 @@ namespace PeakCompanion.Example
             string pluginDir = Path.Combine(Paths.PluginPath, "PeakCompanion");
             Directory.CreateDirectory(Path.Combine(pluginDir, "assets"));
             Directory.CreateDirectory(Path.Combine(pluginDir, "models"));
+            WriteSampleArt(pluginDir);
             Directory.CreateDirectory(Paths.ConfigPath);
             string persistent = Path.Combine(root, "PersistentData");
             Directory.CreateDirectory(persistent);
             Application.SetPersistentDataPath(persistent);
             Screen.HostSetSize(1920, 1080);
+        }
+
+        // The art a user puts in the plug-in's folder, made here when missing: a blank PNG per expression (a
+        // flat colour and width of its own) for the billboard mode, and the plug-in's embedded placeholder
+        // model as models/companion.glb for the glb mode.
+        private static readonly string[] SampleExpressions = { "neutral", "happy", "excited", "surprised", "thinking", "worried", "angry" };
+
+        private static void WriteSampleArt(string pluginDir)
+        {
+            for (int i = 0; i < SampleExpressions.Length; i++)
+            {
+                string path = Path.Combine(pluginDir, "assets", SampleExpressions[i] + ".png");
+                if (File.Exists(path)) continue;
+                var tex = new Texture2D(32 + 4 * i, 64, TextureFormat.RGBA32, false);
+                var pixels = new Color32[tex.width * tex.height];
+                var colour = new Color32((byte)(120 + 20 * i), 200, (byte)(250 - 20 * i), 255);
+                for (int p = 0; p < pixels.Length; p++) pixels[p] = colour;
+                tex.SetPixels32(pixels);
+                tex.Apply();
+                File.WriteAllBytes(path, tex.EncodeToPNG());
+            }
+
+            string glb = Path.Combine(pluginDir, "models", "companion.glb");
+            if (!File.Exists(glb))
+            {
+                using (Stream model = typeof(PeakCompanion.Plugin).Assembly.GetManifestResourceStream("PeakCompanion.default_fish.glb"))
+                using (FileStream file = File.Create(glb))
+                {
+                    model.CopyTo(file);
+                }
+            }
         }
 
         // The game in a run: the level scene is loaded and the local client is in a room.
@@ -118,7 +150,40 @@ namespace PeakCompanion.Example
             gui.heroDayText = HudText(hud.transform, "HeroDay");
             gui.interactNameText = HudText(hud.transform, "InteractName");
             gui.interactPromptText = HudText(hud.transform, "InteractPrompt");
+            gui.backpackWheel = BuildBackpackWheel(hud.transform);
+            var fogRises = new GameObject("FogRises", typeof(RectTransform));
+            fogRises.transform.SetParent(hud.transform, false);
+            fogRises.SetActive(false);
+            HudText(fogRises.transform, "Text");
+            gui.fogRises = fogRises;
             GUIManager.instance = gui;
+        }
+
+        // The game's backpack wheel: slices with a button and an icon, the chosen item's name and the held item.
+        private static BackpackWheel BuildBackpackWheel(Transform hud)
+        {
+            var go = new GameObject("BackpackWheel", typeof(RectTransform));
+            go.transform.SetParent(hud, false);
+            go.SetActive(false);
+            BackpackWheel wheel = go.AddComponent<BackpackWheel>();
+            var slices = new List<BackpackWheelSlice>();
+            for (int i = 0; i < 3; i++)
+            {
+                var sliceGo = new GameObject("Slice" + i, typeof(RectTransform));
+                sliceGo.transform.SetParent(go.transform, false);
+                BackpackWheelSlice slice = sliceGo.AddComponent<BackpackWheelSlice>();
+                slice.button = sliceGo.AddComponent<Button>();
+                var icon = new GameObject("Icon", typeof(RectTransform));
+                icon.transform.SetParent(sliceGo.transform, false);
+                slice.image = icon.AddComponent<RawImage>();
+                slices.Add(slice);
+            }
+            wheel.slices = slices.ToArray();
+            wheel.chosenItemText = HudText(go.transform, "ChosenItem");
+            var held = new GameObject("HeldItem", typeof(RectTransform));
+            held.transform.SetParent(go.transform, false);
+            wheel.currentlyHeldItem = held.AddComponent<RawImage>();
+            return wheel;
         }
 
         private static TextMeshProUGUI HudText(Transform parent, string name)

@@ -24,6 +24,10 @@ namespace PeakCompanion.Example
         private const float WalkSpeed = 3f;
         private const string LocalName = "Host";
 
+        // The host's microphone: one device at the rate the plug-in records at.
+        private const string MicDevice = "Host Microphone";
+        private const int MicRate = 16000;
+
         private static readonly BlockingCollection<string> Actions = new BlockingCollection<string>();
         private static readonly Stopwatch Clock = Stopwatch.StartNew();
         private static readonly List<(Photon.Realtime.Player Player, Character Character)> Remotes = new List<(Photon.Realtime.Player, Character)>();
@@ -31,11 +35,13 @@ namespace PeakCompanion.Example
         private static int _waitFrames;
         private static Vector3? _walkTarget;
         private static int _sentEventsSeen;
+        private static double _micPhase;
 
         private static int Main()
         {
             HostWorld.LayOutFolders(Path.Combine(Path.GetTempPath(), "PeakCompanionExample"));
             HostWorld.Build(LocalName);
+            Microphone.HostSetDevice(MicDevice);
 
             // The loader's part: a GameObject with the [BepInPlugin] class (Awake runs inside AddComponent).
             var manager = new GameObject("BepInEx_Manager");
@@ -102,8 +108,23 @@ namespace PeakCompanion.Example
             _nextFrameAt = Math.Max(_nextFrameAt + FrameSeconds, Clock.Elapsed.TotalSeconds - FrameSeconds);
 
             StepWalk();
+            FeedMicrophone();
             EngineLoop.RunFrame(FrameSeconds);
             EchoSentEvents();
+        }
+
+        // The player speaks (a 440 Hz tone) while the push-to-talk button is held: the fifth mouse button,
+        // KeyCode.Mouse4, which the plug-in's default "Mouse5" names; the microphone hears silence otherwise.
+        private static void FeedMicrophone()
+        {
+            bool speaking = Input.GetKey(KeyCode.Mouse4);
+            var samples = new float[(int)Math.Round(MicRate * FrameSeconds)];
+            for (int i = 0; i < samples.Length; i++)
+            {
+                samples[i] = speaking ? 0.3f * (float)Math.Sin(_micPhase) : 0f;
+                _micPhase += 2 * Math.PI * 440 / MicRate;
+            }
+            Microphone.HostFeed(samples);
         }
 
         private static void StepWalk()

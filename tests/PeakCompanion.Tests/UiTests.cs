@@ -128,7 +128,6 @@ namespace PeakCompanion.Tests
         {
             using (var host = new TestHost())
             {
-                BuildWheelTemplate();
                 host.Run(1f);
                 var inventory = TestHost.Companion.Inventory;
                 Item item = HoldItem(host, "Parasol");
@@ -236,37 +235,6 @@ namespace PeakCompanion.Tests
             host.Local.refs.items.EquipSlot(Optionable<byte>.Some(slot.itemSlotID));
             host.Local.data.currentItem = item;
             return item;
-        }
-
-        // The game's backpack wheel on its HUD, which the companion's wheel clones: slices with a
-        // button and an icon, the chosen-item text and the held-item icon.
-        private static void BuildWheelTemplate()
-        {
-            GUIManager gui = GUIManager.instance;
-            var go = new GameObject("BackpackWheel", typeof(RectTransform));
-            go.transform.SetParent(gui.transform, false);
-            go.SetActive(false);
-            BackpackWheel wheel = go.AddComponent<BackpackWheel>();
-            var slices = new List<BackpackWheelSlice>();
-            for (int i = 0; i < 3; i++)
-            {
-                var sliceGo = new GameObject("Slice" + i, typeof(RectTransform));
-                sliceGo.transform.SetParent(go.transform, false);
-                BackpackWheelSlice slice = sliceGo.AddComponent<BackpackWheelSlice>();
-                slice.button = sliceGo.AddComponent<Button>();
-                var icon = new GameObject("Icon", typeof(RectTransform));
-                icon.transform.SetParent(sliceGo.transform, false);
-                slice.image = icon.AddComponent<RawImage>();
-                slices.Add(slice);
-            }
-            wheel.slices = slices.ToArray();
-            var text = new GameObject("ChosenItem", typeof(RectTransform));
-            text.transform.SetParent(go.transform, false);
-            wheel.chosenItemText = text.AddComponent<TextMeshProUGUI>();
-            var held = new GameObject("HeldItem", typeof(RectTransform));
-            held.transform.SetParent(go.transform, false);
-            wheel.currentlyHeldItem = held.AddComponent<RawImage>();
-            gui.backpackWheel = wheel;
         }
     }
 }

@@ -141,6 +141,11 @@ public class Character : MonoBehaviourPun
             // The ragdoll time is over: the character gets up where it lies.
             data.isGrounded |= data.fallSeconds <= 0f;
         }
+        // A character that hangs on a wall, rope or vine is off the ground.
+        if (data.isClimbingAnything)
+        {
+            data.isGrounded = false;
+        }
         if (data.isGrounded)
         {
             data.sinceGrounded = 0f;
