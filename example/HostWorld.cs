@@ -1,6 +1,7 @@
 // The host's small world, built with the engine stand-in: the loader's folders, a level scene, ground, a wall
 // with a ledge, the local player's character with its camera and pinger, a campfire, the game's singletons and a
-// few items lying near the player (made from prefabs that the item database and the prefab lookup know).
+// few items lying near the player (made from prefabs that the item database and the prefab lookup know), the
+// hazards the game calls (a jellyfish, a tornado, a scout cannon, a charge) and the peak's end cutscene.
 using System.Collections.Generic;
 using System.IO;
 using BepInEx;
@@ -92,6 +93,57 @@ namespace PeakCompanion.Example
             BuildCamera();
 
             BuildItems(LocalCharacter.transform.position);
+            BuildHazards();
+            BuildEndCutscene(new Vector3(0f, 0f, -30f));
+        }
+
+        // Hazards the game calls: a jellyfish, a tornado and a cannon with their views, and a charge
+        // within blast reach of the player.
+        private static void BuildHazards()
+        {
+            var jelly = new GameObject("SlipperyJellyfish");
+            jelly.transform.position = new Vector3(6f, 0f, -4f);
+            jelly.AddComponent<PhotonView>();
+            jelly.AddComponent<SlipperyJellyfish>();
+            var tornado = new GameObject("Tornado");
+            tornado.transform.position = new Vector3(12f, 0f, -8f);
+            tornado.AddComponent<Tornado>();
+            var cannon = new GameObject("ScoutCannon");
+            cannon.transform.position = new Vector3(-6f, 0f, -4f);
+            cannon.AddComponent<PhotonView>();
+            cannon.AddComponent<ScoutCannon>();
+            var charge = new GameObject("Dynamite");
+            charge.transform.position = new Vector3(3f, 0f, -2f);
+            charge.AddComponent<AOE>();
+        }
+
+        // The peak's end cutscene: its boarding and final stages (inactive until played), each with
+        // one scout stand-in that the players' looks go onto.
+        private static void BuildEndCutscene(Vector3 at)
+        {
+            var root = new GameObject("PeakHandler");
+            root.transform.position = at;
+            GameObject boarding = CutsceneStage(root.transform, "EndCutscene", new Vector3(0f, 5f, 0f), out CustomizationRefs seat);
+            GameObject final = CutsceneStage(root.transform, "EndCutsceneFinal", new Vector3(0f, 5f, -20f), out CustomizationRefs finalSeat);
+            PeakHandler handler = root.AddComponent<PeakHandler>();
+            const System.Reflection.BindingFlags Private = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+            typeof(PeakHandler).GetField("endCutscene", Private).SetValue(handler, boarding);
+            typeof(PeakHandler).GetField("endCutsceneFinal", Private).SetValue(handler, final);
+            typeof(PeakHandler).GetField("cutsceneScoutRefs", Private).SetValue(handler, new[] { seat });
+            typeof(PeakHandler).GetField("finalCutsceneScoutRefs", Private).SetValue(handler, new[] { finalSeat });
+        }
+
+        private static GameObject CutsceneStage(Transform parent, string name, Vector3 localPosition, out CustomizationRefs scout)
+        {
+            var stage = new GameObject(name);
+            stage.transform.SetParent(parent, false);
+            stage.transform.localPosition = localPosition;
+            var scoutGo = new GameObject(name + "Scout");
+            scoutGo.transform.SetParent(stage.transform, false);
+            scoutGo.SetActive(false);
+            scout = scoutGo.AddComponent<CustomizationRefs>();
+            stage.SetActive(false);
+            return stage;
         }
 
         private static void BuildTerrain()

@@ -402,6 +402,14 @@ namespace PeakCompanion.Example
                 ["time"] = Math.Round(Time.time, 2),
                 ["player"] = local != null ? Vec(local.transform.position) : null,
             };
+            if (local != null && local.data != null)
+            {
+                CharacterAfflictions a = local.refs.afflictions;
+                json["playerView"] = local.photonView.ViewID;
+                json["playerStamina"] = Math.Round(local.data.currentStamina, 3);
+                json["playerWeight"] = a != null ? Math.Round(a.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Weight), 4) : 0;
+                json["playerHot"] = a != null ? Math.Round(a.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Hot), 4) : 0;
+            }
             if (companion != null)
             {
                 json["companion"] = Vec(companion.transform.position);
