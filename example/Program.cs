@@ -424,7 +424,41 @@ namespace PeakCompanion.Example
             {
                 json["companion"] = null;
             }
+            json["remotes"] = RemoteCompanions();
             Console.WriteLine(json.ToString(Formatting.None));
+        }
+
+        // The teammates' companions as this client shows them (PhotonSync's RemoteCompanionProxy for each actor,
+        // internal to the plug-in, so read by reflection): whether the actor's capability handshake came in,
+        // where the proxy is, its speaker name, its last bubble text and its last emote.
+        private static JArray RemoteCompanions()
+        {
+            var list = new JArray();
+            var sync = PeakCompanion.Network.PhotonSync.Instance;
+            const BindingFlags field = BindingFlags.Instance | BindingFlags.NonPublic;
+            if (sync == null || !(typeof(PeakCompanion.Network.PhotonSync).GetField("_remotes", field)?.GetValue(sync) is System.Collections.IDictionary remotes))
+            {
+                return list;
+            }
+            foreach (System.Collections.DictionaryEntry entry in remotes)
+            {
+                var proxy = entry.Value as MonoBehaviour;
+                if (proxy == null)
+                {
+                    continue;
+                }
+                var bubble = proxy.GetType().GetField("_bubble", field)?.GetValue(proxy) as PeakCompanion.UI.WorldBubbleUI;
+                list.Add(new JObject
+                {
+                    ["actor"] = (int)entry.Key,
+                    ["handshake"] = sync.IsActorModded((int)entry.Key, PeakCompanion.Network.PhotonSync.AllCapabilities),
+                    ["position"] = Vec(proxy.transform.position),
+                    ["speaker"] = bubble != null ? typeof(PeakCompanion.UI.WorldBubbleUI).GetField("_speakerName", field)?.GetValue(bubble) as string : null,
+                    ["bubble"] = bubble?.CurrentText,
+                    ["emote"] = proxy.GetType().GetField("_activeEmote", field)?.GetValue(proxy) as string,
+                });
+            }
+            return list;
         }
 
         // CompanionController.ActiveInstance (internal to the plug-in's assembly, so read by reflection).

@@ -25,8 +25,9 @@ public static class InputKeyHelper
         string s = raw.Trim();
 
         // User-facing names count mouse buttons from 1 while KeyCode counts from 0. So "Mouse4"
-        // maps to Mouse3, "Mouse5" to Mouse4 and "Mouse3" to Mouse2. These aliases must be checked
-        // before Enum.TryParse, which would read "Mouse4" as KeyCode.Mouse4.
+        // maps to Mouse3, "Mouse5" to Mouse4, "Mouse6" to Mouse5, "Mouse7" to Mouse6 and "Mouse3"
+        // to Mouse2. These aliases must be checked before Enum.TryParse, which would read "Mouse4"
+        // as KeyCode.Mouse4.
         if (s.Equals("Mouse4", System.StringComparison.OrdinalIgnoreCase) ||
             s.Equals("XButton1", System.StringComparison.OrdinalIgnoreCase) ||
             s.Equals("MouseBack", System.StringComparison.OrdinalIgnoreCase))
@@ -36,6 +37,11 @@ public static class InputKeyHelper
             s.Equals("XButton2", System.StringComparison.OrdinalIgnoreCase) ||
             s.Equals("MouseForward", System.StringComparison.OrdinalIgnoreCase))
             return UnityEngine.KeyCode.Mouse4;
+
+        if (s.Equals("Mouse6", System.StringComparison.OrdinalIgnoreCase))
+            return UnityEngine.KeyCode.Mouse5;
+        if (s.Equals("Mouse7", System.StringComparison.OrdinalIgnoreCase))
+            return UnityEngine.KeyCode.Mouse6;
 
         if (s.Equals("MiddleMouse", System.StringComparison.OrdinalIgnoreCase) ||
             s.Equals("Mouse3", System.StringComparison.OrdinalIgnoreCase))
@@ -58,6 +64,8 @@ public static class InputKeyHelper
         {
             UnityEngine.KeyCode.Mouse3 => "Mouse4",
             UnityEngine.KeyCode.Mouse4 => "Mouse5",
+            UnityEngine.KeyCode.Mouse5 => "Mouse6",
+            UnityEngine.KeyCode.Mouse6 => "Mouse7",
             UnityEngine.KeyCode.Mouse2 => "MiddleMouse",
             _ => key.ToString(),
         };

@@ -16,6 +16,8 @@ namespace PeakCompanion.Tests
     {
         private const byte EventCode = 189;
 
+        // The capability handshake (SubType 11) comes back as the teammate's, a proxy appears for it at the
+        // companion's pose (SubType 1), and what the companion says and does shows on it (SubTypes 2 and 3).
         [Fact]
         public void JoinedTeammateGetsHandshakeProxyPoseBubbleAndEmote()
         {
@@ -39,8 +41,8 @@ namespace PeakCompanion.Tests
             }
         }
 
-        // The bridge hands PhotonSync the spoken WAV: it goes out as IMA-ADPCM chunks and the teammate's proxy
-        // plays the reassembled clip at the broadcast rate.
+        // The bridge hands PhotonSync the spoken WAV (mono 24 kHz, as the app sends it): it goes out as IMA-ADPCM
+        // chunks (SubType 8) and the teammate's proxy plays the reassembled tone at the broadcast rate.
         [Fact]
         public void CompanionVoiceReachesTheTeammatesProxyAsChunks()
         {
