@@ -317,6 +317,8 @@ namespace PeakCompanion.Core
                 _moveMode = "follow";
                 _moveModeUntil = 0f;
             }
+            // The MoveMode state lasts as long as a mode other than follow.
+            if (_moveMode == "follow" && _interactionState == CompanionInteractionState.MoveMode) _interactionState = CompanionInteractionState.Hovering;
 
             Vector3 playerVelocity = local.data.avarageVelocity;
             playerVelocity.y = 0f;
