@@ -180,6 +180,7 @@ namespace PeakCompanion.Example
         {
             var game = new GameObject("GameManagers");
             game.AddComponent<RunManager>();
+            game.AddComponent<Peak.Quicksave>();
             MapHandler map = game.AddComponent<MapHandler>();
             map.segments = new[] { new MapSegment { biome = Biome.BiomeType.Shore, segmentCampfire = campfire } };
             map.currentSegment = 0;
