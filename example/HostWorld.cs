@@ -15,8 +15,9 @@ namespace PeakCompanion.Example
 {
     internal static class HostWorld
     {
-        // The stand-in world's layers (see HelperFunctions.GetMask): 0 default ground, 6 terrain.
+        // The stand-in world's layers (see HelperFunctions.GetMask): 0 default ground, 6 terrain, 9 characters.
         private const int TerrainLayer = 6;
+        private const int CharacterLayer = 9;
 
         public const string LevelScene = "Level_1";
 
@@ -148,8 +149,9 @@ namespace PeakCompanion.Example
 
         private static void BuildTerrain()
         {
-            // Ground: its top at y = 0.
-            Box("Ground", new Vector3(0f, -0.5f, 0f), new Vector3(200f, 1f, 200f), 0);
+            // Ground: its top at y = 0, up to the wall's foot and on behind the cliff.
+            Box("Ground", new Vector3(0f, -0.5f, -46f), new Vector3(200f, 1f, 108f), 0);
+            Box("GroundBeyond", new Vector3(0f, -0.5f, 58f), new Vector3(200f, 1f, 84f), 0);
             // A wall 6 m high whose top is a 2 m deep ledge in front of a taller cliff.
             Box("Wall", new Vector3(0f, 3f, 9f), new Vector3(10f, 6f, 2f), TerrainLayer);
             Box("Cliff", new Vector3(0f, 6f, 13f), new Vector3(10f, 12f, 6f), TerrainLayer);
@@ -261,6 +263,12 @@ namespace PeakCompanion.Example
             BodyPart(go.transform, BodypartType.Head, new Vector3(0f, 1.6f, 0f));
             BodyPart(go.transform, BodypartType.Hand_L, new Vector3(-0.4f, 1.1f, 0.1f));
             BodyPart(go.transform, BodypartType.Hand_R, new Vector3(0.4f, 1.1f, 0.1f));
+            // The body that thrown items hit, on the characters' layer.
+            go.layer = CharacterLayer;
+            var body = go.AddComponent<CapsuleCollider>();
+            body.center = new Vector3(0f, 1f, 0f);
+            body.height = 1.8f;
+            body.radius = 0.35f;
             return character;
         }
 
@@ -294,7 +302,8 @@ namespace PeakCompanion.Example
                 ItemPrefab(prefabs.transform, "BananaPeel", "Banana Peel", 2, Item.ItemTags.None, typeof(BananaPeel)),
                 ItemPrefab(prefabs.transform, "Parasol", "Parasol", 3, Item.ItemTags.Tool, typeof(Parasol)),
                 ItemPrefab(prefabs.transform, "RescueHook", "Rescue Hook", 4, Item.ItemTags.Tool, typeof(RescueHook)),
-                ItemPrefab(prefabs.transform, "BlowDart", "Blowdart", 5, Item.ItemTags.Weapon, typeof(Action_RaycastDart))
+                ItemPrefab(prefabs.transform, "BlowDart", "Blowdart", 5, Item.ItemTags.Weapon, typeof(Action_RaycastDart)),
+                ItemPrefab(prefabs.transform, "Lantern", "Lantern", 6, Item.ItemTags.None, typeof(Lantern))
             };
             for (int i = 0; i < made.Count; i++)
             {

@@ -181,7 +181,8 @@ public class CharacterStats : MonoBehaviour
 
     public bool IsInitialized = true;
 
-    public float heightInMeters => transform.position.y * unitsToMeters;
+    // The altitude of the character's centre (its body, not its feet).
+    public float heightInMeters => (TryGetComponent(out Character character) ? character.Center.y : transform.position.y) * unitsToMeters;
 }
 
 public class CharacterCustomization : MonoBehaviour
