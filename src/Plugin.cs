@@ -19,8 +19,8 @@ namespace PeakCompanion
     /// <summary>
     /// 插件壳：BepInEx 创建它，它按依赖顺序创建伴侣的各个部分，并在每帧驱动状态推送、桥接队列与语音 HUD。
     /// The static members are the hooks that the Harmony patches and the settings panel call.
-    /// Every hook checks for null and never throws, because several patches call it without a
-    /// try/catch.
+    /// Every hook does nothing (or answers false) while the plug-in or the part it reaches is
+    /// missing, since patches may run before the start or after the end.
     /// </summary>
     [BepInPlugin(GUID, NAME, VERSION)]
     public sealed class Plugin : BaseUnityPlugin
@@ -45,9 +45,6 @@ namespace PeakCompanion
         private NativeVoiceHudUI _voiceHud;
         private Harmony _harmony;
         private float _nextStatePushAt;
-        private bool _languageDirty;
-        private bool _audioNameDirty;
-        private bool _visualDirty;
 
         private void Awake()
         {
@@ -129,7 +126,6 @@ namespace PeakCompanion
 
         private void Update()
         {
-            ApplyConfigChanges();
             _router?.DrainInbound();
 
             if (_router != null && Time.unscaledTime >= _nextStatePushAt)
@@ -218,30 +214,10 @@ namespace PeakCompanion
         private void OnSettingChanged(object sender, SettingChangedEventArgs e)
         {
             ConfigEntryBase s = e.ChangedSetting;
-            if (s == _config.UiLanguage) _languageDirty = true;
-            else if (s == _config.CompanionName || s == _config.EnableVoiceOutput || s == _config.VoiceOutputVolume) _audioNameDirty = true;
+            if (s == _config.UiLanguage) Loc.Mode = _config.UiLanguage.Value;
+            else if (s == _config.CompanionName || s == _config.EnableVoiceOutput || s == _config.VoiceOutputVolume) _companion?.ApplyAudioAndNameConfig();
             else if (s == _config.VisualMode || s == _config.GlbFileName || s == _config.CompanionScale
-                || s == _config.Live2DBubblePlacement) _visualDirty = true;
-            ApplyConfigChanges();
-        }
-
-        private void ApplyConfigChanges()
-        {
-            if (_languageDirty)
-            {
-                _languageDirty = false;
-                Loc.Mode = _config.UiLanguage.Value;
-            }
-            if (_audioNameDirty)
-            {
-                _audioNameDirty = false;
-                _companion?.ApplyAudioAndNameConfig();
-            }
-            if (_visualDirty)
-            {
-                _visualDirty = false;
-                _companion?.ReloadVisualFromConfig();
-            }
+                || s == _config.Live2DBubblePlacement) _companion?.ReloadVisualFromConfig();
         }
 
         // ═══ Hooks called by the patches ═══

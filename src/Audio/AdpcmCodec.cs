@@ -10,8 +10,8 @@ namespace PeakCompanion.Audio;
 public static class AdpcmCodec
 {
     /// <summary>每个 Photon 语音分片的字节数（与 PhotonSync 的分片大小一致）。</summary>
-    public const int ChunkBytes = 8192;
-    public const int HeaderBytes = 4;
+    private const int ChunkBytes = 8192;
+    private const int HeaderBytes = 4;
 
     private static readonly int[] IndexTable =
     {

@@ -29,8 +29,6 @@ public sealed class CompanionSfxSynth : MonoBehaviour
     private bool _enabled = true;
     private float _volume = 0.85f;
 
-    public bool IsEnabled => _enabled;
-
     /// <summary>
     /// pluginDir 为 null 时（远端伴侣代理）同样可用：音效全部在代码里合成，不读取文件。
     /// </summary>
@@ -117,20 +115,16 @@ public sealed class CompanionSfxSynth : MonoBehaviour
 
     /// <summary>
     /// 把音源接到游戏自己的混音器分组（优先名字含 SFX 的分组），这样游戏音量设置对伴侣同样生效。
-    /// 找不到时返回 false，音源直接输出。
+    /// 找不到时音源直接输出。
     /// </summary>
-    public static bool TryBindGameMixer(AudioSource src)
+    public static void TryBindGameMixer(AudioSource src)
     {
-        if (src == null)
-            return false;
-        if (src.outputAudioMixerGroup != null)
-            return true;
+        if (src == null || src.outputAudioMixerGroup != null)
+            return;
 
         AudioMixerGroup group = ResolveGameMixerGroup();
-        if (group == null)
-            return false;
-        src.outputAudioMixerGroup = group;
-        return true;
+        if (group != null)
+            src.outputAudioMixerGroup = group;
     }
 
     private static AudioMixerGroup ResolveGameMixerGroup()

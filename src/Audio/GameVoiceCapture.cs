@@ -21,10 +21,10 @@ namespace PeakCompanion.Audio;
 public sealed class GameVoiceCapture : MonoBehaviour
 {
     /// <summary>上传给桌宠的 WAV 采样率（与 VoiceUtterancePayload 默认值一致）。</summary>
-    public const int UploadSampleRate = 16000;
+    private const int UploadSampleRate = 16000;
 
     /// <summary>按住不足这个时长算“轻按”。</summary>
-    public const float QuickTapMaxSec = 0.35f;
+    private const float QuickTapMaxSec = 0.35f;
 
     private const int MicClipLengthSec = 10;
     private const float SpeechRmsThreshold = 0.02f;
@@ -84,8 +84,6 @@ public sealed class GameVoiceCapture : MonoBehaviour
 
     /// <summary>本地短反馈，交给 NativeVoiceHudUI.OnLocalPttCue。</summary>
     public event Action<PttLocalCue> LocalCueRaised;
-
-    public static GameVoiceCapture Instance => _instance;
 
     /// <summary>最近一次上传语音的说话人（"玩家" 或 "队友#N"）。</summary>
     public string LastSpeakerName { get; private set; } = string.Empty;
@@ -210,15 +208,7 @@ public sealed class GameVoiceCapture : MonoBehaviour
             // 主线程停顿时最多积压 20 秒，之后丢弃新数据。
             if (track.Pending.Count > _outputSampleRate * 20)
                 return;
-            int frames = data.Length / channels;
-            for (int f = 0; f < frames; f++)
-            {
-                float sum = 0f;
-                int baseIdx = f * channels;
-                for (int c = 0; c < channels; c++)
-                    sum += data[baseIdx + c];
-                track.Pending.Add(sum / channels);
-            }
+            track.Pending.AddRange(AdpcmCodec.Downmix(data, channels));
         }
     }
 
@@ -303,7 +293,7 @@ public sealed class GameVoiceCapture : MonoBehaviour
         if (mono == null || mono.Length == 0)
             return;
 
-        float rms = Rms(mono, 0, mono.Length);
+        float rms = Rms(mono);
         _currentPttLevel = LevelFromRms(rms);
         if (rms >= HeardRmsThreshold)
             _hasHeardPttAudio = true;
@@ -484,7 +474,7 @@ public sealed class GameVoiceCapture : MonoBehaviour
     /// <summary>按距离挑出最近的若干队友音轨（在 TeammateVoiceMaxDistance 内，最多 MaxActiveTeammateVoiceTracks 轨）。</summary>
     private void RefreshTeammateTracks()
     {
-        Character local = Character.localCharacter;
+        Character local = StateSampler.TryGetLocalCharacter();
         if (local == null)
         {
             lock (TrackLock)
@@ -708,14 +698,14 @@ public sealed class GameVoiceCapture : MonoBehaviour
         return AdpcmCodec.Downmix(buf, channels);
     }
 
-    private static float Rms(float[] samples, int start, int count)
+    private static float Rms(IReadOnlyList<float> samples)
     {
-        if (count <= 0)
+        if (samples.Count == 0)
             return 0f;
         double sum = 0.0;
-        for (int i = start; i < start + count; i++)
+        for (int i = 0; i < samples.Count; i++)
             sum += samples[i] * samples[i];
-        return (float)Math.Sqrt(sum / count);
+        return (float)Math.Sqrt(sum / samples.Count);
     }
 
     /// <summary>-50 dBFS → 0，-10 dBFS → 1。</summary>
@@ -783,10 +773,7 @@ public sealed class GameVoiceCapture : MonoBehaviour
 
         private void ProcessFrame(int rate, List<float[]> completed)
         {
-            double sum = 0.0;
-            for (int i = 0; i < _frame.Count; i++)
-                sum += _frame[i] * _frame[i];
-            bool speech = Math.Sqrt(sum / _frame.Count) >= SpeechRmsThreshold;
+            bool speech = Rms(_frame) >= SpeechRmsThreshold;
             float frameSec = _frame.Count / (float)rate;
 
             if (!_inSpeech)

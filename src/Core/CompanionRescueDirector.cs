@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using BepInEx.Logging;
 using PeakCompanion.Config;
 using PeakCompanion.UI;
@@ -45,9 +44,6 @@ namespace PeakCompanion.Core
             Declined,
             TimedOut
         }
-
-        private static readonly FieldInfo? IsInvincibleField =
-            typeof(CharacterData).GetField("isInvincible", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
 
         private CompanionConfig _config = null!;
         private CompanionController _owner = null!;
@@ -389,8 +385,8 @@ namespace PeakCompanion.Core
             _gripGo = new GameObject("PeakCompanion_GripHandle");
             _gripGo.transform.position = handlePos;
             _gripHandle = _gripGo.AddComponent<ClimbHandle>();
+            // The tag's label stays blank, so the name patch shows "{0}'s Hand" in the current language.
             _gripTag = _gripGo.AddComponent<CompanionGripTag>();
-            _gripTag.DisplayLabel = Loc.F("{0}的手", "{0}'s Hand", Loc.Name);
             _gripAnchorGo = new GameObject("PeakCompanion_GripAnchor");
             // The player's centre hangs 0.85 m under the grip.
             _gripBasePos = handlePos - Vector3.up * 0.85f;
@@ -944,7 +940,8 @@ namespace PeakCompanion.Core
 
         private CollapseDiagnosisDto Diagnose(Character local, out AfflictionSnapshot aff)
         {
-            aff = ReadAfflictions(local);
+            CharacterAfflictions? afflictions = local.refs != null ? local.refs.afflictions : null;
+            aff = afflictions != null ? StateSampler.ReadAfflictions(afflictions) : new AfflictionSnapshot();
             float permanentSum = FallLethalityEstimator.ComputePermanentStatusSum(local);
             float tempSum = Mathf.Max(0f, aff.StatusSum - permanentSum);
             return StatusTrendAnalyzer.Shared.BuildCollapseDiagnosis(local, aff, permanentSum, tempSum);
@@ -1225,11 +1222,11 @@ namespace PeakCompanion.Core
             }
 
             float invincibleSec = CompanionBalancePolicy.Resolve(_config).SacrificeInvincibilitySec;
-            if (invincibleSec > 0f && IsInvincibleField != null)
+            if (invincibleSec > 0f && FallLethalityEstimator.IsInvincibleField != null)
             {
                 try
                 {
-                    IsInvincibleField.SetValue(local.data, true);
+                    FallLethalityEstimator.IsInvincibleField.SetValue(local.data, true);
                     _invincibleUntil = Time.unscaledTime + invincibleSec;
                 }
                 catch
@@ -1263,7 +1260,7 @@ namespace PeakCompanion.Core
             _invincibleUntil = -1f;
             try
             {
-                IsInvincibleField?.SetValue(local.data, false);
+                FallLethalityEstimator.IsInvincibleField?.SetValue(local.data, false);
             }
             catch
             {
@@ -1367,28 +1364,6 @@ namespace PeakCompanion.Core
             }
         }
 
-        private static AfflictionSnapshot ReadAfflictions(Character local)
-        {
-            var a = new AfflictionSnapshot();
-            CharacterAfflictions? aff = local.refs != null ? local.refs.afflictions : null;
-            if (aff == null)
-            {
-                return a;
-            }
-            a.Injury = Round3(aff.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury));
-            a.Hunger = Round3(aff.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Hunger));
-            a.Cold = Round3(aff.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Cold));
-            a.Poison = Round3(aff.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Poison));
-            a.Hot = Round3(aff.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Hot));
-            a.Drowsy = Round3(aff.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Drowsy));
-            a.Curse = Round3(aff.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Cursed));
-            a.Weight = Round3(aff.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Weight));
-            a.Thorns = Round3(aff.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Thorns));
-            a.Spores = Round3(aff.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Spores));
-            a.StatusSum = Round3(aff.statusSum);
-            return a;
-        }
-
         private static float ReadAltitude(Character ch)
         {
             try
@@ -1409,6 +1384,5 @@ namespace PeakCompanion.Core
 
         private static float Round1(float v) => (float)Math.Round(v, 1);
         private static float Round2(float v) => (float)Math.Round(v, 2);
-        private static float Round3(float v) => (float)Math.Round(v, 3);
     }
 }

@@ -30,7 +30,7 @@ public static class FallLethalityEstimator
                                                                    System.Reflection.BindingFlags.Public |
                                                                    System.Reflection.BindingFlags.NonPublic);
 
-    private static readonly System.Reflection.FieldInfo IsInvincibleField =
+    internal static readonly System.Reflection.FieldInfo IsInvincibleField =
         typeof(CharacterData).GetField("isInvincible", System.Reflection.BindingFlags.Instance |
                                                        System.Reflection.BindingFlags.Public |
                                                        System.Reflection.BindingFlags.NonPublic);

@@ -497,7 +497,7 @@ namespace PeakCompanion.Core
             return p;
         }
 
-        private static AfflictionSnapshot ReadAfflictions(CharacterAfflictions aff)
+        internal static AfflictionSnapshot ReadAfflictions(CharacterAfflictions aff)
         {
             var a = new AfflictionSnapshot();
             a.Injury  = Round3(SafeGetStatus(aff, CharacterAfflictions.STATUSTYPE.Injury));
