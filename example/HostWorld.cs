@@ -1,7 +1,7 @@
 // The host's small world, built with the engine stand-in: the loader's folders, a level scene, ground, a wall
 // with a ledge, the local player's character with its camera and pinger, a campfire, the game's singletons and a
 // few items lying near the player (made from prefabs that the item database and the prefab lookup know), the
-// hazards the game calls (a jellyfish, a tornado, a scout cannon, a charge) and the peak's end cutscene.
+// hazards the game calls (a jellyfish, a tumbleweed, a tornado, a scout cannon, a charge) and the peak's end cutscene.
 using System.Collections.Generic;
 using System.IO;
 using BepInEx;
@@ -93,13 +93,13 @@ namespace PeakCompanion.Example
             LocalCharacter.gameObject.AddComponent<PointPinger>();
             BuildCamera();
 
-            BuildItems(LocalCharacter.transform.position);
             BuildHazards();
+            BuildItems(LocalCharacter.transform.position);
             BuildEndCutscene(new Vector3(0f, 0f, -30f));
         }
 
-        // Hazards the game calls: a jellyfish, a tornado and a cannon with their views, and a charge
-        // within blast reach of the player.
+        // Hazards the game calls: a jellyfish, a tornado and a cannon with their views, a tumbleweed at rest
+        // (made before the items: the first rigidbody), and a charge within blast reach of the player.
         private static void BuildHazards()
         {
             var jelly = new GameObject("SlipperyJellyfish");
@@ -113,6 +113,11 @@ namespace PeakCompanion.Example
             cannon.transform.position = new Vector3(-6f, 0f, -4f);
             cannon.AddComponent<PhotonView>();
             cannon.AddComponent<ScoutCannon>();
+            var weed = new GameObject("TumbleWeed");
+            weed.transform.position = new Vector3(0f, 0.4f, -5f);
+            weed.AddComponent<SphereCollider>().radius = 0.4f;
+            weed.AddComponent<Rigidbody>();
+            weed.AddComponent<TumbleWeed>();
             var charge = new GameObject("Dynamite");
             charge.transform.position = new Vector3(3f, 0f, -2f);
             charge.AddComponent<AOE>();
@@ -291,7 +296,8 @@ namespace PeakCompanion.Example
             go.AddComponent<MainCameraMovement>();
         }
 
-        // Prefabs under an inactive root (they never wake); the world's items are their clones.
+        // Prefabs under an inactive root (they never wake); the world's items are their clones, a bonkable rock
+        // first (the first item).
         private static void BuildItems(Vector3 near)
         {
             var prefabs = new GameObject("ItemPrefabs");
@@ -305,6 +311,7 @@ namespace PeakCompanion.Example
                 ItemPrefab(prefabs.transform, "BlowDart", "Blowdart", 5, Item.ItemTags.Weapon, typeof(Action_RaycastDart)),
                 ItemPrefab(prefabs.transform, "Lantern", "Lantern", 6, Item.ItemTags.None, typeof(Lantern))
             };
+            Object.Instantiate(ItemPrefab(prefabs.transform, "Rock", "Rock", 7, Item.ItemTags.None, typeof(Bonkable)), near + new Vector3(2.5f, 0.15f, 0f), Quaternion.identity);
             for (int i = 0; i < made.Count; i++)
             {
                 Vector3 at = near + new Vector3(1.5f + 0.8f * i, 0.15f, 1.5f);
