@@ -1,6 +1,7 @@
 // The host's part: lays out the loader's folders, builds a small world, creates the plug-in as the loader does
 // and runs frames at 60 Hz in real time, reading host actions from standard input, one a line (see README.md):
-//   wait SECONDS | key NAME | hold NAME | release NAME | move X Y Z | join NAME | call TYPE.METHOD ARGS... | dump | quit
+//   wait SECONDS | key NAME | hold NAME | release NAME | move X Y Z | join NAME | call TYPE.METHOD ARGS... | click NAME
+//   | dump | quit
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -223,6 +224,9 @@ namespace PeakCompanion.Example
                     case "call":
                         Call(parts[1], parts.Skip(2).ToArray());
                         break;
+                    case "click":
+                        Click(string.Join(" ", parts.Skip(1)));
+                        break;
                     case "dump":
                         Dump();
                         break;
@@ -310,7 +314,7 @@ namespace PeakCompanion.Example
             MethodInfo[] candidates = type.GetMethods(flags).Where(m => m.Name == methodName && !m.ContainsGenericParameters).ToArray();
             MethodInfo method = candidates.FirstOrDefault(m => m.GetParameters().Length == args.Length)
                 ?? candidates.FirstOrDefault(m => m.GetParameters().Length > args.Length
-                    && m.GetParameters().Skip(args.Length).All(p => p.HasDefaultValue))
+                    && m.GetParameters().Skip(args.Length).All(p => p.HasDefaultValue || p.IsOut))
                 ?? throw new ArgumentException($"no method {methodName} on {type.Name} taking {args.Length} argument(s)");
 
             object instance = null;
@@ -322,7 +326,7 @@ namespace PeakCompanion.Example
             object[] values = new object[ps.Length];
             for (int i = 0; i < ps.Length; i++)
             {
-                values[i] = i < args.Length ? Convert(args[i], ps[i].ParameterType) : ps[i].DefaultValue;
+                values[i] = i < args.Length ? Convert(args[i], ps[i].ParameterType) : ps[i].IsOut ? null : ps[i].DefaultValue;
             }
             object result = method.Invoke(instance, values);
             if (method.ReturnType != typeof(void))
@@ -350,6 +354,7 @@ namespace PeakCompanion.Example
         private static object Convert(string text, Type type)
         {
             if (type == typeof(string)) return text;
+            if (text == "null" && !type.IsValueType) return null;
             if (type == typeof(bool)) return bool.Parse(text);
             if (type.IsEnum) return Enum.Parse(type, text, true);
             if (type == typeof(Vector3))
@@ -393,6 +398,35 @@ namespace PeakCompanion.Example
         private static float ParseFloat(string text) => float.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture);
 
         // One JSON line: the time, the player's and the companion's positions, their distance and the companion's state.
+        // The player points at the shown UI control named or labelled so and clicks it: the pointer enters it,
+        // then the left click goes to its button, or else to the first click handler above it.
+        private static void Click(string label)
+        {
+            GameObject target = UnityEngine.Object.FindObjectsByType<RectTransform>(FindObjectsSortMode.None)
+                .Select(r => r.gameObject)
+                .Where(g => g.activeInHierarchy && (g.GetComponent<UnityEngine.UI.Selectable>() != null || g.GetComponent<UnityEngine.EventSystems.IPointerClickHandler>() != null))
+                .FirstOrDefault(g => g.name == label || g.GetComponentInChildren<TMPro.TMP_Text>(false)?.text == label)
+                ?? throw new ArgumentException("no control shown named or labelled " + label);
+            var pointer = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current)
+            {
+                button = UnityEngine.EventSystems.PointerEventData.InputButton.Left
+            };
+            target.GetComponentInParent<UnityEngine.EventSystems.IPointerEnterHandler>()?.OnPointerEnter(pointer);
+            UnityEngine.UI.Button button = target.GetComponentInParent<UnityEngine.UI.Button>();
+            if (button == null)
+            {
+                target.GetComponentInParent<UnityEngine.EventSystems.IPointerClickHandler>()?.OnPointerClick(pointer);
+            }
+            else if (button.interactable)
+            {
+                button.onClick.Invoke();
+            }
+            else
+            {
+                Console.WriteLine("! " + label + " is locked");
+            }
+        }
+
         private static void Dump()
         {
             Character local = HostWorld.LocalCharacter;
@@ -409,6 +443,7 @@ namespace PeakCompanion.Example
                 json["playerStamina"] = Math.Round(local.data.currentStamina, 3);
                 json["playerWeight"] = a != null ? Math.Round(a.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Weight), 4) : 0;
                 json["playerHot"] = a != null ? Math.Round(a.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Hot), 4) : 0;
+                json["playerItem"] = local.data.currentItem != null ? local.data.currentItem.UIData.itemName : null;
             }
             if (companion != null)
             {

@@ -170,7 +170,6 @@ namespace PeakCompanion.Tests
                 .First(i => i.name.StartsWith(prefabName + "(", StringComparison.Ordinal));
             Assert.True(host.Local.player.AddItem(item.itemID, null, out ItemSlot slot));
             host.Local.refs.items.EquipSlot(Optionable<byte>.Some(slot.itemSlotID));
-            host.Local.data.currentItem = item;
             Assert.True(TestHost.Companion.Inventory.TryStoreFromPlayer(host.Local, out string message), message);
         }
 

@@ -158,7 +158,6 @@ namespace PeakCompanion.Tests
                 Item held = System.Array.Find(Object.FindObjectsByType<Item>(FindObjectsSortMode.None), i => i.name.StartsWith("Parasol"));
                 local.player.AddItem(held.itemID, null, out ItemSlot slot);
                 local.refs.items.EquipSlot(Zorro.Core.Optionable<byte>.Some(slot.itemSlotID));
-                local.data.currentItem = held;
                 var bag = TestHost.Companion.Inventory;
                 Assert.True(bag.TryStoreFromPlayer(local, out string message), message);
 
@@ -211,7 +210,6 @@ namespace PeakCompanion.Tests
                 Character local = host.Local;
                 local.player.AddItem(held.itemID, null, out ItemSlot slot);
                 local.refs.items.EquipSlot(Zorro.Core.Optionable<byte>.Some(slot.itemSlotID));
-                local.data.currentItem = held;
                 var bag = TestHost.Companion.Inventory;
                 Assert.True(bag.TryStoreFromPlayer(local, out string message), message);
                 int from = PhotonNetwork.SentEvents.Count;

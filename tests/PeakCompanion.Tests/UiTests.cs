@@ -163,6 +163,7 @@ namespace PeakCompanion.Tests
                 ItemSlot back = host.Local.player.itemSlots.Single(s => !s.IsEmpty());
                 Assert.Equal(item.itemID, back.prefab.itemID);
                 Assert.Equal(back.itemSlotID, host.Local.refs.items.currentSelectedSlot.Value);
+                Assert.Equal(item.itemID, host.Local.data.currentItem.itemID);
             }
         }
 
@@ -233,7 +234,6 @@ namespace PeakCompanion.Tests
                 .First(i => i.name.StartsWith(prefabName + "(", StringComparison.Ordinal));
             Assert.True(host.Local.player.AddItem(item.itemID, null, out ItemSlot slot));
             host.Local.refs.items.EquipSlot(Optionable<byte>.Some(slot.itemSlotID));
-            host.Local.data.currentItem = item;
             return item;
         }
     }

@@ -151,15 +151,33 @@ public class CharacterItems : MonoBehaviour
     public float throwChargeLevel;
     public Optionable<byte> currentSelectedSlot;
 
-    // Selects the inventory slot whose item goes in hand (None: empty hands).
+    // Selects the inventory slot whose item goes in hand: the item held before leaves the hand, and a copy of
+    // the slot's item with the slot's data is held in front of the character (None or an empty slot: empty hands).
     public void EquipSlot(Optionable<byte> slotID)
     {
         currentSelectedSlot = slotID;
         Character character = GetComponent<Character>();
-        if (slotID.IsNone && character != null && character.data != null)
+        if (character == null || character.data == null)
         {
-            character.data.currentItem = null;
+            return;
         }
+        if (character.data.currentItem != null)
+        {
+            Destroy(character.data.currentItem.gameObject);
+        }
+        character.data.currentItem = null;
+        ItemSlot slot = slotID.IsNone || character.player == null ? null : character.player.GetItemSlot(slotID.Value);
+        if (slot == null || slot.IsEmpty())
+        {
+            return;
+        }
+        Item held = Instantiate(slot.prefab, character.transform);
+        held.transform.localPosition = new Vector3(0.25f, 1.1f, 0.45f);
+        held.data = slot.data;
+        held.itemState = ItemState.Held;
+        held.holderCharacter = character;
+        held.SetKinematic(true);
+        character.data.currentItem = held;
     }
 
     [PunRPC]
