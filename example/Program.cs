@@ -397,7 +397,6 @@ namespace PeakCompanion.Example
 
         private static float ParseFloat(string text) => float.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture);
 
-        // One JSON line: the time, the player's and the companion's positions, their distance and the companion's state.
         // The player points at the shown UI control named or labelled so and clicks it: the pointer enters it,
         // then the left click goes to its button, or else to the first click handler above it.
         private static void Click(string label)
@@ -427,6 +426,7 @@ namespace PeakCompanion.Example
             }
         }
 
+        // One JSON line: the time, the player's and the companion's positions, their distance and the companion's state.
         private static void Dump()
         {
             Character local = HostWorld.LocalCharacter;

@@ -50,7 +50,6 @@ namespace PeakCompanion.Tests
                     case "thrown_item":
                         // A rock the teammate threw 5 s ago (past the nearby-item guess, within the
                         // hit's credit) flies into the player.
-                        GiveBody(local);
                         Item rock = MakeItem("Rock", local.Center + new Vector3(2f, 0f, 0f), typeof(Bonkable));
                         rock.rig.isKinematic = true;
                         rock.RPC_SetThrownData(mate.photonView.ViewID, 1f);
@@ -84,7 +83,6 @@ namespace PeakCompanion.Tests
                         host.Run(0.2f);
                         break;
                     case "tumbleweed":
-                        GiveBody(local);
                         var weed = new GameObject("TumbleWeed");
                         weed.transform.position = local.Center + new Vector3(1.5f, 0f, 0f);
                         weed.AddComponent<SphereCollider>().radius = 0.4f;
@@ -166,14 +164,10 @@ namespace PeakCompanion.Tests
             using (var app = AppClient.Connect(host))
             {
                 host.Run(0.5f);
-                var root = new GameObject("PeakHandler");
-                GameObject seatStage = Stage(root, "EndCutscene", new Vector3(30f, 5f, 30f), out CustomizationRefs seat);
-                GameObject finalStage = Stage(root, "EndCutsceneFinal", new Vector3(-30f, 5f, 30f), out CustomizationRefs final);
-                PeakHandler handler = root.AddComponent<PeakHandler>();
-                SetField(handler, "endCutscene", seatStage);
-                SetField(handler, "endCutsceneFinal", finalStage);
-                SetField(handler, "cutsceneScoutRefs", new[] { seat });
-                SetField(handler, "finalCutsceneScoutRefs", new[] { final });
+                // The world's cutscene: a boarding and a final stage, each with one scout.
+                PeakHandler handler = UnityEngine.Object.FindObjectsByType<PeakHandler>(FindObjectsSortMode.None).Single();
+                CustomizationRefs seat = ((CustomizationRefs[])GetField(handler, "cutsceneScoutRefs"))[0];
+                CustomizationRefs final = ((CustomizationRefs[])GetField(handler, "finalCutsceneScoutRefs"))[0];
 
                 handler.EndCutscene();
                 host.Run(2f);
@@ -255,34 +249,11 @@ namespace PeakCompanion.Tests
             Assert.InRange(Vector3.Distance(TestHost.Companion.transform.position, body), 0.1f, 2f);
         }
 
-        // A cutscene root (inactive until its stage) holding one scout stand-in.
-        private static GameObject Stage(GameObject parent, string name, Vector3 at, out CustomizationRefs scout)
-        {
-            var stage = new GameObject(name);
-            stage.transform.SetParent(parent.transform, false);
-            stage.transform.position = at;
-            var scoutGo = new GameObject(name + "_Scout");
-            scoutGo.transform.SetParent(stage.transform, false);
-            scoutGo.SetActive(false);
-            scout = scoutGo.AddComponent<CustomizationRefs>();
-            stage.SetActive(false);
-            return stage;
-        }
-
-        private static void SetField(object target, string name, object value) =>
-            target.GetType().GetField(name, AnyInstance).SetValue(target, value);
+        private static object GetField(object target, string name) =>
+            target.GetType().GetField(name, AnyInstance).GetValue(target);
 
         private static Character Join(string name, Vector3 at) =>
             HostWorld.BuildCharacter(name, at, PhotonNetwork.HostAddRemotePlayer(name));
-
-        // The character's body collider, which thrown things hit.
-        private static void GiveBody(Character character)
-        {
-            var body = character.gameObject.AddComponent<CapsuleCollider>();
-            body.center = new Vector3(0f, 0.9f, 0f);
-            body.height = 1.8f;
-            body.radius = 0.35f;
-        }
 
         private static Item MakeItem(string name, Vector3 at, Type part)
         {
