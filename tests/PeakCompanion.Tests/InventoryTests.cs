@@ -6,7 +6,6 @@ using Photon.Pun;
 using PeakCompanion.Core;
 using UnityEngine;
 using Xunit;
-using Zorro.Core;
 
 namespace PeakCompanion.Tests
 {
@@ -166,10 +165,7 @@ namespace PeakCompanion.Tests
         // goes into the companion's bag.
         private static void StoreFromHand(TestHost host, string prefabName)
         {
-            Item item = UnityEngine.Object.FindObjectsByType<Item>(FindObjectsSortMode.None)
-                .First(i => i.name.StartsWith(prefabName + "(", StringComparison.Ordinal));
-            Assert.True(host.Local.player.AddItem(item.itemID, null, out ItemSlot slot));
-            host.Local.refs.items.EquipSlot(Optionable<byte>.Some(slot.itemSlotID));
+            host.PickUp(prefabName);
             Assert.True(TestHost.Companion.Inventory.TryStoreFromPlayer(host.Local, out string message), message);
         }
 

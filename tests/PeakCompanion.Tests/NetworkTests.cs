@@ -155,9 +155,7 @@ namespace PeakCompanion.Tests
                 var echo = new Echo(host, "Alice");
                 echo.Run(0.5f);
                 Character local = host.Local;
-                Item held = System.Array.Find(Object.FindObjectsByType<Item>(FindObjectsSortMode.None), i => i.name.StartsWith("Parasol"));
-                local.player.AddItem(held.itemID, null, out ItemSlot slot);
-                local.refs.items.EquipSlot(Zorro.Core.Optionable<byte>.Some(slot.itemSlotID));
+                ushort heldId = host.PickUp("Parasol").itemID;
                 var bag = TestHost.Companion.Inventory;
                 Assert.True(bag.TryStoreFromPlayer(local, out string message), message);
 
@@ -173,7 +171,7 @@ namespace PeakCompanion.Tests
                 PhotonNetwork.HostDeliverEvent(echo.Player, EventCode, request.Content);
 
                 ItemSlot given = echo.Character.player.itemSlots[0];
-                Assert.Equal(held.itemID, given.prefab.itemID);
+                Assert.Equal(heldId, given.prefab.itemID);
                 Assert.Contains(PhotonNetwork.SentRpcs.GetRange(rpcsFrom, PhotonNetwork.SentRpcs.Count - rpcsFrom),
                     r => r.MethodName == "OnPickupAccepted" && r.TargetPlayer == echo.Player);
                 PhotonNetwork.SentEvent ack = FindSent(from, 13);
@@ -192,24 +190,10 @@ namespace PeakCompanion.Tests
         {
             using (var host = new TestHost())
             {
-                var prefabs = new GameObject("TestPrefabs");
-                prefabs.SetActive(false);
-                var lanternGo = new GameObject("Lantern");
-                lanternGo.transform.SetParent(prefabs.transform, false);
-                lanternGo.AddComponent<PhotonView>();
-                lanternGo.AddComponent<Rigidbody>();
-                Item lantern = lanternGo.AddComponent<Item>();
-                lantern.itemID = 60;
-                lantern.UIData.itemName = "Lantern";
-                lanternGo.AddComponent<Lantern>();
-                ItemDatabase.HostAddItem(lantern);
-                Item held = Object.Instantiate(lanternGo, host.Local.transform.position, Quaternion.identity).GetComponent<Item>();
-
                 var echo = new Echo(host, "Alice");
                 echo.Run(0.5f);
                 Character local = host.Local;
-                local.player.AddItem(held.itemID, null, out ItemSlot slot);
-                local.refs.items.EquipSlot(Zorro.Core.Optionable<byte>.Some(slot.itemSlotID));
+                Assert.True(ItemDatabase.TryGetItem(host.PickUp("Lantern").itemID, out Item lantern));
                 var bag = TestHost.Companion.Inventory;
                 Assert.True(bag.TryStoreFromPlayer(local, out string message), message);
                 int from = PhotonNetwork.SentEvents.Count;

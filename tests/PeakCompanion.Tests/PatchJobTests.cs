@@ -221,9 +221,7 @@ namespace PeakCompanion.Tests
                 host.Run(0.3f);
                 Character local = host.Local;
                 CharacterAfflictions afflictions = local.refs.afflictions;
-                Item parasol = UnityEngine.Object.FindObjectsByType<Item>(FindObjectsSortMode.None).First(i => i.GetComponent<Parasol>() != null);
-                Assert.True(local.player.AddItem(parasol.itemID, null, out ItemSlot slot));
-                local.refs.items.EquipSlot(Zorro.Core.Optionable<byte>.Some(slot.itemSlotID));
+                host.PickUp("Parasol");
                 Assert.True(TestHost.Companion.Inventory.TryStoreFromPlayer(local, out string stored), stored);
                 Assert.True(TestHost.Companion.Inventory.TryUseStoredItem(local, "player", null, null, out _, out string opened), opened);
                 Assert.Equal(0f, afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Weight));

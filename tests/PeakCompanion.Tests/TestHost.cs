@@ -1,10 +1,13 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using Photon.Pun;
 using PeakCompanion.Core;
 using PeakCompanion.Example;
 using UnityEngine;
+using Xunit;
+using Zorro.Core;
 
 namespace PeakCompanion.Tests
 {
@@ -36,6 +39,19 @@ namespace PeakCompanion.Tests
             (CompanionController)typeof(CompanionController)
                 .GetProperty("ActiveInstance", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
                 .GetValue(null);
+
+        /// <summary>
+        /// The player picks up an item of the world's (a clone of that prefab), as the game grants a pickup:
+        /// into a free slot, then in hand. Returns the held item.
+        /// </summary>
+        public Item PickUp(string prefabName)
+        {
+            Item world = UnityEngine.Object.FindObjectsByType<Item>(FindObjectsSortMode.None)
+                .First(i => i.name.StartsWith(prefabName + "(", StringComparison.Ordinal));
+            Assert.True(Local.player.AddItem(world.itemID, null, out ItemSlot slot));
+            Local.refs.items.EquipSlot(Optionable<byte>.Some(slot.itemSlotID));
+            return Local.data.currentItem;
+        }
 
         public void Run(float seconds)
         {

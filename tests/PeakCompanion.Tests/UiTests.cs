@@ -7,7 +7,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
-using Zorro.Core;
 
 namespace PeakCompanion.Tests
 {
@@ -130,7 +129,7 @@ namespace PeakCompanion.Tests
             {
                 host.Run(1f);
                 var inventory = TestHost.Companion.Inventory;
-                Item item = HoldItem(host, "Parasol");
+                Item item = host.PickUp("Parasol");
 
                 // Hold the action key at the companion; release it over the storage slot.
                 Assert.True(HoldActionKeyAtCompanion(host));
@@ -226,15 +225,6 @@ namespace PeakCompanion.Tests
                 host.Run(1f / 60f);
             }
             return TestHost.Companion.Inventory.IsBagMenuOpen;
-        }
-
-        private static Item HoldItem(TestHost host, string prefabName)
-        {
-            Item item = UnityEngine.Object.FindObjectsByType<Item>(FindObjectsSortMode.None)
-                .First(i => i.name.StartsWith(prefabName + "(", StringComparison.Ordinal));
-            Assert.True(host.Local.player.AddItem(item.itemID, null, out ItemSlot slot));
-            host.Local.refs.items.EquipSlot(Optionable<byte>.Some(slot.itemSlotID));
-            return item;
         }
     }
 }
