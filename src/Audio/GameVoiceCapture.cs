@@ -184,6 +184,7 @@ public sealed class GameVoiceCapture : MonoBehaviour
         if (!inst._pttActive)
             return false;
         inst.CancelPtt("escape");
+        inst._escapeCancelFrame = Time.frameCount;
         return true;
     }
 

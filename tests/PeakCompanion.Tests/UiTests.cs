@@ -86,7 +86,7 @@ namespace PeakCompanion.Tests
         }
 
         [Fact]
-        public void EscapeGoesToPushToTalkBeforeThePanel()
+        public void EscapeGoesToPushToTalkBeforeThePanelAndTheBagWheel()
         {
             using (var host = new TestHost())
             using (var app = new System.Net.WebSockets.ClientWebSocket())
@@ -113,9 +113,28 @@ namespace PeakCompanion.Tests
                     Press(host, KeyCode.Escape);
                     Assert.False(CompanionSettingsUI.IsAnyPanelOpen);
                     Assert.False(GUIManager.instance.pauseMenuOpen);
+
+                    // With the bag wheel open instead, one Escape a layer: the talk, the wheel, then the pause menu.
+                    Input.SetKeyState(KeyCode.Mouse4, false);
+                    host.Run(0.5f);
+                    Assert.True(HoldActionKeyAtCompanion(host));
+                    Input.SetKeyState(KeyCode.C, false);
+                    Input.SetKeyState(KeyCode.Mouse4, true);
+                    host.Run(0.2f);
+                    Assert.True(Plugin.VoiceCaptureInstance.IsPushToWakeHeld);
+                    Assert.True(TestHost.Companion.Inventory.IsBagMenuOpen);
+                    Press(host, KeyCode.Escape);
+                    Assert.False(Plugin.VoiceCaptureInstance.IsPushToWakeHeld);
+                    Assert.True(TestHost.Companion.Inventory.IsBagMenuOpen);
+                    Press(host, KeyCode.Escape);
+                    Assert.False(TestHost.Companion.Inventory.IsBagMenuOpen);
+                    Assert.False(GUIManager.instance.pauseMenuOpen);
+                    Press(host, KeyCode.Escape);
+                    Assert.True(GUIManager.instance.pauseMenuOpen);
                 }
                 finally
                 {
+                    Input.SetKeyState(KeyCode.C, false);
                     Input.SetKeyState(KeyCode.Mouse4, false);
                     Microphone.HostSetDevice(null);
                 }
