@@ -454,6 +454,11 @@ namespace PeakCompanion.Example
                 }
                 object state = companion.GetType().GetMethod("BuildCompanionState")?.Invoke(companion, null);
                 json["state"] = state != null ? JToken.FromObject(state) : null;
+                // The companion's own bubble, emote and ghost look (private to the controller, so read by reflection).
+                const BindingFlags field = BindingFlags.Instance | BindingFlags.NonPublic;
+                json["bubble"] = (companion.GetType().GetField("_bubbleUI", field)?.GetValue(companion) as PeakCompanion.UI.WorldBubbleUI)?.CurrentText;
+                json["emote"] = companion.GetType().GetField("_activeEmote", field)?.GetValue(companion) as string;
+                json["ghost"] = (companion.GetType().GetField("_visualManager", field)?.GetValue(companion) as PeakCompanion.Visual.CompanionVisualManager)?.IsGhostMode;
             }
             else
             {

@@ -65,6 +65,7 @@ namespace PeakCompanion.Bridge
                 ["peak_helping_hand"] = HelpingHand,
                 ["peak_bag"] = Bag,
                 ["peak_rescue"] = Rescue,
+                ["peak_preview"] = Preview,
                 ["ptt_feedback"] = PttFeedback,
                 ["get_state"] = GetState,
             };
@@ -229,12 +230,19 @@ namespace PeakCompanion.Bridge
             if (action == "stop")
             {
                 _companion.StopVoice();
+                _companion.CutVtuberSubtitle();
                 message = "已停止语音。";
+                return true;
+            }
+            if (action == "subtitle")
+            {
+                _companion.ShowVtuberSubtitle(Req<string>(req, "text"), Opt<float>(req, "speakDurationSec"));
+                message = "已显示字幕。";
                 return true;
             }
             if (action != "play")
             {
-                throw new CommandException($"未知的 action：{action}（可用 play / stop）。");
+                throw new CommandException($"未知的 action：{action}（可用 play / stop / subtitle）。");
             }
             if (StateSampler.TryGetCompanionInGameBlockReason(_companion, out string blockReason, out _))
             {
@@ -435,6 +443,28 @@ namespace PeakCompanion.Bridge
                 default:
                     throw new CommandException($"未知的 action：{action}（可用 arm / disarm / grab / decide）。");
             }
+        }
+
+        private bool Preview(JObject req, out string message, out object data)
+        {
+            data = null;
+            string action = Req<string>(req, "action").Trim().ToLowerInvariant();
+            switch (action)
+            {
+                case "bubble":
+                    _companion.ShowPreviewBubble(Req<string>(req, "text"));
+                    break;
+                case "expression":
+                    _companion.PreviewExpression(Req<string>(req, "expression"));
+                    break;
+                case "ghost":
+                    _companion.SetDebugGhostPreview(Req<bool>(req, "enabled"));
+                    break;
+                default:
+                    throw new CommandException($"未知的 action：{action}（可用 bubble / expression / ghost）。");
+            }
+            message = "已预览。";
+            return true;
         }
 
         private bool PttFeedback(JObject req, out string message, out object data)

@@ -144,6 +144,31 @@ namespace PeakCompanion.Tests
         }
 
         [Fact]
+        public void VoiceSubtitleShowsOnTheBubbleAndStopCutsIt()
+        {
+            using (var host = new TestHost())
+            {
+                host.Run(0.5f);
+                BridgeCommandRouter router = PluginField<BridgeCommandRouter>(host, "_router");
+                var bubble = (PeakCompanion.UI.WorldBubbleUI)typeof(CompanionController)
+                    .GetField("_bubbleUI", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(TestHost.Companion);
+
+                JObject missing = JObject.Parse(router.Handle("{\"type\":\"peak_voice\",\"id\":1,\"action\":\"subtitle\"}"));
+                Assert.False((bool)missing["ok"]);
+                Assert.Contains("text", (string)missing["message"]);
+
+                // The line types out over 8 s, so it is still up after 2 s unless stop cuts it.
+                const string line = "Over the ridge, slowly now.";
+                Assert.True((bool)JObject.Parse(router.Handle("{\"type\":\"peak_voice\",\"id\":2,\"action\":\"subtitle\",\"text\":\"" + line + "\",\"speakDurationSec\":8}"))["ok"]);
+                host.Run(1f);
+                Assert.Equal(line, bubble.CurrentText);
+                Assert.True((bool)JObject.Parse(router.Handle("{\"type\":\"peak_voice\",\"id\":3,\"action\":\"stop\"}"))["ok"]);
+                host.Run(2.5f);
+                Assert.Equal(string.Empty, bubble.CurrentText);
+            }
+        }
+
+        [Fact]
         public void DiscoveryListsLiveWorldsByPortAndSkipsDeadOrBrokenOnes()
         {
             // On this platform the local application-data folder follows XDG_DATA_HOME, and is
