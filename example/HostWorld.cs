@@ -1,7 +1,8 @@
 // The host's small world, built with the engine stand-in: the loader's folders, a level scene, ground, a wall
-// with a ledge, the local player's character with its camera and pinger, a campfire, the game's singletons and a
-// few items lying near the player (made from prefabs that the item database and the prefab lookup know), the
-// hazards the game calls (a jellyfish, a tumbleweed, a tornado, a scout cannon, a charge) and the peak's end cutscene.
+// with a ledge, the local player's character with its camera and pinger, a campfire, the game's singletons (the run
+// set up from the quicksave when there is one) and a few items lying near the player (made from prefabs that the item
+// database and the prefab lookup know), the game's hand model (a blank placeholder), the hazards the game calls (a
+// jellyfish, a tumbleweed, a tornado, a scout cannon, a charge) and the peak's end cutscene.
 using System.Collections.Generic;
 using System.IO;
 using BepInEx;
@@ -187,7 +188,8 @@ namespace PeakCompanion.Example
         {
             var game = new GameObject("GameManagers");
             game.AddComponent<RunManager>();
-            game.AddComponent<Peak.Quicksave>();
+            // The run is set up as the game does: from the quicksave when there is one (it resumes that run).
+            game.AddComponent<Peak.Quicksave>().FinalizeRunSetup();
             MapHandler map = game.AddComponent<MapHandler>();
             map.segments = new[] { new MapSegment { biome = Biome.BiomeType.Shore, segmentCampfire = campfire } };
             map.currentSegment = 0;
@@ -268,6 +270,11 @@ namespace PeakCompanion.Example
             BodyPart(go.transform, BodypartType.Head, new Vector3(0f, 1.6f, 0f));
             BodyPart(go.transform, BodypartType.Hand_L, new Vector3(-0.4f, 1.1f, 0.1f));
             BodyPart(go.transform, BodypartType.Hand_R, new Vector3(0.4f, 1.1f, 0.1f));
+            // The voice that teammates hear, at the head.
+            var voice = new GameObject("Voice");
+            voice.transform.SetParent(go.transform, false);
+            voice.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+            voice.AddComponent<CharacterVoiceHandler>();
             // The body that thrown items hit, on the characters' layer.
             go.layer = CharacterLayer;
             var body = go.AddComponent<CapsuleCollider>();
@@ -309,14 +316,43 @@ namespace PeakCompanion.Example
                 ItemPrefab(prefabs.transform, "Parasol", "Parasol", 3, Item.ItemTags.Tool, typeof(Parasol)),
                 ItemPrefab(prefabs.transform, "RescueHook", "Rescue Hook", 4, Item.ItemTags.Tool, typeof(RescueHook)),
                 ItemPrefab(prefabs.transform, "BlowDart", "Blowdart", 5, Item.ItemTags.Weapon, typeof(Action_RaycastDart)),
-                ItemPrefab(prefabs.transform, "Lantern", "Lantern", 6, Item.ItemTags.None, typeof(Lantern))
+                ItemPrefab(prefabs.transform, "Lantern", "Lantern", 6, Item.ItemTags.None, typeof(Lantern)),
+                Bandage(ItemPrefab(prefabs.transform, "Bandages", "Bandages", 8, Item.ItemTags.None, typeof(Action_ModifyStatus)))
             };
+            BuildHandModel(prefabs.transform);
             Object.Instantiate(ItemPrefab(prefabs.transform, "Rock", "Rock", 7, Item.ItemTags.None, typeof(Bonkable)), near + new Vector3(2.5f, 0.15f, 0f), Quaternion.identity);
             for (int i = 0; i < made.Count; i++)
             {
                 Vector3 at = near + new Vector3(1.5f + 0.8f * i, 0.15f, 1.5f);
                 Object.Instantiate(made[i], at, Quaternion.identity);
             }
+        }
+
+        // Missing art: the game's hand model, which the golden grip is made from, as a blank placeholder: a mesh
+        // named "Hand" of 512 points in a hand-sized box, with no faces, in the resource the grip loads.
+        private static void BuildHandModel(Transform root)
+        {
+            var go = new GameObject("ClimbingSpikeHammered_Shitty Hand");
+            go.transform.SetParent(root, false);
+            var points = new Vector3[512];
+            for (int i = 0; i < points.Length; i++)
+            {
+                points[i] = new Vector3((i % 8) * 0.012f - 0.042f, -(i / 64) * 0.033f, (i / 8 % 8) * 0.006f - 0.021f);
+            }
+            var mesh = new Mesh { name = "Hand", vertices = points };
+            mesh.RecalculateBounds();
+            go.AddComponent<MeshFilter>().sharedMesh = mesh;
+            UnityEngine.Resources.HostRegister("0_items/climbingspikehammered_shitty hand", go);
+        }
+
+        // The game's bandage: using it takes 0.3 off the injury status and uses it up.
+        private static GameObject Bandage(GameObject prefab)
+        {
+            var heal = prefab.GetComponent<Action_ModifyStatus>();
+            heal.statusType = CharacterAfflictions.STATUSTYPE.Injury;
+            heal.changeAmount = -0.3f;
+            prefab.AddComponent<Action_Consume>();
+            return prefab;
         }
 
         private static GameObject ItemPrefab(Transform root, string name, string displayName, ushort id, Item.ItemTags tags, System.Type part)
@@ -328,6 +364,7 @@ namespace PeakCompanion.Example
             rig.mass = 1f;
             go.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.3f, 0.3f);
             Item item = go.AddComponent<Item>();
+            go.AddComponent<ItemPhysicsSyncer>();
             item.itemID = id;
             item.UIData.itemName = displayName;
             item.itemTags = tags;

@@ -1,7 +1,7 @@
 // The host's part: lays out the loader's folders, builds a small world, creates the plug-in as the loader does
 // and runs frames at 60 Hz in real time, reading host actions from standard input, one a line (see README.md):
-//   wait SECONDS | key NAME | hold NAME | release NAME | move X Y Z | join NAME | call TYPE.METHOD ARGS... | click NAME
-//   | dump | quit
+//   wait SECONDS | key NAME | hold NAME | release NAME | move X Y Z | join NAME | speak NAME SECONDS
+//   | toss NAME X Y Z | call TYPE.METHOD ARGS... | click NAME | dump | quit
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -37,6 +37,18 @@ namespace PeakCompanion.Example
         private static Vector3? _walkTarget;
         private static int _sentEventsSeen;
         private static double _micPhase;
+        // Teammates speaking: the frames left of each one's voice, and the tone's phase.
+        private static readonly Dictionary<Character, int> SpeakingFrames = new Dictionary<Character, int>();
+        private static double _voicePhase;
+        // The item each joined teammate owns, as its owner sees it: where it lies, or a toss in flight.
+        private sealed class OwnedItem
+        {
+            public Character Owner;
+            public Item Item;
+            public Vector3 From, To;
+            public int Frame, Frames;
+        }
+        private static readonly List<OwnedItem> OwnedItems = new List<OwnedItem>();
 
         private static int Main()
         {
@@ -110,6 +122,8 @@ namespace PeakCompanion.Example
 
             StepWalk();
             FeedMicrophone();
+            PlayTeammateVoices();
+            SendOwnedItemPackages();
             EngineLoop.RunFrame(FrameSeconds);
             EchoSentEvents();
         }
@@ -126,6 +140,52 @@ namespace PeakCompanion.Example
                 _micPhase += 2 * Math.PI * 440 / MicRate;
             }
             Microphone.HostFeed(samples);
+        }
+
+        // The engine's audio callback: each teammate's voice handler passes a frame of its voice (stereo, at the
+        // output rate) through its filter chain, a 330 Hz tone while that teammate speaks and silence otherwise.
+        private static void PlayTeammateVoices()
+        {
+            int rate = AudioSettings.outputSampleRate;
+            var data = new float[2 * (int)Math.Round(rate * FrameSeconds)];
+            MethodInfo filter = typeof(CharacterVoiceHandler).GetMethod("OnAudioFilterRead", BindingFlags.Instance | BindingFlags.NonPublic);
+            foreach (var remote in Remotes)
+            {
+                CharacterVoiceHandler voice = remote.Character != null ? remote.Character.GetComponentInChildren<CharacterVoiceHandler>(false) : null;
+                if (voice == null)
+                {
+                    continue;
+                }
+                SpeakingFrames.TryGetValue(remote.Character, out int left);
+                SpeakingFrames[remote.Character] = Math.Max(0, left - 1);
+                for (int i = 0; i < data.Length; i += 2)
+                {
+                    data[i] = data[i + 1] = left > 0 ? 0.3f * (float)Math.Sin(_voicePhase) : 0f;
+                    _voicePhase += 2 * Math.PI * 330 / rate;
+                }
+                filter.Invoke(voice, new object[] { data, 2 });
+            }
+        }
+
+        // Each owner sends its item's physics package every frame: a toss flies straight to its spot in a second,
+        // then the item lies still there.
+        private static void SendOwnedItemPackages()
+        {
+            foreach (OwnedItem owned in OwnedItems)
+            {
+                if (owned.Item == null)
+                {
+                    continue;
+                }
+                bool flying = owned.Frame < owned.Frames;
+                owned.Frame = Math.Min(owned.Frame + 1, owned.Frames);
+                owned.Item.GetComponent<ItemPhysicsSyncer>().HostReceivePackage(new ItemPhysicsSyncData
+                {
+                    position = Vector3.Lerp(owned.From, owned.To, owned.Frames > 0 ? (float)owned.Frame / owned.Frames : 1f),
+                    rotation = owned.Item.transform.rotation,
+                    linearVelocity = flying ? (owned.To - owned.From) / (owned.Frames * FrameSeconds) : Vector3.zero,
+                });
+            }
         }
 
         private static void StepWalk()
@@ -221,6 +281,12 @@ namespace PeakCompanion.Example
                     case "join":
                         Join(string.Join(" ", parts.Skip(1)));
                         break;
+                    case "toss":
+                        Toss(string.Join(" ", parts.Skip(1).Take(parts.Length - 4)), new Vector3(ParseFloat(parts[parts.Length - 3]), ParseFloat(parts[parts.Length - 2]), ParseFloat(parts[parts.Length - 1])));
+                        break;
+                    case "speak":
+                        Speak(string.Join(" ", parts.Skip(1).Take(parts.Length - 2)), ParseFloat(parts[parts.Length - 1]));
+                        break;
                     case "call":
                         Call(parts[1], parts.Skip(2).ToArray());
                         break;
@@ -296,18 +362,57 @@ namespace PeakCompanion.Example
             Character character = HostWorld.BuildCharacter(name, at, player);
             Remotes.Add((player, character));
             Console.WriteLine("< " + player);
+
+            // It owns the item lying nearest to it that no one else owns.
+            Item item = UnityEngine.Object.FindObjectsByType<Item>(FindObjectsSortMode.None)
+                .Where(i => i.itemState == ItemState.Ground && i.photonView.IsMine && i.GetComponent<ItemPhysicsSyncer>() != null)
+                .OrderBy(i => Vector3.Distance(i.transform.position, at))
+                .FirstOrDefault();
+            if (item != null)
+            {
+                item.photonView.TransferOwnership(player);
+                Vector3 lies = item.transform.position;
+                OwnedItems.Add(new OwnedItem { Owner = character, Item = item, From = lies, To = lies });
+                Console.WriteLine("< " + name + " owns " + item.name);
+            }
         }
 
-        // The game calls a method on the first live object of a game type.
+        // A joined teammate tosses its item: as its owner sees it, the item flies to X Y Z.
+        private static void Toss(string name, Vector3 to)
+        {
+            OwnedItem owned = OwnedItems.FirstOrDefault(o => o.Owner != null && o.Owner.characterName == name)
+                ?? throw new ArgumentException("no teammate named " + name + " owns an item");
+            owned.From = owned.To;
+            owned.To = to;
+            owned.Frame = 0;
+            owned.Frames = (int)Math.Round(1f / FrameSeconds);
+        }
+
+        // A joined teammate speaks for that long.
+        private static void Speak(string name, float seconds)
+        {
+            Character character = Remotes.FirstOrDefault(r => r.Player.NickName == name).Character
+                ?? throw new ArgumentException("no teammate named " + name);
+            SpeakingFrames[character] = (int)Math.Round(seconds / FrameSeconds);
+        }
+
+        // The game calls a method on the first live object of a game type, or on the one named with TYPE@NAME.
         private static void Call(string target, string[] args)
         {
             int dot = target.LastIndexOf('.');
             if (dot <= 0)
             {
-                throw new ArgumentException("write TYPE.METHOD");
+                throw new ArgumentException("write TYPE.METHOD or TYPE@NAME.METHOD");
             }
             string typeName = target.Substring(0, dot);
             string methodName = target.Substring(dot + 1);
+            string objectName = null;
+            int at = typeName.IndexOf('@');
+            if (at > 0)
+            {
+                objectName = typeName.Substring(at + 1);
+                typeName = typeName.Substring(0, at);
+            }
             Type type = FindGameType(typeName) ?? throw new ArgumentException("no game type " + typeName);
 
             const BindingFlags flags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.FlattenHierarchy;
@@ -320,7 +425,7 @@ namespace PeakCompanion.Example
             object instance = null;
             if (!method.IsStatic)
             {
-                instance = FindFirst(type) ?? throw new InvalidOperationException("no live " + type.Name);
+                instance = objectName != null ? FindNamed(type, objectName) : FindFirst(type) ?? throw new InvalidOperationException("no live " + type.Name);
             }
             ParameterInfo[] ps = method.GetParameters();
             object[] values = new object[ps.Length];
@@ -369,20 +474,26 @@ namespace PeakCompanion.Example
             }
             if (typeof(UnityEngine.Object).IsAssignableFrom(type))
             {
-                if (text == "null") return null;
-                MethodInfo find = typeof(UnityEngine.Object).GetMethods(BindingFlags.Public | BindingFlags.Static)
-                    .First(m => m.Name == "FindObjectsByType" && m.IsGenericMethodDefinition && m.GetParameters().Length == 1);
-                var all = (Array)find.MakeGenericMethod(type).Invoke(null, new object[] { FindObjectsSortMode.None });
-                foreach (UnityEngine.Object o in all)
-                {
-                    if (o.name == text || o.name.StartsWith(text + " ", StringComparison.Ordinal) || o.name.StartsWith(text + "(", StringComparison.Ordinal))
-                    {
-                        return o;
-                    }
-                }
-                throw new ArgumentException($"no {type.Name} named {text}");
+                return text == "null" ? null : FindNamed(type, text);
             }
             return System.Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+        }
+
+        // A live object of a game type by its name (or the start of it), or by the name of the character it belongs to.
+        private static UnityEngine.Object FindNamed(Type type, string name)
+        {
+            MethodInfo find = typeof(UnityEngine.Object).GetMethods(BindingFlags.Public | BindingFlags.Static)
+                .First(m => m.Name == "FindObjectsByType" && m.IsGenericMethodDefinition && m.GetParameters().Length == 1);
+            var all = (Array)find.MakeGenericMethod(type).Invoke(null, new object[] { FindObjectsSortMode.None });
+            foreach (UnityEngine.Object o in all)
+            {
+                if (o.name == name || o.name.StartsWith(name + " ", StringComparison.Ordinal) || o.name.StartsWith(name + "(", StringComparison.Ordinal)
+                    || (o is Component c && c.GetComponentInParent<Character>()?.characterName == name))
+                {
+                    return o;
+                }
+            }
+            throw new ArgumentException($"no {type.Name} named {name}");
         }
 
         private static float[] ParseFloats(string text, int count)
@@ -465,6 +576,13 @@ namespace PeakCompanion.Example
                 json["companion"] = null;
             }
             json["remotes"] = RemoteCompanions();
+            json["teammateItems"] = new JArray(OwnedItems.Where(o => o.Item != null).Select(o => new JObject
+            {
+                ["owner"] = o.Owner.characterName,
+                ["item"] = o.Item.name,
+                ["position"] = Vec(o.Item.transform.position),
+                ["sleeping"] = o.Item.rig.IsSleeping(),
+            }));
             Console.WriteLine(json.ToString(Formatting.None));
         }
 

@@ -21,11 +21,14 @@ namespace Peak
         }
     }
 
+    // The save keeps the run's id in the game's persistent data folder; loading it resumes that run.
     public class Quicksave : MonoBehaviour
     {
         public static Quicksave Instance;
 
         public bool hasSave;
+
+        private static string SavePath => System.IO.Path.Combine(Application.persistentDataPath, "Quicksave.sav");
 
         private void Awake()
         {
@@ -33,20 +36,31 @@ namespace Peak
             {
                 Instance = this;
             }
+            hasSave = System.IO.File.Exists(SavePath);
         }
 
         public void SaveNow()
         {
+            if (RunManager.Instance != null)
+            {
+                System.IO.File.WriteAllText(SavePath, RunManager.Instance.RunId.ToString());
+            }
             hasSave = true;
         }
 
         // A run starts, from the quicksave when there is one.
         public void FinalizeRunSetup()
         {
+            if (hasSave && RunManager.Instance != null && System.IO.File.Exists(SavePath)
+                && System.Guid.TryParse(System.IO.File.ReadAllText(SavePath), out System.Guid runId))
+            {
+                RunManager.Instance.RunId = runId;
+            }
         }
 
         public void DestroySaveData()
         {
+            System.IO.File.Delete(SavePath);
             hasSave = false;
         }
     }

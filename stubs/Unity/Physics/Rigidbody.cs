@@ -56,7 +56,18 @@ namespace UnityEngine
             return list;
         }
 
-        public Vector3 linearVelocity { get; set; }
+        Vector3 m_LinearVelocity;
+
+        // Setting a velocity wakes the body, as the engine's does.
+        public Vector3 linearVelocity
+        {
+            get => m_LinearVelocity;
+            set
+            {
+                m_LinearVelocity = value;
+                if (value != Vector3.zero) m_Sleeping = false;
+            }
+        }
         public Vector3 angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
         public float linearDamping { get; set; }
