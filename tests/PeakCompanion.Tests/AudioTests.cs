@@ -70,6 +70,38 @@ namespace PeakCompanion.Tests
             }
         }
 
+        [Fact]
+        public void TeammatesVoiceReachesTheAppAsTheirOwnUtterance()
+        {
+            using (var host = new TestHost())
+            using (var app = new AppClient(host))
+            {
+                Character mate = PeakCompanion.Example.HostWorld.BuildCharacter("Ana", new Vector3(-2f, 0f, -1f), PhotonNetwork.HostAddRemotePlayer("Ana"));
+                host.Run(0.7f);
+
+                // The engine's audio callback passes a second of the teammate's voice, then silence, through
+                // its voice handler's filter: stereo at the output rate.
+                var voice = mate.GetComponentInChildren<CharacterVoiceHandler>(false);
+                MethodInfo filter = typeof(CharacterVoiceHandler).GetMethod("OnAudioFilterRead", BindingFlags.Instance | BindingFlags.NonPublic);
+                int rate = AudioSettings.outputSampleRate;
+                for (int frame = 0; frame < 120; frame++)
+                {
+                    float[] mono = frame < 60 ? Tone(frame * rate / 60, rate / 60, rate) : new float[rate / 60];
+                    filter.Invoke(voice, new object[] { mono.SelectMany(v => new[] { v, v }).ToArray(), 2 });
+                    EngineLoop.RunFrame(1f / 60f);
+                }
+
+                JToken utterance = app.VoiceEvents(1).Single()["data"];
+                Assert.Equal("teammate", (string)utterance["speakerRole"]);
+                Assert.Equal("teammate:2", (string)utterance["speakerId"]);
+                Assert.True(CompanionVoiceOutput.TryDecodePcm16Wav(Convert.FromBase64String((string)utterance["audioWavBase64"]),
+                    out float[] heard, out _, out int heardRate, out string error), error);
+                float[] loud = heard.Where(v => Math.Abs(v) > 0.01f).ToArray();
+                Assert.InRange(loud.Length / (float)heardRate, 0.9f, 1.05f);
+                Assert.InRange(loud.Max(), 0.38f, 0.42f);
+            }
+        }
+
         // The companion app's side of the bridge: a WebSocket client that keeps every text frame.
         private sealed class AppClient : IDisposable
         {

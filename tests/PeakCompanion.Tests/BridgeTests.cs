@@ -114,6 +114,32 @@ namespace PeakCompanion.Tests
         }
 
         [Fact]
+        public void TeammatePassingOutReachesTheAppAsATeammateDownEdge()
+        {
+            using (var host = new TestHost())
+            {
+                Character mate = PeakCompanion.Example.HostWorld.BuildCharacter("Ana", new UnityEngine.Vector3(-2f, 0f, -1f), Photon.Pun.PhotonNetwork.HostAddRemotePlayer("Ana"));
+                host.Run(0.5f);
+                LocalBridgeServer bridge = PluginField<LocalBridgeServer>(host, "_bridge");
+
+                using (ClientWebSocket ws = Connect(bridge.WebSocketUrl))
+                using (var stop = new CancellationTokenSource())
+                {
+                    var frames = new ConcurrentQueue<JObject>();
+                    Task reader = ReadFramesAsync(ws, frames, stop.Token);
+                    PumpUntil(host, frames, f => (string)f["type"] == "state");
+
+                    mate.PassOutInstantly();
+                    JObject state = PumpUntil(host, frames, f => (string)f["type"] == "state" && f["edges"].HasValues);
+                    JToken edge = Assert.Single(state["edges"]);
+                    Assert.Equal("teammate_down", (string)edge["edgeType"]);
+                    Assert.Equal("Ana", (string)edge["data"]["teammate"]);
+                    stop.Cancel();
+                }
+            }
+        }
+
+        [Fact]
         public void DispatcherRefusesUnknownCommandMissingFieldAndOutOfGameCommands()
         {
             using (var host = new TestHost())

@@ -156,6 +156,30 @@ namespace PeakCompanion.Tests
             }
         }
 
+        // ═══ Offline auto-aid ═══
+
+        [Fact]
+        public void WithoutTheAppTheCompanionUsesTheBandagesOnceTheInjuryIsWorthThem()
+        {
+            using (var host = new TestHost())
+            {
+                host.Run(0.3f);
+                CompanionInventory bag = TestHost.Companion.Inventory;
+                CharacterAfflictions afflictions = host.Local.refs.afflictions;
+                StoreFromHand(host, "Bandages");
+
+                // The bandages take 0.3 off: a 0.2 injury is below the 0.255 they wait for.
+                afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, 0.2f);
+                host.Run(1.5f);
+                Assert.True(bag.HasItem);
+
+                afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Injury, 0.3f);
+                host.Run(1.5f);
+                Assert.False(bag.HasItem);
+                Assert.Equal(0.2f, afflictions.GetCurrentStatus(CharacterAfflictions.STATUSTYPE.Injury), 3);
+            }
+        }
+
         private static bool Use(TestHost host, string target, Vector3? ping)
         {
             return TestHost.Companion.Inventory.TryUseStoredItem(host.Local, target, ping, ping.HasValue ? Vector3.back : (Vector3?)null, out _, out _);

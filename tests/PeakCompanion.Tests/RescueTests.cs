@@ -33,6 +33,8 @@ namespace PeakCompanion.Tests
                 ClimbHandle grip = rig.Local.data.currentClimbHandle;
                 Assert.NotNull(grip);
                 Assert.Equal("PeakCompanion_GripHandle", grip.name);
+                // The default grip look is the game's hand model in gold, not the fallback light wings.
+                Assert.Contains(grip.GetComponentsInChildren<Transform>(true), t => t.name == "GoldenHandCore");
                 Assert.Equal(CompanionInteractionState.GripRescue, TestHost.Companion.InteractionState);
                 Assert.True(rig.Rescue.GripRescueUsedThisRun);
                 Assert.Contains(rig.Edges, e => e.Edge == "grip_rescue_outcome");
