@@ -24,6 +24,9 @@ namespace PeakCompanion.Example
         private const float FrameSeconds = 1f / 60f;
         private const float WalkSpeed = 3f;
         private const string LocalName = "Host";
+        // The plug-in's and the game's private members, read or called as the engine does.
+        private const BindingFlags PrivateMember = BindingFlags.Instance | BindingFlags.NonPublic;
+        private static readonly MethodInfo VoiceFilter = typeof(CharacterVoiceHandler).GetMethod("OnAudioFilterRead", PrivateMember);
 
         // The host's microphone: one device at the rate the plug-in records at.
         private const string MicDevice = "Host Microphone";
@@ -148,7 +151,6 @@ namespace PeakCompanion.Example
         {
             int rate = AudioSettings.outputSampleRate;
             var data = new float[2 * (int)Math.Round(rate * FrameSeconds)];
-            MethodInfo filter = typeof(CharacterVoiceHandler).GetMethod("OnAudioFilterRead", BindingFlags.Instance | BindingFlags.NonPublic);
             foreach (var remote in Remotes)
             {
                 CharacterVoiceHandler voice = remote.Character != null ? remote.Character.GetComponentInChildren<CharacterVoiceHandler>(false) : null;
@@ -163,7 +165,7 @@ namespace PeakCompanion.Example
                     data[i] = data[i + 1] = left > 0 ? 0.3f * (float)Math.Sin(_voicePhase) : 0f;
                     _voicePhase += 2 * Math.PI * 330 / rate;
                 }
-                filter.Invoke(voice, new object[] { data, 2 });
+                VoiceFilter.Invoke(voice, new object[] { data, 2 });
             }
         }
 
@@ -447,11 +449,17 @@ namespace PeakCompanion.Example
                 .FirstOrDefault(t => t.FullName == name || t.Name == name);
         }
 
-        private static UnityEngine.Object FindFirst(Type type)
+        // The live objects of a game type (FindObjectsByType<T> for a type known only at run time).
+        private static Array FindAll(Type type)
         {
             MethodInfo find = typeof(UnityEngine.Object).GetMethods(BindingFlags.Public | BindingFlags.Static)
                 .First(m => m.Name == "FindObjectsByType" && m.IsGenericMethodDefinition && m.GetParameters().Length == 1);
-            var found = (Array)find.MakeGenericMethod(type).Invoke(null, new object[] { FindObjectsSortMode.None });
+            return (Array)find.MakeGenericMethod(type).Invoke(null, new object[] { FindObjectsSortMode.None });
+        }
+
+        private static UnityEngine.Object FindFirst(Type type)
+        {
+            Array found = FindAll(type);
             return found.Length > 0 ? (UnityEngine.Object)found.GetValue(0) : null;
         }
 
@@ -482,10 +490,7 @@ namespace PeakCompanion.Example
         // A live object of a game type by its name (or the start of it), or by the name of the character it belongs to.
         private static UnityEngine.Object FindNamed(Type type, string name)
         {
-            MethodInfo find = typeof(UnityEngine.Object).GetMethods(BindingFlags.Public | BindingFlags.Static)
-                .First(m => m.Name == "FindObjectsByType" && m.IsGenericMethodDefinition && m.GetParameters().Length == 1);
-            var all = (Array)find.MakeGenericMethod(type).Invoke(null, new object[] { FindObjectsSortMode.None });
-            foreach (UnityEngine.Object o in all)
+            foreach (UnityEngine.Object o in FindAll(type))
             {
                 if (o.name == name || o.name.StartsWith(name + " ", StringComparison.Ordinal) || o.name.StartsWith(name + "(", StringComparison.Ordinal)
                     || (o is Component c && c.GetComponentInParent<Character>()?.characterName == name))
@@ -566,10 +571,9 @@ namespace PeakCompanion.Example
                 object state = companion.GetType().GetMethod("BuildCompanionState")?.Invoke(companion, null);
                 json["state"] = state != null ? JToken.FromObject(state) : null;
                 // The companion's own bubble, emote and ghost look (private to the controller, so read by reflection).
-                const BindingFlags field = BindingFlags.Instance | BindingFlags.NonPublic;
-                json["bubble"] = (companion.GetType().GetField("_bubbleUI", field)?.GetValue(companion) as PeakCompanion.UI.WorldBubbleUI)?.CurrentText;
-                json["emote"] = companion.GetType().GetField("_activeEmote", field)?.GetValue(companion) as string;
-                json["ghost"] = (companion.GetType().GetField("_visualManager", field)?.GetValue(companion) as PeakCompanion.Visual.CompanionVisualManager)?.IsGhostMode;
+                json["bubble"] = (companion.GetType().GetField("_bubbleUI", PrivateMember)?.GetValue(companion) as PeakCompanion.UI.WorldBubbleUI)?.CurrentText;
+                json["emote"] = companion.GetType().GetField("_activeEmote", PrivateMember)?.GetValue(companion) as string;
+                json["ghost"] = (companion.GetType().GetField("_visualManager", PrivateMember)?.GetValue(companion) as PeakCompanion.Visual.CompanionVisualManager)?.IsGhostMode;
             }
             else
             {
@@ -593,8 +597,7 @@ namespace PeakCompanion.Example
         {
             var list = new JArray();
             var sync = PeakCompanion.Network.PhotonSync.Instance;
-            const BindingFlags field = BindingFlags.Instance | BindingFlags.NonPublic;
-            if (sync == null || !(typeof(PeakCompanion.Network.PhotonSync).GetField("_remotes", field)?.GetValue(sync) is System.Collections.IDictionary remotes))
+            if (sync == null || !(typeof(PeakCompanion.Network.PhotonSync).GetField("_remotes", PrivateMember)?.GetValue(sync) is System.Collections.IDictionary remotes))
             {
                 return list;
             }
@@ -605,15 +608,15 @@ namespace PeakCompanion.Example
                 {
                     continue;
                 }
-                var bubble = proxy.GetType().GetField("_bubble", field)?.GetValue(proxy) as PeakCompanion.UI.WorldBubbleUI;
+                var bubble = proxy.GetType().GetField("_bubble", PrivateMember)?.GetValue(proxy) as PeakCompanion.UI.WorldBubbleUI;
                 list.Add(new JObject
                 {
                     ["actor"] = (int)entry.Key,
                     ["handshake"] = sync.IsActorModded((int)entry.Key, PeakCompanion.Network.PhotonSync.AllCapabilities),
                     ["position"] = Vec(proxy.transform.position),
-                    ["speaker"] = bubble != null ? typeof(PeakCompanion.UI.WorldBubbleUI).GetField("_speakerName", field)?.GetValue(bubble) as string : null,
+                    ["speaker"] = bubble != null ? typeof(PeakCompanion.UI.WorldBubbleUI).GetField("_speakerName", PrivateMember)?.GetValue(bubble) as string : null,
                     ["bubble"] = bubble?.CurrentText,
-                    ["emote"] = proxy.GetType().GetField("_activeEmote", field)?.GetValue(proxy) as string,
+                    ["emote"] = proxy.GetType().GetField("_activeEmote", PrivateMember)?.GetValue(proxy) as string,
                 });
             }
             return list;
