@@ -645,6 +645,11 @@ namespace PeakCompanion.Core
             // with guiding.
             _moveMode = "follow";
             _moveModeUntil = 0f;
+            if (_interactionState == CompanionInteractionState.HelpingHand)
+            {
+                _helpingHand?.AbortForHigherPriority("起飞带路");
+            }
+
             _interactionState = CompanionInteractionState.Guiding;
 
             GuideWaypointEntry first = _guideQueue[0];

@@ -114,6 +114,35 @@ namespace PeakCompanion.Tests
         }
 
         [Fact]
+        public void GuidingTakesOverFromALentHand()
+        {
+            using (var host = new TestHost())
+            {
+                host.Run(0.5f);
+                BridgeCommandRouter router = PluginField<BridgeCommandRouter>(host, "_router");
+                JObject scan = JObject.Parse(router.Handle("{\"type\":\"peak_terrain_scan\",\"id\":1}"));
+                string waypoint = (string)scan["data"]["waypoints"][0]["id"];
+
+                // Hanging tired on the wall's face, below the ledge.
+                host.Local.transform.position = new UnityEngine.Vector3(0f, 2f, 7.65f);
+                host.Local.data.isGrounded = false;
+                host.Local.data.isClimbing = true;
+                host.Local.data.climbNormal = UnityEngine.Vector3.back;
+                host.Local.data.lookDirection_Flat = UnityEngine.Vector3.forward;
+                host.Local.data.currentStamina = 0.3f;
+                JObject lend = JObject.Parse(router.Handle("{\"type\":\"peak_helping_hand\",\"id\":2,\"action\":\"lend\"}"));
+                Assert.True((bool)lend["ok"], (string)lend["message"]);
+                host.Run(0.2f);
+                Assert.NotEqual(HelpingHandPhase.Idle, TestHost.Companion.HelpingHand.Phase);
+
+                JObject guide = JObject.Parse(router.Handle("{\"type\":\"peak_move\",\"id\":3,\"mode\":\"guide\",\"targetId\":\"" + waypoint + "\"}"));
+                Assert.True((bool)guide["ok"], (string)guide["message"]);
+                Assert.Equal(CompanionInteractionState.Guiding, TestHost.Companion.InteractionState);
+                Assert.Equal(HelpingHandPhase.Idle, TestHost.Companion.HelpingHand.Phase);
+            }
+        }
+
+        [Fact]
         public void TeammatePassingOutReachesTheAppAsATeammateDownEdge()
         {
             using (var host = new TestHost())
