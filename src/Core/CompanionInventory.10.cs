@@ -160,10 +160,11 @@ public sealed partial class CompanionInventory : MonoBehaviour
             catch {}
         }
 
-        // Keeps the anchor alive briefly so the RPC goes out before its photonView is destroyed.
+        // Waits briefly before an unused anchor is destroyed; an anchor that sent the buffered RPC
+        // stays, since destroying its photonView would drop the build for players who join later.
         yield return new WaitForSeconds(0.45f);
 
-        if (tempAnchor != null)
+        if (tempAnchor != null && !rpcSent)
         {
             // The local Destroy covers cases where PhotonNetwork.Destroy throws.
             try { PhotonNetwork.Destroy(tempAnchor); } catch { UnityEngine.Object.Destroy(tempAnchor); }
