@@ -503,6 +503,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
                 || ownerNetItem.consuming
                 || !ownerNetItem.gameObject.activeSelf;
             bool partialStateChanged = false;
+            bool bagDataReduced = false;
 
             if (!consumedByUse && ownerNetItem != null && ownerNetItem.data != null)
             {
@@ -541,6 +542,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
                 {
                     consumedByUse = ConsumeOneUseOrClear(prefab, _itemData);
                     partialStateChanged = !consumedByUse;
+                    bagDataReduced = partialStateChanged;
                 }
             }
             // Only the exact role "player" is logged as the player. Any other role is logged with
@@ -553,9 +555,10 @@ public sealed partial class CompanionInventory : MonoBehaviour
             }
             else if (partialStateChanged && ownerNetItem != null && ownerNetItem.data != null)
             {
-                // The bag copies the copy's live data, so the next use starts from the reduced
-                // uses or fuel.
-                _itemData = ownerNetItem.data.Copy();
+                // Unless the bag's own data already had a use taken, the bag copies the copy's live
+                // data, so the next use starts from the reduced uses or fuel.
+                if (!bagDataReduced)
+                    _itemData = ownerNetItem.data.Copy();
                 CommitPartialUseChange();
                 _log?.LogInfo(string.Format(
                     "[Bag:NativeUse] 已按原版原生方式对{0}使用「{1}」（剩余次数={2}，燃料={3:0.##}）",
