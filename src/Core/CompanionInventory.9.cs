@@ -62,7 +62,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
             if (Physics.Raycast(eye, forward, out var forwardHit, 22f, mask, QueryTriggerInteraction.Ignore) && forwardHit.distance >= 4.5f)
                 target = forwardHit.point + forwardHit.normal * 0.4f;
             else
-                target = eye + forward * FreshOutOfRangePingSec + Vector3.up * 1.2f;
+                target = eye + forward * 22f + Vector3.up * 1.2f;
         }
 
         // Any exception during spawn returns false with throwSpot still null.
