@@ -541,7 +541,8 @@ public sealed partial class CompanionInventory : MonoBehaviour
         bool returnedToInventory = false;
         // Same rule as withdraw: only the master, offline, or out-of-room play adds directly to
         // the inventory. Otherwise the old item goes to the ground.
-        if (PhotonNetwork.IsMasterClient || !PhotonNetwork.InRoom || PhotonNetwork.OfflineMode)
+        bool canAddDirectly = PhotonNetwork.IsMasterClient || !PhotonNetwork.InRoom || PhotonNetwork.OfflineMode;
+        if (canAddDirectly)
         {
             try
             {
@@ -556,9 +557,34 @@ public sealed partial class CompanionInventory : MonoBehaviour
             }
         }
 
-        if (!returnedToInventory)
+        if (!returnedToInventory
+            && !TrySpawnWorldItemLocalDirect(oldPrefab, oldData, dropFallbackPos, out _, out string spawnError, true, 0.08f))
         {
-            TrySpawnWorldItemLocalDirect(oldPrefab, oldData, dropFallbackPos, out _, out _, true, 0.08f);
+            // The old item could not be placed anywhere: hand the newly stored item back when
+            // possible and keep the old item in the bag.
+            bool newReturned = false;
+            ItemInstanceData newData = _itemData?.Copy();
+            try
+            {
+                newReturned = canAddDirectly && local.player.AddItem(_itemId, newData, out _);
+            }
+            catch
+            {
+            }
+            if (newReturned || TrySpawnWorldItemLocalDirect(_prefabRef, newData, dropFallbackPos, out _, out _, true, 0.08f))
+            {
+                _hasItem = true;
+                _itemId = oldItemId;
+                _itemData = oldData;
+                _prefabRef = oldPrefab;
+                _lightOn = oldLightOn;
+                _bagStoredInAirport = oldStoredInAirport;
+                _bagOwnerRunId = oldOwnerRunId;
+                _cachedInfo = ItemInspector.InspectItem(oldPrefab, oldData);
+                RefreshAttachmentVisuals();
+            }
+            message = Loc.F("背包已满且地面投放失败：{0}", "Inventory full and drop failed: {0}", spawnError);
+            return false;
         }
 
         message = Loc.F("已互换：收下「{0}」，归还「{1}」。", "Swapped: stashed '{0}', returned '{1}'.", _cachedInfo?.Name, oldName);
