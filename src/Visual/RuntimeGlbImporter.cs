@@ -106,7 +106,12 @@ public sealed class RuntimeGlbImporter : IGlbModelImporter
                 // The JSON chunk may carry trailing padding (spaces or NUL bytes), which is
                 // trimmed before parsing.
                 string jsonStr = System.Text.Encoding.UTF8.GetString(fileBytes, offset, (int)chunkLen).TrimEnd('\0', ' ', '\t', '\r', '\n');
-                json = JObject.Parse(jsonStr);
+                try { json = JObject.Parse(jsonStr); }
+                catch (Exception ex)
+                {
+                    infoOrError = UI.Loc.F("解析 .glb 失败：{0}", "Failed to parse .glb: {0}", ex.Message);
+                    return false;
+                }
             }
             else if (chunkType == ChunkTypeBin && binChunk == null)
             {
@@ -302,7 +307,13 @@ public sealed class RuntimeGlbImporter : IGlbModelImporter
                 {
                     int commaIdx = uri.IndexOf(',');
                     if (commaIdx > 0)
-                        imageData = Convert.FromBase64String(uri.Substring(commaIdx + 1));
+                    {
+                        try { imageData = Convert.FromBase64String(uri.Substring(commaIdx + 1)); }
+                        catch (FormatException ex)
+                        {
+                            _log?.LogWarning($"[GLB] 解码内嵌贴图 #{i} 失败: {ex.Message}");
+                        }
+                    }
                 }
             }
 

@@ -81,6 +81,11 @@ namespace PeakCompanion.Tests
                     Assert.Equal(6, mesh.triangles.Length);
                     // glTF's right-handed x turns into the engine's left-handed -x.
                     Assert.Equal(new Vector3(-1f, 1f, 0f), mesh.vertices[2]);
+
+                    // An embedded image that is not base64 is skipped; the mesh still loads.
+                    string brokenImage = QuadJson.TrimEnd('}') + ",\"images\":[{\"uri\":\"data:image/png;base64,#not base64#\"}]}";
+                    Assert.True(new RuntimeGlbImporter(null).TryLoadGlbBytes(Glb(brokenImage, QuadBin()), "img", parent.transform, out root, out info), info);
+                    Assert.Equal("1 meshes · 2 tris · 0 tex", info);
                 }
                 finally
                 {
@@ -109,6 +114,9 @@ namespace PeakCompanion.Tests
 
                     Assert.False(importer.TryLoadGlbBytes(Glb(QuadJson, QuadBin(), version: 1), "old", parent.transform, out root, out error));
                     Assert.Equal("Only glTF 2.0 is supported (found v1).", error);
+
+                    Assert.False(importer.TryLoadGlbBytes(Glb(QuadJson.Substring(0, 40), QuadBin()), "torn", parent.transform, out root, out error));
+                    Assert.StartsWith("Failed to parse .glb: ", error);
 
                     // The BIN chunk is cut short: the corners' accessor runs past it, so nothing
                     // can be drawn.
