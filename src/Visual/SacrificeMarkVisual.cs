@@ -684,9 +684,9 @@ public sealed class SacrificeMarkVisual : IDisposable
 
         // The local player's cloud sits farther back (0.30 against 0.22).
         float backOffset = _isLocalPlayer ? 0.30f : 0.22f;
-        // The world offset is rotated into bone space once, at bind time. After that it follows
-        // the torso bone, not later look changes.
-        Vector3 localOffset = torsoBone.InverseTransformDirection(backDir * backOffset + Vector3.up * 0.06f);
+        // The world offset is turned into bone space, its rotation and scale, once at bind time.
+        // After that it follows the torso bone, not later look changes.
+        Vector3 localOffset = torsoBone.InverseTransformVector(backDir * backOffset + Vector3.up * 0.06f);
         _stardustGo.transform.localPosition = localOffset;
         _stardustGo.transform.localRotation = Quaternion.identity;
         _stardustGo.transform.localScale = ComputeCompensatedLocalScale(torsoBone);
