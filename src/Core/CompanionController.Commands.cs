@@ -492,20 +492,20 @@ namespace PeakCompanion.Core
             // relievable; the companion then only stays beside the player.
             if (local.data.passedOut || local.data.fullyPassedOut)
             {
-                bool lethalTempFeel = FallLethalityEstimator.HasMeaningfulTempStatuses(local);
+                bool hasMeaningfulTempStatus = FallLethalityEstimator.HasMeaningfulTempStatuses(local);
                 bool hardZombie = local.refs != null && local.refs.afflictions != null && local.refs.afflictions.willZombify;
                 // This is the same irreversibility test as CanHugRelieveCollapsedPlayer: no
                 // meaningful temperature status, zombification or petrification all refuse the
                 // hug.
-                if (!lethalTempFeel || hardZombie || local.data.shouldPetrify)
+                if (!hasMeaningfulTempStatus || hardZombie || local.data.shouldPetrify)
                 {
                     message = "玩家当前已判定为不可逆真性死亡，贴贴无法救回，请视情况通过 peak_rescue 决策是否牺牲复活。";
                     return false;
                 }
 
                 bool hugRelieves = CanHugRelieveCollapsedPlayer(local, out string relievableSummary);
-                Camera camFar = ScoutCamera.ResolveMainCamera();
-                AttachToScreenCorner(local, camFar, emitProactive: false);
+                Camera mainCam = ScoutCamera.ResolveMainCamera();
+                AttachToScreenCorner(local, mainCam, emitProactive: false);
                 _attachedByAi = byAi;
                 _attachedForCollapseRescue = true;
                 SetExpressionTimed("worried", 6f, forceVfx: true);

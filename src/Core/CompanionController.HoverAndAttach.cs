@@ -472,7 +472,7 @@ namespace PeakCompanion.Core
             _visualAnchor.localRotation = Quaternion.Euler(0f, 0f, Mathf.Sin(_bobTime * 1.1f) * 4.5f);
         }
 
-        // ---------- Lv.4 cheek-rubbing state ----------
+        // ---------- Cheek-rubbing state ----------
         private void UpdateAttachedState(Character local, Camera mainCam, float dt)
         {
             if (local.data.dead)
@@ -495,14 +495,14 @@ namespace PeakCompanion.Core
                 pSide.Normalize();
 
                 float sideSign = _preferredSide < 0 ? -1f : 1f;
-                Vector3 deskPose = hp + pSide * (sideSign * 0.34f) + Vector3.up * 0.16f;
-                transform.position = Vector3.Lerp(transform.position, deskPose, 1f - Mathf.Exp(-10f * dt));
-                Vector3 dirPose = hp - transform.position;
-                dirPose.y *= 0.35f;
-                if (dirPose.sqrMagnitude > 0.001f)
+                Vector3 besideHeadPos = hp + pSide * (sideSign * 0.34f) + Vector3.up * 0.16f;
+                transform.position = Vector3.Lerp(transform.position, besideHeadPos, 1f - Mathf.Exp(-10f * dt));
+                Vector3 toHead = hp - transform.position;
+                toHead.y *= 0.35f;
+                if (toHead.sqrMagnitude > 0.001f)
                 {
                     transform.rotation = Quaternion.Slerp(transform.rotation,
-                        Quaternion.LookRotation(dirPose.normalized, Vector3.up), 1f - Mathf.Exp(-8f * dt));
+                        Quaternion.LookRotation(toHead.normalized, Vector3.up), 1f - Mathf.Exp(-8f * dt));
                 }
                 float collapseBob = Mathf.Sin(_bobTime * 2.1f) * 0.014f;
                 _visualAnchor.localPosition = new Vector3(0f, collapseBob, 0f);
@@ -652,12 +652,12 @@ namespace PeakCompanion.Core
             float localZ = Mathf.Max(0.32f, compVisual.z);
 
             float fovV = Mathf.Clamp(cam.fieldOfView, 35f, 120f);
-            float halfAdj = Mathf.Tan(fovV * 0.5f * Mathf.Deg2Rad);
-            float halfOpp = halfAdj * Mathf.Max(0.5f, cam.aspect);
+            float tanHalfFovY = Mathf.Tan(fovV * 0.5f * Mathf.Deg2Rad);
+            float tanHalfFovX = tanHalfFovY * Mathf.Max(0.5f, cam.aspect);
 
             // Perspective divide. At the default scale, 60° FOV and 16:9, nx ≈ 0.76 and ny ≈ 0.50.
-            float ndcX = localX / (localZ * halfOpp);
-            float ndcY = localY / (localZ * halfAdj);
+            float ndcX = localX / (localZ * tanHalfFovX);
+            float ndcY = localY / (localZ * tanHalfFovY);
 
             float nx = 0.5f + ndcX * 0.5f;
             float ny = 0.5f + ndcY * 0.5f;

@@ -75,13 +75,13 @@ namespace PeakCompanion.Core
                 Vector2? bubbleNorm = _isFirstPersonAttached ? (Vector2?)ComputeAttachedBubbleNormalizedPos(activeCam) : null;
                 // World-space feet anchoring is forced only when no attached bubble position
                 // exists.
-                bool forceLathFeet = worldDepthBubble && !bubbleNorm.HasValue && IsVisible;
+                bool forceWorldDepth = worldDepthBubble && !bubbleNorm.HasValue && IsVisible;
                 Vector3 fallbackWorld = anchorPos + Vector3.up * ComputeBubbleHeightOffset();
                 _bubbleUI?.Tick(
                     activeCam,
                     bubbleNorm,
                     _flatDepthPass,
-                    forceLathFeet,
+                    forceWorldDepth,
                     fallbackWorld,
                     occlusionMul,
                     isCutscene,
@@ -95,7 +95,7 @@ namespace PeakCompanion.Core
             Vector2? overlayBubbleNorm = null;
             bool useWorldDepthBubble = false;
             // Default bubble point at 54% of the quad height: 0.5 gives 0.27 above the anchor.
-            Vector3 lathFallbackWorld = anchorPos + Vector3.up * (feedQuadHeight * 0.54f);
+            Vector3 bubbleFallbackWorld = anchorPos + Vector3.up * (feedQuadHeight * 0.54f);
 
             if (isAttachedMode)
             {
@@ -158,41 +158,41 @@ namespace PeakCompanion.Core
                     }
                 }
 
-                bool lathTransferActive = _visualManager != null && _visualManager.IsLive2DFeedActive;
+                bool live2DFeedActive = _visualManager != null && _visualManager.IsLive2DFeedActive;
 
-                Vector3 nativeLathPos = anchorPos;
-                Quaternion? nativeLathRot = null;
-                bool nativeLathResting = false;
+                Vector3 standeePos = anchorPos;
+                Quaternion? standeeRot = null;
+                bool standeeResting = false;
                 if (_interactionState == CompanionInteractionState.StunnedPhysics)
                 {
-                    nativeLathRot = _stunStandeeRot;
+                    standeeRot = _stunStandeeRot;
                     if (_stunIsLyingOnGround)
                     {
-                        nativeLathResting = true;
+                        standeeResting = true;
                         // Keep the plane lifted off the rest surface.
-                        float rideHi = Vector3.Dot(nativeLathPos - _stunRestGroundPoint, _stunRestGroundNormal);
-                        // rideHi is the signed height above the rest plane. At 0.02 the plane
+                        float heightAboveRest = Vector3.Dot(standeePos - _stunRestGroundPoint, _stunRestGroundNormal);
+                        // heightAboveRest is the signed height above the rest plane. At 0.02 the plane
                         // moves 0.045 along the normal, so it sits at 0.065; a negative value
                         // (below the surface) is pushed out the same way.
-                        if (rideHi < 0.065f)
+                        if (heightAboveRest < 0.065f)
                         {
-                            nativeLathPos += _stunRestGroundNormal * (0.065f - rideHi);
+                            standeePos += _stunRestGroundNormal * (0.065f - heightAboveRest);
                         }
                     }
                 }
                 else if (_interactionState == CompanionInteractionState.Thrown)
                 {
-                    nativeLathRot = _thrownStandeeRot;
+                    standeeRot = _thrownStandeeRot;
                 }
 
                 // Example: quad height 0.5 at scale 2 gives a 1.0 standee, so the bubble fallback
                 // sits 0.58 above the anchor.
-                lathFallbackWorld = anchorPos + Vector3.up * (standeeHeight * 0.54f + 0.04f);
+                bubbleFallbackWorld = anchorPos + Vector3.up * (standeeHeight * 0.54f + 0.04f);
 
                 _flatDepthPass?.PrepareWorldQuad(
                     feedTexture,
                     feedAspect,
-                    nativeLathPos,
+                    standeePos,
                     standeeHeight,
                     activeCam,
                     velocity,
@@ -203,9 +203,9 @@ namespace PeakCompanion.Core
                     terrainMask,
                     dt,
                     prankTint,
-                    lathTransferActive,
-                    nativeLathRot,
-                    nativeLathResting);
+                    live2DFeedActive,
+                    standeeRot,
+                    standeeResting);
 
                 // The overlay fallback is used when there is no depth pass or the pass requests
                 // it.
@@ -218,7 +218,7 @@ namespace PeakCompanion.Core
                     if (!useWorldDepthBubble && activeCam != null
                         && Screen.width > 0 && Screen.height > 0)
                     {
-                        Vector3 screenPoint = activeCam.WorldToScreenPoint(lathFallbackWorld);
+                        Vector3 screenPoint = activeCam.WorldToScreenPoint(bubbleFallbackWorld);
                         // The bubble is placed only for points 0.14 to 28 units in front of the
                         // camera and within 20 pixels of the screen. Anything else leaves the
                         // anchor null, and points in the margin are clamped to the edge.
@@ -278,7 +278,7 @@ namespace PeakCompanion.Core
                 overlayBubbleNorm,
                 _flatDepthPass,
                 useWorldDepthBubble,
-                lathFallbackWorld,
+                bubbleFallbackWorld,
                 occlusionMul,
                 isCutscene,
                 terrainMask,

@@ -551,8 +551,8 @@ namespace PeakCompanion.Core
             // Within 0.55 m of the target, speed is eased by smoothstep down to 16% of the
             // baseline. Example: base 1.4, factor 1.35 at 0.275 m gives a baseline of 1.77, times
             // 0.58, about 1.03 m/s.
-            float distSq = Mathf.Clamp01(dist / 0.55f);
-            float easeInFactor = distSq * distSq * (3f - 2f * distSq);
+            float distRatio = Mathf.Clamp01(dist / 0.55f);
+            float easeInFactor = distRatio * distRatio * (3f - 2f * distRatio);
             float finalDesiredSpeed = baselineDesiredSpeed * Mathf.Lerp(0.16f, 1.0f, easeInFactor);
 
             // The speed is smoothed exponentially, so a sudden change of target does not jerk the

@@ -649,19 +649,19 @@ namespace PeakCompanion.Core
                 (_pingArrived || Vector3.Distance(transform.position, _pingHoverPoint) <= 1.45f) &&
                 Vector3.Distance(point, _pingSurfacePoint) <= 3.2f)
             {
-                float nowDU = Time.unscaledTime;
+                float now = Time.unscaledTime;
                 // While waiting for confirmation, the companion stays in PingInspecting. The ping
                 // point and arrival time are moved to this tap instead of starting a new flight.
                 _pingSurfacePoint = point;
                 _pingNormal = normal;
                 _hasRecentPing = true;
-                _recentPingTime = nowDU;
-                _pingArrivedTime = nowDU;
+                _recentPingTime = now;
+                _pingArrivedTime = now;
 
                 // A use needs two taps no more than 2.6 s apart, with the second within 3.2 m of
                 // the first tap's point. Without a pending tap, _pingConfirmTapAt is -999, so this
                 // test fails.
-                bool confirmed = nowDU - _pingConfirmTapAt <= 2.6f &&
+                bool confirmed = now - _pingConfirmTapAt <= 2.6f &&
                                  Vector3.Distance(point, _pingConfirmPoint) <= 3.2f;
                 if (confirmed)
                 {
@@ -693,15 +693,15 @@ namespace PeakCompanion.Core
                 }
                 else
                 {
-                    _pingConfirmTapAt = nowDU;
+                    _pingConfirmTapAt = now;
                     _pingConfirmPoint = point;
                     _sfxSynth?.PlayBubblePop();
                     TriggerEmote("hop", 0.55f, 0.7f);
                     SetExpressionTimed("excited", 2.8f, true);
                     if (_config.EnableOfflineBubbles.Value)
                     {
-                        string w = _inventory.CurrentItemInfo?.Name ?? Loc.T("道具", "item");
-                        ShowRescueBubble(Loc.F("再标一次就用「{0}」！", "Ping once more to use '{0}'!", w), "excited");
+                        string itemName = _inventory.CurrentItemInfo?.Name ?? Loc.T("道具", "item");
+                        ShowRescueBubble(Loc.F("再标一次就用「{0}」！", "Ping once more to use '{0}'!", itemName), "excited");
                     }
                 }
                 return;
