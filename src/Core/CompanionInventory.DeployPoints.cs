@@ -152,7 +152,7 @@ namespace PeakCompanion.Core
                     // flag is always spawned with Instantiate by the placing player. When the
                     // relay request succeeds this method returns without spawning anything
                     // locally.
-                    if (!hasCheckpoint && ShouldUseMasterItemRelay() && PeakCompanion.Network.PhotonSync.Instance.RequestMasterSpawnItem(8, prefab.itemID, constructable.constructedPrefab.name, null, actualSpawn, rot, Vector3.zero, Vector3.zero))
+                    if (!hasCheckpoint && ShouldUseMasterItemRelay() && PeakCompanion.Network.PhotonSync.Instance.RequestMasterSpawnItem(PeakCompanion.Network.MasterItemRelay.SpawnModeConstructableWithPV, prefab.itemID, constructable.constructedPrefab.name, null, actualSpawn, rot, Vector3.zero, Vector3.zero))
                     {
                         _log?.LogInfo($"[Bag:Constructable] 已请求房主部署房间装置 {constructable.constructedPrefab.name} @ {actualSpawn}");
                         message = Loc.F("{0}已在目标位置放好了「{1}」！",
@@ -481,7 +481,7 @@ namespace PeakCompanion.Core
                         _log?.LogInfo($"[Bag:Deploy] {opt.ToolLabelZh} 拒绝超距标点 dist={pingDistance:F2}m > limit={effectivePingCap:0.#}m (age={pingAge:F1}s)");
                         errorMessage = Loc.F("多人平衡模式：标记的位置距你约 {0:0.#}m，超过{1}手放上限 {2:0.#}m（请走近或在准星/脚边直接放置，也可在 Alt+C 平衡设置微调至最高 {3:0.#}m）{4}！",
                             "Co-op Balanced: Your ping is ~{0:0.#}m away, exceeding {1} reach ({2:0.#}m). Move closer, aim nearby, or adjust Co-op Hand Reach in Alt+C (max {3:0.#}m){4}.",
-                            pingDistance, toolLabel, effectivePingCap, 8f, Loc.IsChinese ? opt.ExtraHintZh : opt.ExtraHintEn);
+                            pingDistance, toolLabel, effectivePingCap, CompanionBalancePolicy.MaxCoopHandPlacedReachMeters, Loc.IsChinese ? opt.ExtraHintZh : opt.ExtraHintEn);
                         return false;
                     }
 

@@ -139,7 +139,7 @@ namespace PeakCompanion.Core
             // branch.
             if (opt.AllowFreshAutoPing && ctrl != null && ctrl.RecentPingPoint.HasValue && ctrl.RecentPingAgeSec <= FreshAutoPingWindowSec
                 && TryValidatePingCandidate(local, ctrl.RecentPingPoint.Value, ctrl.RecentPingNormal, ctrl.RecentPingAgeSec, in opt, "fresh_ping",
-                    out anchorPos, out normal, out string tagOut, out _))
+                    out anchorPos, out normal, out string pingError, out _))
             {
                 sourceTag = "fresh_ping";
                 return true;

@@ -304,11 +304,11 @@ public sealed partial class CompanionInventory : MonoBehaviour
                     && PhotonSync.Instance != null
                     && PhotonSync.Instance.IsInOnlineRoom
                     && !PhotonNetwork.IsMasterClient
-                    && PhotonSync.Instance.IsMasterClientModded(64);
+                    && PhotonSync.Instance.IsMasterClientModded(PhotonSync.CapWarpRelay);
 
                 if (ownerWarpViaModdedMaster)
                 {
-                    float excludeOwnerWarpAnimSec = ownerNetItem.usingTimePrimary > 0.05f
+                    float ownerWarpAnimSec = ownerNetItem.usingTimePrimary > 0.05f
                         ? ownerNetItem.usingTimePrimary
                         : 0.75f;
                     try { ownerNetItem.StartUsePrimary(); }
@@ -319,7 +319,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
                     float ownerFinishWaity = 0f;
                     // Stops at 96% of the animation time, so 1.0 s ends at 0.96 s, before the warp
                     // is requested.
-                    while (ownerFinishWaity < excludeOwnerWarpAnimSec * 0.96f
+                    while (ownerFinishWaity < ownerWarpAnimSec * 0.96f
                         && ownerNetItem != null
                         && local != null && !local.data.dead)
                     {

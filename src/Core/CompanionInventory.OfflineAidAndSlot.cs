@@ -58,7 +58,7 @@ namespace PeakCompanion.Core
 
             // A shared cooldown for every item use below. The timestamp moves only after a
             // successful use, so a failed try is retried on the next tick.
-            if (Time.unscaledTime - _lastAutoAidTime < FreshAutoPingWindowSec)
+            if (Time.unscaledTime - _lastAutoAidTime < 10f)
             {
                 return;
             }
@@ -202,10 +202,10 @@ namespace PeakCompanion.Core
                 if (action is Action_ClearAllStatus clearAll)
                 {
                     hasClearAll = true;
-                    ItemInspector.GetClearAllStatusScope(clearAll, out var ignoredCures, out var ignoredSideEffects);
-                    for (var si = 0; si < ignoredCures.Count; si++)
+                    ItemInspector.GetClearAllStatusScope(clearAll, out var curedStatuses, out var excludedStatuses);
+                    for (var si = 0; si < curedStatuses.Count; si++)
                     {
-                        clearedStatuses.Add(ignoredCures[si]);
+                        clearedStatuses.Add(curedStatuses[si]);
                     }
 
                     continue;
@@ -513,11 +513,11 @@ namespace PeakCompanion.Core
                 // True when the current hunger would absorb the whole restore, with 0.005 of
                 // slack. Example: a restore of 0.3 qualifies from hunger 0.295 upward, so no food
                 // is wasted.
-                var effectiveHunger = hunger >= totalHungerRestore - 0.005f;
+                var noWaste = hunger >= totalHungerRestore - 0.005f;
                 // Food is also eaten at hunger 0.72, or at 0.35 while passed out, even if part of
                 // it goes to waste.
                 var shouldEatForHunger = hunger >= 0.72f || (passedOut && hunger >= 0.35f);
-                if (effectiveHunger || shouldEatForHunger)
+                if (noWaste || shouldEatForHunger)
                 {
                     TriggerOfflineConsumable(
                         local,
@@ -649,7 +649,7 @@ namespace PeakCompanion.Core
             // Perceptual luma weights. Example: ambient (0.2, 0.3, 0.1) gives 0.0598 + 0.1761 +
             // 0.0114 = 0.247, below the 0.28 darkness limit.
             var ambientY = ambient.r * 0.299f + ambient.g * 0.587f + ambient.b * 0.114f;
-            var moonectLift = 0f;
+            var sunLift = 0f;
             var sun = RenderSettings.sun;
             if (sun != null && sun.enabled && sun.gameObject.activeInHierarchy)
             {
@@ -658,33 +658,33 @@ namespace PeakCompanion.Core
                 var dot = Vector3.Dot(-sun.transform.forward, Vector3.up);
                 if (dot > 0.05f)
                 {
-                    var clearSky = false;
+                    var skyBlocked = false;
                     try
                     {
                         var mask = (int)HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap);
                         // The ray starts 0.25 above the head and reaches up 18 units against
                         // terrain only. A hit means terrain lies overhead, and then no sun lift is
-                        // added. If the mask lookup or raycast throws, clearSky stays false and
+                        // added. If the mask lookup or raycast throws, skyBlocked stays false and
                         // the lift is still applied.
-                        clearSky = Physics.Raycast(local.Head + Vector3.up * 0.25f, Vector3.up, 18f, mask, QueryTriggerInteraction.Ignore);
+                        skyBlocked = Physics.Raycast(local.Head + Vector3.up * 0.25f, Vector3.up, 18f, mask, QueryTriggerInteraction.Ignore);
                     }
                     catch
                     {
                     }
 
-                    if (!clearSky)
+                    if (!skyBlocked)
                     {
                         // The lift grows with sun height and reaches its full 0.42 × intensity
                         // once dot reaches 0.4. Example: intensity 1 and dot 0.3 give 0.42 ×
                         // clamp01(0.75) = 0.315. The clamp keeps the lift within 0..1 even for
                         // very bright suns.
-                        moonectLift = sun.intensity * 0.42f * Mathf.Clamp01(dot * 2.5f);
-                        moonectLift = Mathf.Clamp01(moonectLift);
+                        sunLift = sun.intensity * 0.42f * Mathf.Clamp01(dot * 2.5f);
+                        sunLift = Mathf.Clamp01(sunLift);
                     }
                 }
             }
 
-            var sceneLuma = ambientY + moonectLift;
+            var sceneLuma = ambientY + sunLift;
             // Only dark, thick fog counts. Bright fog or thin fog never calls for the lantern.
             var denseFog = RenderSettings.fog
                 && RenderSettings.fogDensity > 0.028f
@@ -938,17 +938,17 @@ namespace PeakCompanion.Core
             _cachedInfo = ItemInspector.InspectItem(_prefabRef, _itemData);
             SyncSessionPersistence();
 
-            var now = CurrentItemInfo;
+            var info = CurrentItemInfo;
             // The remaining-uses count is shown first, then the durability label, then a generic
             // "still some left" text.
-            var remain = now != null && now.UsesRemaining.HasValue
-                ? "剩余 " + now.UsesRemaining.Value + " 次"
-                : !string.IsNullOrEmpty(now?.DurabilityLabel)
-                    ? now.DurabilityLabel
+            var remain = info != null && info.UsesRemaining.HasValue
+                ? "剩余 " + info.UsesRemaining.Value + " 次"
+                : !string.IsNullOrEmpty(info?.DurabilityLabel)
+                    ? info.DurabilityLabel
                     : "仍有余量";
             NotifyBagChanged(
                 "use_partial",
-                "你使用了一次背包里的「" + (now?.Name ?? "物品") + "」（" + remain + "）。");
+                "你使用了一次背包里的「" + (info?.Name ?? "物品") + "」（" + remain + "）。");
         }
 
         private void NotifyBagChanged(string changeKind, string summary)

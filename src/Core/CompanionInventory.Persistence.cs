@@ -48,7 +48,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
         {
             // Opcodes as used here: 0 is save, 1 is load, 2 is delete. Only the master broadcasts.
             // Passing false keeps the call local.
-            Network.PhotonSync.Instance?.BroadcastQuicksaveBagSync(0, runId);
+            Network.PhotonSync.Instance?.BroadcastQuicksaveBagSync(PhotonSync.QuicksaveOpSave, runId);
         }
     }
 
@@ -71,7 +71,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
         if (broadcastToRoom && Photon.Pun.PhotonNetwork.IsMasterClient)
         {
             Network.PhotonSync.Instance?.BroadcastQuicksaveBagSync(
-                1,
+                PhotonSync.QuicksaveOpLoad,
                 _pendingQuicksaveRunId);
         }
     }
@@ -83,7 +83,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
         if (broadcastToRoom && Photon.Pun.PhotonNetwork.IsMasterClient)
         {
             Network.PhotonSync.Instance?.BroadcastQuicksaveBagSync(
-                2,
+                PhotonSync.QuicksaveOpDestroy,
                 string.Empty);
         }
     }

@@ -63,7 +63,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
                 // Relay the deploy to the host when required; feedback and ammo use stay local.
                 if (ShouldUseMasterItemRelay()
                     && PhotonSync.Instance.RequestMasterSpawnItem(
-                        5, prefab.itemID,
+                        MasterItemRelay.SpawnModeRopeShooter, prefab.itemID,
                         shooter.ropeAnchorWithRopePref.name, null,
                         anchorPos, rot, Vector3.zero, Vector3.zero,
                         0, 0, targetSegs, spoolTime, false, false))
@@ -186,7 +186,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
                 // Spool relay to the host, as for the rope shooter.
                 if (ShouldUseMasterItemRelay()
                     && PhotonSync.Instance.RequestMasterSpawnItem(
-                        6, prefab.itemID,
+                        MasterItemRelay.SpawnModeRopeSpool, prefab.itemID,
                         legacyTier.anchorPrefab.name + "|" + spool.ropePrefab.name, null,
                         anchorPos, rot, Vector3.zero, Vector3.zero,
                         0, 0, targetSegs, spoolTime, false, false))
@@ -493,7 +493,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
             // Magic bugle: remaining fuel minus toot cost, clamped to [0.55, 2.4] s. For example,
             // fuel 3 with cost 0.5 gives 2.5, capped to 2.4; fuel 0.8 with cost 0.5 gives 0.3,
             // raised to 0.55.
-            float entryFuel = TryReadFuel(data, out float ef) ? ef : (bugleGuard.totalTootTime > 0.5f ? bugleGuard.totalTootTime : FreshAutoPingWindowSec);
+            float entryFuel = TryReadFuel(data, out float ef) ? ef : (bugleGuard.totalTootTime > 0.5f ? bugleGuard.totalTootTime : 10f);
             existingBugleSeconds = Mathf.Clamp(Mathf.Max(0.45f, entryFuel - bugleGuard.initialTootCost), 0.55f, 2.4f);
         }
         else if (isMoraleHorn)

@@ -266,7 +266,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
             // path.
             if (ShouldUseMasterItemRelay()
                 && Network.PhotonSync.Instance.RequestMasterSpawnItem(
-                    4, prefab.itemID, clipComp.hammeredVersionPrefab.name, null,
+                    Network.MasterItemRelay.SpawnModePiton, prefab.itemID, clipComp.hammeredVersionPrefab.name, null,
                     deployPos, rot, Vector3.zero, Vector3.zero))
             {
                 _log?.LogInfo($"[Bag:Piton] 已请求房主钉入房间岩钉 @ {deployPos}");
@@ -418,7 +418,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
 
             if (ShouldUseMasterItemRelay()
                 && Network.PhotonSync.Instance.RequestMasterSpawnItem(
-                    7, prefab.itemID, shooter.vinePrefab.name, null,
+                    Network.MasterItemRelay.SpawnModeVineBridge, prefab.itemID, shooter.vinePrefab.name, null,
                     start, Quaternion.identity, endPos, bestMid, 0, 0, bestDown))
             {
                 consumedAll = ConsumeOneUseOrClear(prefab, data);
@@ -482,7 +482,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
 
             if (ShouldUseMasterItemRelay()
                 && Network.PhotonSync.Instance.RequestMasterSpawnItem(
-                    1, prefab.itemID, cleaned, data,
+                    Network.MasterItemRelay.SpawnModeMagicBean, prefab.itemID, cleaned, data,
                     targetPos + up * SafeSpawnOffset(0.55f), Quaternion.identity, up, Vector3.zero))
             {
                 _log?.LogInfo($"[Bag:MagicBean] 已请求房主投下魔豆 @ {targetPos}");
@@ -503,13 +503,13 @@ public sealed partial class CompanionInventory : MonoBehaviour
                 entry.Value = true;
             }
 
-            bool nonHostShortLivedUnmoddedClient = PeakCompanion.Network.PhotonSync.Instance != null
+            bool isOnlineNonHost = PeakCompanion.Network.PhotonSync.Instance != null
                                                    && PeakCompanion.Network.PhotonSync.Instance.IsInOnlineRoom
                                                    && !Photon.Pun.PhotonNetwork.IsMasterClient;
 
             // A non-host in an online room spawns higher (0.95 m) and is thrown more gently, 3.8
             // instead of 6.5 m/s along the inverted normal.
-            float spawnOffset = SafeSpawnOffset(nonHostShortLivedUnmoddedClient ? 0.95f : 0.55f);
+            float spawnOffset = SafeSpawnOffset(isOnlineNonHost ? 0.95f : 0.55f);
             Vector3 spawnPos = targetPos + up * spawnOffset;
 
             if (!TrySpawnWorldItemLocalDirect(prefab, freshData, spawnPos, out Item? newItem, out string spawnErr,
@@ -524,11 +524,11 @@ public sealed partial class CompanionInventory : MonoBehaviour
                 if (newItem.rig != null)
                 {
                     newItem.rig.isKinematic = false;
-                    newItem.rig.linearVelocity = -up * (nonHostShortLivedUnmoddedClient ? 3.8f : 6.5f);
+                    newItem.rig.linearVelocity = -up * (isOnlineNonHost ? 3.8f : 6.5f);
                 }
                 Network.MasterItemRelay.ForceSyncItemPhysics(newItem, frames: 12);
                 // Hand ownership to the master client
-                if (nonHostShortLivedUnmoddedClient
+                if (isOnlineNonHost
                     && newItem.photonView != null
                     && Photon.Pun.PhotonNetwork.MasterClient != null)
                 {
@@ -536,7 +536,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
                     catch { }
                 }
             }
-            _log?.LogInfo($"[Bag:MagicBean] 已向目标点投下魔豆 @ {targetPos} (unmoddedNonHost={nonHostShortLivedUnmoddedClient})");
+            _log?.LogInfo($"[Bag:MagicBean] 已向目标点投下魔豆 @ {targetPos} (unmoddedNonHost={isOnlineNonHost})");
             message = Loc.F("{0}已向目标位置种下魔豆！", "{0} planted the Magic Bean at the marked spot!", Loc.Name);
             return true;
         }
@@ -564,7 +564,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
 
             if (ShouldUseMasterItemRelay()
                 && Network.PhotonSync.Instance.RequestMasterSpawnItem(
-                    2, prefab.itemID, cleaned, data, pos, Quaternion.identity, new Vector3(playerColor.r, playerColor.g, playerColor.b), Vector3.zero))
+                    Network.MasterItemRelay.SpawnModeFlare, prefab.itemID, cleaned, data, pos, Quaternion.identity, new Vector3(playerColor.r, playerColor.g, playerColor.b), Vector3.zero))
             {
                 _log?.LogInfo($"[Bag:Flare] 已请求房主原生点燃并投放信号弹 @ {pos}");
                 message = Loc.F("{0}已点燃信号弹并投放到目标位置！", "{0} lit and dropped the Flare!", Loc.Name);

@@ -84,7 +84,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
             // For Dynamite the master also lights it (boolParam1 of the hazard mode); the
             // local-spawn path below lights it itself.
             if (ShouldUseMasterItemRelay() && PeakCompanion.Network.PhotonSync.Instance.RequestMasterSpawnItem(
-                    3, prefab.itemID, itemName, data, spawnPos, Quaternion.identity,
+                    PeakCompanion.Network.MasterItemRelay.SpawnModeHazardThrow, prefab.itemID, itemName, data, spawnPos, Quaternion.identity,
                     neededVelocity, Vector3.zero, localViewId,
                     0, 0f, 0f,
                     boolParam1: isDynamiteHazard, boolParam2: false))
@@ -206,7 +206,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
             var placeName = prefab.name.Replace("(Clone)", "").Trim();
             // Peels and jellies always ask the master to create the item. The same toss velocity
             // is used on both paths.
-            if (!(ShouldUseMasterItemRelay() && PeakCompanion.Network.PhotonSync.Instance.RequestMasterSpawnItem(0, prefab.itemID, placeName, data, plantPos, Quaternion.identity, toss,
+            if (!(ShouldUseMasterItemRelay() && PeakCompanion.Network.PhotonSync.Instance.RequestMasterSpawnItem(PeakCompanion.Network.MasterItemRelay.SpawnModeWorldItem, prefab.itemID, placeName, data, plantPos, Quaternion.identity, toss,
                     Vector3.zero, local.photonView != null ? local.photonView.ViewID : -1,
                     0, 0f, 0f, boolParam1: true, boolParam2: false)))
             {
@@ -362,14 +362,14 @@ public sealed partial class CompanionInventory : MonoBehaviour
             }
         }
 
-        var negGravity = Physics.gravity;
+        var gravity = Physics.gravity;
         // Flight time grows with distance but stays within 0.16–0.85 s. At 11.5 m/s a 5.75 m throw
         // takes 0.5 s, and anything past about 9.8 m is capped at 0.85 s.
         var timeToArrive = Mathf.Clamp(Vector3.Distance(throwFrom, hitPoint) / (stickTool ? 14f : 11.5f), 0.16f, 0.85f);
         // Solves the start velocity so the item reaches hitPoint after timeToArrive under gravity:
         // v = (d - ½·g·t²) / t. Since gravity points down, this adds upward speed; with t = 0.5 s
         // and g = 9.81, the upward part gains 0.5·9.81·0.25 / 0.5 ≈ 2.45 m/s.
-        var worldVel = (hitPoint - throwFrom - 0.5f * negGravity * (timeToArrive * timeToArrive)) / timeToArrive;
+        var worldVel = (hitPoint - throwFrom - 0.5f * gravity * (timeToArrive * timeToArrive)) / timeToArrive;
         // Shelf shrooms must hit at least 3.5 above their own minBreakVelocity, and never below
         // 11.5. Other items only need 5.5.
         float minImpactSpeed = stickTool ? Mathf.Max(11.5f, shroom!.minBreakVelocity + 3.5f) : 5.5f;
@@ -382,11 +382,11 @@ public sealed partial class CompanionInventory : MonoBehaviour
             worldVel = (hitPoint - throwFrom).normalized * Mathf.Max(7.5f, minImpactSpeed) + Vector3.up * (stickTool ? 0.8f : 1.4f);
 
         var spinVel = Random.insideUnitSphere * 8.5f;
-        var brandThrowName = prefab!.name.Replace("(Clone)", "").Trim();
+        var throwName = prefab!.name.Replace("(Clone)", "").Trim();
         int throwViewId = local.photonView != null ? local.photonView.ViewID : -1;
         // The relay is tried first. When it is not used or refuses, the item is spawned locally
         // and given the same velocity and spin directly.
-        if (!(ShouldUseMasterItemRelay() && PeakCompanion.Network.PhotonSync.Instance.RequestMasterSpawnItem(0, prefab.itemID, brandThrowName, data, throwFrom, Quaternion.identity, worldVel, spinVel, throwViewId,
+        if (!(ShouldUseMasterItemRelay() && PeakCompanion.Network.PhotonSync.Instance.RequestMasterSpawnItem(PeakCompanion.Network.MasterItemRelay.SpawnModeWorldItem, prefab.itemID, throwName, data, throwFrom, Quaternion.identity, worldVel, spinVel, throwViewId,
                 0, 0f, 0f, boolParam1: true, boolParam2: actAsPick)))
         {
             if (!TrySpawnWorldItemLocalDirect(prefab, data, throwFrom, out var spawned, out var spawnErr, scheduleHandoverToMaster: true, handoverDelaySec: 0.75f))
@@ -448,7 +448,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
                 var aimDir = aimCam != null ? aimCam.transform.forward : (local.data != null && local.data.lookDirection.sqrMagnitude > 0.001f
                     ? local.data.lookDirection.normalized : Vector3.forward);
                 var spawnPos = local.Head + aimDir * 0.75f + Vector3.up * 0.15f;
-                Vector3 youWorldVel;
+                Vector3 launchVelocity;
                 if (pingPoint != null)
                 {
                     var pp = pingPoint.Value + (pingNormal ?? Vector3.up) * 0.15f;
@@ -456,24 +456,24 @@ public sealed partial class CompanionInventory : MonoBehaviour
                     // bag throw, then held between the item's minVelocity + 2.5 (at least 8.5) and
                     // 24.
                     var flight = Mathf.Clamp(Vector3.Distance(spawnPos, pp) / 15f, 0.22f, 1.05f);
-                    youWorldVel = (pp - spawnPos - 0.5f * Physics.gravity * (flight * flight)) / flight;
-                    var minGas = Mathf.Max(8.5f, spawnWarp.minVelocity + 2.5f);
+                    launchVelocity = (pp - spawnPos - 0.5f * Physics.gravity * (flight * flight)) / flight;
+                    var minSpeed = Mathf.Max(8.5f, spawnWarp.minVelocity + 2.5f);
                     // Keep the launch speed between the native minimum and a fixed cap.
-                    if (youWorldVel.magnitude < minGas)
-                        youWorldVel = (pp - spawnPos).normalized * minGas + Vector3.up * 1.6f;
-                    else if (youWorldVel.magnitude > 24f)
-                        youWorldVel = youWorldVel.normalized * 24f;
+                    if (launchVelocity.magnitude < minSpeed)
+                        launchVelocity = (pp - spawnPos).normalized * minSpeed + Vector3.up * 1.6f;
+                    else if (launchVelocity.magnitude > 24f)
+                        launchVelocity = launchVelocity.normalized * 24f;
                 }
                 else
                 {
                     // Without a ping there is no solved arc, only aim speed of at least 14.5 (or
                     // minVelocity + 4) with a fixed 2.4 lift.
-                    var gasSpeedNeeded = Mathf.Max(14.5f, spawnWarp.minVelocity + 4f);
-                    youWorldVel = aimDir * gasSpeedNeeded + Vector3.up * 2.4f;
+                    var aimSpeed = Mathf.Max(14.5f, spawnWarp.minVelocity + 4f);
+                    launchVelocity = aimDir * aimSpeed + Vector3.up * 2.4f;
                 }
-                var selfName = prefab.name.Replace("(Clone)", "").Trim();
+                var cleanName = prefab.name.Replace("(Clone)", "").Trim();
                 var localViewId = local.photonView != null ? local.photonView.ViewID : -1;
-                if (ShouldUseMasterItemRelay() && PeakCompanion.Network.PhotonSync.Instance.RequestMasterSpawnItem(0, prefab.itemID, selfName, data, spawnPos, Quaternion.identity, youWorldVel,
+                if (ShouldUseMasterItemRelay() && PeakCompanion.Network.PhotonSync.Instance.RequestMasterSpawnItem(PeakCompanion.Network.MasterItemRelay.SpawnModeWorldItem, prefab.itemID, cleanName, data, spawnPos, Quaternion.identity, launchVelocity,
                         Vector3.zero, localViewId,
                         0, 0f, 0f,
                         boolParam1: true, boolParam2: false))
@@ -486,20 +486,20 @@ public sealed partial class CompanionInventory : MonoBehaviour
                     return true;
                 }
 
-                if (!TrySpawnWorldItemLocalDirect(prefab, data, spawnPos, out var leftover, out var leftoverErr, scheduleHandoverToMaster: true, handoverDelaySec: 0.08f))
+                if (!TrySpawnWorldItemLocalDirect(prefab, data, spawnPos, out var spawned, out var spawnErr, scheduleHandoverToMaster: true, handoverDelaySec: 0.08f))
                 {
-                    message = Loc.F("抛出「{0}」失败：{1}", "Failed to throw '{0}': {1}", itemLabel, leftoverErr);
+                    message = Loc.F("抛出「{0}」失败：{1}", "Failed to throw '{0}': {1}", itemLabel, spawnErr);
                     return false;
                 }
-                if (leftover != null)
+                if (spawned != null)
                 {
-                    if (leftover.rig != null)
+                    if (spawned.rig != null)
                     {
-                        leftover.rig.isKinematic = false;
-                        leftover.rig.linearVelocity = youWorldVel;
+                        spawned.rig.isKinematic = false;
+                        spawned.rig.linearVelocity = launchVelocity;
                     }
-                    PeakCompanion.Network.MasterItemRelay.ForceSyncItemPhysics(leftover, 14);
-                    CompanionPrankController.ApplyThrownDataForCompanion(leftover, local, aimedAtLocalPlayer: false);
+                    PeakCompanion.Network.MasterItemRelay.ForceSyncItemPhysics(spawned, 14);
+                    CompanionPrankController.ApplyThrownDataForCompanion(spawned, local, aimedAtLocalPlayer: false);
                 }
                 ClearSlot(true);
                 actionMoveSpot = spawnPos;
@@ -507,12 +507,12 @@ public sealed partial class CompanionInventory : MonoBehaviour
                 return true;
             }
 
-            var adjacentWarp = prefab.GetComponentInChildren<Action_WarpToRandomPlayer>(true);
-            if (adjacentWarp != null)
+            var warpToPlayer = prefab.GetComponentInChildren<Action_WarpToRandomPlayer>(true);
+            if (warpToPlayer != null)
             {
                 // The teammate is only checked for existence here. The native trigger does the
                 // actual warp.
-                var nextTeammate = PickEligibleWarpTeammate(local, adjacentWarp.minimumDistance);
+                var nextTeammate = PickEligibleWarpTeammate(local, warpToPlayer.minimumDistance);
                 if (nextTeammate == null)
                 {
                     message = Loc.T("当前没有符合距离条件的存活队友可以传送。", "No eligible alive teammates to warp to.");

@@ -141,14 +141,14 @@ namespace PeakCompanion.Core
                 // Item data is created before the rope deploy because the deploy reads and may
                 // modify it.
                 if (_itemData == null) _itemData = new ItemInstanceData(Guid.NewGuid());
-                if (TryDeployNetworkedRope(_prefabRef, _itemData, local, ropeTarget, ropeNormal, out bool fromSlot, out string ropeMessage))
+                if (TryDeployNetworkedRope(_prefabRef, _itemData, local, ropeTarget, ropeNormal, out bool ropeConsumedAll, out string ropeMessage))
                 {
                     // This spot sits 0.6 out along the surface normal and 0.4 up, so the companion
                     // waits beside the anchor rather than inside the surface.
                     actionMoveSpot = ropeTarget + ropeNormal * 0.6f + Vector3.up * 0.4f;
-                    // A deploy that did not come from the slot used only part of the item. The
+                    // A deploy that did not use up the item used only part of it. The
                     // change is committed and the item stays in the bag.
-                    if (fromSlot) ClearSlot(true);
+                    if (ropeConsumedAll) ClearSlot(true);
                     else CommitPartialUseChange();
                     message = ropeMessage;
                     return true;
@@ -248,10 +248,10 @@ namespace PeakCompanion.Core
                     return false;
                 }
 
-                if (TryDeployNetworkedVine(_prefabRef, _itemData, local, vineTarget, out bool vineFromSlot, out string vineMessage))
+                if (TryDeployNetworkedVine(_prefabRef, _itemData, local, vineTarget, out bool vineConsumedAll, out string vineMessage))
                 {
                     actionMoveSpot = vineTarget + Vector3.up * 0.5f;
-                    if (vineFromSlot) ClearSlot(true);
+                    if (vineConsumedAll) ClearSlot(true);
                     else CommitPartialUseChange();
                     message = vineMessage;
                     return true;

@@ -250,11 +250,11 @@ namespace PeakCompanion.Core
             if (ShouldUseMasterItemRelay())
             {
                 // Removes the "(Clone)" suffix so that "X(Clone)" is sent as "X".
-                string iconName = prefab.name.Replace("(Clone)", "").Trim();
+                string prefabName = prefab.name.Replace("(Clone)", "").Trim();
                 if (PhotonSync.Instance.RequestMasterSpawnItem(
-                    0,
+                    MasterItemRelay.SpawnModeWorldItem,
                     prefab.itemID,
-                    iconName,
+                    prefabName,
                     data,
                     pos,
                     Quaternion.identity,
@@ -292,22 +292,22 @@ namespace PeakCompanion.Core
             {
                 // 统一走房间 0_Items 单一来源生成器，避免 client 端 PhotonNetwork.Instantiate 触发
                 // “could not find a PhotonView for prefab(s)” 报错。
-                string iconName = prefab.name.Replace("(Clone)", "").Trim();
-                var liveItemRel = MasterItemRelay.SpawnRoomWorldItem(iconName, data, pos, Quaternion.identity, out error);
-                if (liveItemRel == null)
+                string prefabName = prefab.name.Replace("(Clone)", "").Trim();
+                var liveItem = MasterItemRelay.SpawnRoomWorldItem(prefabName, data, pos, Quaternion.identity, out error);
+                if (liveItem == null)
                 {
                     // Fills in a generic message when the room spawner returns null without giving
                     // a reason.
                     if (string.IsNullOrEmpty(error))
-                        error = Loc.F("SpawnRoomWorldItem({0}) 返回 null。", "SpawnRoomWorldItem({0}) returned null.", iconName);
+                        error = Loc.F("SpawnRoomWorldItem({0}) 返回 null。", "SpawnRoomWorldItem({0}) returned null.", prefabName);
                     return false;
                 }
 
-                spawnedItem = liveItemRel;
+                spawnedItem = liveItem;
 
                 var prank = GetComponent<CompanionPrankController>();
                 if (prank != null)
-                    prank.RegisterCompanionIgnoredItem(liveItemRel, 3.2f);
+                    prank.RegisterCompanionIgnoredItem(liveItem, 3.2f);
 
                 // Handover is only scheduled when in an online room and this client is not the
                 // master.
@@ -316,7 +316,7 @@ namespace PeakCompanion.Core
                     PhotonSync.Instance.IsInOnlineRoom &&
                     !Photon.Pun.PhotonNetwork.IsMasterClient)
                 {
-                    PhotonSync.Instance.ScheduleHandoverItemToMaster(liveItemRel, handoverDelaySec);
+                    PhotonSync.Instance.ScheduleHandoverItemToMaster(liveItem, handoverDelaySec);
                 }
 
                 return true;
@@ -458,11 +458,11 @@ namespace PeakCompanion.Core
             Vector3 toTarget = Vector3.zero;
             if (local != null)
             {
-                Vector3 head = (anchorPos - local.Head);
+                Vector3 headToAnchor = (anchorPos - local.Head);
                 // A squared distance of 0.04 is 0.2 units. Closer than that, the head offset is
                 // too short to give a direction, so the look direction is used instead.
-                if (head.sqrMagnitude > 0.04f)
-                    toTarget = head.normalized;      // 锚点相对头部
+                if (headToAnchor.sqrMagnitude > 0.04f)
+                    toTarget = headToAnchor.normalized;      // 锚点相对头部
                 else if (local.data != null && local.data.lookDirection.sqrMagnitude > 0.001f)
                     toTarget = local.data.lookDirection.normalized;
             }
@@ -549,7 +549,7 @@ namespace PeakCompanion.Core
                 }
 
                 if (GamefeelHandler.instance != null && shooter.screenshakeIntensity > 0.01f)
-                    GamefeelHandler.instance.AddPerlinShakeProximity(pos, shooter.screenshakeIntensity, 0.3f, 15f, FreshAutoPingWindowSec);
+                    GamefeelHandler.instance.AddPerlinShakeProximity(pos, shooter.screenshakeIntensity, 0.3f, 15f, 10f);
 
                 if (Singleton<AchievementManager>.Instance != null)
                     Singleton<AchievementManager>.Instance.AddToRunBasedFloat(RUNBASEDVALUETYPE.ItemsRopeSpooled, Rope.GetLengthInMeters(segs));

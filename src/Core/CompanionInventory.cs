@@ -583,7 +583,7 @@ namespace PeakCompanion.Core
             return PhotonSync.Instance != null
                    && PhotonSync.Instance.IsInOnlineRoom
                    && !PhotonNetwork.IsMasterClient
-                   && PhotonSync.Instance.IsMasterClientModded(1);
+                   && PhotonSync.Instance.IsMasterClientModded(PhotonSync.CapItemRelay);
         }
 
         private static bool IsAirportSceneName(string sceneName) {
