@@ -61,8 +61,8 @@ namespace PeakCompanion.Core
                 PullAssistHeightGainMeters = assistGain,
                 MaxAssistedHeightMeters = 6.2f,
                 EffectiveLedgeCapMeters = 6.2f,
-                PreferredMinHeightMeters = DefaultClimbSpeedFallback,
-                SweetSpotHeightMeters = MinHorizReachMeters,
+                PreferredMinHeightMeters = 1.6f,
+                SweetSpotHeightMeters = 4.2f,
                 MaxHorizontalReachMeters = 5.2f
             };
 
@@ -117,7 +117,7 @@ namespace PeakCompanion.Core
 
             fallback.HasInfiniteStamina = infiniteStam;
 
-            float platformStaminaBonus = 1f;
+            float slipSpeedFactor = 1f;
             try
             {
                 ClimbModifierSurface surf = ch.data.climbMod;
@@ -144,7 +144,7 @@ namespace PeakCompanion.Core
                 {
                     // This factor multiplies the speed side. slip 0.6 gives 0.7, and slip 1 gives
                     // 0.5.
-                    platformStaminaBonus = Mathf.Clamp(1f - 0.5f * slip, 0.35f, 1f);
+                    slipSpeedFactor = Mathf.Clamp(1f - 0.5f * slip, 0.35f, 1f);
                 }
             }
             catch
@@ -194,7 +194,7 @@ namespace PeakCompanion.Core
             }
             else
             {
-                float speedPart = fallback.ClimbSpeed * fallback.ClimbSpeedMod * fallback.SurfaceSpeedMultiplier * platformStaminaBonus;
+                float speedPart = fallback.ClimbSpeed * fallback.ClimbSpeedMod * fallback.SurfaceSpeedMultiplier * slipSpeedFactor;
                 float drainPart = Mathf.Max(0.01f, fallback.MaxStaminaUsage * fallback.AngleUsage * fallback.SurfaceStaminaMultiplier * fallback.AscentClimbStaminaMultiplier);
                 // With the defaults, 1.6 / 0.2 gives 8 m per full bar, kept within 2.2–9 m.
                 metersPerFull = Mathf.Clamp(speedPart / drainPart, 2.2f, 9f);
@@ -208,9 +208,9 @@ namespace PeakCompanion.Core
             float regularHeight = infiniteStam ? 7.5f : baseReach + effectiveSteepStamina * metersPerFull * RealClimbPathEfficiency;
             // For example, grounded with full stamina at 8 m per bar: 1.35 + 1 × 8 × 0.78 = 7.59
             // m.
-            float assistedHeight = infiniteStam ? MaxAssistedCapMeters : baseReach + fallback.AvailableStamina * metersPerFull * RealClimbPathEfficiency;
+            float totalSoloHeight = infiniteStam ? MaxAssistedCapMeters : baseReach + fallback.AvailableStamina * metersPerFull * RealClimbPathEfficiency;
             fallback.RegularSoloClimbHeightMeters = (float)Math.Round(Mathf.Clamp(regularHeight, 0f, 10f), 2);
-            fallback.SoloClimbHeightMeters = (float)Math.Round(Mathf.Clamp(assistedHeight, 0f, 12f), 2);
+            fallback.SoloClimbHeightMeters = (float)Math.Round(Mathf.Clamp(totalSoloHeight, 0f, 12f), 2);
 
             // With 7.59 m solo and a 2.7 m gain this is 10.29 m. MaxAssisted keeps 10.29, while
             // the ledge cap clamps it to 9.5.

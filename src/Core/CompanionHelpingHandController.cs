@@ -690,7 +690,7 @@ namespace PeakCompanion.Core
                     local,
                     rules,
                     ledge,
-                    OpportunityDebounceSec,
+                    18f,
                     byAi: false,
                     consumesEscort: bridgeOnline && IsEscortActive);
             }
@@ -834,7 +834,7 @@ namespace PeakCompanion.Core
             {
                 SurfacePos = local.Center,
                 SurfaceNormal = Vector3.up,
-                CompanionHoverPos = local.Head + backFwd * 0.95f + Vector3.up * ScanIntervalSec,
+                CompanionHoverPos = local.Head + backFwd * 0.95f + Vector3.up * 0.25f,
                 GrabPointPos = _unstickPullAnchor,
                 HandVisualPos = local.Head + backFwd * 0.65f,
             };
@@ -879,8 +879,8 @@ namespace PeakCompanion.Core
             {
                 float selfTopDist = Vector3.Distance(local.Center, _activeLedge.GrabPointPos);
                 if (local.data.isGrounded
-                    && local.Center.y >= _activeLedge.SurfacePos.y + PullArrivalDistanceMeters
-                    && selfTopDist <= DefaultMaxSinglePullDurationSec)
+                    && local.Center.y >= _activeLedge.SurfacePos.y + 0.55f
+                    && selfTopDist <= 2.4f)
                 {
                     FinishWithoutPull("player_self_topped", "玩家已自行上台，已收手。");
                     return;
@@ -896,7 +896,7 @@ namespace PeakCompanion.Core
             if (_handRootGo != null)
             {
                 bool showHand = _phase != HelpingHandPhase.FlyingToLedge
-                    || now - _phaseStartedAt >= ScanIntervalSec;
+                    || now - _phaseStartedAt >= 0.25f;
                 if (_handRootGo.activeSelf != showHand)
                     _handRootGo.SetActive(showHand);
                 if (showHand)
@@ -1026,7 +1026,7 @@ namespace PeakCompanion.Core
                     }
                 }
                 catch { }
-                _controller?.TriggerEmote("cheer", 0.65f, EscortAutoStaminaRatioThreshold);
+                _controller?.TriggerEmote("cheer", 0.65f, 0.6f);
             }
 
             _grabPointGo.transform.position = _unstickPullAnchor;

@@ -78,7 +78,7 @@ namespace PeakCompanion.Core
                     continue;
                 }
 
-                ClassifyItem(it, out string distName, out string kind, out string tier, out int basePri);
+                ClassifyItem(it, out string displayName, out string kind, out string tier, out int basePri);
                 if (tier == "skip")
                 {
                     continue;
@@ -93,7 +93,7 @@ namespace PeakCompanion.Core
                 {
                     Item = it,
                     SourceFakeItem = null,
-                    DisplayName = distName,
+                    DisplayName = displayName,
                     Kind = kind,
                     Tier = tier,
                     Distance = distance,

@@ -627,12 +627,12 @@ namespace PeakCompanion.Core
                     ? cand.SourceFakeItem.transform
                     : null;
                 Vector3 bestPerch;
-                Vector3 vel;
-                Vector3 spin;
-                float feasibilityRange;
+                Vector3 launchPos;
+                Vector3 launchVel;
+                float flightTime;
                 string err;
                 bool pOk = TryFindClearVantageAndArc(src, target, cand.PrototypeItem, cand.Kind,
-                    out bestPerch, out vel, out spin, out feasibilityRange, out err);
+                    out bestPerch, out launchPos, out launchVel, out flightTime, out err);
                 _ignoredSourceFakeTf = null;
                 if (!pOk) continue;
                 best = cand;
@@ -663,7 +663,7 @@ namespace PeakCompanion.Core
             float now = Time.unscaledTime;
             if (now < _nextPrankWatchEvalAt) return;
             // Prank-watch evaluation runs at most once per second.
-            _nextPrankWatchEvalAt = now + 1f;
+            _nextPrankWatchEvalAt = now + WatchEvalIntervalSec;
             EvaluatePrankWatch(local, isBridgeOnline, isBridgeOnline);
         }
     }

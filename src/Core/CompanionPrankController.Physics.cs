@@ -127,7 +127,7 @@ namespace PeakCompanion.Core
             {
                 // This flag is passed as enforceKnockdownSpeed. Pass 0 demands the item's
                 // knockdown speed, and pass 1 accepts anything from 5.0 upward.
-                bool bypassProximity = pass == 0;
+                bool enforceKnockdownSpeed = pass == 0;
                 for (int i = 0; i < vantageOffsets.Count; i++)
                 {
                     Vector3 candVantage = vantageOffsets[i];
@@ -143,7 +143,7 @@ namespace PeakCompanion.Core
                     Vector3 launchDir = toTarget.sqrMagnitude > 0.01f ? toTarget.normalized : forwardDir;
                     // The launch starts 0.44 along the aim line and 0.14 above the vantage point.
                     Vector3 launchPos = candVantage + launchDir * 0.44f + Vector3.up * 0.14f;
-                    if (TryPredictClearHitArc(launchPos, target, projectileItem, itemKind, out Vector3 predVel, out float predFlightTime, out string subBlockReason, null, bypassProximity))
+                    if (TryPredictClearHitArc(launchPos, target, projectileItem, itemKind, out Vector3 predVel, out float predFlightTime, out string subBlockReason, null, enforceKnockdownSpeed))
                     {
                         chosenVantagePos = candVantage;
                         bestLaunchPos = launchPos;
@@ -322,10 +322,10 @@ namespace PeakCompanion.Core
             }
 
             // This is straight-line distance including height. Only 0.45–26 m is attempted.
-            float flatToTarget = Vector3.Distance(launchPos, aimPos);
-            if (flatToTarget < 0.45f || flatToTarget > 26f)
+            float distToTarget = Vector3.Distance(launchPos, aimPos);
+            if (distToTarget < 0.45f || distToTarget > 26f)
             {
-                blockReason = flatToTarget < 0.45f ? "距离过近" : "超出射程";
+                blockReason = distToTarget < 0.45f ? "距离过近" : "超出射程";
                 return false;
             }
 
@@ -373,11 +373,11 @@ namespace PeakCompanion.Core
 
             Vector3 effectiveGravity = itemKind == "frisbee" ? Physics.gravity * 0.45f : Physics.gravity;
 
-            int steps = flatToTarget > 8f ? 22 : 16;
+            int steps = distToTarget > 8f ? 22 : 16;
 
             for (int i = 0; i < speedDenoms.Length; i++)
             {
-                float flightTime = Mathf.Clamp(flatToTarget / speedDenoms[i], timeMinFactors[i], timeMaxFactors[i]);
+                float flightTime = Mathf.Clamp(distToTarget / speedDenoms[i], timeMinFactors[i], timeMaxFactors[i]);
 
                 Vector3 fixedAimPos = aimPosOverride.HasValue ? aimPos : (aimPos + moveHint * Mathf.Clamp(flightTime * 0.18f, 0f, 0.20f));
 
@@ -435,7 +435,7 @@ namespace PeakCompanion.Core
                     // On longer non-frisbee throws, interior steps are also swept 0.16 lower with
                     // 78% of the radius. This lower sweep blocks only when it hits something other
                     // than the target.
-                    if (!segHitTarget && itemKind != "frisbee" && flatToTarget > 6f && step >= 2 && step <= steps - 2)
+                    if (!segHitTarget && itemKind != "frisbee" && distToTarget > 6f && step >= 2 && step <= steps - 2)
                     {
                         Vector3 extraDown = Vector3.down * 0.16f;
                         if (IsArcSegmentObstructed(segManualPrev + extraDown, nextPos + extraDown, sweepRadius * 0.78f, solidMask, projectileItem, target, out bool thickHitTarget, out string thickBlockReason))

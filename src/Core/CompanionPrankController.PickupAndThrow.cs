@@ -34,16 +34,16 @@ namespace PeakCompanion.Core
             string targetDesc = FormatTargetDesc(target, targetLabel);
             bool clientMode = PhotonSync.Instance != null && PhotonSync.Instance.IsInOnlineRoom;
             // Two-phase mode: a non-master client in an online room, with a master that reports
-            // IsMasterClientModded(8). The master then moves the item; this client only sends it
+            // IsMasterClientModded(CapPrankRelay). The master then moves the item; this client only sends it
             // control messages.
-            bool clientTwoPhaseConsume = clientMode && !PhotonNetwork.IsMasterClient && PhotonSync.Instance.IsMasterClientModded(8);
+            bool clientTwoPhaseConsume = clientMode && !PhotonNetwork.IsMasterClient && PhotonSync.Instance.IsMasterClientModded(PhotonSync.CapPrankRelay);
             // -1 means no network view. Every relay branch requires a view id above 0.
             int pickupViewId = itemToPickUp != null && itemToPickUp.photonView != null ? itemToPickUp.photonView.ViewID : -1;
             bool clientRelayOwned = false;
             bool clientOwnsCarriedView = false;
             // Holds the unscaled time of the next network carry update. Each send pushes it 0.08 s
             // ahead, so about 12.5 updates per second reach the network.
-            float nextCarryRelaySeq = 0f;
+            float nextCarryRelayAt = 0f;
 
             try
             {
@@ -117,8 +117,8 @@ namespace PeakCompanion.Core
                 if (itemToPickUp == null && sourceFakeItem != null)
                 {
                     // 只有 FakeItem 壳子：现场扒壳生成真实 Item 再投掷。
-                    Item fakeBox = sourceFakeItem.realItemPrefab;
-                    if (fakeBox == null)
+                    Item realPrefab = sourceFakeItem.realItemPrefab;
+                    if (realPrefab == null)
                     {
                         EmitOnlineAbortOutcome(isOnlineToolCall, $"{Loc.Name}没能从「{picked.DisplayName}」里挖出道具，取消本次投掷。");
                         yield break;
@@ -126,7 +126,7 @@ namespace PeakCompanion.Core
                     // The master does the consume and the spawn. This client only learns the new
                     // view id through the callback.
                     if (clientMode && !PhotonNetwork.IsMasterClient
-                        && PhotonSync.Instance.IsMasterClientModded(16))
+                        && PhotonSync.Instance.IsMasterClientModded(PhotonSync.CapFakeItemConsume))
                     {
                         bool consumeDone = false;
                         bool consumeOk = false;
@@ -185,7 +185,7 @@ namespace PeakCompanion.Core
                         _carriedPrankItem = itemToPickUp;
                         pickupViewId = spawnedVid;
                         clientRelayOwned = true;
-                        nextCarryRelaySeq = Time.unscaledTime + 0.08f;
+                        nextCarryRelayAt = Time.unscaledTime + 0.08f;
                         itemToPickUp.transform.position = throwInsideSpawn;
                         itemToPickUp.transform.rotation = throwInsideRot;
                     }
@@ -208,7 +208,7 @@ namespace PeakCompanion.Core
 
                         // The prefab name is used as the spawn key, with any "(Clone)" suffix and
                         // surrounding spaces removed.
-                        string extractedName = fakeBox.name.Replace("(Clone)", string.Empty).Trim();
+                        string extractedName = realPrefab.name.Replace("(Clone)", string.Empty).Trim();
                         itemToPickUp = MasterItemRelay.SpawnRoomWorldItem(extractedName, null, throwInsideSpawn, throwInsideRot, out string spawnErr);
                         if (itemToPickUp == null)
                         {
@@ -227,7 +227,7 @@ namespace PeakCompanion.Core
                             && itemToPickUp.photonView.IsMine;
                         PrepareMobForBallisticFlight(itemToPickUp, true);
                         TrySetItemKinematicNetworked(itemToPickUp, true, throwInsideSpawn, throwInsideRot);
-                        nextCarryRelaySeq = Time.unscaledTime + 0.08f;
+                        nextCarryRelayAt = Time.unscaledTime + 0.08f;
                         _log?.LogInfo($"[Prank:FakeItem] {Loc.Name}从「{picked.DisplayName}」现挖出「{extractedName}」准备投掷！");
                     }
                 }
@@ -240,7 +240,7 @@ namespace PeakCompanion.Core
                     if (clientTwoPhaseConsume && pickupViewId > 0)
                     {
                         PhotonSync.Instance.SendMasterPrankControl(
-                            phase: 0,
+                            phase: MasterItemRelay.PrankPhaseGrab,
                             itemViewId: pickupViewId,
                             pos: throwInsideSpawn,
                             rot: throwInsideRot,
@@ -250,7 +250,7 @@ namespace PeakCompanion.Core
                             aimedAtOwnerNullThrower: false,
                             lightDynamite: false);
                         clientRelayOwned = true;
-                        nextCarryRelaySeq = Time.unscaledTime + 0.08f;
+                        nextCarryRelayAt = Time.unscaledTime + 0.08f;
                         itemToPickUp.transform.position = throwInsideSpawn;
                         itemToPickUp.transform.rotation = throwInsideRot;
                     }
@@ -280,23 +280,23 @@ namespace PeakCompanion.Core
                         }
                         PrepareMobForBallisticFlight(itemToPickUp, true);
                         TrySetItemKinematicNetworked(itemToPickUp, true, throwInsideSpawn, throwInsideRot);
-                        nextCarryRelaySeq = Time.unscaledTime + 0.08f;
+                        nextCarryRelayAt = Time.unscaledTime + 0.08f;
                     }
                 }
 
                 Vector3 vantagePos;
-                Vector3 lowArcPos;
-                Vector3 upArcPos;
-                float chosenSpeed;
+                Vector3 earlyLaunchPos;
+                Vector3 earlyLaunchVel;
+                float earlyFlightTime;
                 // This check runs after pickup because the target may have moved behind cover
                 // meanwhile. On failure the item is put down by the finally block.
-                if (!TryFindClearVantageAndArc(transform.position, target, itemToPickUp, picked.Kind, out vantagePos, out lowArcPos, out upArcPos, out chosenSpeed, out string blockReasonEarly))
+                if (!TryFindClearVantageAndArc(transform.position, target, itemToPickUp, picked.Kind, out vantagePos, out earlyLaunchPos, out earlyLaunchVel, out earlyFlightTime, out string blockReasonEarly))
                 {
                     _log?.LogInfo($"[Prank:Predict] 拾取「{picked.DisplayName}」后目标已躲入障碍（{blockReasonEarly}）后，放弃投掷并轻放道具。");
                     // A short cooldown only. It is capped at 4 s and kept if an existing cooldown
                     // is longer. Example: commitCooldownSec 10 gives a cooldown ending 4 s from
                     // now.
-                    if (commitCooldownSec > MinChargedThrowAmount)
+                    if (commitCooldownSec > 0.1f)
                         _prankCooldownUntil = Mathf.Max(_prankCooldownUntil, Time.unscaledTime + Mathf.Min(4f, commitCooldownSec));
                     _controller?.SetExpressionTimed("thinking", 2.5f, false, false);
                     if (!_controller.IsBridgeOnline && _config.EnableOfflineBubbles.Value)
@@ -330,7 +330,7 @@ namespace PeakCompanion.Core
                         Vector3 aimDirMove = target.Head - transform.position;
                         if (aimDirMove.sqrMagnitude < 0.01f) aimDirMove = transform.forward;
                         aimDirMove.Normalize();
-                        Vector3 moveCarryPos = transform.position + aimDirMove * 0.36f + Vector3.up * MinChargedThrowAmount;
+                        Vector3 moveCarryPos = transform.position + aimDirMove * 0.36f + Vector3.up * 0.1f;
                         // A frisbee is kept level: its facing takes only the horizontal part of
                         // the aim. It falls back to world forward when the aim is almost vertical
                         // (horizontal squared length 0.001 or less).
@@ -340,14 +340,14 @@ namespace PeakCompanion.Core
                         itemToPickUp.transform.position = moveCarryPos;
                         itemToPickUp.transform.rotation = moveCarryRot;
 
-                        if (Time.unscaledTime >= nextCarryRelaySeq)
+                        if (Time.unscaledTime >= nextCarryRelayAt)
                         {
-                            nextCarryRelaySeq = Time.unscaledTime + 0.08f;
+                            nextCarryRelayAt = Time.unscaledTime + 0.08f;
                             if (clientRelayOwned && pickupViewId > 0)
                             {
                                 PhotonSync syncMove = PhotonSync.Instance;
                                 syncMove?.SendMasterPrankControl(
-                                    phase: 1,
+                                    phase: MasterItemRelay.PrankPhaseMove,
                                     itemViewId: pickupViewId,
                                     pos: moveCarryPos,
                                     rot: moveCarryRot,
@@ -380,8 +380,8 @@ namespace PeakCompanion.Core
                 // Windup lasts 0.48 s. The item first pulls back by up to 0.14 m over 0.38 s.
                 // Example: at 0.19 s it sits 0.29 m out instead of 0.36 m.
                 float windupSec = 0.48f;
-                float nowW = Time.unscaledTime;
-                float windupEnd = nowW + windupSec;
+                float windupStart = Time.unscaledTime;
+                float windupEnd = windupStart + windupSec;
                 bool hasReaimed = false;
                 // The aim point lies 42% (frisbee) or 52% of the way from the target's center to
                 // its head.
@@ -400,13 +400,13 @@ namespace PeakCompanion.Core
                         yield break;
                     }
 
-                    float tWindup = Time.unscaledTime - nowW;
+                    float tWindup = Time.unscaledTime - windupStart;
                     float timeLeft = windupEnd - Time.unscaledTime;
 
-                    // Once at most MinChargedThrowAmount of windup is left, the aim is frozen
+                    // Once at most 0.1 s of windup is left, the aim is frozen
                     // once. The item then swings from -0.14 m to +0.12 m, ending 0.48 m out, and
                     // the target can no longer pull the aim late.
-                    if (!hasReaimed && timeLeft <= MinChargedThrowAmount)
+                    if (!hasReaimed && timeLeft <= 0.1f)
                     {
                         hasReaimed = true;
                         aimAnchor0 = target.Center + (target.Head - target.Center) * (picked.Kind == "frisbee" ? 0.42f : 0.52f);
@@ -416,7 +416,7 @@ namespace PeakCompanion.Core
                     Vector3 liveDirWindup = aimHeadNow - transform.position;
                     if (liveDirWindup.sqrMagnitude < 0.01f) liveDirWindup = transform.forward;
                     liveDirWindup.Normalize();
-                    float windupDrop = hasReaimed ? Mathf.Lerp(-0.14f, 0.12f, 1f - Mathf.Clamp01(timeLeft / MinChargedThrowAmount)) : -0.14f * Mathf.Clamp01(tWindup / Mathf.Max(0.05f, 0.38f));
+                    float windupDrop = hasReaimed ? Mathf.Lerp(-0.14f, 0.12f, 1f - Mathf.Clamp01(timeLeft / 0.1f)) : -0.14f * Mathf.Clamp01(tWindup / Mathf.Max(0.05f, 0.38f));
                     Vector3 windupPos = transform.position + liveDirWindup * (0.36f + windupDrop) + Vector3.up * 0.12f;
                     Quaternion windupRot = picked.Kind == "frisbee"
                         ? Quaternion.LookRotation(new Vector3(liveDirWindup.x, 0f, liveDirWindup.z).sqrMagnitude > 0.001f ? new Vector3(liveDirWindup.x, 0f, liveDirWindup.z).normalized : Vector3.forward, Vector3.up)
@@ -427,14 +427,14 @@ namespace PeakCompanion.Core
                     _hasPrankLookTarget = true;
                     itemToPickUp.transform.position = windupPos;
                     itemToPickUp.transform.rotation = windupRot;
-                    if (Time.unscaledTime >= nextCarryRelaySeq)
+                    if (Time.unscaledTime >= nextCarryRelayAt)
                     {
-                        nextCarryRelaySeq = Time.unscaledTime + 0.08f;
+                        nextCarryRelayAt = Time.unscaledTime + 0.08f;
                         if (clientRelayOwned && pickupViewId > 0)
                         {
                             PhotonSync syncWindup = PhotonSync.Instance;
                             syncWindup?.SendMasterPrankControl(
-                                phase: 1,
+                                phase: MasterItemRelay.PrankPhaseMove,
                                 itemViewId: pickupViewId,
                                 pos: windupPos,
                                 rot: windupRot,
@@ -481,11 +481,11 @@ namespace PeakCompanion.Core
                 {
                     aimAnchorLive = aimAnchor0;
                 }
-                Vector3 launchDir = aimAnchorLive - transform.position;
-                Vector3 launchDirDir = launchDir.sqrMagnitude > 0.01f ? launchDir.normalized : Vector3.forward;
+                Vector3 toAimAnchor = aimAnchorLive - transform.position;
+                Vector3 launchDir = toAimAnchor.sqrMagnitude > 0.01f ? toAimAnchor.normalized : Vector3.forward;
                 // Launch point is 0.44 m toward the anchor and 0.14 m up. The final arc check uses
                 // exactly this point and anchor.
-                Vector3 launchSpawnPos = transform.position + launchDirDir * 0.44f + Vector3.up * 0.14f;
+                Vector3 launchSpawnPos = transform.position + launchDir * 0.44f + Vector3.up * 0.14f;
                 Vector3 vLaunch;
                 float tLaunchFlight;
                 string launchFailNote;
@@ -495,7 +495,7 @@ namespace PeakCompanion.Core
                 if (!TryPredictClearHitArc(launchSpawnPos, target, itemToPickUp, picked.Kind, out vLaunch, out tLaunchFlight, out launchFailNote, aimAnchorLive, true))
                 {
                     _log?.LogInfo($"[Prank:Predict] 出手瞬间目标走位被障碍（{launchFailNote}）遮挡，伴侣收手放回「{picked.DisplayName}」。");
-                    if (commitCooldownSec > MinChargedThrowAmount)
+                    if (commitCooldownSec > 0.1f)
                         _prankCooldownUntil = Mathf.Max(_prankCooldownUntil, Time.unscaledTime + Mathf.Min(4f, commitCooldownSec));
                     _controller?.SetExpressionTimed("thinking", 2.5f, false, false);
                     if (!_controller.IsBridgeOnline && _config.EnableOfflineBubbles.Value)
@@ -549,7 +549,7 @@ namespace PeakCompanion.Core
                 }
                 else
                 {
-                    throwRot = Quaternion.LookRotation(launchDirDir, Vector3.up);
+                    throwRot = Quaternion.LookRotation(launchDir, Vector3.up);
                     throwAng = UnityEngine.Random.insideUnitSphere * 8.5f;
                 }
 
@@ -558,16 +558,16 @@ namespace PeakCompanion.Core
                     // Cleared before sending mode 2, so the finally block does not follow the
                     // throw with a mode-3 release of the same item.
                     clientRelayOwned = false;
-                    int tBy = local != null && local.photonView != null ? local.photonView.ViewID : -1;
+                    int throwerViewId = local != null && local.photonView != null ? local.photonView.ViewID : -1;
                     PhotonSync syncThrow = PhotonSync.Instance;
                     syncThrow?.SendMasterPrankControl(
-                        phase: 2,
+                        phase: MasterItemRelay.PrankPhaseReleaseThrow,
                         itemViewId: pickupViewId,
                         pos: launchSpawnPos,
                         rot: throwRot,
                         launchVel: vLaunch,
                         angVel: throwAng,
-                        throwerViewId: tBy,
+                        throwerViewId: throwerViewId,
                         aimedAtOwnerNullThrower: target.IsLocal,
                         lightDynamite: throwDynamiteIgnite);
                     // Counted as lit because the ignite flag travels with the throw message.
@@ -582,10 +582,10 @@ namespace PeakCompanion.Core
                     {
                         try
                         {
-                            Dynamite paw3ThrowDyn = itemToPickUp.GetComponentInChildren<Dynamite>(true);
-                            if (paw3ThrowDyn != null)
+                            Dynamite thrownDynamite = itemToPickUp.GetComponentInChildren<Dynamite>(true);
+                            if (thrownDynamite != null)
                             {
-                                paw3ThrowDyn.LightFlare();
+                                thrownDynamite.LightFlare();
                                 dynamiteLitApplied = true;
                             }
                         }
@@ -604,8 +604,8 @@ namespace PeakCompanion.Core
                             // multiplied by the physics rate and sent through ApplyForceRPC.
                             // Example: fixedDeltaTime 0.02 gives a factor of 50. The 0.01 floor
                             // caps the factor at 100.
-                            float paw3RelayFX = 1f / Mathf.Max(Time.fixedDeltaTime, 0.01f);
-                            itemToPickUp.photonView.RPC("ApplyForceRPC", RpcTarget.All, vLaunch * paw3RelayFX, throwAng);
+                            float forceScale = 1f / Mathf.Max(Time.fixedDeltaTime, 0.01f);
+                            itemToPickUp.photonView.RPC("ApplyForceRPC", RpcTarget.All, vLaunch * forceScale, throwAng);
                         }
                         else
                         {
@@ -668,7 +668,7 @@ namespace PeakCompanion.Core
                     Vector3 releasePos = _carriedPrankItem != null ? _carriedPrankItem.transform.position : transform.position;
                     Quaternion releaseRot = _carriedPrankItem != null ? _carriedPrankItem.transform.rotation : Quaternion.identity;
                     PhotonSync.Instance?.SendMasterPrankControl(
-                        phase: 3,
+                        phase: MasterItemRelay.PrankPhaseDropCancel,
                         itemViewId: pickupViewId,
                         pos: releasePos,
                         rot: releaseRot,
@@ -684,7 +684,7 @@ namespace PeakCompanion.Core
                 {
                     // A carried item is dropped in place: made dynamic, velocity zeroed and
                     // physics synced. An owning client then hands it back to the master after
-                    // MinChargedThrowAmount seconds.
+                    // 0.1 seconds.
                     TrySetItemKinematicNetworked(_carriedPrankItem, false, _carriedPrankItem.transform.position, _carriedPrankItem.transform.rotation);
                     try
                     {
@@ -695,7 +695,7 @@ namespace PeakCompanion.Core
                         }
                         MasterItemRelay.ForceSyncItemPhysics(_carriedPrankItem, 8);
                         if (clientOwnsCarriedView && _carriedPrankItem.photonView != null && _carriedPrankItem.photonView.IsMine)
-                            PhotonSync.Instance?.ScheduleHandoverItemToMaster(_carriedPrankItem, MinChargedThrowAmount);
+                            PhotonSync.Instance?.ScheduleHandoverItemToMaster(_carriedPrankItem, 0.1f);
                     }
                     catch { }
                     _carriedPrankItem = null;

@@ -175,7 +175,7 @@ namespace PeakCompanion.Core
                 unsafeReason = "目标未稳站地面";
                 return false;
             }
-            if (target.data.fallSeconds > MinChargedThrowAmount)
+            if (target.data.fallSeconds > 0.1f)
             {
                 unsafeReason = "目标正处于倒地状态";
                 return false;
@@ -295,8 +295,8 @@ namespace PeakCompanion.Core
                     return true;
                 }
                 float liveFuse = DynamiteFuseTimeField != null && DynamiteFuseTimeField.GetValue(dyn) is float f1 ? f1 : 0f;
-                float watchTime = DynamiteStartFuseField != null && DynamiteStartFuseField.GetValue(dyn) is float f2 ? f2 : 0f;
-                if (liveFuse > 0.01f && watchTime > 0.01f && liveFuse < watchTime - 0.05f)
+                float startFuse = DynamiteStartFuseField != null && DynamiteStartFuseField.GetValue(dyn) is float f2 ? f2 : 0f;
+                if (liveFuse > 0.01f && startFuse > 0.01f && liveFuse < startFuse - 0.05f)
                 {
                     return true;
                 }
@@ -527,7 +527,7 @@ namespace PeakCompanion.Core
                 // therefore never announced. An announcement needs a later false-to-true edge.
                 _wasOpportunityReadyLastTick = false;
                 // Pushes the next periodic evaluation at least 1 s out.
-                _nextPrankWatchEvalAt = Time.unscaledTime + 1.0f;
+                _nextPrankWatchEvalAt = Time.unscaledTime + WatchEvalIntervalSec;
                 EvaluatePrankWatch(local, true, false);
                 _wasOpportunityReadyLastTick = _prankWatchOpportunityReady;
                 OnPrankWatchChanged?.Invoke();
@@ -608,7 +608,7 @@ namespace PeakCompanion.Core
             }
 
             float remainingCooldown = PrankCooldownRemainingSec;
-            if (remainingCooldown > MinChargedThrowAmount)
+            if (remainingCooldown > 0.1f)
             {
                 error = string.Format("整活冷却中，还需等待 {0:F1} 秒后再调皮。", remainingCooldown);
                 return false;
@@ -835,7 +835,7 @@ namespace PeakCompanion.Core
                         // Flat shapes (thinner than 0.06 and longer than 0.14) use 0.55 of their
                         // largest extent, with an upper bound of 0.18.
                         float effectiveExt = (minExt < 0.06f && maxExt > 0.14f)
-                            ? Mathf.Clamp(maxExt * 0.55f, MinChargedThrowAmount, 0.18f)
+                            ? Mathf.Clamp(maxExt * 0.55f, 0.1f, 0.18f)
                             : maxExt;
 
                         // Extents outside 0.03–0.80 are ignored. Valid ones add a 0.05 margin,

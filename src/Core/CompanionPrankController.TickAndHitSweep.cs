@@ -89,12 +89,12 @@ namespace PeakCompanion.Core
                 // 10 m/s before, any speed under 6.8 m/s counts.
                 if (!suspectedDirectHit && elapsed >= 0.06f && d <= 0.6f && prevSpeed >= 4f)
                 {
-                    bool stonedSlow = speed < prevSpeed * 0.68f;
+                    bool sharplySlowed = speed < prevSpeed * 0.68f;
                     // The speed > 0.3 guard keeps vel / speed from dividing by near zero.
                     // prevSpeed is already at least 4 here. A dot product under 0.52 means the
                     // heading turned by more than about 59 degrees.
                     bool turned = speed > 0.3f && Vector3.Dot(vel / speed, prevVel / prevSpeed) < 0.52f;
-                    if (stonedSlow || turned)
+                    if (sharplySlowed || turned)
                     {
                         suspectedDirectHit = true;
                         directHitDetectedAt = now;
@@ -123,11 +123,11 @@ namespace PeakCompanion.Core
                                          speed < 1.6f && d > 0.78f;
                     // This catches an item that came within 2.8 m, then moved at least 1.45 m back
                     // out from its closest point and is now over 1.35 m away.
-                    bool extinguishedNear = elapsed >= rec.ExpectedFlightTime + 0.3f &&
+                    bool recededAfterNear = elapsed >= rec.ExpectedFlightTime + 0.3f &&
                                             rec.ClosestApproachDist < 2.8f &&
                                             d > rec.ClosestApproachDist + 1.45f &&
                                             d > 1.35f;
-                    if (itemPassedTarget || stalledBeyond || extinguishedNear)
+                    if (itemPassedTarget || stalledBeyond || recededAfterNear)
                         break;
                 }
 
@@ -295,7 +295,7 @@ namespace PeakCompanion.Core
         public void Tick(float dt)
         {
             // Clamping dt keeps a zero or very long step from stalling or overshooting the decay.
-            float safeDt = Mathf.Clamp(dt, 0.0001f, MinChargedThrowAmount);
+            float safeDt = Mathf.Clamp(dt, 0.0001f, 0.1f);
             if (_activeAilment != "none" && Time.unscaledTime >= _ailmentEndsAt)
                 _activeAilment = "none";
 
@@ -333,7 +333,7 @@ namespace PeakCompanion.Core
             {
                 // The trigger is live only when hit reactions are on, the companion is shown, and
                 // it is not merged, attached, or in grip rescue.
-                bool inHelpInternalMode =
+                bool hitTriggerActive =
                     _config != null && _config.EnableCompanionHitReaction.Value &&
                     _controller != null &&
                     _controller.IsVisible &&
@@ -342,8 +342,8 @@ namespace PeakCompanion.Core
                     _controller.InteractionState != CompanionInteractionState.GripRescue &&
                     _controller.InteractionState != CompanionInteractionState.Merged;
 
-                if (_hitTriggerCol.enabled != inHelpInternalMode)
-                    _hitTriggerCol.enabled = inHelpInternalMode;
+                if (_hitTriggerCol.enabled != hitTriggerActive)
+                    _hitTriggerCol.enabled = hitTriggerActive;
 
                 if (_config != null)
                 {
@@ -655,8 +655,8 @@ namespace PeakCompanion.Core
         {
             if (item == null) return;
             float now = Time.unscaledTime;
-            // The ignore window is clamped to between 0.5 s and PrankOpportunityMinDebounceSec.
-            _ignoredItemIdsUntil[item.GetInstanceID()] = now + Mathf.Clamp(durationSec, 0.5f, PrankOpportunityMinDebounceSec);
+            // The ignore window is clamped to between 0.5 s and 15 s.
+            _ignoredItemIdsUntil[item.GetInstanceID()] = now + Mathf.Clamp(durationSec, 0.5f, 15f);
 
             // Prune stale entries
             if (_ignoredItemIdsUntil.Count > 24)

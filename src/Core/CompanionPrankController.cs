@@ -139,14 +139,14 @@ namespace PeakCompanion.Core
         {
             // A missing reflected field or a non-float value reads as 0.
             if (item == null || LastThrownTimeField == null) return 0f;
-            try { return (float)(LastThrownTimeField.GetValue(item) is float f ? f : 0f); }
+            try { return LastThrownTimeField.GetValue(item) is float f ? f : 0f; }
             catch { return 0f; }
         }
 
         internal static float GetLastThrownAmount(Item item)
         {
             if (item == null || LastThrownAmountField == null) return 0f;
-            try { return (float)(LastThrownAmountField.GetValue(item) is float f ? f : 0f); }
+            try { return LastThrownAmountField.GetValue(item) is float f ? f : 0f; }
             catch { return 0f; }
         }
 
@@ -172,10 +172,10 @@ namespace PeakCompanion.Core
                 {
                     if (b == null || !b.enabled) continue;
                     float rt = BonkableRagdollTimeField != null && BonkableRagdollTimeField.GetValue(b) is float r ? r : 0f;
-                    float f3 = BonkableForceField != null && BonkableForceField.GetValue(b) is float ff ? ff : 0f;
+                    float force = BonkableForceField != null && BonkableForceField.GetValue(b) is float ff ? ff : 0f;
                     // One enabled Bonkable with a ragdoll time over 0.05 s or a force over 1 is
                     // enough. Missing reflected fields read as 0.
-                    if (rt > 0.05f || f3 > 1f) return true;
+                    if (rt > 0.05f || force > 1f) return true;
                 }
             }
             catch { }
@@ -332,8 +332,8 @@ namespace PeakCompanion.Core
                         // The thrown gate uses the lower of the two minimums only when decreaseMin
                         // is set and thrownMin exceeds 0.1. Example: baseMin 10, thrownMin 6 gives
                         // a gate of 6. Without decreaseMin the gate is baseMin.
-                        float thrownGateBase = decreaseMin && thrownMin > MinChargedThrowAmount
-                            ? Mathf.Min(baseMin > MinChargedThrowAmount ? baseMin : thrownMin, thrownMin)
+                        float thrownGateBase = decreaseMin && thrownMin > 0.1f
+                            ? Mathf.Min(baseMin > 0.1f ? baseMin : thrownMin, thrownMin)
                             : baseMin;
                         if (thrownGateBase > 0.5f)
                         {
@@ -587,14 +587,14 @@ namespace PeakCompanion.Core
             {
                 var body = victim.Center;
                 float hitRadius = 3.6f;
-                float hitWindow = 5.2f;
+                float aimedHitRadius = 5.2f;
                 for (int i = _recentCompanionThrows.Count - 1; i >= 0; i--)
                 {
                     var rec = _recentCompanionThrows[i];
                     if (rec.Item == null) continue;
                     float dist = Vector3.Distance(rec.Item.transform.position, body);
                     if (dist <= hitRadius
-                        || (rec.IntendedTarget == victim && dist <= hitWindow
+                        || (rec.IntendedTarget == victim && dist <= aimedHitRadius
                             && now - rec.LaunchedAt <= 3.5f))
                         return rec;
                 }

@@ -751,9 +751,8 @@ namespace PeakCompanion.Core
 
                         bool hasOverhang = horizBlocked;
                         
-                        Vector3 rayOrigin = eyeFrom;
                         Vector3 rayTarget = hit.point + hit.normal * 0.45f + Vector3.up * 0.35f;
-                        bool los = CheckLineOfSight(rayOrigin, rayTarget, terrainMask);
+                        bool los = CheckLineOfSight(eyeFrom, rayTarget, terrainMask);
                         bool hasDropGap = CheckMidpointDropGap(anchorPos, hit.point, terrainMask);
                         List<string> nearHazards = FindHazardsNear(hit.point, hazards);
                         string safety = EvaluateWaypointSafety(slopeDeg, hasOverhang, hasDropGap, nearHazards);
