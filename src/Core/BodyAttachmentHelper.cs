@@ -686,10 +686,10 @@ namespace PeakCompanion.Core
                     // Only a non-master hands the respawn to the master, and only if the master
                     // runs the mod. A refused request falls through to the owner path.
                     if (!PhotonNetwork.IsMasterClient && pickupSafe && Network.PhotonSync.Instance != null &&
-                        Network.PhotonSync.Instance.IsMasterClientModded(1))
+                        Network.PhotonSync.Instance.IsMasterClientModded(Network.PhotonSync.CapItemRelay))
                     {
                         if (Network.PhotonSync.Instance.RequestMasterSpawnItem(
-                                9,
+                                Network.MasterItemRelay.SpawnModeUnstickRebuildCactus,
                                 stickyItem.itemID,
                                 itemName,
                                 instData,

@@ -270,7 +270,7 @@ namespace PeakCompanion.Core
             Transform trunk = ResolveScoutTorsoTransform(scoutRef);
 
             CustomizationRefs boarding = GetField<CustomizationRefs>(ph, FirstCutsceneScoutField);
-            CustomizationRefs[] logyArr = GetField<CustomizationRefs[]>(ph, CutsceneScoutRefsField);
+            CustomizationRefs[] seatArr = GetField<CustomizationRefs[]>(ph, CutsceneScoutRefsField);
             CustomizationRefs[] finalArr = GetField<CustomizationRefs[]>(ph, FinalCutsceneScoutRefsField);
 
             if (ReferenceEquals(scoutRef, boarding))
@@ -278,11 +278,11 @@ namespace PeakCompanion.Core
                 binding.BoardingRef = scoutRef;
                 binding.BoardingTorso = trunk;
             }
-            else if (TryFindIndex(logyArr, scoutRef, out int logyIdx))
+            else if (TryFindIndex(seatArr, scoutRef, out int seatIdx))
             {
                 binding.SeatRef = scoutRef;
                 binding.SeatTorso = trunk;
-                binding.SeatIndex = logyIdx;
+                binding.SeatIndex = seatIdx;
             }
             else if (TryFindIndex(finalArr, scoutRef, out int finIdx))
             {
@@ -491,12 +491,12 @@ namespace PeakCompanion.Core
 
                 // Any variant other than NormalNoScoutmaster shows the scoutmaster. Only the chase
                 // variant also clones the final hierarchy.
-                bool mergedNormal = variant != CutscenePreviewVariant.NormalNoScoutmaster;
-                bool hideChase = variant == CutscenePreviewVariant.HiddenScoutmasterChase;
+                bool showScoutmaster = variant != CutscenePreviewVariant.NormalNoScoutmaster;
+                bool isHiddenChase = variant == CutscenePreviewVariant.HiddenScoutmasterChase;
 
                 GameObject endClone = CloneCutsceneHierarchy(endSrc, buildHolder.transform, "PeakCompanion_Preview_EndCutscene", false);
                 GameObject finClone = null;
-                if (hideChase)
+                if (isHiddenChase)
                 {
                     finClone = CloneCutsceneHierarchy(finSrc, buildHolder.transform, "PeakCompanion_Preview_EndCutsceneFinal", true);
                 }
@@ -504,7 +504,7 @@ namespace PeakCompanion.Core
                 // The chase variant starts on the final clone, so its camera is the one that must
                 // exist. Without a camera, everything built so far is destroyed and the snapshot
                 // is restored before returning false.
-                GameObject cameraSourceRoot = hideChase ? finClone : endClone;
+                GameObject cameraSourceRoot = isHiddenChase ? finClone : endClone;
                 if (FindBestCameraInHierarchy(cameraSourceRoot, true) == null)
                 {
                     UnityEngine.Object.Destroy(endClone);
@@ -537,12 +537,12 @@ namespace PeakCompanion.Core
                 _isDebugPreview = true;
                 _previewVariant = variant;
                 _previewForceMark = forceMarkPreview;
-                _previewInHiddenPart1 = hideChase;
+                _previewInHiddenPart1 = isHiddenChase;
                 _previewTakeoffTriggered = false;
                 _isCutsceneActive = true;
-                _activeStageKind = hideChase
+                _activeStageKind = isHiddenChase
                     ? CutsceneStageKind.HiddenScoutmasterChase
-                    : (mergedNormal ? CutsceneStageKind.WithScoutmasterBoarding : CutsceneStageKind.NormalBoarding);
+                    : (showScoutmaster ? CutsceneStageKind.WithScoutmasterBoarding : CutsceneStageKind.NormalBoarding);
                 _cutsceneStartedAt = Time.unscaledTime;
                 _previewEndClone = endClone;
                 _previewFinalClone = finClone;
@@ -589,15 +589,15 @@ namespace PeakCompanion.Core
                     {
                         if (fallback[i] == null) continue;
                         fallback[i].gameObject.SetActive(true);
-                        ApplyPreviewScoutCosmeticsAndBind(previewPlayers[used], fallback[i], hideChase ? 2 : 1, used);
+                        ApplyPreviewScoutCosmeticsAndBind(previewPlayers[used], fallback[i], isHiddenChase ? 2 : 1, used);
                         used++;
                     }
                 }
 
                 GameObject srcScout = GetField<GameObject>(ph, ScoutmasterField);
-                ApplyPreviewScoutmasterVisibility(ph, endSrc, endClone, finClone, srcScout, mergedNormal, snap);
+                ApplyPreviewScoutmasterVisibility(ph, endSrc, endClone, finClone, srcScout, showScoutmaster, snap);
 
-                if (hideChase)
+                if (isHiddenChase)
                 {
                     ApplyHiddenStageEnvironment(ph, finSrc, finClone, snap, true);
                 }
@@ -622,7 +622,7 @@ namespace PeakCompanion.Core
 
                 // Only one stage root is shown at a time. The chase variant starts on the final
                 // clone, and the end clone stays hidden until the chase hands over.
-                if (hideChase)
+                if (isHiddenChase)
                 {
                     endClone.SetActive(false);
                     finClone.SetActive(true);
@@ -661,8 +661,8 @@ namespace PeakCompanion.Core
                 float cabinSeconds = 13f;
                 try
                 {
-                    float ph2 = GetField<float>(ph, SecondsUntilEndscreenField);
-                    if (ph2 > 2f) cabinSeconds = Mathf.Clamp(ph2, 8f, 20f);
+                    float secondsUntilEndscreen = GetField<float>(ph, SecondsUntilEndscreenField);
+                    if (secondsUntilEndscreen > 2f) cabinSeconds = Mathf.Clamp(secondsUntilEndscreen, 8f, 20f);
                 }
                 catch { }
 
@@ -1234,7 +1234,7 @@ namespace PeakCompanion.Core
             }
 
             // Delta time is clamped to 0.0001–0.1 s, so a frame hitch cannot make the marks jump.
-            float rawDt = Mathf.Clamp(Time.deltaTime, 0.0001f, 0.1f);
+            float dt = Mathf.Clamp(Time.deltaTime, 0.0001f, 0.1f);
             Camera cutsceneCam = ResolveCutsceneCamera();
 
             foreach (var kvp in _bindings)
@@ -1243,7 +1243,7 @@ namespace PeakCompanion.Core
                 if (b == null) continue;
                 for (int i = 0; i < b.Marks.Count; i++)
                 {
-                    b.Marks[i]?.TickCutscene(rawDt, cutsceneCam);
+                    b.Marks[i]?.TickCutscene(dt, cutsceneCam);
                 }
             }
 
@@ -1682,17 +1682,17 @@ namespace PeakCompanion.Core
             }
 
             AudioListener[] listeners = stageRoot.GetComponentsInChildren<AudioListener>(true);
-            bool hasActiveStage = false;
+            bool hasActiveListener = false;
             for (int i = 0; i < listeners.Length; i++)
             {
                 AudioListener al = listeners[i];
                 if (al == null) continue;
                 // Only the first active listener under the stage stays on. If there is none, a
                 // listener is added to the camera and tracked for later removal.
-                if (!hasActiveStage && al.gameObject.activeInHierarchy)
+                if (!hasActiveListener && al.gameObject.activeInHierarchy)
                 {
                     al.enabled = true;
-                    hasActiveStage = true;
+                    hasActiveListener = true;
                 }
                 else
                 {
@@ -1700,7 +1700,7 @@ namespace PeakCompanion.Core
                 }
             }
 
-            if (!hasActiveStage && snap != null)
+            if (!hasActiveListener && snap != null)
             {
                 snap.TempAddedListener = stageCam.gameObject.AddComponent<AudioListener>();
             }
@@ -1776,7 +1776,7 @@ namespace PeakCompanion.Core
             int camMask = cutsceneCam.cullingMask;
             if (camMask == 0) return;
 
-            bool anyVisible = false;
+            bool anyCulled = false;
             int offendingLayer = -1;
             Renderer[] renderers = visualRoot.GetComponentsInChildren<Renderer>(false);
             for (int i = 0; i < renderers.Length; i++)
@@ -1787,10 +1787,10 @@ namespace PeakCompanion.Core
                 // Stops at the first enabled renderer whose layer this camera culls, and remembers
                 // that layer. If none is culled, only the root's layer decides whether anything is
                 // moved.
-                if ((camMask & (1 << layer)) == 0) { anyVisible = true; offendingLayer = layer; break; }
+                if ((camMask & (1 << layer)) == 0) { anyCulled = true; offendingLayer = layer; break; }
             }
 
-            if (!anyVisible)
+            if (!anyCulled)
             {
                 int rootLayer = visualRoot.gameObject.layer;
                 if ((camMask & (1 << rootLayer)) != 0) return;

@@ -1083,16 +1083,16 @@ namespace PeakCompanion.Core
                 string extrasMsgTail = string.Empty;
                 // Only the largest drowsy penalty is kept across sources, matching the longest
                 // infinite-stamina duration kept above.
-                if (infSt.drowsyAffliction is Affliction_AdjustStatus dropS && dropS.statusAmount > 0.001f)
+                if (infSt.drowsyAffliction is Affliction_AdjustStatus drowsyAdjust && drowsyAdjust.statusAmount > 0.001f)
                 {
-                    if (dropS.statusAmount > infStaminaDrowsy) infStaminaDrowsy = dropS.statusAmount;
-                    extrasMsgTail = $"（结束后困倦 +{dropS.statusAmount * 100f:0.#}%）";
+                    if (drowsyAdjust.statusAmount > infStaminaDrowsy) infStaminaDrowsy = drowsyAdjust.statusAmount;
+                    extrasMsgTail = $"（结束后困倦 +{drowsyAdjust.statusAmount * 100f:0.#}%）";
                 }
-                else if (infSt.drowsyAffliction is Affliction_AdjustDrowsyOverTime driftA && driftA.statusPerSecond > 0.001f)
+                else if (infSt.drowsyAffliction is Affliction_AdjustDrowsyOverTime drowsyOverTime && drowsyOverTime.statusPerSecond > 0.001f)
                 {
                     // Drowsy total = rate × max(0.1, time). For example, 0.005/s over 20s gives
                     // about +10%.
-                    float total = driftA.statusPerSecond * Mathf.Max(0.1f, driftA.totalTime);
+                    float total = drowsyOverTime.statusPerSecond * Mathf.Max(0.1f, drowsyOverTime.totalTime);
                     if (total > infStaminaDrowsy) infStaminaDrowsy = total;
                     extrasMsgTail = $"（结束后持续困倦约 +{total * 100f:0.#}%）";
                 }
@@ -1304,28 +1304,28 @@ namespace PeakCompanion.Core
                 else
                 {
                     List<string> clearedOrder = new List<string>();
-                    List<string> notClearedShort = new List<string>();
-                    List<string> notClearedList = new List<string>();
+                    List<string> notClearedNames = new List<string>();
+                    List<string> notClearedTail = new List<string>();
                     foreach (var ail in CoreAilmentOrder)
                     {
                         // A status counts as covered if it is cleared, reduced, reduced over time,
                         // or is Hunger with restore above 1%.
-                        bool coverPeel = clearedStatusSet.Contains(ail)
+                        bool covered = clearedStatusSet.Contains(ail)
                             || reducedStatusAmounts.ContainsKey(ail)
                             || reducedStatusOverTime.Contains(ail)
                             || (ail == CharacterAfflictions.STATUSTYPE.Hunger && totalHungerRestore > 0.01f);
-                        if (coverPeel) { clearedOrder.Add(FormatStatusShort(ail)); }
-                        else { notClearedShort.Add(FormatStatusType(ail)); if (notClearedList.Count < 4) notClearedList.Add(FormatStatusShort(ail)); }
+                        if (covered) { clearedOrder.Add(FormatStatusShort(ail)); }
+                        else { notClearedNames.Add(FormatStatusType(ail)); if (notClearedTail.Count < 4) notClearedTail.Add(FormatStatusShort(ail)); }
                     }
                     // This appends to the caller's effect list, so it adds to dto.Effects as a
                     // side effect.
-                    if (notClearedShort.Count > 0)
-                        effects.Add($"仅清除上述状态，无法减轻 {string.Join("/", notClearedShort)}");
-                    string sureAndQueued = clearedOrder.Count > 0 ? $"仅清{string.Join("/", clearedOrder)}" : "局部清除";
+                    if (notClearedNames.Count > 0)
+                        effects.Add($"仅清除上述状态，无法减轻 {string.Join("/", notClearedNames)}");
+                    string clearedPart = clearedOrder.Count > 0 ? $"仅清{string.Join("/", clearedOrder)}" : "局部清除";
                     // Example: with only Injury and Poison cleared, this gives "仅清伤/毒,不解冻/饥/热/困",
                     // because the tail is capped at four.
-                    string outNeedy = notClearedList.Count > 0 ? $",不解{string.Join("/", notClearedList)}" : string.Empty;
-                    allCovered.Add(sureAndQueued + outNeedy);
+                    string notClearedPart = notClearedTail.Count > 0 ? $",不解{string.Join("/", notClearedTail)}" : string.Empty;
+                    allCovered.Add(clearedPart + notClearedPart);
                 }
             }
             else if (isReducedPresent || hasThornsRemoval)
@@ -1337,21 +1337,21 @@ namespace PeakCompanion.Core
                 foreach (var r2 in reducedStatusOverTime) if (!reducedStatusAmounts.ContainsKey(r2)) healShortsList.Add($"持续{FormatStatusType(r2)}");
                 if (hasThornsRemoval) healShortsList.Add("拔荆棘");
 
-                List<string> notHealew = new List<string>();
-                List<string> notHealewId = new List<string>();
+                List<string> notReducedNames = new List<string>();
+                List<string> notReducedTail = new List<string>();
                 foreach (var ail in CoreAilmentOrder)
                 {
                     // Clears are not counted in this branch; only reductions and hunger restore
                     // count as coverage.
-                    bool healPeel = reducedStatusAmounts.ContainsKey(ail) || reducedStatusOverTime.Contains(ail) || (ail == CharacterAfflictions.STATUSTYPE.Hunger && totalHungerRestore > 0.01f);
-                    if (!healPeel) { notHealew.Add(FormatStatusType(ail)); if (notHealewId.Count < 4) notHealewId.Add(FormatStatusShort(ail)); }
+                    bool covered = reducedStatusAmounts.ContainsKey(ail) || reducedStatusOverTime.Contains(ail) || (ail == CharacterAfflictions.STATUSTYPE.Hunger && totalHungerRestore > 0.01f);
+                    if (!covered) { notReducedNames.Add(FormatStatusType(ail)); if (notReducedTail.Count < 4) notReducedTail.Add(FormatStatusShort(ail)); }
                 }
-                if (notHealew.Count > 0)
-                    effects.Add($"仅减轻上述状态，无法减轻 {string.Join("/", notHealew)}");
+                if (notReducedNames.Count > 0)
+                    effects.Add($"仅减轻上述状态，无法减轻 {string.Join("/", notReducedNames)}");
 
                 string partialPart = healShortsList.Count > 0 ? $"仅减{string.Join("/", healShortsList)}" : "单项医疗";
-                string outNeedyPart = notHealewId.Count > 0 ? $",不解{string.Join("/", notHealewId)}" : string.Empty;
-                allCovered.Add(partialPart + outNeedyPart);
+                string notReducedPart = notReducedTail.Count > 0 ? $",不解{string.Join("/", notReducedTail)}" : string.Empty;
+                allCovered.Add(partialPart + notReducedPart);
             }
 
             // Hunger restore is left out when a clear is present, because the clear line already
@@ -1391,7 +1391,7 @@ namespace PeakCompanion.Core
             if (hasChaosEffect) return "Randomizes afflictions & stamina";
             bool isReducedPresent = reducedStatusAmounts.Count > 0 || reducedStatusOverTime.Count > 0;
             bool isClearPresent = hasAnyStatusClearAction || isReducedPresent || hasThornsRemoval;
-            List<string> allCovereden = new List<string>(4);
+            List<string> allCoveredEn = new List<string>(4);
 
             if (hasAnyStatusClearAction && clearedStatusSet.Count > 0)
             {
@@ -1399,21 +1399,21 @@ namespace PeakCompanion.Core
                 for (int ai = 0; ai < NonCurseCoreAilments.Length; ai++)
                     if (!clearedStatusSet.Contains(NonCurseCoreAilments[ai])) { allNonCurseEn = false; break; }
                 bool curseClearEn = clearedStatusSet.Contains(CharacterAfflictions.STATUSTYPE.Cursed);
-                if (allNonCurseEn) { allCovereden.Add(curseClearEn ? "Clears all ailments (incl. Curse)" : "Clears main ailments"); }
+                if (allNonCurseEn) { allCoveredEn.Add(curseClearEn ? "Clears all ailments (incl. Curse)" : "Clears main ailments"); }
                 else
                 {
                     List<string> clearedEngOrder = new List<string>();
                     foreach (var ail in CoreAilmentOrder)
                     {
-                        bool coverPeelEn = clearedStatusSet.Contains(ail)
+                        bool coveredEn = clearedStatusSet.Contains(ail)
                             || reducedStatusAmounts.ContainsKey(ail)
                             || reducedStatusOverTime.Contains(ail)
                             || (ail == CharacterAfflictions.STATUSTYPE.Hunger && totalHungerRestore > 0.01f);
-                        if (coverPeelEn) clearedEngOrder.Add(FormatStatusTypeEn(ail));
+                        if (coveredEn) clearedEngOrder.Add(FormatStatusTypeEn(ail));
                     }
                     // Unlike the Chinese version, this lists only what is covered and not what is
                     // missed.
-                    allCovereden.Add(clearedEngOrder.Count > 0 ? $"Clears {string.Join("/", clearedEngOrder)}" : "Partial ailment cure");
+                    allCoveredEn.Add(clearedEngOrder.Count > 0 ? $"Clears {string.Join("/", clearedEngOrder)}" : "Partial ailment cure");
                 }
             }
             else if (isReducedPresent || hasThornsRemoval)
@@ -1422,23 +1422,23 @@ namespace PeakCompanion.Core
                 foreach (var r in reducedStatusAmounts) healEngList.Add($"{FormatStatusTypeEn(r.Key)} -{r.Value * 100f:0.#}%");
                 foreach (var r2 in reducedStatusOverTime) if (!reducedStatusAmounts.ContainsKey(r2)) healEngList.Add($"Eases {FormatStatusTypeEn(r2)}");
                 if (hasThornsRemoval) healEngList.Add("Removes Thorns");
-                allCovereden.Add(healEngList.Count > 0 ? string.Join(", ", healEngList) : "Targeted heal");
+                allCoveredEn.Add(healEngList.Count > 0 ? string.Join(", ", healEngList) : "Targeted heal");
             }
 
             // Shown as a negative Hunger change because restoring satiety lowers the Hunger
             // status.
             if (totalHungerRestore > 0.01f && !hasAnyStatusClearAction)
-                allCovereden.Add($"Hunger -{totalHungerRestore * 100f:0.#}%");
+                allCoveredEn.Add($"Hunger -{totalHungerRestore * 100f:0.#}%");
             if (totalExtraStamina > 0.01f)
-                allCovereden.Add($"Bonus Stamina +{totalExtraStamina * 100f:0.#}%");
+                allCoveredEn.Add($"Bonus Stamina +{totalExtraStamina * 100f:0.#}%");
             if (maxInfStaminaSec > 0.1f)
-                allCovereden.Add(infStaminaDrowsy > 0.001f ? $"Inf. Stamina {maxInfStaminaSec:0.#}s, Drowsy +{infStaminaDrowsy * 100f:0.#}%" : $"Inf. Stamina {maxInfStaminaSec:0.#}s");
-            if (allCovereden.Count == 0 && miscCompactNotesEn.Count > 0)
-                allCovereden.Add(string.Join(", ", miscCompactNotesEn.GetRange(0, Mathf.Min(2, miscCompactNotesEn.Count))));
+                allCoveredEn.Add(infStaminaDrowsy > 0.001f ? $"Inf. Stamina {maxInfStaminaSec:0.#}s, Drowsy +{infStaminaDrowsy * 100f:0.#}%" : $"Inf. Stamina {maxInfStaminaSec:0.#}s");
+            if (allCoveredEn.Count == 0 && miscCompactNotesEn.Count > 0)
+                allCoveredEn.Add(string.Join(", ", miscCompactNotesEn.GetRange(0, Mathf.Min(2, miscCompactNotesEn.Count))));
             if (!isClearPresent && addedHarmfulShortsEn.Count > 0)
-                allCovereden.Add(addedHarmfulShortsEn[0]);
+                allCoveredEn.Add(addedHarmfulShortsEn[0]);
 
-            return allCovereden.Count > 0 ? string.Join(", ", allCovereden) : null;
+            return allCoveredEn.Count > 0 ? string.Join(", ", allCoveredEn) : null;
         }
 
         /// <summary>
@@ -1627,21 +1627,21 @@ namespace PeakCompanion.Core
                 StatusFieldBase[] components = item.GetComponentsInChildren<StatusFieldBase>(true);
                 for (int co = 0; co < components.Length; co++)
                 {
-                    StatusFieldBase staC = components[co];
-                    if (staC == null) continue;
+                    StatusFieldBase statusField = components[co];
+                    if (statusField == null) continue;
 
                     // Any field that lowers a non-Cold status per second counts. A plain cold-only
                     // warmer does not.
-                    if (staC.statusAmountPerSecond < 0f && staC.statusType != CharacterAfflictions.STATUSTYPE.Cold)
+                    if (statusField.statusAmountPerSecond < 0f && statusField.statusType != CharacterAfflictions.STATUSTYPE.Cold)
                         return true;
 
-                    if (staC.additionalStatuses != null)
+                    if (statusField.additionalStatuses != null)
                     {
-                        for (int ail = 0; ail < staC.additionalStatuses.Count; ail++)
+                        for (int i = 0; i < statusField.additionalStatuses.Count; i++)
                         {
-                            StatusFieldBase.StatusFieldStatus? ex = staC.additionalStatuses[ail];
-                            if (ex == null) continue;
-                            if (ex.statusAmountPerSecond < 0f && ex.statusType != CharacterAfflictions.STATUSTYPE.Cold)
+                            StatusFieldBase.StatusFieldStatus? extraStatus = statusField.additionalStatuses[i];
+                            if (extraStatus == null) continue;
+                            if (extraStatus.statusAmountPerSecond < 0f && extraStatus.statusType != CharacterAfflictions.STATUSTYPE.Cold)
                                 return true;
                         }
                     }

@@ -271,8 +271,8 @@ public sealed class ScoutCamera : MonoBehaviour
             // Bonus when the forward ray reaches to within 1.1 m of the target.
             if (targetDist > 0.8f && distForward >= targetDist - 1.1f) score += 12f;
             // Measured in 3D, so height gain counts toward the 3–9.5 m bonus band.
-            var horizontalOffset = Vector3.Distance(cand, companionPos);
-            if (horizontalOffset >= 3f && horizontalOffset <= 9.5f) score += 6f;
+            var distFromStart = Vector3.Distance(cand, companionPos);
+            if (distFromStart >= 3f && distFromStart <= 9.5f) score += 6f;
 
             if (score > bestScore)
             {

@@ -155,8 +155,8 @@ public sealed class StatusTrendAnalyzer
         float contHot = SafeGetContinuous(aff, CharacterAfflictions.STATUSTYPE.Hot, decArr);
         float contPoison = SafeGetContinuous(aff, CharacterAfflictions.STATUSTYPE.Poison, decArr);
         float contDrowsy = SafeGetContinuous(aff, CharacterAfflictions.STATUSTYPE.Drowsy, decArr);
-        float contInjury = SafeGetContinuous(aff, CharacterAfflictions.STATUSTYPE.Thorns, decArr);
-        float contCurse = SafeGetContinuous(aff, CharacterAfflictions.STATUSTYPE.Spores, decArr);
+        float contThorns = SafeGetContinuous(aff, CharacterAfflictions.STATUSTYPE.Thorns, decArr);
+        float contSpores = SafeGetContinuous(aff, CharacterAfflictions.STATUSTYPE.Spores, decArr);
         float weightCur = SafeGetStatus(aff, CharacterAfflictions.STATUSTYPE.Weight);
 
         bool inFog = local.data.isInFog;
@@ -171,7 +171,7 @@ public sealed class StatusTrendAnalyzer
 
         // Cold is left out while in fog, and spores while willZombify is set, so those cases never
         // move TempRatePerSec.
-        float tempSum = contDrowsy + contHot + contPoison + contInjury + (inFog ? 0f : contCold) + (!willZ ? contCurse : 0f);
+        float tempSum = contDrowsy + contHot + contPoison + contThorns + (inFog ? 0f : contCold) + (!willZ ? contSpores : 0f);
         float nonWeight = Mathf.Max(0f, ComputeContinuousNonWeightSum(aff, decArr, weightCur));
 
         ContinuousSample sample = new ContinuousSample
@@ -183,8 +183,8 @@ public sealed class StatusTrendAnalyzer
             Hot = contHot,
             Poison = contPoison,
             Drowsy = contDrowsy,
-            Thorns = contInjury,
-            Spores = contCurse,
+            Thorns = contThorns,
+            Spores = contSpores,
         };
 
         // A new sample is stored at most once per 0.16 s. The first one after a clear is always
@@ -268,10 +268,10 @@ public sealed class StatusTrendAnalyzer
             }
         }
 
-        float injurySt = SafeGetStatus(aff, CharacterAfflictions.STATUSTYPE.Thorns);
+        float thornsSt = SafeGetStatus(aff, CharacterAfflictions.STATUSTYPE.Thorns);
         // Thorn status counts as self-clearing only when at least one thorn is stuck in and pops
         // out on its own. Then the whole thorn status enters the pool once.
-        if (!tActive && injurySt > 0.004f && aff.physicalThorns != null && aff.physicalThorns.Count > 0)
+        if (!tActive && thornsSt > 0.004f && aff.physicalThorns != null && aff.physicalThorns.Count > 0)
         {
             float sumThornInjury = 0f;
             float nextThornPopIn = float.MaxValue;
@@ -298,7 +298,7 @@ public sealed class StatusTrendAnalyzer
 
             if (hasAutoThorn)
             {
-                sumThornInjury += injurySt;
+                sumThornInjury += thornsSt;
                 // Only pop-out waits between 0.08 s and 90 s set a pending cooldown. A thorn with
                 // no readable pop-out time still puts its status in the pool.
                 if (nextThornPopIn > 0.08f && nextThornPopIn < 90f)
@@ -358,8 +358,8 @@ public sealed class StatusTrendAnalyzer
         float sinceAdd = addMax > 0.01f ? Mathf.Max(0f, now - addMax) : 999f;
         // While collapsed, only additions more than 0.3 s after collapse start count. This keeps
         // the hit that caused the collapse from flagging the channel as still active.
-        bool injuryAfterCollapsePop = !isCollapsed || addMax > _collapseStartedGameTime + PostCollapseGraceSec;
-        bool recentContinuous = injuryAfterCollapsePop && sinceAdd <= ActiveHazardRecencySec;
+        bool addedAfterCollapseGrace = !isCollapsed || addMax > _collapseStartedGameTime + PostCollapseGraceSec;
+        bool recentContinuous = addedAfterCollapseGrace && sinceAdd <= ActiveHazardRecencySec;
 
         // A clear fall over a window of at least 0.35 s rules the channel out, whatever else
         // holds.
@@ -378,7 +378,7 @@ public sealed class StatusTrendAnalyzer
         {
             // Thorns can also be active without a recent addition, if they rose at least 0.005/s
             // over a window of at least 0.35 s.
-            active = (recentContinuous && (rate >= 0.002f || saturatedContinuous)) || (injuryAfterCollapsePop && span >= 0.35f && rate >= 0.005f);
+            active = (recentContinuous && (rate >= 0.002f || saturatedContinuous)) || (addedAfterCollapseGrace && span >= 0.35f && rate >= 0.005f);
         }
         else
         {
@@ -510,13 +510,12 @@ public sealed class StatusTrendAnalyzer
         int bestSlot = -1;
         float bestDist = float.MaxValue;
         float bestSpan = 0f;
-        // Picks the stored sample whose age is closest to 0.95 s, within 0.3–1.65 s. The grace
-        // constant doubles as the minimum age here.
+        // Picks the stored sample whose age is closest to 0.95 s, within 0.3–1.65 s.
         for (int k = 0; k < _ringCount; k++)
         {
             int slot = (_ringHead + k) % BufferCapacity;
             float dt = now - _ring[slot].GameTime;
-            if (dt < PostCollapseGraceSec || dt > MaxWindowSec)
+            if (dt < 0.3f || dt > MaxWindowSec)
             {
                 continue;
             }
@@ -758,12 +757,12 @@ public sealed class StatusTrendAnalyzer
             statusTrend = "stable";
         }
 
-        float passedElapsed = 0f;
+        float passedOutRemaining = 0f;
         if (local != null && local.data != null && local.data.lastPassedOut > 0.01f)
         {
             // This is the part of a 3 s span since lastPassedOut that is still left. Example:
             // passed out 1.2 s ago gives 1.8 s. It acts as a floor for every estimate.
-            passedElapsed = Mathf.Max(0f, 3f - Mathf.Max(0f, Time.time - local.data.lastPassedOut));
+            passedOutRemaining = Mathf.Max(0f, 3f - Mathf.Max(0f, Time.time - local.data.lastPassedOut));
         }
 
         float? estimatedRecover = null;
@@ -771,7 +770,7 @@ public sealed class StatusTrendAnalyzer
         {
             if (totalStatus < 1f)
             {
-                estimatedRecover = Round1(passedElapsed);
+                estimatedRecover = Round1(passedOutRemaining);
             }
             else
             {
@@ -789,7 +788,7 @@ public sealed class StatusTrendAnalyzer
                     // Example: total 1.2 and release 0.05/s give (1.2 - 0.995) / 0.05 = 4.1 s.
                     // Estimates outside 0–180 s are dropped.
                     float toOnePass = (totalStatus - 0.995f) / releaseRate;
-                    float eta = Mathf.Max(passedElapsed, toOnePass);
+                    float eta = Mathf.Max(passedOutRemaining, toOnePass);
                     if (eta >= 0f && eta <= 180f)
                     {
                         estimatedRecover = Round1(eta);
@@ -803,7 +802,7 @@ public sealed class StatusTrendAnalyzer
             float remainingToOne = Mathf.Max(0f, totalStatus - 0.995f);
             // Example: 1.5 s cooldown plus (1.1 - 0.995) / 0.05 = 2.1 s gives 3.6 s.
             float eta = trend.CooldownRemainingSec.Value + remainingToOne / trend.ExpectedAutoDecayRatePerSec;
-            float etaClamped = Mathf.Max(passedElapsed, eta);
+            float etaClamped = Mathf.Max(passedOutRemaining, eta);
             if (etaClamped >= 0f && etaClamped <= 180f)
             {
                 estimatedRecover = Round1(etaClamped);
