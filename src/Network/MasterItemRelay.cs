@@ -212,7 +212,7 @@ namespace PeakCompanion.Network
             }
 
             bool success = false;
-            bool remain = false;
+            bool addedToSlot = false;
             try
             {
                 Character requester = PhotonSync.FindCharacterByActorNumber(senderActorNr);
@@ -243,8 +243,8 @@ namespace PeakCompanion.Network
                 if (ItemDatabase.TryGetItem(giveItemId, out giveItem) && giveItem != null)
                 {
                     ItemSlot addedSlot;
-                    remain = requester.player.AddItem(giveItemId, restoredData, out addedSlot);
-                    if (remain && addedSlot != null)
+                    addedToSlot = requester.player.AddItem(giveItemId, restoredData, out addedSlot);
+                    if (addedToSlot && addedSlot != null)
                     {
                         // AddItem 是无 RPC 的本地加物；像原版拾取一样回传 OnPickupAccepted 给队友本人。
                         if (requester.refs != null && requester.refs.view != null
@@ -285,7 +285,7 @@ namespace PeakCompanion.Network
                 success = false;
             }
 
-            _sync?.SendMasterBagGiveAck(senderActorNr, reqId, success, remain);
+            _sync?.SendMasterBagGiveAck(senderActorNr, reqId, success, addedToSlot);
         }
 
         private static void PushPlayerInventorySyncOnMaster(Player player)
@@ -443,13 +443,13 @@ namespace PeakCompanion.Network
                         if (!string.IsNullOrWhiteSpace(prefabName))
                         {
                             GameObject shooter = PhotonNetwork.InstantiateRoomObject(prefabName, pos, rot, 0, null);
-                            RopeAnchorWithRope remote = shooter != null ? shooter.GetComponent<RopeAnchorWithRope>() : null;
+                            RopeAnchorWithRope anchorWithRope = shooter != null ? shooter.GetComponent<RopeAnchorWithRope>() : null;
                             bool deployed = false;
-                            if (remote != null && remote.ropePrefab != null)
+                            if (anchorWithRope != null && anchorWithRope.ropePrefab != null)
                             {
                                 float targetSegments = Mathf.Clamp(floatParam1 > 1f ? floatParam1 : 16f, 4f, Rope.MaxSegments);
                                 float spool = Mathf.Clamp(floatParam2 > 0.2f ? floatParam2 : targetSegments * 0.06f, 1f, 3f);
-                                RopeAnchor anchor = remote.anchor != null ? remote.anchor : shooter.GetComponent<RopeAnchor>();
+                                RopeAnchor anchor = anchorWithRope.anchor != null ? anchorWithRope.anchor : shooter.GetComponent<RopeAnchor>();
                                 // 对齐原生抛出：激活 anchorPoint 并取消 Ghost。
                                 if (anchor != null)
                                 {
@@ -472,7 +472,7 @@ namespace PeakCompanion.Network
                                 // anchorPoint 落进地形时沿法线轻微上抬，否则保持原位
                                 Vector3 spawnPos = ResolveSafeRopeSpawnPos(realSurface.position, shooter.transform.up);
                                 GameObject ropeObj = PhotonNetwork.InstantiateRoomObject(
-                                    remote.ropePrefab.name,
+                                    anchorWithRope.ropePrefab.name,
                                     spawnPos,
                                     Quaternion.identity,
                                     0,
@@ -480,10 +480,10 @@ namespace PeakCompanion.Network
                                 Rope rope = ropeObj != null ? ropeObj.GetComponent<Rope>() : null;
                                 if (rope != null && realSurfacePv != null)
                                 {
-                                    remote.ropeSegmentLength = targetSegments;
-                                    remote.spoolOutTime = spool;
-                                    remote.ropeInstance = ropeObj;
-                                    remote.rope = rope;
+                                    anchorWithRope.ropeSegmentLength = targetSegments;
+                                    anchorWithRope.spoolOutTime = spool;
+                                    anchorWithRope.ropeInstance = ropeObj;
+                                    anchorWithRope.rope = rope;
                                     _coroutineHost?.StartCoroutine(DeployAnchoredRopeRoutine(
                                         rope,
                                         realSurfacePv,
@@ -1102,13 +1102,13 @@ namespace PeakCompanion.Network
             {
                 try
                 {
-                    List<Transform> ropeSegs2 = rope.GetRopeSegments();
-                    if (ropeSegs2 != null && ropeSegs2.Count > 0 && ropeSegs2[0] != null)
+                    List<Transform> ropeSegs = rope.GetRopeSegments();
+                    if (ropeSegs != null && ropeSegs.Count > 0 && ropeSegs[0] != null)
                     {
-                        ConfigurableJoint[] cjs1 = ropeSegs2[0].GetComponents<ConfigurableJoint>();
-                        for (int ci = 0; ci < cjs1.Length; ci++)
+                        ConfigurableJoint[] joints = ropeSegs[0].GetComponents<ConfigurableJoint>();
+                        for (int ci = 0; ci < joints.Length; ci++)
                         {
-                            if (cjs1[ci] != null) UnityEngine.Object.DestroyImmediate(cjs1[ci]);
+                            if (joints[ci] != null) UnityEngine.Object.DestroyImmediate(joints[ci]);
                         }
                     }
                 }

@@ -1052,7 +1052,7 @@ namespace PeakCompanion.Network
                     Receivers = ReceiverGroup.MasterClient,
                     CachingOption = EventCaching.DoNotCache
                 };
-                SendOptions qos = phase == 1 ? SendOptions.SendUnreliable : SendOptions.SendReliable;
+                SendOptions qos = phase == MasterItemRelay.PrankPhaseMove ? SendOptions.SendUnreliable : SendOptions.SendReliable;
                 return PhotonNetwork.RaiseEvent(_config.SafePhotonEventCode, content, options, qos);
             }
             catch
@@ -1713,7 +1713,7 @@ namespace PeakCompanion.Network
                     float y = Convert.ToSingle(content[4]);
                     float z = Convert.ToSingle(content[5]);
                     float yaw = Convert.ToSingle(content[6]);
-                    string providerName = content[7] as string ?? Loc.T("伴侣", "Companion");
+                    string companionName = content[7] as string ?? Loc.T("伴侣", "Companion");
                     string expression = content[9] as string ?? "neutral";
                     float scale = content.Length >= 11 ? Convert.ToSingle(content[10]) : 0.38f;
 
@@ -1742,7 +1742,7 @@ namespace PeakCompanion.Network
 
                     bool frozenGrabHold = content.Length >= 19 && Convert.ToBoolean(content[18]);
 
-                    proxy.UpdateTarget(new Vector3(x, y, z), yaw, providerName, expression, scale, color, moverRotation, frozenGrabHold);
+                    proxy.UpdateTarget(new Vector3(x, y, z), yaw, companionName, expression, scale, color, moverRotation, frozenGrabHold);
 
                     // 与 pose 同包的灯同步（旧版包无灯槽时跳过）。
                     if (content.Length >= 21)
@@ -1757,11 +1757,11 @@ namespace PeakCompanion.Network
                     string text = content[3] as string ?? string.Empty;
                     string expression = content[4] as string ?? "neutral";
                     float durationSec = Convert.ToSingle(content[5]);
-                    string expectedFront = content.Length >= 7 ? content[6] as string : null; // 旧版包无此槽 → null
+                    string speakerName = content.Length >= 7 ? content[6] as string : null; // 旧版包无此槽 → null
 
                     float? finalDuration = (durationSec > 0.5f) ? (float?)durationSec : null;
 
-                    proxy.ShowBubble(text, expression, finalDuration, expectedFront);
+                    proxy.ShowBubble(text, expression, finalDuration, speakerName);
                 }
                 else if (subType == SubTypeEmote && content.Length >= 5)
                 {
@@ -1845,12 +1845,12 @@ namespace PeakCompanion.Network
 
                 Vector3 cutscenePos = Vector3.zero;
                 Quaternion cutsceneRot = Quaternion.identity;
-                string cutsceneFollow = null;
+                string cutsceneExpression = null;
                 if (CutsceneCompanionDirector.Instance != null
                     && CutsceneCompanionDirector.Instance.TryComputeRemoteCompanionPose(
-                        kvp.Key, Time.deltaTime, out cutscenePos, out cutsceneRot, out cutsceneFollow))
+                        kvp.Key, Time.deltaTime, out cutscenePos, out cutsceneRot, out cutsceneExpression))
                 {
-                    kvp.Value.TickInCutscene(Time.deltaTime, cutscenePos, cutsceneRot, cutsceneFollow, cam);
+                    kvp.Value.TickInCutscene(Time.deltaTime, cutscenePos, cutsceneRot, cutsceneExpression, cam);
                 }
                 else
                 {
@@ -2085,24 +2085,24 @@ namespace PeakCompanion.Network
             {
                 return;
             }
-            int actorNybr = otherPlayer.ActorNumber;
-            _moddedActorCaps.Remove(actorNybr);
-            _hiddenActorsUntil.Remove(actorNybr);
-            _masterRelay?.ReleasePrankGrabsByActor(actorNybr);
-            if (_remotes.TryGetValue(actorNybr, out RemoteCompanionProxy proxy))
+            int actorNumber = otherPlayer.ActorNumber;
+            _moddedActorCaps.Remove(actorNumber);
+            _hiddenActorsUntil.Remove(actorNumber);
+            _masterRelay?.ReleasePrankGrabsByActor(actorNumber);
+            if (_remotes.TryGetValue(actorNumber, out RemoteCompanionProxy proxy))
             {
                 if (proxy != null)
                 {
                     Destroy(proxy.gameObject);
                 }
-                _remotes.Remove(actorNybr);
+                _remotes.Remove(actorNumber);
             }
 
             // 房客离开时一并释放其创可贴视觉。
-            if (_remoteMarks.TryGetValue(actorNybr, out RemoteSacrificeMarkEntry mark))
+            if (_remoteMarks.TryGetValue(actorNumber, out RemoteSacrificeMarkEntry mark))
             {
                 mark?.Visual?.Dispose();
-                _remoteMarks.Remove(actorNybr);
+                _remoteMarks.Remove(actorNumber);
             }
         }
 

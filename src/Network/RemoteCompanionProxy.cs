@@ -191,8 +191,8 @@ namespace PeakCompanion.Network
 
         private void FixedUpdate()
         {
-            var lived = Item.ALL_ACTIVE_ITEMS;
-            if (lived == null || lived.Count == 0)
+            var activeItems = Item.ALL_ACTIVE_ITEMS;
+            if (activeItems == null || activeItems.Count == 0)
             {
                 if (_prevActiveItemPos.Count > 0)
                 {
@@ -212,9 +212,9 @@ namespace PeakCompanion.Network
             // lower.
             float sphereR = _hitTriggerCol != null ? Mathf.Max(_hitTriggerCol.radius, 0.4f) : 0.42f;
 
-            for (int i = lived.Count - 1; i >= 0; i--)
+            for (int i = activeItems.Count - 1; i >= 0; i--)
             {
-                Item item = lived[i];
+                Item item = activeItems[i];
                 if (item == null || item.gameObject == null || !item.gameObject.activeInHierarchy)
                 {
                     continue;
@@ -336,10 +336,10 @@ namespace PeakCompanion.Network
                     prevPosOverride,
                     out Vector3 launchPred,
                     out Vector3 angPred,
-                    out string hkCanon,
-                    out string hkKind,
-                    out float dur,
-                    out string ailKind,
+                    out string itemName,
+                    out string itemKind,
+                    out float impactSpeed,
+                    out string throwerName,
                     out Color burstColor))
             {
                 return false;
@@ -356,11 +356,11 @@ namespace PeakCompanion.Network
             _simStunEndsAt = UnityEngine.Time.unscaledTime + 1.15f;
             _visual?.SetExpression("surprised");
             // Snowball hits emit 26 particles, others 18.
-            EmitHitBurst(burstColor, hkKind == "snowball" ? 26 : 18);
+            EmitHitBurst(burstColor, itemKind == "snowball" ? 26 : 18);
             _sfx?.PlayBubblePop();
 
             _sync?.SendRemoteHitRequest(_ownerActorNumber, transform.position,
-                launchPred, angPred, hkCanon, hkKind, dur, ailKind);
+                launchPred, angPred, itemName, itemKind, impactSpeed, throwerName);
             return true;
         }
 

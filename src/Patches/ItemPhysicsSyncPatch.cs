@@ -57,15 +57,15 @@ namespace PeakCompanion.Patches
                 if (rigidbody == null || rigidbody.isKinematic)
                     return true;
 
-                ZorroCore.Optionable<ItemPhysicsSyncData> optionable = RemoteValueRef(__instance);
-                if (optionable.IsNone)
+                ZorroCore.Optionable<ItemPhysicsSyncData> remoteValue = RemoteValueRef(__instance);
+                if (remoteValue.IsNone)
                     return true;
 
-                ZorroCore.Optionable<Vector3> optionable2 = LastPosRef(__instance);
-                if (optionable2.IsNone)
+                ZorroCore.Optionable<Vector3> lastPos = LastPosRef(__instance);
+                if (lastPos.IsNone)
                     return true;
 
-                ItemPhysicsSyncData data = optionable.Value;
+                ItemPhysicsSyncData data = remoteValue.Value;
                 Vector3 remotePosition = data.position;
                 Quaternion remoteRotation = data.rotation;
                 Vector3 remoteLinearVelocity = data.linearVelocity;
