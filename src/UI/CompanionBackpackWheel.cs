@@ -228,14 +228,13 @@ namespace PeakCompanion.UI
 
                 BackpackWheelSlice sliceSlot = cloneWheel.slices[SliceSlot];
                 // The slice ids double as array indices. Native slice 1 becomes the storage slot,
-                // and native slice 0 is reused as the USE slice (id SliceUse), so the SliceNone
-                // index here is intentional.
-                BackpackWheelSlice sliceUse = cloneWheel.slices[SliceNone];
+                // and native slice 0 is reused as the USE slice (id SliceUse).
+                BackpackWheelSlice sliceUse = cloneWheel.slices[0];
 
                 for (int i = 0; i < cloneWheel.slices.Length; i++)
                 {
                     if (cloneWheel.slices[i] == null) continue;
-                    bool keep = (i == SliceNone || i == SliceSlot);
+                    bool keep = (i == 0 || i == SliceSlot);
                     cloneWheel.slices[i].gameObject.SetActive(keep);
                 }
 

@@ -436,10 +436,10 @@ namespace PeakCompanion.UI
             else if (now <= _holdUntil) targetAlpha = 1f;
             else
             {
-                float hold = now - _holdUntil;
+                float pastHold = now - _holdUntil;
                 // The fade is linear after the hold ends and never shorter than 0.15s. For
                 // example, 0.18s past the hold with a 0.36s fade gives a target alpha of 0.5.
-                targetAlpha = Mathf.Clamp01(1f - (hold / Mathf.Max(0.15f, _fadeDuration)));
+                targetAlpha = Mathf.Clamp01(1f - (pastHold / Mathf.Max(0.15f, _fadeDuration)));
                 // When the fade reaches zero the phase becomes Hidden and the text is cleared.
                 // This keeps an old caption or detail from reappearing on the next show.
                 if (targetAlpha <= 0.004f)
