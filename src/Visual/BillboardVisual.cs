@@ -125,12 +125,12 @@ namespace PeakCompanion.Visual
                 // The vector runs from camera to companion, so LookRotation turns the quad's +Z
                 // away from the camera. The built-in Quad shows its face along -Z, so that face
                 // points at the viewer.
-                Vector3 dirToCam = _root.transform.position - mainCamera.transform.position;
+                Vector3 dirFromCam = _root.transform.position - mainCamera.transform.position;
                 // Skips when the camera is within 1 cm of the root (0.0001 = 0.01²), where the
                 // direction is undefined.
-                if (dirToCam.sqrMagnitude > 0.0001f)
+                if (dirFromCam.sqrMagnitude > 0.0001f)
                 {
-                    _root.transform.rotation = Quaternion.LookRotation(dirToCam.normalized, Vector3.up);
+                    _root.transform.rotation = Quaternion.LookRotation(dirFromCam.normalized, Vector3.up);
                 }
             }
 

@@ -106,14 +106,14 @@ namespace PeakCompanion.Visual
             }
 
             float safeAspect = Mathf.Clamp(aspect, 0.35f, 1.85f);
-            // Despite its name, this holds the tangent of half the clamped vertical field of view,
-            // not an angle in radians.
-            float fovRad = Mathf.Tan(Mathf.Clamp(activeCam.fieldOfView, 30f, 120f) * 0.5f * Mathf.Deg2Rad);
+            // This holds the tangent of half the clamped vertical field of view, not an angle in
+            // radians.
+            float tanHalfFov = Mathf.Tan(Mathf.Clamp(activeCam.fieldOfView, 30f, 120f) * 0.5f * Mathf.Deg2Rad);
             // Converts world height to pixels as height / (2 · depth · tan(fov/2)) · screen
             // height. At height 1, depth 5, fov 60 and 1080 px: 1 / (2 · 5 · 0.577) · 1080 ≈ 187
             // px. The result is then clamped to 48..648 px. Near the 0.14 depth cutoff with a 30°
             // fov the divisor drops to about 0.075, so the 0.08 floor applies there.
-            float worldHeightPx = Mathf.Clamp(worldHeight, 0.22f, 2.4f) / Mathf.Max(0.08f, 2f * depth * fovRad) * Screen.height;
+            float worldHeightPx = Mathf.Clamp(worldHeight, 0.22f, 2.4f) / Mathf.Max(0.08f, 2f * depth * tanHalfFov) * Screen.height;
             worldHeightPx = Mathf.Clamp(worldHeightPx, 48f, Screen.height * 0.6f);
             float worldWidthPx = Mathf.Clamp(worldHeightPx * safeAspect, 32f, Screen.width * 0.56f);
 

@@ -149,8 +149,8 @@ namespace PeakCompanion.Visual
                 if (light.intensity <= 0.01f || light.range <= 0.1f) continue;
 
                 Vector3 lightPos = light.transform.position;
-                Vector3 toLight = worldPos - lightPos;
-                float distSq = toLight.sqrMagnitude;
+                Vector3 fromLight = worldPos - lightPos;
+                float distSq = fromLight.sqrMagnitude;
                 // The slot stores this enlarged range, and vertex evaluation culls against the
                 // same value.
                 float range = light.range * 1.25f;
@@ -173,9 +173,9 @@ namespace PeakCompanion.Visual
                     // half-angle, and never under 6 degrees. For spotAngle 60 that is 33.6
                     // degrees, so the cutoff is cos ≈ 0.833.
                     spotCutoff = Mathf.Cos(Mathf.Max(6f, light.spotAngle * 0.56f) * Mathf.Deg2Rad);
-                    // toLight points from the light to the sampled point, so it is compared with
+                    // fromLight points from the light to the sampled point, so it is compared with
                     // the light's forward directly.
-                    float spotDot = Vector3.Dot(lightDir, toLight / d);
+                    float spotDot = Vector3.Dot(lightDir, fromLight / d);
                     if (spotDot <= spotCutoff) continue;
                     // The 0.05 floor stops the division from blowing up for narrow cones. At the
                     // 6-degree minimum, 1 - cos is only about 0.0055.
@@ -456,8 +456,8 @@ namespace PeakCompanion.Visual
                     if (heightCol.maxColorComponent < 0.001f) heightCol = fogColor;
 
                     // Height fog ramps from 0 at 1.2 units to full at 23.2 units.
-                    float altitudeProximity = Mathf.Clamp01((cameraDistance - 1.2f) / 22f);
-                    float volumetricFac = Mathf.Clamp01(heightAmount * altitudeProximity);
+                    float distanceRamp = Mathf.Clamp01((cameraDistance - 1.2f) / 22f);
+                    float volumetricFac = Mathf.Clamp01(heightAmount * distanceRamp);
 
                     if (volumetricFac > fogFactor)
                     {

@@ -119,9 +119,9 @@ public sealed class FlatCompanionDepthRenderPass : IDisposable
             try
             {
                 object val = UnjitteredProjField.GetValue(cameraData);
-                if (val is Matrix4x4 matrix4x && matrix4x != Matrix4x4.zero)
+                if (val is Matrix4x4 projection && projection != Matrix4x4.zero)
                 {
-                    return matrix4x;
+                    return projection;
                 }
             }
             catch
@@ -416,12 +416,11 @@ public sealed class FlatCompanionDepthRenderPass : IDisposable
         BlendMode srcColor, BlendMode dstColor,
         BlendMode srcAlpha, BlendMode dstAlpha)
     {
-        Material mat = new Material(shader)
+        Material material = new Material(shader)
         {
             name = name,
             hideFlags = HideFlags.DontSave
         };
-        Material material = mat;
         if (material.HasProperty("_Surface"))
         {
             material.SetFloat("_Surface", 1f);
@@ -500,12 +499,11 @@ public sealed class FlatCompanionDepthRenderPass : IDisposable
 
     private static Material CreateTransparentDepthMaterial(Shader shader, string name)
     {
-        Material mat = new Material(shader)
+        Material material = new Material(shader)
         {
             name = name,
             hideFlags = HideFlags.DontSave
         };
-        Material material = mat;
         if (shader.name.IndexOf("Universal Render Pipeline/Unlit", StringComparison.OrdinalIgnoreCase) >= 0)
         {
             if (material.HasProperty("_Surface")) material.SetFloat("_Surface", 1f);
@@ -630,14 +628,14 @@ public sealed class FlatCompanionDepthRenderPass : IDisposable
         TrackActiveCamera(activeCam);
         _companionCamera = activeCam;
         EnvironmentLightField field = LightingSampler.SampleLightingField(worldCenterPos, dist, shadowOccludeMask, isCutscene, deltaTime);
-        bool flag = (bool)_material.shader && _material.shader.name.IndexOf("Universal Render Pipeline/", StringComparison.OrdinalIgnoreCase) >= 0;
-        if (flag)
+        bool usesUrpShader = (bool)_material.shader && _material.shader.name.IndexOf("Universal Render Pipeline/", StringComparison.OrdinalIgnoreCase) >= 0;
+        if (usesUrpShader)
         {
             SyncFogKeywords(_material);
         }
         // CPU-side fog is handed to the lighting evaluation unless a URP shader will apply scene
         // fog itself through the keywords synced above, so fog is not applied twice.
-        bool applyFog = !flag || !RenderSettings.fog;
+        bool applyFog = !usesUrpShader || !RenderSettings.fog;
         // Alpha fades from full at 30 m to 0 at 44 m. For example, 37 m gives 0.5. Anything beyond
         // 45 m is cleared above.
         float distFade = ((dist <= 30f) ? 1f : Mathf.Clamp01(1f - (dist - 30f) / 14f));
@@ -912,20 +910,20 @@ public sealed class FlatCompanionDepthRenderPass : IDisposable
 
     private static Quaternion ComputeUprightStandeeRotation(Vector3 forwardDir, Vector3 camUp, float rollDeg)
     {
-        // flatSqr holds the horizontal length of the unit view direction, not its square.
+        // flatLen holds the horizontal length of the unit view direction.
         Vector3 flatFwd = new Vector3(forwardDir.x, 0f, forwardDir.z);
-        float flatSqr = flatFwd.magnitude;
+        float flatLen = flatFwd.magnitude;
         // If the view is not nearly vertical, the quad stays upright and its pitch is clamped to
         // ±26°. Looking down at 45° gives a horizontal length of 0.707, a blend of 1, and a pitch
         // of 26°. Between horizontal lengths of 0.12 and 0.37, the pitch blends from 65% of the
         // true angle towards that clamp.
-        if (flatSqr > 0.12f)
+        if (flatLen > 0.12f)
         {
-            Vector3 hFwd = flatFwd / flatSqr;
-            float verticalAngle = Mathf.Atan2(forwardDir.y, flatSqr);
+            Vector3 hFwd = flatFwd / flatLen;
+            float verticalAngle = Mathf.Atan2(forwardDir.y, flatLen);
             const float LimitRad = 26.0f * Mathf.Deg2Rad;
             float targetPitch = Mathf.Clamp(verticalAngle, -LimitRad, LimitRad);
-            float blendT = Mathf.Clamp01((flatSqr - 0.12f) / 0.25f);
+            float blendT = Mathf.Clamp01((flatLen - 0.12f) / 0.25f);
             float finalPitch = Mathf.Lerp(verticalAngle * 0.65f, targetPitch, blendT);
             Vector3 uprightFwd = (hFwd * Mathf.Cos(finalPitch) + Vector3.up * Mathf.Sin(finalPitch)).normalized;
             return Quaternion.LookRotation(uprightFwd, Vector3.up) * Quaternion.Euler(0f, 0f, rollDeg);
@@ -1272,7 +1270,7 @@ public sealed class FlatCompanionDepthRenderPass : IDisposable
             wrapMode = TextureWrapMode.Clamp,
             format = GraphicsFormat.R8G8B8A8_UNorm
         };
-        TextureHandle localDepth = renderGraph.CreateTexture(ref layerDesc);
+        TextureHandle layerTarget = renderGraph.CreateTexture(ref layerDesc);
         using (var builder = renderGraph.AddRasterRenderPass<LowResDepthDrawPassData>(
             "PeakCompanion_DepthDraw_" + tag, out var data))
         {
@@ -1281,7 +1279,7 @@ public sealed class FlatCompanionDepthRenderPass : IDisposable
             data.ModelMatrix = modelMat;
             data.ViewMatrix = viewMat;
             data.ProjectionMatrix = projMat;
-            builder.SetRenderAttachment(localDepth, 0, AccessFlags.ReadWrite);
+            builder.SetRenderAttachment(layerTarget, 0, AccessFlags.ReadWrite);
             builder.SetRenderAttachmentDepth(rawDepth, AccessFlags.Read);
             builder.AllowPassCulling(false);
             builder.SetRenderFunc<LowResDepthDrawPassData>((data, ctx) =>
@@ -1290,7 +1288,7 @@ public sealed class FlatCompanionDepthRenderPass : IDisposable
                 ctx.cmd.DrawMesh(data.Mesh, data.ModelMatrix, data.Material, 0, 0);
             });
         }
-        RecordPremulCompositePass(renderGraph, colorTarget, localDepth, tag);
+        RecordPremulCompositePass(renderGraph, colorTarget, layerTarget, tag);
     }
 
     private static void RecordCrispDepthMaskedLayer(

@@ -183,11 +183,11 @@ namespace PeakCompanion.Visual
             try
             {
                 GameObject glbRoot;
-                var summary = _embeddedBytes != null
+                var loaded = _embeddedBytes != null
                     ? _registeredImporter.TryLoadGlbBytes(_embeddedBytes, _embeddedName, _animPivot, out glbRoot, out string importNote)
                     : _registeredImporter.TryLoadGlb(filePath, _animPivot, out glbRoot, out importNote);
 
-                if (summary && glbRoot != null)
+                if (loaded && glbRoot != null)
                 {
                     // Safety strip: remove any colliders imported with the model
                     ShaderHelper.StripAllColliders(_root);
@@ -241,7 +241,7 @@ namespace PeakCompanion.Visual
         /// </summary>
         private void CollectOwnedAssetsAndRig(Transform loadedRoot)
         {
-            var seenMeshes = new HashSet<UnityEngine.Object>();
+            var seenAssets = new HashSet<UnityEngine.Object>();
             var seenTextures = new HashSet<Texture2D>();
             var tailJointCandidates = new List<Transform>();
 
@@ -292,7 +292,7 @@ namespace PeakCompanion.Visual
             {
                 // One set dedupes meshes, materials and textures alike, so a shared asset is
                 // destroyed only once in Dispose.
-                if (mf != null && mf.sharedMesh != null && seenMeshes.Add(mf.sharedMesh))
+                if (mf != null && mf.sharedMesh != null && seenAssets.Add(mf.sharedMesh))
                     _ownedAssets.Add(mf.sharedMesh);
             }
 
@@ -306,7 +306,7 @@ namespace PeakCompanion.Visual
                 if (rend is SkinnedMeshRenderer skinned && skinned.sharedMesh != null)
                 {
                     Mesh mesh = skinned.sharedMesh;
-                    if (seenMeshes.Add(mesh)) _ownedAssets.Add(mesh);
+                    if (seenAssets.Add(mesh)) _ownedAssets.Add(mesh);
 
                     int bsCount = mesh.blendShapeCount;
                     for (int i = 0; i < bsCount; i++)
@@ -329,7 +329,7 @@ namespace PeakCompanion.Visual
 
                 Material mat = rend.sharedMaterial;
                 if (mat == null) continue;
-                if (seenMeshes.Add(mat)) _ownedAssets.Add(mat);
+                if (seenAssets.Add(mat)) _ownedAssets.Add(mat);
 
                 Texture2D tex = null;
                 // The URP-style _BaseMap is tried first, then _MainTex. A material with neither,
@@ -339,7 +339,7 @@ namespace PeakCompanion.Visual
 
                 if (tex == null) continue;
 
-                if (seenMeshes.Add(tex)) _ownedAssets.Add(tex);
+                if (seenAssets.Add(tex)) _ownedAssets.Add(tex);
 
                 // The face check goes by material and texture names only, so a whole texture is
                 // excluded or included. The hue mask then decides per pixel.
@@ -437,7 +437,7 @@ namespace PeakCompanion.Visual
             // Brightness of the pick relative to the default shell value scales
             // the recolored shades, so picks of similar hue still differ by lightness.
             float brightFactor = Mathf.Clamp(tv / 0.78f, 0.52f, 1.22f);
-            float saturatedScale = 1f + (brightFactor - 1f) * 0.78f;
+            float valueScale = 1f + (brightFactor - 1f) * 0.78f;
 
             for (int i = 0; i < _recolorTextures.Count; i++)
             {
@@ -485,7 +485,7 @@ namespace PeakCompanion.Visual
                     // Saturation is scaled relative to 0.52. A source pixel at 0.26 gets half the
                     // picked saturation.
                     float newSat = Mathf.Clamp01(ts * (ss / 0.52f));
-                    float newVal = Mathf.Clamp01(sv * saturatedScale);
+                    float newVal = Mathf.Clamp01(sv * valueScale);
 
                     HsvToRgbFast(newHue, newSat, newVal, out float tR, out float tG, out float tB);
 
@@ -685,10 +685,10 @@ namespace PeakCompanion.Visual
             float pitchFlick = Mathf.Clamp(localVel.z * 4f, -15f, 15f) + (angry ? 5.5f : 0f);
             // This value goes into the Z angle of the Euler below. Angry adds a 3.2° jitter at 20
             // rad/s.
-            float yawFlick = Mathf.Clamp(-localVel.x * 5f, -18f, 18f) + (angry ? Mathf.Sin(_animTime * 20f) * 3.2f : 0f);
+            float rollFlick = Mathf.Clamp(-localVel.x * 5f, -18f, 18f) + (angry ? Mathf.Sin(_animTime * 20f) * 3.2f : 0f);
             float navSway = Mathf.Sin(_animTime * 1.45f) * 2.4f;
 
-            Quaternion targetArc = Quaternion.Euler(pitchFlick, navSway, yawFlick);
+            Quaternion targetArc = Quaternion.Euler(pitchFlick, navSway, rollFlick);
             _animPivot.localRotation = Quaternion.Slerp(_animPivot.localRotation, targetArc, 1f - Mathf.Exp(-7.5f * dt));
 
             // Wing pivots swing with the fin phase; the tail pivot waggles

@@ -780,8 +780,7 @@ internal sealed class NativeGoldenGripVisual : IDisposable
                 float u = x / 64f;
                 float tileJitter = 0.94f + (0.06f * Mathf.Sin((u * Mathf.PI * 10f) + (d * 5f)));
                 float bright = vHighlight * tileJitter;
-                Color c = new Color(bright, bright * 0.96f, bright * 0.84f, vFade);
-                px[(y * 64) + x] = c;
+                px[(y * 64) + x] = new Color(bright, bright * 0.96f, bright * 0.84f, vFade);
             }
         }
 
@@ -952,10 +951,10 @@ internal sealed class NativeGoldenGripVisual : IDisposable
             haloDisc.transform.localScale = new Vector3(0.145f, 0.008f, 0.145f);
             ShaderHelper.StripAllColliders(haloDisc);
 
-            Shader shSrt = Shader.Find("Universal Render Pipeline/Particles/Unlit")
+            Shader shHalo = Shader.Find("Universal Render Pipeline/Particles/Unlit")
                            ?? Shader.Find("Universal Render Pipeline/Unlit")
                            ?? Shader.Find("Sprites/Default");
-            _cuffGlowMat = new Material(shSrt);
+            _cuffGlowMat = new Material(shHalo);
             if (_cuffGlowMat.HasProperty("_Surface"))
             {
                 _cuffGlowMat.SetFloat("_Surface", 1f);

@@ -205,13 +205,13 @@ namespace PeakCompanion.Visual
         {
             Color.RGBToHSV(body, out var h, out var s, out var v);
             // The hue moves 0.12 around the wheel and wraps, so 0.95 becomes 0.07.
-            var hueShift = (h + 0.12f) % 1f;
+            var accentHue = (h + 0.12f) % 1f;
             // A saturation of 0.44 gives 0.486. The clamp keeps the accent between washed out and
             // garish.
             var accentSat = Mathf.Clamp(s * 0.65f + 0.20f, 0.25f, 0.78f);
             // Value never drops below 0.88, so the accent stays bright even on a dark body.
             var accentValue = Mathf.Clamp(Mathf.Max(v, 0.88f), 0.82f, 1f);
-            var accent = Color.HSVToRGB(hueShift, accentSat, accentValue);
+            var accent = Color.HSVToRGB(accentHue, accentSat, accentValue);
             accent.a = 1f;
             return accent;
         }

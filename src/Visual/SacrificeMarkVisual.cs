@@ -514,11 +514,11 @@ public sealed class SacrificeMarkVisual : IDisposable
         {
             // Scouts have no look direction, so "behind" comes from the root's forward. A
             // degenerate forward passes null, and Vector3.back is used instead.
-            Vector3 towardCamToPropDir = -scoutRef.transform.forward;
+            Vector3 scoutBackDir = -scoutRef.transform.forward;
             AttachStardustToTorsoBone(
                 _torsoBone,
                 null,
-                towardCamToPropDir.sqrMagnitude > 0.001f ? towardCamToPropDir.normalized : null);
+                scoutBackDir.sqrMagnitude > 0.001f ? scoutBackDir.normalized : null);
         }
     }
 
@@ -749,7 +749,7 @@ public sealed class SacrificeMarkVisual : IDisposable
             // Reflection lookup, because GetBodypart may be non-public. Any failure leaves
             // rootBoneTf null.
             Bodypart? bp = GetBodypartMethod?.Invoke(ch, new object[] { partType }) as Bodypart;
-            if (bp != null && bp != null)
+            if (bp != null)
                 rootBoneTf = bp.transform;
         }
         catch
@@ -832,8 +832,8 @@ public sealed class SacrificeMarkVisual : IDisposable
 
         // Axes under 0.002 would give inverses above 500. The call fails instead, so callers
         // either hide the rig or keep their previous scale.
-        const float kFloat = 0.002f;
-        if (px < kFloat || py < kFloat || pz < kFloat)
+        const float minAxisScale = 0.002f;
+        if (px < minAxisScale || py < minAxisScale || pz < minAxisScale)
             return false;
 
         const float hi = 150f;
@@ -863,7 +863,7 @@ public sealed class SacrificeMarkVisual : IDisposable
         float pulse = 0.5f + 0.5f * Mathf.Sin(t * pulseSpeed);
 
         Color goldShine = new Color(1f, 0.87f, 0.48f, 1f);
-        Color cyanShine = new Color(0.98f, 0.78f, 0.38f, 1f);
+        Color amberShine = new Color(0.98f, 0.78f, 0.38f, 1f);
         // The companion color is moved 24% toward white.
         Color companionTint = Color.Lerp(_companionColor, Color.white, 0.24f);
 
@@ -878,7 +878,7 @@ public sealed class SacrificeMarkVisual : IDisposable
             }
             else
             {
-                innerColor = Color.Lerp(cyanShine, companionTint, 0.3f);
+                innerColor = Color.Lerp(amberShine, companionTint, 0.3f);
                 innerColor.a = Mathf.Lerp(0.48f, 0.64f, pulse);
             }
             ShaderHelper.ApplyColor(_innerMat, innerColor);
@@ -901,7 +901,7 @@ public sealed class SacrificeMarkVisual : IDisposable
             }
             else
             {
-                moteColor = Color.Lerp(cyanShine, Color.white, 0.3f + 0.2f * pulse);
+                moteColor = Color.Lerp(amberShine, Color.white, 0.3f + 0.2f * pulse);
                 moteColor.a = Mathf.Lerp(0.62f, 0.82f, pulse);
             }
             ShaderHelper.ApplyColor(_moteMat, moteColor);
@@ -918,7 +918,7 @@ public sealed class SacrificeMarkVisual : IDisposable
             }
             else
             {
-                gColor1 = new Color(cyanShine.r, cyanShine.g, cyanShine.b, 0.48f);
+                gColor1 = new Color(amberShine.r, amberShine.g, amberShine.b, 0.48f);
                 gColor2 = new Color(companionTint.r, companionTint.g, companionTint.b, 0.44f);
             }
             main.startColor = new ParticleSystem.MinMaxGradient(gColor1, gColor2);

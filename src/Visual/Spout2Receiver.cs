@@ -633,8 +633,8 @@ namespace PeakCompanion.Visual
                         if (hr < 0 || dev == IntPtr.Zero || ctx == IntPtr.Zero) { lastFhr = hr; continue; }
 
                         Guid iid = IID_ID3D11Texture2D;
-                        int hu = VTableSlot<OpenSharedResourceFn>(dev, 28)(dev, sharedHandle, ref iid, out IntPtr tex);
-                        if (hu >= 0 && tex != IntPtr.Zero)
+                        int openHr = VTableSlot<OpenSharedResourceFn>(dev, 28)(dev, sharedHandle, ref iid, out IntPtr tex);
+                        if (openHr >= 0 && tex != IntPtr.Zero)
                         {
                             privDev = dev; privCtx = ctx; privTex = tex;
                             matchedGpu = unchecked((int)i);
@@ -644,7 +644,7 @@ namespace PeakCompanion.Visual
                             dev = ctx = IntPtr.Zero; // 转移所有权至外层
                             break;
                         }
-                        lastFhr = hu;
+                        lastFhr = openHr;
                     }
                     finally
                     {

@@ -148,12 +148,12 @@ namespace PeakCompanion.Visual
                     {
                         // The forward axis points from the camera to the root, which turns the
                         // built-in Quad's visible -Z face toward the camera.
-                        Vector3 dirToCam = _root.transform.position - mainCamera.transform.position;
+                        Vector3 dirFromCam = _root.transform.position - mainCamera.transform.position;
                         // This skips LookRotation when the camera sits on the root, because the
                         // direction would be zero.
-                        if (dirToCam.sqrMagnitude > 0.0001f)
+                        if (dirFromCam.sqrMagnitude > 0.0001f)
                         {
-                            _root.transform.rotation = Quaternion.LookRotation(dirToCam.normalized, Vector3.up);
+                            _root.transform.rotation = Quaternion.LookRotation(dirFromCam.normalized, Vector3.up);
                         }
                     }
 
@@ -238,9 +238,9 @@ namespace PeakCompanion.Visual
             // material as well.
             if (_quadRenderer != null && _quadRenderer.sharedMaterial != null && _quadRenderer.sharedMaterial != _material)
             {
-                var co = _quadRenderer.sharedMaterial;
-                if (co.HasProperty("_BaseMap") && co.GetTexture("_BaseMap") != tex) co.SetTexture("_BaseMap", tex);
-                if (co.HasProperty("_MainTex") && co.GetTexture("_MainTex") != tex) co.SetTexture("_MainTex", tex);
+                var sharedMat = _quadRenderer.sharedMaterial;
+                if (sharedMat.HasProperty("_BaseMap") && sharedMat.GetTexture("_BaseMap") != tex) sharedMat.SetTexture("_BaseMap", tex);
+                if (sharedMat.HasProperty("_MainTex") && sharedMat.GetTexture("_MainTex") != tex) sharedMat.SetTexture("_MainTex", tex);
             }
         }
 
