@@ -152,8 +152,7 @@ namespace UnityEngine
 
         internal override Object CloneObject()
         {
-            var copy = new Material(this);
-            return copy;
+            return new Material(this);
         }
     }
 
