@@ -452,6 +452,19 @@ public sealed partial class CompanionInventory : MonoBehaviour
         string oldOwnerRunId = _bagOwnerRunId;
         string oldName = _cachedInfo?.Name ?? Loc.T("原物品", "previous item");
 
+        void RestoreOldItem()
+        {
+            _hasItem = true;
+            _itemId = oldItemId;
+            _itemData = oldData;
+            _prefabRef = oldPrefab;
+            _lightOn = oldLightOn;
+            _bagStoredInAirport = oldStoredInAirport;
+            _bagOwnerRunId = oldOwnerRunId;
+            _cachedInfo = ItemInspector.InspectItem(oldPrefab, oldData);
+            RefreshAttachmentVisuals();
+        }
+
         byte heldSlotIdx = 0;
         // The relay is used only when the held slot index can be read, because the master needs it
         // to perform the swap.
@@ -477,15 +490,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
         if (!stored)
         {
             // 收下新物品失败 → 把原物品放回伴侣背包。
-            _hasItem = true;
-            _itemId = oldItemId;
-            _itemData = oldData;
-            _prefabRef = oldPrefab;
-            _lightOn = oldLightOn;
-            _bagStoredInAirport = oldStoredInAirport;
-            _bagOwnerRunId = oldOwnerRunId;
-            _cachedInfo = ItemInspector.InspectItem(oldPrefab, oldData);
-            RefreshAttachmentVisuals();
+            RestoreOldItem();
             message = storeMessage;
             return false;
         }
@@ -573,15 +578,7 @@ public sealed partial class CompanionInventory : MonoBehaviour
             }
             if (newReturned || TrySpawnWorldItemLocalDirect(_prefabRef, newData, dropFallbackPos, out _, out _, true, 0.08f))
             {
-                _hasItem = true;
-                _itemId = oldItemId;
-                _itemData = oldData;
-                _prefabRef = oldPrefab;
-                _lightOn = oldLightOn;
-                _bagStoredInAirport = oldStoredInAirport;
-                _bagOwnerRunId = oldOwnerRunId;
-                _cachedInfo = ItemInspector.InspectItem(oldPrefab, oldData);
-                RefreshAttachmentVisuals();
+                RestoreOldItem();
             }
             message = Loc.F("背包已满且地面投放失败：{0}", "Inventory full and drop failed: {0}", spawnError);
             return false;
